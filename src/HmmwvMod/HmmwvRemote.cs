@@ -39,7 +39,8 @@ namespace HmmwvMod
     {
         Mg,
         Hmg,
-        Cannon25
+        Cannon25,
+        CannonM256
     }
 
 }

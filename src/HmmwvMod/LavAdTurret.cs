@@ -1683,7 +1683,7 @@ namespace HmmwvMod
             LavAdGunnerHud.Draw(
                 _weaponIndex,
                 _scope,
-                isGunner: true,
+                armed: true,
                 _pitch,
                 fov: _scope ? 45f : 60f,
                 MeasureAimRange(false),
@@ -1693,7 +1693,7 @@ namespace HmmwvMod
                 gr,
                 sr,
                 smokeAmmo: _smokeAmmo,
-                smokeCdRemain: SmokeCdLeft(),
+                smokeCdLeft: SmokeCdLeft(),
                 Plugin.SmokeGrenadeKeyLabel());
         }
 

@@ -20,7 +20,7 @@ namespace HmmwvMod
             }
         }
 
-        internal static float Scale(float volume)
+        internal static float Scale(float volume = 1f)
         {
             return volume * SfxScale;
         }

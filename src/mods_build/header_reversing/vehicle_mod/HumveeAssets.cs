@@ -72,7 +72,7 @@ namespace HmmwvMod
 
             string normalized = HumveeSounds.NormalizeVehicleId(vehicleId);
             string primary = Path.Combine(pluginFolder, normalized, normalized);
-            string[] candidates = HumveeSounds.PackFolderCandidates(normalized);
+            var candidates = HumveeSounds.PackFolderCandidates(normalized);
             foreach (string folder in candidates)
             {
                 foreach (string name in candidates)
