@@ -117,8 +117,8 @@ namespace CarVehicleMod.Example
         /// <summary>The GUI text drawn last frame, top to bottom.</summary>
         public string Screen() => string.Join(Environment.NewLine, GUI.LastFrame
             .Where(r => !string.IsNullOrWhiteSpace(r.Text))
-            .OrderBy(r => Mathf.Round(r.Rect.y)).ThenBy(r => r.Rect.x)
-            .Select(r => r.Text.Replace("\n", " | ")));
+            .GroupBy(r => Mathf.Round(r.Rect.y)).OrderBy(g => g.Key)
+            .Select(g => string.Join("  |  ", g.OrderBy(r => r.Rect.x).Select(r => r.Text.Replace("\n", " / ")))));
 
         public static string Scene(string name)
         {

@@ -376,7 +376,7 @@ namespace HmmwvMod
             return null;
         }
 
-        private static Texture2D CreateSmokeTexture(int size)
+        internal static Texture2D CreateSmokeTexture(int size)
         {
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             Color[] pixels = new Color[size * size];
