@@ -448,7 +448,7 @@ namespace HmmwvMod
             foreach (Vector3 cand in candidates)
             {
                 float d = Mathf.Abs(Vector3.Dot(cand.normalized, vehicleForward));
-                if (d < bestDot)
+                if (d < bestDot - 0.001f)
                 {
                     bestDot = d;
                     bestWorld = cand;
