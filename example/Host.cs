@@ -149,7 +149,7 @@ namespace CarVehicleMod.Example
                 sb.AppendLine(c.GetType().Name);
                 for (Type t = c.GetType(); t != null && t != typeof(Component) && t != typeof(Behaviour) && t != typeof(MonoBehaviour); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        sb.Append("  ").Append(f.Name).Append(" = ").AppendLine(Show(f.GetValue(c)));
+                        sb.Append("  ").Append(f.Name.StartsWith("<") ? f.Name.Substring(1, f.Name.IndexOf('>') - 1) : f.Name).Append(" = ").AppendLine(Show(f.GetValue(c)));
             }
             return sb.ToString();
         }
