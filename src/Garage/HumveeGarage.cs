@@ -424,7 +424,7 @@ namespace HmmwvMod
             foreach (GameObject go in LocalSpawns)
             {
                 if (go == null) continue;
-                HumveeNetworkSync sync = go.GetComponent<HumveeNetworkSync>();
+                HumveeVehicleController sync = go.GetComponent<HumveeVehicleController>();
                 if (sync == null) continue;
                 int slot = GetSlotFromNetId(sync.OwnerId, playerId);
                 if (slot >= 0) used.Add(slot);
