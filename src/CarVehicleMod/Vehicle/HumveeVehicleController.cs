@@ -1256,7 +1256,7 @@ namespace HmmwvMod
                         wc.steerAngle = targetSteer * LavAdSteerScaleForWheel(i);
                     }
 
-                    if (_isFrontWheel != null && i < _isFrontWheel.Length && _isFrontWheel[i])
+                    else if (_isFrontWheel != null && i < _isFrontWheel.Length && _isFrontWheel[i])
                     {
                         wc.steerAngle = targetSteer;
                     }
@@ -1505,12 +1505,12 @@ namespace HmmwvMod
                         _wheelColliders[i].steerAngle = _parkedSteerAngle * LavAdSteerScaleForWheel(i);
                     }
 
-                    if (TrackedVehicleSetup.IsTracked(_vehicleId))
+                    else if (TrackedVehicleSetup.IsTracked(_vehicleId))
                     {
                         _wheelColliders[i].steerAngle = 0f;
                     }
 
-                    if (_isFrontWheel != null && i < _isFrontWheel.Length && _isFrontWheel[i])
+                    else if (_isFrontWheel != null && i < _isFrontWheel.Length && _isFrontWheel[i])
                     {
                         _wheelColliders[i].steerAngle = _parkedSteerAngle;
                     }
