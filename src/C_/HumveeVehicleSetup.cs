@@ -271,6 +271,9 @@ internal static class HumveeVehicleSetup
                 try { vehicleRoot.AddComponent<C130Ramp>().Initialize(controller, visual.transform); }
                 catch (Exception ex) { Plugin.Log.LogWarning($"C-130 ramp: {ex.Message}"); }
 
+                try { vehicleRoot.AddComponent<C130CargoWalk>().Initialize(controller); }
+                catch (Exception ex) { Plugin.Log.LogWarning($"C-130 cargo walk: {ex.Message}"); }
+
                 try { vehicleRoot.AddComponent<C130Gear>().Initialize(controller, visual.transform); }
                 catch (Exception ex) { Plugin.Log.LogWarning($"C-130 gear: {ex.Message}"); }
 
