@@ -706,7 +706,7 @@ namespace HmmwvMod
                                  rayLen, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider != null && hit.collider.transform.root == transform.root)
-                    return transform.position.y - 2f;
+                    return Physics.Raycast(hit.point + Vector3.down * 0.01f, Vector3.down, out hit, rayLen, ~0, QueryTriggerInteraction.Ignore) && hit.collider.transform.root != transform.root ? hit.point.y : transform.position.y - 2f;
                 return hit.point.y;
             }
             return 0f;
