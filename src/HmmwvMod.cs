@@ -12,6 +12,7 @@ namespace HmmwvMod
         private static void Postfix()
         {
             LavAdTurret.ApplyLocalCamera();
+            TankTurret.ApplyLocalCamera();
         }
     }
 }
