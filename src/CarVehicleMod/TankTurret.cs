@@ -365,7 +365,6 @@ namespace HmmwvMod
             if (!TrySmokeTube(out origin, out dir))
             {
                 float side = _smokeSide == 0 ? -1f : 1f;
-                _smokeSide = 1 - _smokeSide;
                 Vector3 fwd = FlattenFwd();
                 origin = (_turret != null ? _turret.position : transform.position)
                          + transform.up * 1.55f
@@ -2502,7 +2501,7 @@ namespace HmmwvMod
                 axis = transform.right;
             else
                 axis.Normalize();
-            dir = Quaternion.AngleAxis(_cmdPitch, axis) * yawDir;
+            dir = Quaternion.AngleAxis(-_cmdPitch, axis) * yawDir;
             if (dir.sqrMagnitude < 0.0001f)
                 dir = yawDir;
             else

@@ -1815,7 +1815,7 @@ namespace HmmwvMod
             {
                 gunX.Normalize();
             }
-            Vector3 look = Quaternion.AngleAxis(_cmdPitch, gunX) * d;
+            Vector3 look = Quaternion.AngleAxis(-_cmdPitch, gunX) * d;
             if (look.sqrMagnitude < 0.0001f)
             {
                 look = d;
