@@ -231,6 +231,9 @@ namespace UnityEngine
 
         internal static void ScheduleDestroy(Object obj, float delay) => s_destroy.Add((obj, Time.time + delay));
 
+        /// <summary>True when obj's own Destroy falls due at this frame's end.</summary>
+        internal static bool DestroyDue(Object obj) => s_destroy.Exists(d => ReferenceEquals(d.obj, obj) && d.at <= Time.time + 1e-4f);
+
         private static void ProcessDestroys(bool all)
         {
             foreach (var d in s_destroy.ToList())

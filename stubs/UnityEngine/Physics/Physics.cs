@@ -122,9 +122,11 @@ namespace UnityEngine
             return n;
         }
 
-        // Enabled colliders of active scene objects in the mask; WheelColliders are never hit by queries.
+        // Enabled colliders of active scene objects in the mask; WheelColliders are never hit by queries. A collider
+        // destroyed this frame is not hit either: the code does that to the collider of an effect primitive it has just
+        // made and moved, which Unity's queries don't see before the next physics sync of transforms.
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
-            => Object.FindObjectsOfType<Collider>().Where(c => c.enabled && !(c is WheelCollider)
+            => Object.FindObjectsOfType<Collider>().Where(c => c.enabled && !(c is WheelCollider) && !EngineLoop.DestroyDue(c)
                 && (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
 
         private static bool First(List<RaycastHit> hits, out RaycastHit hit)
