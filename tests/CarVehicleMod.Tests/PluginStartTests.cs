@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace CarVehicleMod.Tests
@@ -12,7 +13,8 @@ namespace CarVehicleMod.Tests
 
             Assert.Contains("Harmony summary: 43 patched, 0 skipped.", s.Log);
             Assert.Contains("Loaded prefab 'HumveeRoot' from bundle.", s.Log);
-            Assert.Contains("Garage loaded vehicle 'M3A3 Bradley'", s.Log);
+            // the scan runs once a process (the garage keeps its list from world to world)
+            Assert.Equal(8, HmmwvMod.HumveeGarage.VehicleDefs.Count(d => d.IsLoaded));
             Assert.Contains("CarVehicleMod loaded. F1 = garage", s.Log);
             Assert.Contains("SmokeKey = J", File.ReadAllText(Path.Combine(s.Folder, "config", "com.example.carvehiclemod.cfg")));
             foreach (string c in new[] { "HumveeMultiplayer", "HumveeSpawner", "HumveeModHud", "HumveeGarageMenu", "VehiclePlacement", "HumveeWorldHooks" })

@@ -1,0 +1,73 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace CarVehicleMod.Tests
+{
+    public class SmokeKeyTests
+    {
+        private static void Gunner(Session s)
+        {
+            GameObject v = s.Spawn("LAV-AD");
+            Vector3 board = v.transform.TransformPoint(new Vector3(-1.85f, 0f, 0.02f));
+            s.Run($"at {board.x:F2} 0 {board.z:F2}", "frames 2", "key E", "frames 5");
+        }
+
+        private static string Cfg(Session s) => File.ReadAllText(Path.Combine(s.Folder, "config", "com.example.carvehiclemod.cfg"));
+
+        private static int Canisters() => EngineLoop.FindAll("gun_fx_smoke_canister").Count();
+
+        [Fact]
+        public void ClickSmoke_PressKey_StoresItInTheCfg_AndTheNewKeyFires()
+        {
+            using var s = new Session();
+            Gunner(s);
+            s.Run("click SMOKE", "frames 1");
+            Assert.Contains("SMOKE  press key", s.Screen());
+
+            s.Run("key K", "frames 1");
+            Assert.Contains("SmokeKey = K", Cfg(s));
+            Assert.Contains("[K] grenade  click=bind", s.Screen());
+
+            s.Run("key J", "frames 1");
+            Assert.Equal(0, Canisters());
+            s.Run("key K", "frames 1");
+            Assert.Equal(2, Canisters());
+        }
+
+        [Fact]
+        public void Rebind_EscapeCancels_MouseButtonsDontBind_NoSmokeWhileWaiting()
+        {
+            using var s = new Session();
+            Gunner(s);
+            s.Run("click SMOKE", "frames 1", "key Mouse1", "frames 1");
+            Assert.Contains("SMOKE  press key", s.Screen());
+
+            s.Run("key Escape", "frames 1");
+            Assert.Contains("[J] grenade  click=bind", s.Screen());
+            Assert.Contains("SmokeKey = J", Cfg(s));
+
+            s.Run("click SMOKE", "frames 1", "key J", "frames 1");
+            Assert.Equal(0, Canisters());
+            Assert.Contains("[J] grenade  click=bind", s.Screen());
+        }
+
+        [Fact]
+        public void ReboundKey_ComesBackInTheNextSession()
+        {
+            string folder;
+            using (var s = new Session())
+            {
+                Gunner(s);
+                s.Run("click SMOKE", "frames 1", "key K", "frames 1");
+                folder = s.Folder;
+            }
+            using var again = new Session(folder: folder);
+            Gunner(again);
+            Assert.Contains("[K] grenade  click=bind", again.Screen());
+            again.Run("key K", "frames 1");
+            Assert.Equal(2, Canisters());
+        }
+    }
+}
