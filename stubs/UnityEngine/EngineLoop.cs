@@ -81,7 +81,7 @@ namespace UnityEngine
             ProcessDestroys(true);
         }
 
-        /// <summary>An empty scene (between two runs of the host in one process).</summary>
+        /// <summary>An empty scene (between two runs of the host in one process; the clock goes on, as a game's does).</summary>
         public static void Reset()
         {
             foreach (GameObject g in RootObjects) g.DestroyNow();
@@ -91,7 +91,6 @@ namespace UnityEngine
             s_destroy.Clear();
             Exceptions.Clear();
             s_fixedAccumulator = 0f;
-            Time.Reset();
             Input.Reset();
             GUI.Reset();
         }
@@ -248,27 +247,19 @@ namespace UnityEngine
     public static class Time
     {
         private static float s_deltaTime = EngineLoop.FrameTime;
+        private static double s_clock;
         internal static bool InFixedStep;
 
-        public static float time { get; private set; }
+        public static float time => (float)s_clock;
         public static float unscaledTime => time;
         public static float deltaTime => InFixedStep ? fixedDeltaTime : s_deltaTime;
         public static float unscaledDeltaTime => s_deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; private set; }
 
         internal static void Advance(float dt)
         {
             s_deltaTime = dt;
-            time += dt;
-            frameCount++;
-        }
-
-        internal static void Reset()
-        {
-            time = 0f;
-            frameCount = 0;
-            fixedDeltaTime = 0.02f;
+            s_clock += dt;
         }
     }
 }

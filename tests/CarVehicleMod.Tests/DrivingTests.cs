@@ -8,14 +8,6 @@ namespace CarVehicleMod.Tests
     public class DrivingTests
     {
         // Takes the seat whose attach point is named, from beside it (dx to its side, in the vehicle's frame).
-        private static void Board(Session s, GameObject v, string seat, float x)
-        {
-            Vector3 local = v.transform.InverseTransformPoint(v.transform.Find(seat).position);
-            Vector3 p = v.transform.TransformPoint(new Vector3(x, 0f, local.z + 0.05f));
-            s.Host.At(new Vector3(p.x, 0f, p.z), null);
-            s.Run("key E", "frames 2");
-        }
-
         private static WheelCollider Wheel(GameObject v, string name) => v.transform.Find(name).GetComponent<WheelCollider>();
 
         // The RPM needle: the texture drawn three before the gauge's "x1000" label (needle, hub, ring).
@@ -31,7 +23,7 @@ namespace CarVehicleMod.Tests
             using var s = new Session();
             GameObject v = s.Spawn("HMMWV M998");
             var c = v.GetComponent<HumveeVehicleController>();
-            Board(s, v, "attachpoint_driver", -1f);
+            s.Board(v, "attachpoint_driver", -1f);
             Rect needleOff = RpmNeedle();
             foreach (string lamp in new[] { "Lights", "Engine", "Parking", "Brake", "km/h" })
                 Assert.Contains(lamp, s.Screen());
@@ -67,7 +59,7 @@ namespace CarVehicleMod.Tests
         {
             using var s = new Session();
             GameObject v = s.Spawn("LAV-AD");
-            Board(s, v, "attachpoint_driver", -1.85f);
+            s.Board(v, "attachpoint_driver", -1.85f);
             s.Run("key J", "frames 150", "hold W 5");
             var wheels = v.GetComponentsInChildren<WheelCollider>();
             Assert.Equal(8, wheels.Length);
@@ -92,14 +84,14 @@ namespace CarVehicleMod.Tests
             var c = v.GetComponent<HumveeVehicleController>();
             WheelCollider fl = Wheel(v, "WC_lavad_wheel_FL0_jnt");
 
-            Board(s, v, "Passenger1", 1.85f);
+            s.Board(v, "Passenger1", 1.85f);
             s.Run("key J", "hold W 5");
             Assert.False(c.EngineOn);
             Assert.Equal(0f, fl.motorTorque);
             Assert.DoesNotContain("km/h", s.Screen());
             s.Run("key E", "frames 5");
 
-            Board(s, v, "attachpoint_driver", -1.85f);
+            s.Board(v, "attachpoint_driver", -1.85f);
             s.Run("hold W 5");
             Assert.Equal(0f, fl.motorTorque);
             s.Run("key J", "hold W 5");

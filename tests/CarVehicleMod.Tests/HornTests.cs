@@ -9,14 +9,6 @@ namespace CarVehicleMod.Tests
 {
     public class HornTests
     {
-        private static void Board(Session s, GameObject v, string seat, float x)
-        {
-            Vector3 local = v.transform.InverseTransformPoint(v.transform.Find(seat).position);
-            Vector3 p = v.transform.TransformPoint(new Vector3(x, 0f, local.z + 0.05f));
-            s.Host.At(new Vector3(p.x, 0f, p.z), null);
-            s.Run("key E", "frames 2");
-        }
-
         private static AudioSource HornSource(GameObject v) => v.GetComponents<AudioSource>().Single(a => a.clip?.name is "HumveeHorn" or "horn");
 
         // A 16-bit mono RIFF/WAVE file of n samples.
@@ -37,7 +29,7 @@ namespace CarVehicleMod.Tests
             using var s = new Session();
             GameObject v = s.Spawn("HMMWV M998");
             AudioSource horn = HornSource(v);
-            Board(s, v, "attachpoint_driver", -1f);
+            s.Board(v, "attachpoint_driver", -1f);
             Assert.False(horn.isPlaying);
             s.Run("key H", "frames 1");
             Assert.True(horn.isPlaying);
@@ -57,7 +49,7 @@ namespace CarVehicleMod.Tests
             {
                 GameObject lav = s.Spawn("LAV-AD");
                 Assert.Contains("Custom horn loaded: horn.wav from sounds", s.Log);
-                Board(s, lav, "attachpoint_driver", -1.85f);
+                s.Board(lav, "attachpoint_driver", -1.85f);
                 s.Run("key H", "frames 1");
                 AudioSource horn = HornSource(lav);
                 Assert.True(horn.isPlaying);
@@ -78,7 +70,7 @@ namespace CarVehicleMod.Tests
             using (var s = new Session())
             {
                 GameObject v = s.Spawn("HMMWV M998");
-                Board(s, v, "Passenger1", 1f);
+                s.Board(v, "Passenger1", 1f);
                 s.Run("key H", "frames 1");
                 Assert.True(HumveeSeating.IsLocalPlayerSeatedNow());
                 Assert.False(HornSource(v).isPlaying);
@@ -86,7 +78,7 @@ namespace CarVehicleMod.Tests
             using (var s = new Session())
             {
                 GameObject v = s.Spawn("C-130 Hercules");
-                Board(s, v, "attachpoint_driver", -2f);
+                s.Board(v, "attachpoint_driver", -2f);
                 s.Run("key H", "frames 1");
                 Assert.True(HumveeSeating.IsLocalPlayerInDriverSeatNow());
                 Assert.False(HornSource(v).isPlaying);

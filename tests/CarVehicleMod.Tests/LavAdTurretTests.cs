@@ -12,8 +12,7 @@ namespace CarVehicleMod.Tests
         private static GameObject Gunner(Session s)
         {
             GameObject v = s.Spawn("LAV-AD");
-            Vector3 board = v.transform.TransformPoint(new Vector3(-1.85f, 0f, 0.02f));
-            s.Run($"at {board.x:F2} 0 {board.z:F2}", "frames 2", "key E", "frames 5");
+            s.Board(v, -1.85f, 0.02f);
             return v;
         }
 

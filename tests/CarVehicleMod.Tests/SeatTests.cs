@@ -7,12 +7,6 @@ namespace CarVehicleMod.Tests
     public class SeatTests
     {
         // Stands the player at a point given in the vehicle's own frame (ground level).
-        private static void StandAt(Session s, GameObject v, float x, float z)
-        {
-            Vector3 p = v.transform.TransformPoint(new Vector3(x, 0f, z));
-            s.Host.At(new Vector3(p.x, 0f, p.z), null);
-        }
-
         private static Vector3 Local(GameObject v, string seat) => v.transform.InverseTransformPoint(v.transform.Find(seat).position);
 
         [Fact]
@@ -21,7 +15,7 @@ namespace CarVehicleMod.Tests
             using var s = new Session();
             GameObject v = s.Spawn("HMMWV M998");
             Vector3 driver = Local(v, "attachpoint_driver");
-            StandAt(s, v, driver.x - 0.8f, driver.z + 0.1f);
+            s.StandAt(v, driver.x - 0.8f, driver.z + 0.1f);
             Assert.Contains("[E] Driver", s.Screen());
 
             s.Run("key E", "frames 2");
@@ -46,16 +40,16 @@ namespace CarVehicleMod.Tests
             using (var s = new Session())
             {
                 GameObject v = s.Spawn("M3A3 Bradley");
-                StandAt(s, v, -2.55f, Local(v, "attachpoint_driver").z + 0.1f);
+                s.StandAt(v, -2.55f, Local(v, "attachpoint_driver").z + 0.1f);
                 s.Run("key E", "frames 2", "key E", "frames 5");
-                StandAt(s, v, -2.55f, Local(v, "attachpoint_gunner").z - 0.05f);
+                s.StandAt(v, -2.55f, Local(v, "attachpoint_gunner").z - 0.05f);
                 s.Run("key E", "frames 2");
                 Assert.Contains("[HUD] Driver — WASD tracks, [J] Engine, [E] Exit", s.Log);
                 Assert.Contains("[HUD] Gunner — mouse aim, LMB fire, [Z] Scope, [C] Weapon, [J] Smoke, [E] Exit", s.Log);
                 Assert.Contains("GUNNER  Player", s.Screen());
                 Assert.Contains("COMMANDER  —", s.Screen());
                 s.Run("key E", "frames 5");
-                StandAt(s, v, 2.55f, Local(v, "attachpoint_commander").z);
+                s.StandAt(v, 2.55f, Local(v, "attachpoint_commander").z);
                 s.Run("key E", "frames 2");
                 Assert.Contains("[HUD] Commander — mouse aim, LMB fire, [Z] Scope, [C] Weapon, [E] Exit", s.Log);
             }
@@ -63,7 +57,7 @@ namespace CarVehicleMod.Tests
             {
                 GameObject v = s.Spawn("C-130 Hercules");
                 Vector3 copilot = Local(v, "attachpoint_commander");
-                StandAt(s, v, copilot.x + 1.5f, copilot.z);
+                s.StandAt(v, copilot.x + 1.5f, copilot.z);
                 s.Run("key E", "frames 2");
                 Assert.Contains("[HUD] Copilot — [Y] gear, [K] ramp, [L] lights, [E] Exit", s.Log);
                 Assert.Contains("COPILOT  Player", s.Screen());
@@ -79,14 +73,14 @@ namespace CarVehicleMod.Tests
             var seating = v.GetComponent<HumveeSeating>();
             Vector3 rear = Local(v, "Passenger2");
 
-            StandAt(s, v, rear.x, rear.z - 6f);
+            s.StandAt(v, rear.x, rear.z - 6f);
             s.Run("key E", "frames 2");
             Assert.False(seating.IsLocalPlayerSeated());
             Assert.DoesNotContain("[E] Driver", s.Screen());
             Assert.DoesNotContain("[E] Passenger", s.Screen());
 
             // Within reach of the rear seat but at its flank: rear seats board from the stern only.
-            StandAt(s, v, rear.x - 2.5f, rear.z);
+            s.StandAt(v, rear.x - 2.5f, rear.z);
             s.Run("key E", "frames 2");
             Assert.False(seating.IsLocalPlayerSeated());
             Assert.DoesNotContain("Trunk opened", s.Log);

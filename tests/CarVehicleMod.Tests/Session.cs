@@ -57,6 +57,24 @@ namespace CarVehicleMod.Tests
             return Vehicle();
         }
 
+        /// <summary>Stands the player on the ground at (x, z) in the vehicle's own space.</summary>
+        public void StandAt(GameObject vehicle, float x, float z)
+        {
+            Vector3 p = vehicle.transform.TransformPoint(new Vector3(x, 0f, z));
+            Host.At(new Vector3(p.x, 0f, p.z), null);
+        }
+
+        /// <summary>Stands there and presses E: the seat within reach takes the player.</summary>
+        public void Board(GameObject vehicle, float x, float z)
+        {
+            StandAt(vehicle, x, z);
+            Run("frames 2", "key E", "frames 5");
+        }
+
+        /// <summary>Boards at sideways offset x, level with the named seat (a step ahead of it).</summary>
+        public void Board(GameObject vehicle, string seat, float x)
+            => Board(vehicle, x, vehicle.transform.InverseTransformPoint(vehicle.transform.Find(seat).position).z + 0.05f);
+
         public static string CopyPluginFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "carvehiclemod-test-" + Guid.NewGuid().ToString("N"), "CarVehicleMod");

@@ -9,9 +9,7 @@ namespace CarVehicleMod.Tests
     {
         private static void Gunner(Session s)
         {
-            GameObject v = s.Spawn("LAV-AD");
-            Vector3 board = v.transform.TransformPoint(new Vector3(-1.85f, 0f, 0.02f));
-            s.Run($"at {board.x:F2} 0 {board.z:F2}", "frames 2", "key E", "frames 5");
+            s.Board(s.Spawn("LAV-AD"), -1.85f, 0.02f);
         }
 
         private static string Cfg(Session s) => File.ReadAllText(Path.Combine(s.Folder, "config", "com.example.carvehiclemod.cfg"));

@@ -14,8 +14,7 @@ namespace CarVehicleMod.Tests
         private static GameObject Board(Session s, float side, float seatZ)
         {
             GameObject v = s.Spawn("M3A3 Bradley");
-            Vector3 at = v.transform.TransformPoint(new Vector3(side * 2.55f, 0f, seatZ));
-            s.Run($"at {at.x:F2} 0 {at.z:F2}", "frames 2", "key E", "frames 5");
+            s.Board(v, side * 2.55f, seatZ);
             return v;
         }
 
