@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
@@ -34,7 +33,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
@@ -110,10 +108,6 @@ namespace UnityEngine
         public MonoBehaviour() { EngineLoop.Track(this); }
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-
-        public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(routine);
-
-        public void StopAllCoroutines() => EngineLoop.StopCoroutinesOf(this);
     }
 
     public class YieldInstruction { }

@@ -165,11 +165,6 @@ namespace UnityEngine
             s_coroutines.Remove(c);
         }
 
-        internal static void StopCoroutinesOf(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in s_coroutines.Where(c => c.Owner == owner).ToList()) StopCoroutine(c);
-        }
-
         internal static void StopCoroutinesOf(GameObject go)
         {
             foreach (Coroutine c in s_coroutines.Where(c => c.Owner.gameObject == go).ToList()) StopCoroutine(c);

@@ -234,7 +234,6 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsDead() => m_dead;
     public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
-    public void SetHealth(float health) => m_health = Mathf.Min(health, m_maxHealth);
 
     public void Heal(float hp, bool showText = true)
     {
@@ -265,7 +264,6 @@ public class Character : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     private float CalculateLiquidDepth() => Mathf.Max(0f, m_liquidLevel - transform.position.y);
 
-    public bool InLiquid() => m_cashedInLiquidDepth > 0f;
     public bool InWater() => m_waterLevel > transform.position.y;
     public bool IsSwimming() => m_cashedInLiquidDepth > m_swimDepth;
 
@@ -301,7 +299,6 @@ public class Character : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddSE(string name) => m_seman.AddStatusEffect(name.GetStableHashCode(), true);
 
-    public bool IsAttached() => m_attached;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttachStop()
@@ -335,12 +332,6 @@ public class Humanoid : Character
         return true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (m_rightItem == item) m_rightItem = null;
-    }
-
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 
     protected bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -421,7 +412,6 @@ public class Skills
 
 public class StatusEffect
 {
-    public string m_name = "";
     public int m_nameHash;
     public float m_ttl;                 // lifetime in seconds; 0 = until removed
     public float m_time;                // seconds since it started
@@ -473,8 +463,6 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(int hash, float value) => m_floats[hash] = value;
 
     // host/tests: read a parameter back
-    public bool GetBool(string name) => m_bools.TryGetValue(name.GetStableHashCode(), out bool v) && v;
-    public float GetFloat(string name) => m_floats.TryGetValue(name.GetStableHashCode(), out float v) ? v : 0f;
 }
 
 /// <summary>Footsteps: every m_stepDistance metres walked on the ground is a step with its effects.</summary>

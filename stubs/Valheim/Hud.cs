@@ -206,5 +206,4 @@ public static class PlatformPrefs
 
     public static float GetFloat(string key, float defaultValue) => s_floats.TryGetValue(key, out float v) ? v : defaultValue;
 
-    public static void SetFloat(string key, float value) => s_floats[key] = value;
 }

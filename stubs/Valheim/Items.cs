@@ -93,8 +93,6 @@ public class Inventory
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
 
     public int CountItems(string name)
     {
@@ -150,22 +148,6 @@ public class Inventory
         item.m_variant = variant;
         item.m_dropPrefab = prefab;
         return AddItem(item) ? item : null;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (!m_inventory.Contains(item)) return false;
-        item.m_stack -= amount;
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
     }
 
     public void RemoveAll()
@@ -284,7 +266,6 @@ public class Container : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInUse(bool inUse) => m_inUse = inUse;
 
-    public bool IsInUse() => m_inUse;
 
     private void OnContainerChanged() => Save();
 
@@ -392,7 +373,6 @@ public class InventoryGrid : MonoBehaviour
 {
     private Inventory m_inventory;
 
-    public Inventory GetInventory() => m_inventory;
 
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {

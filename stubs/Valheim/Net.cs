@@ -191,7 +191,6 @@ public class ZDO
 
     public int GetPrefab() => m_prefab;
     public bool IsValid() => m_valid;
-    public Vector3 GetPosition() => m_position;
     public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
     public void Set(string name, byte[] data) => m_byteArrays[name] = data;
     public byte[] GetByteArray(string name) => m_byteArrays.TryGetValue(name, out byte[] d) ? d : null;

@@ -42,7 +42,6 @@ public class Player : Humanoid
 
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
 
-    public void UseStamina(float v) => AddStamina(-v);
 
     /// <summary>Build mode: a tool (the hammer) is in the right hand.</summary>
     public bool InPlaceMode() => m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Tool;

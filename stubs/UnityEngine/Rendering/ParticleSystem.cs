@@ -94,7 +94,6 @@ namespace UnityEngine
             public MinMaxGradient(Gradient gradient) { m_Color = Color.white; m_Gradient = gradient; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
 
             public override string ToString() => m_Gradient != null ? "gradient" : m_Color.ToString();
         }
