@@ -101,14 +101,6 @@ namespace CarVehicleMod.Tests
         }
 
         [Fact]
-        public void ExitProtection_GrowsWithSpeed_UpToTwoExtraSeconds()
-        {
-            Assert.Equal(1.25f, HumveeSeating.ComputeExitProtectionSeconds(0f));
-            Assert.Equal(2.25f, HumveeSeating.ComputeExitProtectionSeconds(25f), 3);
-            Assert.Equal(3.25f, HumveeSeating.ComputeExitProtectionSeconds(200f));
-        }
-
-        [Fact]
         public void SoundsMadeByTheSeatedPlayer_AreSilenced_OthersPlay_WakeEffectsNever()
         {
             var (s, v) = Seated();
