@@ -447,7 +447,7 @@ namespace HmmwvMod
             }
         }
 
-        private static float SuspensionTravel01(WheelCollider wc, out bool grounded)
+        internal static float SuspensionTravel01(WheelCollider wc, out bool grounded)
         {
             grounded = wc.GetGroundHit(out WheelHit hit);
             if (!grounded)

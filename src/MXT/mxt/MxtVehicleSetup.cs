@@ -451,7 +451,7 @@ namespace HmmwvMod
             {
                 var wc = wheels[i];
                 if (wc == null || IsFront(isFront, i) != front) continue;
-                float travel = SuspensionTravel01(wc, out bool onGround);
+                float travel = TrackedVehicleSetup.SuspensionTravel01(wc, out bool onGround);
                 if (!onGround) continue;
                 sum += travel;
                 grounded++;
@@ -474,22 +474,13 @@ namespace HmmwvMod
 
             if (left == null || right == null) return;
 
-            float lt = SuspensionTravel01(left, out bool lg);
-            float rt = SuspensionTravel01(right, out bool rg);
+            float lt = TrackedVehicleSetup.SuspensionTravel01(left, out bool lg);
+            float rt = TrackedVehicleSetup.SuspensionTravel01(right, out bool rg);
             float force = (lt - rt) * stiffness;
             if (lg)
                 rb.AddForceAtPosition(left.transform.up * -force, left.transform.position);
             if (rg)
                 rb.AddForceAtPosition(right.transform.up * force, right.transform.position);
-        }
-
-        private static float SuspensionTravel01(WheelCollider wc, out bool grounded)
-        {
-            grounded = wc.GetGroundHit(out WheelHit hit);
-            if (!grounded) return 1f;
-
-            Vector3 local = wc.transform.InverseTransformPoint(hit.point);
-            return Mathf.Clamp01((-local.y - wc.radius) / Mathf.Max(0.05f, wc.suspensionDistance));
         }
 
         private static bool IsFront(bool[] isFront, int i) => isFront != null && i < isFront.Length && isFront[i];
