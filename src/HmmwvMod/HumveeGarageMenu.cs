@@ -370,6 +370,7 @@ namespace HmmwvMod
         // ---- right column: preview card + stats + specification ----
         private void DrawDetails(Rect r)
         {
+            if (!_open) return; // ✕ or a row's Spawn closed the menu in this pass: don't rebuild the preview
             HumveeVehicleDef def = HumveeGarage.HasSelection ? HumveeGarage.SelectedDef : null;
 
             // preview card — empty until a model renders into it

@@ -48,6 +48,7 @@ namespace CarVehicleMod.Tests
 
             s.Run("click ✕", "frames 2");
             Assert.DoesNotContain("Vehicle Garage", s.Screen());
+            Assert.Empty(EngineLoop.FindAll("VehicleGaragePreview")); // the closed menu frees its preview stage
         }
 
         [Fact]
