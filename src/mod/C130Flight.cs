@@ -706,7 +706,19 @@ namespace HmmwvMod
                                  rayLen, ~0, QueryTriggerInteraction.Ignore))
             {
                 if (hit.collider != null && hit.collider.transform.root == transform.root)
-                    return Physics.Raycast(hit.point + Vector3.down * 0.01f, Vector3.down, out hit, rayLen, ~0, QueryTriggerInteraction.Ignore) && hit.collider.transform.root != transform.root ? hit.point.y : transform.position.y - 2f;
+                {
+                    // the hull has several colliders: the nearest hit below that isn't the aircraft's own
+                    RaycastHit[] hits = Physics.RaycastAll(transform.position + Vector3.up * rayUp, Vector3.down,
+                        rayLen, ~0, QueryTriggerInteraction.Ignore);
+                    float groundY = float.NaN;
+                    for (int i = 0; i < hits.Length; i++)
+                    {
+                        if (hits[i].collider == null || hits[i].collider.transform.root == transform.root) continue;
+                        if (float.IsNaN(groundY) || hits[i].point.y > groundY)
+                            groundY = hits[i].point.y;
+                    }
+                    return float.IsNaN(groundY) ? transform.position.y - 2f : groundY;
+                }
                 return hit.point.y;
             }
             return 0f;

@@ -48,8 +48,12 @@ namespace CarVehicleMod.Tests
             s.Run("key U", "frames 2");
             Assert.False(flight.Autopilot);
 
+            var belly = new GameObject("belly");   // a second own collider under the cargo floor
+            belly.transform.SetParent(v.transform, false);
+            belly.transform.localPosition = Vector3.down * 0.5f;
+            belly.AddComponent<BoxCollider>();
             Fly(s, v, 30f);
-            Assert.InRange(flight.AltitudeM, 40f, 41f);   // the ray passes the own cargo floor down to the ground
+            Assert.InRange(flight.AltitudeM, 40f, 41f);   // the ray passes the own colliders down to the ground
             Assert.Contains("252  |  41  |  +0.0  |  252", s.Screen());   // IAS, ALT, V/S, GS
             s.Run("key U", "frames 2");
             Assert.True(flight.Autopilot);
