@@ -83,7 +83,7 @@ namespace HmmwvMod
         /// </summary>
         internal static Material MakeFx(Color color, bool additive)
         {
-            Shader shader = FxShader();
+            Shader shader = (additive ? AdditiveShader() : null) ?? FxShader();
             if (shader == null) return null;
             var mat = new Material(shader)
             {
@@ -178,5 +178,10 @@ namespace HmmwvMod
             Shader.Find("Sprites/Default")
             ?? Shader.Find("Legacy Shaders/Particles/Alpha Blended")
             ?? Shader.Find("Particles/Alpha Blended");
+
+        // The game's additive particle shader, when it has one.
+        private static Shader AdditiveShader() =>
+            Shader.Find("Legacy Shaders/Particles/Additive")
+            ?? Shader.Find("Particles/Additive");
     }
 }
