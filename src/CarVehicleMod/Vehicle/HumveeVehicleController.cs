@@ -1255,7 +1255,6 @@ namespace HmmwvMod
                     {
                         wc.steerAngle = targetSteer * LavAdSteerScaleForWheel(i);
                     }
-
                     else if (_isFrontWheel != null && i < _isFrontWheel.Length && _isFrontWheel[i])
                     {
                         wc.steerAngle = targetSteer;
@@ -1504,12 +1503,10 @@ namespace HmmwvMod
                     {
                         _wheelColliders[i].steerAngle = _parkedSteerAngle * LavAdSteerScaleForWheel(i);
                     }
-
                     else if (TrackedVehicleSetup.IsTracked(_vehicleId))
                     {
                         _wheelColliders[i].steerAngle = 0f;
                     }
-
                     else if (_isFrontWheel != null && i < _isFrontWheel.Length && _isFrontWheel[i])
                     {
                         _wheelColliders[i].steerAngle = _parkedSteerAngle;
