@@ -84,9 +84,11 @@ namespace CarVehicleMod.Example
                 case "drop": Drop(a[1], Int(a, 2, 1)); break;
                 case "put": Put(a[1], Int(a, 2, 1)); break;
                 case "water": Water(a[1]); break;
+                case "hit": Hit(Float(a[1])); break;
                 case "screen": Console.WriteLine(Screen()); break;
                 case "scene": Console.Write(Scene(a.Length > 1 ? rest : null)); break;
                 case "inspect": Console.Write(Inspect(rest)); break;
+                case "logout": Game.instance.Logout(); Frames(1); break;
                 case "quit": DoQuit(); break;
                 default: Console.WriteLine($"unknown command: {a[0]}"); break;
             }

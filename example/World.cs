@@ -109,6 +109,15 @@ namespace CarVehicleMod.Example
             return added;
         }
 
+        /// <summary>A creature's hit on the local player: <paramref name="damage"/> blunt damage.</summary>
+        public void Hit(float damage)
+        {
+            var hit = new HitData { m_hitType = HitData.HitType.EnemyHit, m_point = Player.transform.position };
+            hit.m_damage.m_blunt = damage;
+            Player.Damage(hit);
+            Frames(1);
+        }
+
         public void Water(string level)
         {
             if (_water != null) Object.Destroy(_water);

@@ -41,8 +41,7 @@ namespace CarVehicleMod.Tests
             Player p = s.Player;
             Assert.True(HumveeSeating.IsCharacterSeated(p));
 
-            Game.instance.Logout();
-            s.Run("frames 1");
+            s.Run("logout");
             Assert.Null(s.Vehicle());
             Assert.False(HumveeSeating.IsCharacterSeated(p));
             Assert.False(HumveeSeating.HasAnyoneSeated());

@@ -52,7 +52,7 @@ namespace CarVehicleMod.Tests
             {
                 Player p = s.Player;
                 int steps = p.GetComponent<FootStep>().m_steps;
-                p.Damage(Hit(30f));
+                s.Run("hit 30");
                 Fall(s, p);
                 p.AddNoise(50f);
                 p.AddSE("Burning");
@@ -67,13 +67,12 @@ namespace CarVehicleMod.Tests
                 Assert.Equal(Vector3.zero, (Vector3)Field(p, "m_moveDir"));
                 Assert.Equal(v.transform.position.z, p.transform.position.z, 1);
 
-                s.Run("key E", "frames 10");                         // out, 1.25 s of exit protection
-                p.Damage(Hit(30f));
+                s.Run("key E", "frames 10", "hit 30");              // out, 1.25 s of exit protection
                 Fall(s, p);
                 Assert.Equal(100f, p.GetHealth());
                 s.Run("frames 90", "hold W 60");
                 Assert.True(p.GetComponent<FootStep>().m_steps > steps);
-                p.Damage(Hit(30f));
+                s.Run("hit 30");
                 Assert.Equal(70f, p.GetHealth());
                 Fall(s, p);
                 Assert.True(p.IsDead());
