@@ -162,7 +162,7 @@ namespace HmmwvMod
             ApplyTrunkPanelChrome(container);
             RefreshOpenTrunkIcons(container, player);
 
-            HumveeTrunk.NotifyGuiOpened();
+            HumveeTrunk.NotifyGuiOpened(container);
             HumveeUiCursor.Unlock();
         }
 

@@ -24,8 +24,11 @@ namespace HmmwvMod
         // Half-width of the strip behind the trunk point where the trunk wins over the seats.
         private float _centerHalfWidth;
 
+        // The trunk the local player has open in the inventory GUI, null when none.
+        private static HumveeTrunk _localGuiTrunk;
+
         /// <summary>True while the local player has a trunk open in the inventory GUI.</summary>
-        internal static bool IsLocalGuiOpen { get; private set; }
+        internal static bool IsLocalGuiOpen => _localGuiTrunk != null;
 
         internal Container Container => _container;
         internal Transform TrunkPoint => _trunkPoint;
@@ -160,6 +163,8 @@ namespace HmmwvMod
         private void OnDestroy()
         {
             _activeTrunks.Remove(this);
+            if (_localGuiTrunk == this)
+                _localGuiTrunk = null;
         }
 
         private void OnGUI()
@@ -258,13 +263,13 @@ namespace HmmwvMod
         }
 
         /// <summary>
-        /// Saves (owner only) and syncs. From the GUI-close patch (it runs before NotifyGuiClosed) an empty
-        /// trunk is the player's doing and is written and sent; from world save / quit it never overwrites
-        /// a save with an empty inventory, and a rider's copy is not sent.
+        /// Saves (owner only) and syncs. The trunk open in the GUI (the GUI-close patch runs before NotifyGuiClosed):
+        /// an empty trunk is the player's doing and is written and sent. Any other, from world save / quit, never
+        /// overwrites a save with an empty inventory, and a rider's copy is not sent.
         /// </summary>
         internal void PersistContents()
         {
-            bool fromGui = IsLocalGuiOpen;
+            bool fromGui = _localGuiTrunk == this;
             if (IsLocalOwner)
                 HumveeTrunkPersistence.Save(_ownerId, Inventory, fromGui);
             if (fromGui)
@@ -306,9 +311,9 @@ namespace HmmwvMod
 
         internal static void SaveAllActive() => HumveeTrunkPersistence.SaveAllActive();
 
-        internal static void NotifyGuiOpened() => IsLocalGuiOpen = true;
+        internal static void NotifyGuiOpened(Container container) => _localGuiTrunk = FindForContainer(container);
 
-        internal static void NotifyGuiClosed() => IsLocalGuiOpen = false;
+        internal static void NotifyGuiClosed() => _localGuiTrunk = null;
 
         internal static HumveeTrunk FindForContainer(Container container) =>
             container == null ? null : _activeTrunks.Find(t => t._container == container);

@@ -26,8 +26,9 @@ namespace CarVehicleMod.Tests
             Assert.Contains("Trunk saved 1 stack(s)", s.Log);
             Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.PluginGuid));
 
-            HumveeTrunk.NotifyGuiClosed(); // the game ends at quit: a next world starts with its inventory screen closed
             using var next = new Session(folder: s.Folder);
+            next.Run("mouse 30 0");
+            Assert.Equal(30f, next.Player.transform.eulerAngles.y, 2);   // the trunk left open doesn't hold mouse look
             next.Spawn("HMMWV M998");
             Assert.Contains("Trunk loaded 1/1 stack(s) from save.", next.Log);
         }

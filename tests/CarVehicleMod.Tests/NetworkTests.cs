@@ -89,6 +89,11 @@ namespace CarVehicleMod.Tests
             s.Run("frames 2");
             GameObject peer = VehicleOf(200100L);
             Assert.Contains("Remote vehicle spawned netId=200100 def=humvee", s.Log);
+            s.Run("at 0 0 2.5 0", "key E", "frames 2");
+            ZNet.instance.SaveWorld(false);                      // with our trunk open: the peer's copy isn't sent
+            Assert.Contains("Trunk sync sent owner=100100", s.Log);
+            Assert.DoesNotContain("Trunk sync sent owner=200100", s.Log);
+            s.Run("key Escape", "frames 2");
 
             foreach (long owner in new[] { 200100L, 100100L })
                 FromPeer("Hmmwv_VehicleState", owner, 14f, 0f, 10f, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 0f, 0f, 0f, true, false, true, 0f, false, false, false);
