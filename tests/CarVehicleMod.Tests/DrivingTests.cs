@@ -7,7 +7,7 @@ namespace CarVehicleMod.Tests
 {
     public class DrivingTests
     {
-        // Takes the seat whose attach point is named, from beside it (dx to its side, in the vehicle's frame).
+        // The wheel collider on the vehicle's child of that name.
         private static WheelCollider Wheel(GameObject v, string name) => v.transform.Find(name).GetComponent<WheelCollider>();
 
         // The RPM needle: the texture drawn three before the gauge's "x1000" label (needle, hub, ring).

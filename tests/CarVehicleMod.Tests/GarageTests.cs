@@ -1,7 +1,6 @@
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace CarVehicleMod.Tests
 {
@@ -61,23 +60,6 @@ namespace CarVehicleMod.Tests
 
             Assert.Contains("[HUD] Cannot spawn while seated — exit the vehicle first [E].", s.Log);
             Assert.DoesNotContain("Vehicle Garage", s.Screen());
-        }
-
-        [Fact]
-        public void Despawn_RemovesTheVehicle_AndLeavesItsTrunkItemsOnTheGround()
-        {
-            using var s = new Session();
-            GameObject v = s.Spawn("HMMWV M998");
-            var trunk = v.GetComponentInChildren<Container>();
-            trunk.GetInventory().AddItem("Wood", 5, 1, 0, 0L, "");
-
-            s.Run("key F1", "frames 2", "click Despawn", "frames 2");
-
-            Assert.Contains("[HUD] HMMWV M998 despawned", s.Log);
-            Assert.Null(s.Vehicle());
-            ItemDrop wood = Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => d.name.StartsWith("Wood"));
-            Assert.NotNull(wood);
-            Assert.Equal(5, wood.m_itemData.m_stack);
         }
 
         // Row names drawn in the list column (left of the details column), top to bottom.

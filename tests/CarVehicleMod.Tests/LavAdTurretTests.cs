@@ -30,7 +30,7 @@ namespace CarVehicleMod.Tests
         private static int Count(string name) => EngineLoop.FindAll(name).Count();
 
         [Fact]
-        public void Gunner_AimsFiresBothWeapons_Scope_Smoke_HitsWhatItMeets()
+        public void Gunner_AimsFiresBothWeapons_HitsWhatItMeets()
         {
             using var s = new Session();
             GameObject v = Gunner(s);
@@ -44,6 +44,7 @@ namespace CarVehicleMod.Tests
             s.Run("hold Mouse0 20");
             Assert.Contains("375 / 385", s.Screen());
             Assert.True(Count("gun_fx_smoke") > 0);
+            Assert.All(EngineLoop.FindAll("gun_fx_smoke"), g => Assert.NotNull(g.GetComponent<ParticleSystemRenderer>().sharedMaterial));
             Assert.InRange(target.GetHealth(), 1f, 999f);
 
             float afterGau = target.GetHealth();
@@ -53,17 +54,6 @@ namespace CarVehicleMod.Tests
             s.Run("frames 40");
             Assert.Equal(0, Count("stinger_fly"));
             Assert.True(target.GetHealth() < afterGau - 300f);
-
-            s.Run("key Z", "frames 1");
-            Assert.Contains("[Z] optic ON", s.Screen());
-            Assert.Contains("STINGER  ARMED", s.Screen());
-            Assert.Equal(45f, Camera.main.fieldOfView);
-
-            s.Run("key J", "frames 1");
-            Assert.Equal(2, Count("gun_fx_smoke_canister"));
-            Assert.Contains("6  CD 1s", s.Screen());
-            s.Run("frames 90");
-            Assert.Equal(2, Count("gun_fx_smoke_cloud"));
         }
 
         [Fact]

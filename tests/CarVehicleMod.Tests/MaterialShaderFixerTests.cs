@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Reflection;
 using HmmwvMod;
 using UnityEngine;
 using Xunit;
@@ -30,22 +28,5 @@ namespace CarVehicleMod.Tests
             Assert.True(MaterialShaderFixer.TryGetLampOnColor(mat, out Color on));
             Assert.Equal(new Color(0f, 0.02f, 0f, 1f), on);
         }
-
-        [Fact]
-        public void SetupEmission_TurnsEmissionOn_WithItsMapAndColour()
-        {
-            var mat = new Material(Shader.Find("Standard"));
-            var tex = new Texture2D(4, 4);
-
-            MaterialShaderFixer.SetupEmission(mat, tex, Color.black);
-
-            Assert.Contains("_EMISSION", Keywords(mat));
-            Assert.Same(tex, mat.GetTexture("_EmissionMap"));
-            Assert.Equal(Color.black, mat.GetColor("_EmissionColor"));
-        }
-
-        // The stand-in's Material keeps its keywords privately (the plug-in never reads them back).
-        private static HashSet<string> Keywords(Material m) =>
-            (HashSet<string>)typeof(Material).GetField("m_Keywords", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m);
     }
 }

@@ -6,7 +6,7 @@ namespace CarVehicleMod.Tests
 {
     public class SeatTests
     {
-        // Stands the player at a point given in the vehicle's own frame (ground level).
+        // The named seat's position in the vehicle's own frame.
         private static Vector3 Local(GameObject v, string seat) => v.transform.InverseTransformPoint(v.transform.Find(seat).position);
 
         [Fact]

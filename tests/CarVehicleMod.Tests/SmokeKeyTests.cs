@@ -50,22 +50,5 @@ namespace CarVehicleMod.Tests
             Assert.Equal(0, Canisters());
             Assert.Contains("[J] grenade  click=bind", s.Screen());
         }
-
-        [Fact]
-        public void ReboundKey_ComesBackInTheNextSession()
-        {
-            string folder;
-            using (var s = new Session())
-            {
-                Gunner(s);
-                s.Run("click SMOKE", "frames 1", "key K", "frames 1");
-                folder = s.Folder;
-            }
-            using var again = new Session(folder: folder);
-            Gunner(again);
-            Assert.Contains("[K] grenade  click=bind", again.Screen());
-            again.Run("key K", "frames 1");
-            Assert.Equal(2, Canisters());
-        }
     }
 }

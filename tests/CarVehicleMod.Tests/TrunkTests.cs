@@ -48,6 +48,8 @@ namespace CarVehicleMod.Tests
                 Assert.Contains("[HUD] Trunk restored: 1 item stack(s).", s.Log);
 
                 s.Run("key F1", "frames 2", "click Despawn", "frames 2");
+                Assert.Contains("[HUD] HMMWV M998 despawned", s.Log);
+                Assert.Null(s.Vehicle());
                 ItemDrop wood = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Single(d => d.name == "Wood(Clone)");
                 Assert.Equal(5, wood.m_itemData.m_stack);
                 Assert.False(File.Exists(file));

@@ -1,9 +1,11 @@
+using System.Linq;
+using HmmwvMod;
 using UnityEngine;
 using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Issue 6: the MXT-MV and the M3A3 spawn, set up their running gear and take a driver.</summary>
+    /// <summary>Issue 6: the MXT-MV spawns, sets up its running gear and takes a driver (the M3A3: TrackDriveTests).</summary>
     public class VehicleSetupTests
     {
         [Fact]
@@ -12,27 +14,17 @@ namespace CarVehicleMod.Tests
             using var s = new Session();
             GameObject mxt = s.Spawn("MXT-MV");
 
-            Assert.Equal(4, mxt.GetComponentsInChildren<WheelCollider>().Length);
-            Assert.Contains("MXT stability COM=", s.Log);
+            WheelCollider[] wheels = mxt.GetComponentsInChildren<WheelCollider>();
+            Assert.Equal(4, wheels.Length);
+            float hubY = wheels.Average(w => mxt.transform.InverseTransformPoint(w.transform.position).y);
+            Vector3 com = mxt.GetComponent<Rigidbody>().centerOfMass;   // low: just above the hubs, a little behind centre
+            Assert.Equal(hubY + MxtConfig.CenterOfMassAboveHub, com.y, 3);
+            Assert.Equal(MxtConfig.CenterOfMassZ, com.z);
+            Assert.DoesNotContain("MXT seats: door/cabin lookup failed", s.Log);   // the seats come from the cabin box
             s.Board(s.Vehicle(), "attachpoint_driver", -2.5f); // the driver's door, left
             Assert.Contains("[HUD] Driver — WASD drive", s.Log);
             s.Run("key J", "frames 120", "hold W 30");
             Assert.All(mxt.GetComponentsInChildren<WheelCollider>(), w => Assert.True(w.motorTorque > 0f));
-        }
-
-        [Fact]
-        public void M3a3_SpawnsOnTwelveTrackColliders_AndTakesADriver()
-        {
-            using var s = new Session();
-            GameObject bradley = s.Spawn("M3A3 Bradley");
-
-            Assert.Equal(12, bradley.GetComponentsInChildren<WheelCollider>().Length);
-            Assert.Contains("Track drive: wheels=12", s.Log);
-            Assert.Contains("M3A3 stability COM=", s.Log);
-            s.Board(s.Vehicle(), "attachpoint_driver", -2.5f); // the driver's door, left
-            Assert.Contains("[HUD] Driver", s.Log);
-            s.Run("key J", "frames 120", "hold W 30");
-            Assert.NotEqual(0f, bradley.GetComponent<HmmwvMod.HumveeVehicleController>().TrackSideLinearSpeed(true));
         }
     }
 }
