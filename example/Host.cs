@@ -63,7 +63,7 @@ namespace CarVehicleMod.Example
             Frames(frames);
         }
 
-        /// <summary>Runs one command line of the start; returns what it prints.</summary>
+        /// <summary>Runs one command line of the start.</summary>
         public void Run(string line)
         {
             string[] a = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);

@@ -42,7 +42,6 @@ public class Character : MonoBehaviour, IDestructible
     private bool m_walk;
     private bool m_crouch;
     private bool m_dead;
-    private bool m_attached;
     private float m_noiseRange;
 
     private Vector3 m_currentVel;
@@ -299,11 +298,10 @@ public class Character : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddSE(string name) => m_seman.AddStatusEffect(name.GetStableHashCode(), true);
 
-
+    /// <summary>Leaves a chair or bed (nothing attaches here).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttachStop()
     {
-        m_attached = false;
     }
 
     // ---- where it is and where it looks ----
@@ -343,18 +341,8 @@ public class Humanoid : Character
 /// <summary>One swing of the held item.</summary>
 public class Attack
 {
-    public Humanoid m_character;
-    public ItemDrop.ItemData m_weapon;
-    public bool m_secondary;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Start(Humanoid character, ItemDrop.ItemData weapon, bool secondary)
-    {
-        m_character = character;
-        m_weapon = weapon;
-        m_secondary = secondary;
-        return true;
-    }
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon, bool secondary) => true;
 }
 
 public class HitData
@@ -365,15 +353,10 @@ public class HitData
     {
         public float m_damage;
         public float m_blunt;
-        public float m_slash;
         public float m_pierce;
         public float m_chop;
         public float m_pickaxe;
         public float m_fire;
-        public float m_frost;
-        public float m_lightning;
-        public float m_poison;
-        public float m_spirit;
     }
 
     public DamageTypes m_damage;
@@ -396,7 +379,7 @@ public class HitData
     public float GetTotalDamage()
     {
         DamageTypes d = m_damage;
-        return d.m_damage + d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
+        return d.m_damage + d.m_blunt + d.m_pierce + d.m_fire;
     }
 
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
@@ -461,8 +444,6 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetBool(int hash, bool value) => m_bools[hash] = value;
     public void SetFloat(string name, float value) => m_floats[name.GetStableHashCode()] = value;
     public void SetFloat(int hash, float value) => m_floats[hash] = value;
-
-    // host/tests: read a parameter back
 }
 
 /// <summary>Footsteps: every m_stepDistance metres walked on the ground is a step with its effects.</summary>

@@ -199,11 +199,8 @@ public class AudioMan : MonoBehaviour
     public static float GetSFXVolume() => instance != null ? instance.m_sfxVolume : 1f;
 }
 
-/// <summary>The game's settings store (the host may set values).</summary>
+/// <summary>The game's settings store: no setting is stored here, each key reads its default.</summary>
 public static class PlatformPrefs
 {
-    private static readonly Dictionary<string, float> s_floats = new Dictionary<string, float>();
-
-    public static float GetFloat(string key, float defaultValue) => s_floats.TryGetValue(key, out float v) ? v : defaultValue;
-
+    public static float GetFloat(string key, float defaultValue) => defaultValue;
 }

@@ -219,7 +219,6 @@ public class Container : MonoBehaviour
 
     private Inventory m_inventory;
     private ZNetView m_nview;
-    private bool m_inUse;
 
     private void Awake()
     {
@@ -264,8 +263,7 @@ public class Container : MonoBehaviour
     public bool IsOwner() => true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetInUse(bool inUse) => m_inUse = inUse;
-
+    public void SetInUse(bool inUse) { }
 
     private void OnContainerChanged() => Save();
 
@@ -308,7 +306,6 @@ public class InventoryGui : MonoBehaviour
     private bool m_waitForContainerStack;
 #pragma warning restore CS0169
     private int m_hiddenFrames;
-    private int m_activeGroup;
 
     private void Awake()
     {
@@ -365,20 +362,13 @@ public class InventoryGui : MonoBehaviour
     /// <summary>host: the container shown (the game keeps it private).</summary>
     public Container GetCurrentContainer() => m_currentContainer;
 
-    private void SetActiveGroup(int index, bool playSound) => m_activeGroup = index;
+    private void SetActiveGroup(int index, bool playSound) { }
 }
 
-/// <summary>A grid view of an inventory (holds the inventory it shows).</summary>
+/// <summary>A grid view of an inventory.</summary>
 public class InventoryGrid : MonoBehaviour
 {
-    private Inventory m_inventory;
-
-
-    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
-    {
-        m_inventory = inventory;
-        UpdateGui(player, dragItem);
-    }
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem) => UpdateGui(player, dragItem);
 
     /// <summary>Redraws the slots (nothing is drawn here).</summary>
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)

@@ -258,8 +258,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
 
-    public bool IsOwner() => true;
-
     /// <summary>Destroys the ZDO and the object.</summary>
     public void Destroy()
     {
