@@ -92,8 +92,7 @@ internal static class ArmorHullColliders
         Vector3 localCenter = (min + max) * 0.5f;
         Vector3 localSize = max - min;
         Vector3 worldCenter = root.TransformPoint(localCenter);
-        Vector3 ws = root.TransformVector(localSize);
-        bounds = new Bounds(worldCenter, new Vector3(Mathf.Abs(ws.x), Mathf.Abs(ws.y), Mathf.Abs(ws.z)));
+        bounds = new Bounds(worldCenter, HumveeVisualUtil.WorldSize(root, localSize));
         return true;
     }
 

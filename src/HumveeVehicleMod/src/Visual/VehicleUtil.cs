@@ -73,6 +73,17 @@ namespace HmmwvMod
             return b;
         }
 
+        /// <summary>World-axis size of a box of localSize under t: each local edge spreads over every world axis.</summary>
+        internal static Vector3 WorldSize(Transform t, Vector3 localSize)
+        {
+            Vector3 ax = t.TransformVector(new Vector3(localSize.x, 0f, 0f));
+            Vector3 ay = t.TransformVector(new Vector3(0f, localSize.y, 0f));
+            Vector3 az = t.TransformVector(new Vector3(0f, 0f, localSize.z));
+            return new Vector3(Mathf.Abs(ax.x) + Mathf.Abs(ay.x) + Mathf.Abs(az.x),
+                Mathf.Abs(ax.y) + Mathf.Abs(ay.y) + Mathf.Abs(az.y),
+                Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
+        }
+
         internal static void EnsureRenderersVisible(GameObject root)
         {
             if (root == null) return;
