@@ -264,7 +264,7 @@ namespace HmmwvMod
                 for (int k = 0; k < size; k++, i++)
                 {
                     float dx = k - cx;
-                    float dy = j - cy;
+                    float dy = cy - j;
                     float r2 = dx * dx + dy * dy;
                     if (r2 > horizonR2)
                     {
