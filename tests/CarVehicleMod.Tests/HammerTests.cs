@@ -28,7 +28,7 @@ namespace CarVehicleMod.Tests
         }
 
         [Fact]
-        public void OtherTool_OrLookingAway_DismantlesNothing()
+        public void OtherTool_AnotherCharactersSwing_OrLookingAway_DismantleNothing()
         {
             using var s = new Session();
             GameObject v = s.Spawn("HMMWV M998");
@@ -38,7 +38,12 @@ namespace CarVehicleMod.Tests
             s.Run("key E", "frames 2");
             Assert.NotNull(s.Vehicle());
 
-            s.Run("equip Hammer", "at 0 0 0 180", "frames 2");
+            s.Run("equip Hammer", "mouse 0 5", "frames 2");       // facing it, hammer in hand: another character's swing is not ours
+            new GameObject("Other").AddComponent<Player>().SetControls(Vector3.zero, true, true, false, false, false, false, false, false, false, false, false);
+            s.Run("frames 2");
+            Assert.NotNull(s.Vehicle());
+
+            s.Run("at 0 0 0 180", "frames 2");
             Assert.DoesNotContain("Dismantle", s.Screen());
             s.Run("key E", "frames 2");
             Assert.NotNull(s.Vehicle());

@@ -6,10 +6,13 @@ namespace HmmwvMod
     [HarmonyPatch(typeof(Attack), "Start")]
     internal static class HumveeHammerAttackPatch
     {
-        private static void Postfix()
+        private static void Postfix(bool __result, Humanoid character)
         {
+            if (!__result)
+                return;
+
             Player localPlayer = Player.m_localPlayer;
-            if (localPlayer == null || !HumveeDestructible.IsHammerEquipped(localPlayer))
+            if (localPlayer == null || character != localPlayer || !HumveeDestructible.IsHammerEquipped(localPlayer))
                 return;
 
             if (!Physics.Raycast(localPlayer.GetEyePoint(), localPlayer.GetLookDir(), out RaycastHit hit, 6f, -1, QueryTriggerInteraction.Ignore))
