@@ -241,7 +241,7 @@ namespace HmmwvMod
                 }
 
                 Vector3 axlePos = GetMeshCenter(wheelT);
-                float measured = MeasureWheelMeshRadius(wheelT, axlePos);
+                float measured = wheelT.GetComponentInChildren<Renderer>(true) != null ? MeasureWheelMeshRadius(wheelT, axlePos) : w.radius;
                 float R = measured < 0.35f ? 0.35f : measured;
                 R = Mathf.Min(R, 1.85f);
 
@@ -854,11 +854,16 @@ namespace HmmwvMod
             List<WheelCand> list = new List<WheelCand>(4);
             void Add(float x, float z, bool front, string label)
             {
+                Vector3 localPos = new Vector3(lc.x + x, axleY, lc.z + z);
+                Transform placeholder = new GameObject(label).transform;
+                placeholder.SetParent(vehicleRoot, false);
+                placeholder.localPosition = localPos;
                 list.Add(new WheelCand
                 {
+                    transform = placeholder,
                     localX = x,
                     localZ = z,
-                    localPos = new Vector3(lc.x + x, axleY, lc.z + z),
+                    localPos = localPos,
                     radius = radius,
                     isFront = front,
                     isMid = false,

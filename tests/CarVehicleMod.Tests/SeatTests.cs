@@ -79,8 +79,8 @@ namespace CarVehicleMod.Tests
             Assert.DoesNotContain("[E] Driver", s.Screen());
             Assert.DoesNotContain("[E] Passenger", s.Screen());
 
-            // Within reach of the rear seat but at its flank: rear seats board from the stern only.
-            s.StandAt(v, rear.x - 2.5f, rear.z);
+            // Within reach (3.3 m) of the rear seat but at its flank, past the front seats' reach: rear seats board from the stern only.
+            s.StandAt(v, rear.x - 3.25f, rear.z);
             s.Run("key E", "frames 2");
             Assert.False(seating.IsLocalPlayerSeated());
             Assert.DoesNotContain("Trunk opened", s.Log);
