@@ -300,15 +300,14 @@ namespace HmmwvMod
             if (_weaponIndex <= 1)
                 _want120 = _weaponIndex;
 
-            bool leftCannon = prev <= 1;
             bool rightCannon = _weaponIndex <= 1;
-            if (!leftCannon || !rightCannon || prev == _weaponIndex)
+            if (!rightCannon || prev == _weaponIndex)
                 return;
 
             TickCannonChamber();
             if (_chambered120 == _want120)
                 return;
-            if (_chambered120 == prev)
+            if (_chambered120 >= 0)
             {
                 _cannonBusyUntil = Time.time + CannonSwapSeconds;
                 _chambered120 = -1;
@@ -2651,7 +2650,8 @@ namespace HmmwvMod
                 Vector3 cc;
                 float minA;
                 float maxA;
-                if (TryMeshBarrelMetrics(src, _gunnerMgBarrelLocal, out d, out tip, out cc, out minA, out maxA))
+                Vector3 axisLocal = src == _gunnerMgHinge ? Vector3.forward : _gunnerMgBarrelLocal;
+                if (TryMeshBarrelMetrics(src, axisLocal, out d, out tip, out cc, out minA, out maxA))
                 {
                     dir = d.sqrMagnitude < 0.0001f ? FlattenFwd() : d.normalized;
                     origin = tip + dir * 0.06f;
