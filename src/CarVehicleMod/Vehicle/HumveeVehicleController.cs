@@ -676,7 +676,7 @@ namespace HmmwvMod
                 return;
             }
 
-            bool hullStopped = _rb.linearVelocity.sqrMagnitude < 0.35f || Mathf.Abs(ForwardSpeed) < 0.55f;
+            bool hullStopped = _rb.linearVelocity.sqrMagnitude < 0.35f && Mathf.Abs(ForwardSpeed) < 0.55f;
             bool parkBrakeStopped = ParkingBrake && _parkingBrake01 >= 0.85f && _rb.linearVelocity.sqrMagnitude <= 0.25f;
             if (!hullStopped && !parkBrakeStopped)
             {
