@@ -375,9 +375,9 @@ namespace HmmwvMod
         private void DriveMonolith(float k)
         {
             if (_hinge != null)
-                _hinge.rotation = Quaternion.AngleAxis(k * RampFloorAngleDeg, transform.right) * _hingeRestWorld;
+                _hinge.rotation = Quaternion.AngleAxis(k * RampFloorAngleDeg, transform.right) * (_hinge.parent.rotation * _hingeRest);
             if (_upperHinge != null)
-                _upperHinge.rotation = Quaternion.AngleAxis(k * RampPetalAngleDeg, transform.right) * _upperHingeRestWorld;
+                _upperHinge.rotation = Quaternion.AngleAxis(k * RampPetalAngleDeg, transform.right) * (_upperHinge.parent.rotation * _upperHingeRest);
         }
 
         private void PlayRampSfx(bool opening)
