@@ -87,7 +87,7 @@ namespace HmmwvMod
 
         internal void PlayLavSecond(Vector3 pos) => Play(GunnerShot.LavSecond, pos);
         internal void PlayM2(Vector3 pos) => Play(GunnerShot.M2, pos);
-        internal void PlayMg(Vector3 pos) => Play(GunnerShot.M2, pos);
+        internal void PlayMg(Vector3 pos) => Play(GunnerShot.Mg, pos);
 
         /// <summary>Traverse whine — slow, steady fade; no hard restart per set direction.</summary>
         internal void TickTraverse(float yaw, float pitch)
