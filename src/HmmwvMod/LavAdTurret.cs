@@ -855,7 +855,11 @@ namespace HmmwvMod
                          fwd * Mathf.Max(0.04f, baskB.extents.z * 0.18f) + up * 0.04f;
             Vector3 rp = baskB.center + right * Mathf.Max(0.28f, baskB.extents.x * 0.55f) +
                          fwd * Mathf.Max(0.04f, baskB.extents.z * 0.18f) + up * 0.04f;
-            TrySmokeIslandCenters(src, right, out lp, out rp);
+            if (TrySmokeIslandCenters(src, right, out Vector3 islandL, out Vector3 islandR))
+            {
+                lp = islandL;
+                rp = islandR;
+            }
 
             _smokeL = MakeSmokeBank("lavad_smoke_l", lp, -1f, fwd, right, up);
             _smokeR = MakeSmokeBank("lavad_smoke_r", rp, 1f, fwd, right, up);
