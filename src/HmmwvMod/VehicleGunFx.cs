@@ -154,6 +154,7 @@ namespace HmmwvMod
             float duration, ParticleSystemShapeType shapeType, float radius, float rise)
         {
             ParticleSystem ps = go.AddComponent<ParticleSystem>();
+            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = ps.main;
             main.loop = false;
             main.duration = duration;
