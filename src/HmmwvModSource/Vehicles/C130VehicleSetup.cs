@@ -275,7 +275,10 @@ namespace HmmwvMod
             {
                 Transform t = root.Find(names[i]);
                 if (t != null)
+                {
+                    t.SetParent(null, false);
                     Object.Destroy(t.gameObject);
+                }
             }
         }
 
