@@ -114,6 +114,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
 
         internal override Mesh BoundsMesh => sharedMesh;
     }
