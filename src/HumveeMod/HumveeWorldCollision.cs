@@ -85,7 +85,8 @@ internal static class HumveeWorldCollision
             return true;
         }
 
-        if (LooksLikeRockOrStone(hitGo))
+        var rockPiece = hitGo.GetComponentInParent<Piece>();
+        if (LooksLikeRockOrStone(hitGo) && (rockPiece == null || !rockPiece.IsPlacedByPlayer()))
         {
             var stone = hitGo.GetComponent<IDestructible>() ?? hitGo.GetComponentInParent<IDestructible>();
             if (stone != null && stone is not HumveeDestructible)
