@@ -220,7 +220,10 @@ internal class LavAdBuoyancy : MonoBehaviour
         {
             Vector3 point = transform.TransformPoint(corners[i]);
             float surface = waterY;
-            HumveeWheelEffects.TryGetCalmSurface(point, out surface, out _);
+            if (HumveeWheelEffects.TryGetCalmSurface(point, out float sampled, out _))
+            {
+                surface = sampled;
+            }
 
             // Lift grows with how far the corner sits below a level 0.62 m under the surface.
             float depth = (surface - 0.62f) - point.y;
