@@ -220,7 +220,7 @@ namespace HmmwvMod
             if (IsLocalOwner(ownerId)) return;
             if (_localSpawnInProgress.Contains(ownerId)) return;
 
-            RemoveVehicle(ownerId, dropTrunk: true);
+            RemoveVehicle(ownerId, dropTrunk: false);
             if (!SpawnVehicle(ownerId, pos, rot, defId))
             {
                 Plugin.Log.LogWarning($"Remote spawn FAILED netId={ownerId} def={defId} — copy Carvehiclemod/{defId}/{defId} onto this client.");

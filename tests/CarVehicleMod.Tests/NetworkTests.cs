@@ -107,6 +107,12 @@ namespace CarVehicleMod.Tests
                 .GetValue(peer.GetComponent<HumveeHorn>());
             Assert.True(horn.isPlaying);
 
+            s.StandAt(peer, 0f, -1.6f);                          // the peer re-sends its spawn: its trunk is not dropped
+            s.Run("key E", "frames 2", "put Wood 5", "key Escape", "frames 2");
+            FromPeer("Hmmwv_SpawnVehicle", 200100L, "humvee", 14f, 0f, 10f, 0f, 0f, 0f, 1f);
+            s.Run("frames 2");
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
+
             Handlers()["Hmmwv_RemoveVehicle"](2L, new object[] { 200100L });
             s.Run("frames 1");
             Assert.Null(VehicleOf(200100L));
