@@ -114,8 +114,7 @@ namespace HmmwvMod
         {
             ComputeHullBox(root, wheels, visualRoot, out var center, out var size,
                 out _, out _, out _, out _, out _);
-            Vector3 ws = root.TransformVector(size);
-            return new Bounds(root.TransformPoint(center), new Vector3(Mathf.Abs(ws.x), Mathf.Abs(ws.y), Mathf.Abs(ws.z)));
+            return new Bounds(root.TransformPoint(center), HumveeVisualUtil.WorldSize(root, size));
         }
 
         /// <summary>Raycast under the truck and sit the tires on the terrain.</summary>
