@@ -208,14 +208,14 @@ namespace HmmwvMod
             {
                 var c = candidates[i];
                 var wheelT = c.transform;
-                if (wheelT == null)
+                if (wheelT == null && !ReferenceEquals(wheelT, null))
                 {
                     Plugin.Log.LogWarning($"MTVR wheel '{c.label}' has no mesh — skip.");
                     continue;
                 }
 
-                Vector3 meshCenter = GetMeshCenter(wheelT);
-                float radius = MeasureWheelMeshRadius(wheelT, meshCenter);
+                Vector3 meshCenter = wheelT != null ? GetMeshCenter(wheelT) : root.TransformPoint(c.localPos);
+                float radius = wheelT != null ? MeasureWheelMeshRadius(wheelT, meshCenter) : c.radius;
                 if (radius < 0.35f) radius = 0.35f;
                 radius = Mathf.Min(radius, 1.85f);
 
@@ -224,7 +224,7 @@ namespace HmmwvMod
                 jXf.SetParent(root, false);
                 jXf.position = meshCenter;
                 jXf.rotation = Quaternion.LookRotation(root.forward, root.up);
-                wheelT.SetParent(jXf, true);
+                if (wheelT != null) wheelT.SetParent(jXf, true);
 
                 ParentCompanionMeshes(visualRoot, wheelT, jXf, c.label);
 
