@@ -88,7 +88,7 @@ namespace HmmwvMod
             string label = m1 ? "m1a2" : "m3a3";
 
             var stations = BuildTrackStations(root, visualRoot, names, perSide, radiusMin, radiusMax, inset);
-            if (stations.Count < 4)
+            if (stations.Count < perSide * 2)
             {
                 Plugin.Log.LogWarning($"{label}: track detect got {stations.Count}, using hull fallback.");
                 stations = BuildHullStations(root, visualRoot, perSide, radiusMin, radiusMax);
