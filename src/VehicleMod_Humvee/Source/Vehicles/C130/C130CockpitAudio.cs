@@ -186,7 +186,7 @@ namespace HmmwvMod
             {
                 // Master autopilot on, then autothrottle hold (game audio order).
                 Speak(_alertAp, 6);
-                Speak(_alertAt, 5, 0.85f);
+                StartCoroutine(SpeakDelayed(0.85f, () => PlayVoice(_alertAt, 5)));
             }
             else
                 Speak(_alertAdvisory, 2);
