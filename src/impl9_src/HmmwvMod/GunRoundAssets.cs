@@ -521,7 +521,9 @@ namespace HmmwvMod
                 UnityEngine.Object.DestroyImmediate(go);
                 return null;
             }
+            go.SetActive(true);
             Bounds b = Encapsulate(go);
+            go.SetActive(false);
             // Anything larger than 2.8 m is taken for a hull or other wrong object.
             if (b.size.magnitude > 2.8f)
             {
