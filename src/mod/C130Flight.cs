@@ -170,7 +170,7 @@ namespace HmmwvMod
                 _airborne = false;
 
             Vector3 fwd = transform.forward;
-            PitchDeg = -Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;
+            PitchDeg = Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;
             Vector3 left = transform.right;
             RollDeg = Mathf.Asin(Mathf.Clamp(left.y, -1f, 1f)) * Mathf.Rad2Deg;
             Vector3 flatFwd = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
@@ -373,7 +373,7 @@ namespace HmmwvMod
                 yawCmd = Mathf.Clamp(herr * 0.045f, -1f, 1f);
                 float bankMax = 22f;
                 float bankWant = Mathf.Clamp(herr * 0.55f, -bankMax, bankMax);
-                rollCmd = Mathf.Clamp((bankWant - RollDeg) / bankMax, -1f, 1f);
+                rollCmd = Mathf.Clamp((bankWant + RollDeg) / bankMax, -1f, 1f);
             }
 
             float autopilotRate = 12f * Time.fixedDeltaTime;
@@ -436,7 +436,7 @@ namespace HmmwvMod
             _rb.AddForce(Vector3.up * (-vy * _rb.mass * 2.6f), ForceMode.Force);
 
             float pitchRad = 2f * Mathf.Deg2Rad;
-            float curPitch = -Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f));
+            float curPitch = Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f));
             float pitchErr = pitchRad - curPitch;
             if (Mathf.Abs(pitchErr) > 0.01f)
                 _rb.AddTorque(-transform.right * (pitchErr * 4.5f * _rb.mass), ForceMode.Force);
@@ -610,7 +610,7 @@ namespace HmmwvMod
             SetGearSoft(soft: landingGear || climb || bleed > 0.7f);
             if (landingGear)
             {
-                float pitch = -Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
+                float pitch = Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
                 if (pitch < 12.599999f)
                     _rb.AddTorque(-transform.right * (11f * _rb.mass), ForceMode.Force);
             }
