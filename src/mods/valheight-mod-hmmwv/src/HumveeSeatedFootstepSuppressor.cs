@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -8,7 +9,7 @@ namespace HmmwvMod
     /// Keeps a seated passenger quiet: clears the character's cached liquid and
     /// motion state, disables its FootStep component, and stops the looping
     /// animation audio and the water effect instances it holds. Restore enables
-    /// the FootStep component again.
+    /// the FootStep component again and returns the stopped audio to its earlier state.
     /// </summary>
     internal static class HumveeSeatedAudioMute
     {
@@ -48,11 +49,55 @@ namespace HmmwvMod
         internal static void Restore(Character character)
         {
             if (character == null) { return; }
+            ResolveFields();
 
             FootStep fs = character.GetComponent<FootStep>();
             if (fs != null)
             {
                 fs.enabled = true;
+            }
+
+            CharacterAnimEvent anim = character.GetComponent<CharacterAnimEvent>();
+            if (anim != null && _animLoopAudio != null)
+            {
+                try { RestoreAudioOn(_animLoopAudio.GetValue(anim) as GameObject); } catch { }
+            }
+
+            if (_waterFxInstances != null)
+            {
+                try
+                {
+                    if (_waterFxInstances.GetValue(character) is GameObject[] instances)
+                    {
+                        for (int i = 0; i < instances.Length; i++)
+                        {
+                            RestoreAudioOn(instances[i]);
+                        }
+                    }
+                }
+                catch { }
+            }
+        }
+
+        private static void RestoreAudioOn(GameObject go)
+        {
+            if (go == null) { return; }
+            AudioSource[] sources = go.GetComponentsInChildren<AudioSource>(true);
+            for (int i = 0; sources != null && i < sources.Length; i++)
+            {
+                KeyValuePair<bool, float> saved;
+                if (sources[i] != null && _savedSources.TryGetValue(sources[i], out saved))
+                {
+                    sources[i].mute = saved.Key;
+                    sources[i].volume = saved.Value;
+                    _savedSources.Remove(sources[i]);
+                }
+            }
+            bool active;
+            if (_savedActive.TryGetValue(go, out active))
+            {
+                _savedActive.Remove(go);
+                go.SetActive(active);
             }
         }
 
@@ -121,6 +166,7 @@ namespace HmmwvMod
         private static void StopAudioOn(GameObject go)
         {
             if (go == null) { return; }
+            if (!_savedActive.ContainsKey(go)) { _savedActive[go] = go.activeSelf; }
             go.SetActive(false);
 
             var sources = go.GetComponentsInChildren<AudioSource>(true);
@@ -128,6 +174,10 @@ namespace HmmwvMod
             for (int i = 0; i < sources.Length; i++)
             {
                 if (sources[i] == null) { continue; }
+                if (!_savedSources.ContainsKey(sources[i]))
+                {
+                    _savedSources[sources[i]] = new KeyValuePair<bool, float>(sources[i].mute, sources[i].volume);
+                }
                 sources[i].Stop();
                 sources[i].mute = true;
                 sources[i].volume = 0f;
@@ -163,5 +213,7 @@ namespace HmmwvMod
         private static FieldInfo _fsLastPos, _fsDistance;
         private static FieldInfo _animLoopAudio;
         private static bool _fieldsResolved;
+        private static readonly Dictionary<AudioSource, KeyValuePair<bool, float>> _savedSources = new Dictionary<AudioSource, KeyValuePair<bool, float>>();
+        private static readonly Dictionary<GameObject, bool> _savedActive = new Dictionary<GameObject, bool>();
     }
 }
