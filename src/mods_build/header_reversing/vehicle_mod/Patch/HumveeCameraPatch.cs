@@ -46,22 +46,21 @@ namespace HmmwvMod
             }
 
             dir.Normalize();
-            if (!Physics.Raycast(
+            RaycastHit[] hits = Physics.RaycastAll(
                     offsetedEyePos,
                     dir,
-                    out RaycastHit hit,
                     desiredDist,
                     -1,
-                    QueryTriggerInteraction.Ignore))
+                    QueryTriggerInteraction.Ignore);
+            foreach (RaycastHit hit in hits)
             {
-                end = _desiredEnd;
-                return;
+                if (!HumveeVehicleUtil.IsVehicleCollider(hit.collider))
+                {
+                    return;
+                }
             }
 
-            if (HumveeVehicleUtil.IsVehicleCollider(hit.collider))
-            {
-                end = _desiredEnd;
-            }
+            end = _desiredEnd;
         }
     }
 
