@@ -202,7 +202,6 @@ namespace HmmwvMod
                 m.RecalculateNormals();
 
             mf.transform.position = worldPivot;
-            mf.transform.localScale = Vector3.one;
         }
 
         internal static void RecenterToBoundsPoint(MeshFilter mf, Vector3 localPointInCurrentMesh)
@@ -217,7 +216,7 @@ namespace HmmwvMod
             go.transform.SetParent(srcFilter.transform.parent, false);
             go.transform.position = srcFilter.transform.position;
             go.transform.rotation = srcFilter.transform.rotation;
-            go.transform.localScale = Vector3.one;
+            go.transform.localScale = srcFilter.transform.localScale;
 
             var mf = go.AddComponent<MeshFilter>();
             mf.sharedMesh = mesh;
@@ -256,27 +255,43 @@ namespace HmmwvMod
                 return remap[old];
             }
 
-            var newTris = new List<int>(tris.Length / 2);
+            int subCount = Mathf.Max(1, src.subMeshCount);
+            var subTris = new List<int>[subCount];
+            for (int s = 0; s < subCount; s++)
+                subTris[s] = new List<int>();
+            int sub = 0;
+            int subEnd = (int)src.GetIndexCount(0);
+            int newTriCount = 0;
             int triCount = tris.Length / 3;
             for (int t = 0; t < triCount; t++)
             {
+                while (sub < subCount - 1 && t * 3 >= subEnd)
+                {
+                    sub++;
+                    subEnd += (int)src.GetIndexCount(sub);
+                }
                 if (keepTri[t] != keepTrue) continue;
+                var newTris = subTris[sub];
                 newTris.Add(Map(tris[t * 3]));
                 newTris.Add(Map(tris[t * 3 + 1]));
                 newTris.Add(Map(tris[t * 3 + 2]));
+                newTriCount += 3;
             }
 
-            if (newV.Count < 3 || newTris.Count < 3)
+            if (newV.Count < 3 || newTriCount < 3)
                 return null;
 
             var m = new Mesh
             {
-                name = src.name + (keepTrue ? "_ex" : "_rest")
+                name = src.name + (keepTrue ? "_ex" : "_rest"),
+                indexFormat = src.indexFormat
             };
             m.SetVertices(newV);
             if (newN != null) m.SetNormals(newN);
             if (newUv != null) m.SetUVs(0, newUv);
-            m.SetTriangles(newTris, 0);
+            m.subMeshCount = subCount;
+            for (int s = 0; s < subCount; s++)
+                m.SetTriangles(subTris[s], s);
             if (newN == null) m.RecalculateNormals();
             m.RecalculateBounds();
             return m;

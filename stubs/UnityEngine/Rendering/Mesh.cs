@@ -4,6 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
+}
+
 namespace UnityEngine
 {
     public sealed class Mesh : Object
@@ -44,6 +49,8 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
+        public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].Length;
+        public Rendering.IndexFormat indexFormat { get; set; }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
         {
