@@ -51,12 +51,12 @@ namespace HmmwvMod
             {
                 var w = candidates[i];
                 Transform mesh = w.transform;
-                if (mesh == null) { Plugin.Log.LogWarning($"Cougar wheel '{w.label}' has no mesh transform — skip."); continue; }
+                if (mesh == null) Plugin.Log.LogInfo($"Cougar wheel '{w.label}' has no mesh transform — using candidate position.");
 
                 float r = w.radius;
                 r = Mathf.Clamp(r, 0.42f, 0.82f);
 
-                Vector3 meshCenter = GetMeshCenter(mesh);
+                Vector3 meshCenter = mesh != null ? GetMeshCenter(mesh) : root.TransformPoint(w.localPos);
                 float localX = root.InverseTransformPoint(meshCenter).x;
 
                 var hub = new GameObject($"cougar_wheel_{(w.isFront ? "F" : "R")}{(localX < 0f ? "L" : "R")}_jnt");
@@ -65,7 +65,7 @@ namespace HmmwvMod
                 hubT.position = meshCenter;
                 hubT.rotation = Quaternion.LookRotation(root.forward, root.up);
 
-                mesh.SetParent(hubT, true);
+                if (mesh != null) mesh.SetParent(hubT, true);
 
                 var wcGo = new GameObject("WC_" + hub.name);
                 wcGo.transform.SetParent(root, false);

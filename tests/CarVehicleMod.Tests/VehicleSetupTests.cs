@@ -26,5 +26,15 @@ namespace CarVehicleMod.Tests
             s.Run("key J", "frames 120", "hold W 30");
             Assert.All(mxt.GetComponentsInChildren<WheelCollider>(), w => Assert.True(w.motorTorque > 0f));
         }
+
+        [Fact]
+        public void M1117MtvrCougar_WithNoTiresFound_StandOnTheirSyntheticWheels()
+        {
+            foreach ((string name, int count) in new[] { ("M1117 Guardian", 4), ("MTVR MK23", 6), ("Cougar H", 4) })
+            {
+                using var s = new Session();
+                Assert.Equal(count, s.Spawn(name).GetComponentsInChildren<WheelCollider>().Length);
+            }
+        }
     }
 }
