@@ -44,6 +44,7 @@ internal class AbramsBurnZone : MonoBehaviour
         var flames = new GameObject("flame");
         flames.transform.SetParent(go.transform, false);
         var fire = flames.AddComponent<ParticleSystem>();
+        fire.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
         var main = fire.main;
         main.loop = true;
         main.playOnAwake = true;
