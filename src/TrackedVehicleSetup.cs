@@ -261,11 +261,10 @@ namespace HmmwvMod
                 baseSum / trackCount + baseOffset + bodyHeight * 0.5f,
                 (minZ + maxZ) * 0.5f);
             Vector3 worldCenter = root.TransformPoint(localCenter);
-            Vector3 extents = root.TransformVector(new Vector3(
+            Vector3 extents = HumveeVisualUtil.WorldSize(root, new Vector3(
                 trackWidth * widthMul,
                 bodyHeight,
                 wheelBase * lengthMul));
-            extents = new Vector3(Mathf.Abs(extents.x), Mathf.Abs(extents.y), Mathf.Abs(extents.z));
             return new Bounds(worldCenter, extents);
         }
 

@@ -350,9 +350,7 @@ namespace HmmwvMod
 
             ComputeHullBox(root, wheels, visualRoot, n, minX, maxX, minZ, maxZ, sumY, out Vector3 center, out Vector3 size, out _, out _, out _, out _);
             Vector3 worldCenter = root.TransformPoint(center);
-            Vector3 worldSize = root.TransformVector(size);
-            worldSize = new Vector3(Mathf.Abs(worldSize.x), Mathf.Abs(worldSize.y), Mathf.Abs(worldSize.z));
-            return new Bounds(worldCenter, worldSize);
+            return new Bounds(worldCenter, HumveeVisualUtil.WorldSize(root, size));
         }
 
         /// <summary>Interior ride heights first; front-axle fallback only if the interior is missing.</summary>

@@ -1334,10 +1334,7 @@ namespace HmmwvMod
             if (TryHullLocalBox(root, wheels, out Vector3 hMin, out Vector3 hMax))
             {
                 Vector3 ls = hMax - hMin;
-                Vector3 wsz = root.TransformVector(ls);
-                return new Bounds(
-                    root.TransformPoint((hMin + hMax) * 0.5f),
-                    new Vector3(Mathf.Abs(wsz.x), Mathf.Abs(wsz.y), Mathf.Abs(wsz.z)));
+                return new Bounds(root.TransformPoint((hMin + hMax) * 0.5f), HumveeVisualUtil.WorldSize(root, ls));
             }
 
             float minX = float.MaxValue;
@@ -1376,9 +1373,7 @@ namespace HmmwvMod
             float roofY = floorY + bodyH;
             Vector3 ctr = new Vector3(cx, (floorY + roofY) * 0.5f, cz);
             Vector3 worldCtr = root.TransformPoint(ctr);
-            Vector3 ls2 = root.TransformVector(new Vector3(bodyW, bodyH, bodyL));
-            ls2 = new Vector3(Mathf.Abs(ls2.x), Mathf.Abs(ls2.y), Mathf.Abs(ls2.z));
-            return new Bounds(worldCtr, ls2);
+            return new Bounds(worldCtr, HumveeVisualUtil.WorldSize(root, new Vector3(bodyW, bodyH, bodyL)));
         }
 
         internal static void SnapToGround(Transform root, WheelCollider[] wheels, Transform visualRoot = null, Transform[] hubs = null)

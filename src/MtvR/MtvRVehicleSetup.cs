@@ -325,9 +325,7 @@ namespace HmmwvMod
             ComputeHullBox(root, wheels, visualRoot, n, minX, maxX, minZ, maxZ, sumY,
                 out var center, out var size, out _, out _, out _, out _);
             var world = root.TransformPoint(center);
-            Vector3 ws = root.TransformVector(size);
-            ws = new Vector3(Mathf.Abs(ws.x), Mathf.Abs(ws.y), Mathf.Abs(ws.z));
-            return new Bounds(world, ws);
+            return new Bounds(world, HumveeVisualUtil.WorldSize(root, size));
         }
 
         internal static void SnapToGround(Transform root, WheelCollider[] wheels,

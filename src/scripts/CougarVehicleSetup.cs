@@ -180,9 +180,7 @@ namespace HmmwvMod
             Vector3 localCenter = new Vector3(cx, y + h * 0.5f, cz);
             Vector3 worldCenter = root.TransformPoint(localCenter);
             Vector3 localSize = new Vector3(width, h, l);
-            Vector3 worldSize = root.TransformVector(localSize);
-            worldSize = new Vector3(Mathf.Abs(worldSize.x), Mathf.Abs(worldSize.y), Mathf.Abs(worldSize.z));
-            return new Bounds(worldCenter, worldSize);
+            return new Bounds(worldCenter, HumveeVisualUtil.WorldSize(root, localSize));
         }
 
         internal static void SnapToGround(
