@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Job 12: the C-130 — pilot seat, power, autopilot, throttle, gear, ramp, cargo bay and its HUD.</summary>
+    /// <summary>The C-130 — pilot seat, power, autopilot, throttle, gear, ramp, cargo bay and its HUD.</summary>
     public class C130Tests
     {
         [Fact]

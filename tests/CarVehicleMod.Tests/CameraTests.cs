@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Job 18: the camera and cursor patches.</summary>
+    /// <summary>The camera and cursor patches.</summary>
     public class CameraTests
     {
         private static object Field(object o, string name) =>

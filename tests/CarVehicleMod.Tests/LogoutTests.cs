@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Job 19: log-out and quit release the seats, save the trunks, remove the vehicles and unpatch Harmony.</summary>
+    /// <summary>Log-out and quit release the seats, save the trunks, remove the vehicles and unpatch Harmony.</summary>
     public class LogoutTests
     {
         private static string TrunkFile(Session s) => Path.Combine(s.Folder, "saves", CarVehicleMod.Example.Host.WorldName, "trunk_100100.dat");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Job 16: network sync under `--online` (the stand-in's ZRoutedRpc loops every call back to this machine).</summary>
+    /// <summary>Network sync under `--online` (the stand-in's ZRoutedRpc loops every call back to this machine).</summary>
     public class NetworkTests
     {
         private static Dictionary<string, Action<long, object[]>> Handlers() => (Dictionary<string, Action<long, object[]>>)typeof(ZRoutedRpc)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Job 17: the seated player is kept from damage, falls, noise, status effects and footsteps, and from moving.</summary>
+    /// <summary>The seated player is kept from damage, falls, noise, status effects and footsteps, and from moving.</summary>
     public class SeatedProtectionTests
     {
         private static HitData Hit(float damage, HitData.HitType type = HitData.HitType.EnemyHit)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CarVehicleMod.Tests
 {
-    /// <summary>Issue 6: the MXT-MV spawns, sets up its running gear and takes a driver (the M3A3: TrackDriveTests).</summary>
+    /// <summary>The MXT-MV spawns, sets up its running gear and takes a driver (the M3A3: TrackDriveTests).</summary>
     public class VehicleSetupTests
     {
         [Fact]
