@@ -27,12 +27,12 @@ namespace HmmwvMod
         private float _apHeading;
         private float _apAltitude;
         private float _apSpeed;
-        private float[] _noseSpringRest;
+        private float[] _gearSpringRest;
 
         internal bool Airborne => _airborne;
         internal float Throttle01 => _throttle;
         internal int PowerMode => _powerMode;
-        internal string PowerName => C130Config.PowerNames[Mathf.Clamp(_powerMode, 0, 4)];
+        internal string PowerName => C130Config.PowerNames[Mathf.Clamp(_powerMode, 0, C130Config.PowerModeCount - 1)];
         internal float AngleOfAttackDeg => _aoa * Mathf.Rad2Deg;
         internal float SideslipDeg => _beta * Mathf.Rad2Deg;
         internal float AltitudeM { get; private set; }
@@ -69,8 +69,8 @@ namespace HmmwvMod
             _wingCol = wing != null ? wing.GetComponent<Collider>() : null;
             if (_rb != null)
             {
-                _rb.maxAngularVelocity = 4.8f;
-                _rb.angularDamping = 2.4f;
+                _rb.maxAngularVelocity = C130Config.MaxAngularVelocity;
+                _rb.angularDamping = C130Config.AngularDamping;
                 _rb.centerOfMass = C130VehicleSetup.ComputeCenterOfMass(transform,
                     _controller != null ? _controller.WheelColliders : null);
             }
@@ -85,7 +85,7 @@ namespace HmmwvMod
             if (!_controller.IsDriverSeated())
             {
                 if (_controller.EngineOn)
-                    _throttle = Mathf.MoveTowards(_throttle, C130Config.PowerPreset[Mathf.Clamp(_powerMode, 0, 4)], Time.deltaTime * 0.35f);
+                    _throttle = Mathf.MoveTowards(_throttle, C130Config.PowerPreset[Mathf.Clamp(_powerMode, 0, C130Config.PowerModeCount - 1)], Time.deltaTime * 0.35f);
                 else
                     _throttle = Mathf.MoveTowards(_throttle, 0f, Time.deltaTime * 0.4f);
                 _controller.NotifyC130Flight(_throttle, _airborne, AirspeedMs);
@@ -99,7 +99,7 @@ namespace HmmwvMod
 
             if (Input.GetKeyDown(KeyCode.H) || ZInput.GetKeyDown(KeyCode.H, true))
             {
-                _powerMode = (_powerMode + 1) % 5;
+                _powerMode = (_powerMode + 1) % C130Config.PowerModeCount;
                 _throttle = C130Config.PowerPreset[_powerMode];
                 HumveeHud.Center($"POWER {PowerName} — props {(_throttle * 100f):0}%");
             }
@@ -110,7 +110,7 @@ namespace HmmwvMod
             if (_autopilot && PilotOverrideStick())
                 DisengageAutopilot(fromStick: true);
 
-            float targetPower = C130Config.PowerPreset[Mathf.Clamp(_powerMode, 0, 4)];
+            float targetPower = C130Config.PowerPreset[Mathf.Clamp(_powerMode, 0, C130Config.PowerModeCount - 1)];
             if (_controller.EngineOn)
             {
                 // Param mode is sticky — cruise the last setting until changed.
@@ -124,9 +124,9 @@ namespace HmmwvMod
                         bool nudgeUp = Input.GetKey(KeyCode.W) || ZInput.GetKey(KeyCode.W, true);
                         bool nudgeDn = Input.GetKey(KeyCode.S) || ZInput.GetKey(KeyCode.S, true);
                         if (nudgeUp)
-                            _throttle = Mathf.Clamp01(_throttle + Time.deltaTime * 0.7f);
+                            _throttle = Mathf.Clamp01(_throttle + Time.deltaTime * C130Config.AirThrottleRate);
                         if (nudgeDn)
-                            _throttle = Mathf.Clamp01(_throttle - Time.deltaTime * 0.7f);
+                            _throttle = Mathf.Clamp01(_throttle - Time.deltaTime * C130Config.AirThrottleRate);
                     }
                 }
                 else
@@ -159,20 +159,20 @@ namespace HmmwvMod
             AltitudeM = agl;
 
             bool fastTakeoff = AirspeedMs > 46.75f;
-            float riseBand = fastTakeoff ? 0.7f : 2.8f;
+            float riseBand = fastTakeoff ? C130Config.AirborneFastAgl : C130Config.AirborneEnterAgl;
             if (grounded && !fastTakeoff && VerticalSpeedMs < 0.8f)
                 _airborne = false;
             if (!grounded && agl > riseBand && AirspeedMs > 22f)
                 _airborne = true;
             if (!grounded && agl > 8f)
                 _airborne = true;
-            if (_airborne && grounded && !fastTakeoff && agl < 1.6f && VerticalSpeedMs < 0.3f)
+            if (_airborne && grounded && !fastTakeoff && agl < C130Config.AirborneExitAgl && VerticalSpeedMs < 0.3f)
                 _airborne = false;
 
             Vector3 fwd = transform.forward;
             PitchDeg = Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg;
-            Vector3 left = transform.right;
-            RollDeg = Mathf.Asin(Mathf.Clamp(left.y, -1f, 1f)) * Mathf.Rad2Deg;
+            Vector3 right = transform.right;
+            RollDeg = Mathf.Asin(Mathf.Clamp(right.y, -1f, 1f)) * Mathf.Rad2Deg;
             Vector3 flatFwd = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
             Heading = flatFwd.sqrMagnitude > 0.0001f
                 ? Mathf.RoundToInt((Mathf.Atan2(flatFwd.x, flatFwd.z) * Mathf.Rad2Deg + 360f) % 360f)
@@ -197,7 +197,7 @@ namespace HmmwvMod
             _prevVel = vel;
             _hasPrevVel = true;
             Vector3 accelNoG = accel - Physics.gravity;
-            LoadFactorG = Vector3.Dot(accelNoG, transform.up) / 9.81f;
+            LoadFactorG = Vector3.Dot(accelNoG, transform.up) / C130Config.GravityMs2;
 
             if (!_controller.EngineOn)
                 _throttle = Mathf.MoveTowards(_throttle, 0f, Time.fixedDeltaTime * 0.25f);
@@ -222,7 +222,7 @@ namespace HmmwvMod
             }
 
             bool stallish = _airborne && _aoa > 0.2464f;
-            bool lowSlow = _airborne && AirspeedMs < 55f;
+            bool lowSlow = _airborne && AirspeedMs < C130Config.StallMs;
             float stallTarget = (stallish || lowSlow) ? 1f : 0f;
             _stallWarn = Mathf.MoveTowards(_stallWarn, stallTarget, Time.fixedDeltaTime * 3f);
         }
@@ -263,13 +263,13 @@ namespace HmmwvMod
         {
             if (_rb == null || _airborne || _rb.isKinematic)
                 return;
-            if (GroundSpeedMs > 9f)
+            if (GroundSpeedMs > C130Config.GroundSettleSpeedMs)
                 return;
             if ((_rb.constraints & kGroundReliefConstraints) == kGroundReliefConstraints)
                 return;
 
             Vector3 vel = _rb.linearVelocity;
-            vel.y *= 0.38f;
+            vel.y *= C130Config.GroundSettleVyDamp;
             bool driverOnGround = _controller != null && _controller.IsDriverSeated();
             bool powered = driverOnGround && _controller.EngineOn &&
                            (Mathf.Abs(_throttle) > 0.2f ||
@@ -285,7 +285,7 @@ namespace HmmwvMod
             _rb.linearVelocity = vel;
 
             Vector3 angVel = _rb.angularVelocity;
-            float angDamp = 0.42f;
+            float angDamp = C130Config.GroundSettleAngDamp;
             if (driverOnGround && GroundSpeedMs < 3.5f)
                 angDamp *= 0.55f;
             if (driverOnGround && GroundSpeedMs < 1.5f)
@@ -303,15 +303,15 @@ namespace HmmwvMod
         {
             Vector3 vel = _rb.linearVelocity;
             float speed = vel.magnitude;
-            float rho = 1.2f * Mathf.Exp(-AltitudeM / 8800f);
+            float rho = C130Config.AirDensity * Mathf.Exp(-AltitudeM / C130Config.DensityScaleH);
             float q = 0.5f * rho * speed * speed;
             float aoa = Mathf.Clamp(_aoa, -0.55f, 0.55f);
             float beta = Mathf.Clamp(_beta, -0.45f, 0.45f);
             float cl = LiftCoeff(aoa);
-            if (speed < 55f)
+            if (speed < C130Config.StallMs)
                 cl *= Mathf.Lerp(0.55f, 1f,
-                    Mathf.Clamp01(speed / 55f));
-            float cd = 0.028f + 0.042f * cl * cl + 0.1f * Mathf.Abs(aoa) + 0.08f * Mathf.Abs(beta);
+                    Mathf.Clamp01(speed / C130Config.StallMs));
+            float cd = C130Config.Cd0 + C130Config.InducedK * cl * cl + C130Config.DragAoaK * Mathf.Abs(aoa) + C130Config.DragBetaK * Mathf.Abs(beta);
             Vector3 liftDir = Vector3.Cross(vel, transform.right);
             if (liftDir.sqrMagnitude < 0.0001f)
                 liftDir = transform.up;
@@ -322,29 +322,29 @@ namespace HmmwvMod
             float groundY = SampleGroundY();
             float agl = Mathf.Max(0f, transform.position.y - groundY);
             float groundEffect = 1f + 0.18f * Mathf.Clamp01(1f - agl / 8f);
-            float areaM2 = 162f;
+            float areaM2 = C130Config.WingArea;
             float liftMag = q * areaM2 * cl * groundEffect;
             if (groundAssist)
                 liftMag *= 0.85f;
             Vector3 lift = liftDir * liftMag;
             Vector3 drag = (speed > 0.15f ? -vel.normalized : -transform.forward) * (q * areaM2 * cd);
-            Vector3 sideSlip = -transform.right * (beta * q * 38f * 1.15f);
+            Vector3 sideSlip = -transform.right * (beta * q * C130Config.VertArea * C130Config.SideslipCl);
             float thr01 = Mathf.Clamp01(_throttle);
             float thrust = 0f;
             if (!groundAssist && _controller.EngineOn && !_controller.IsEngineCranking)
             {
-                float lowSpeedAssist = 1f + 0.1f * Mathf.Clamp01(1f - speed / 150f);
-                thrust = 210000f * thr01 * lowSpeedAssist;
+                float lowSpeedAssist = 1f + C130Config.StaticThrustBonus * Mathf.Clamp01(1f - speed / 150f);
+                thrust = C130Config.MaxThrust * thr01 * lowSpeedAssist;
                 float maxMs = Mathf.Lerp(30.25f,
-                    167f, thr01);
+                    C130Config.MaxSpeedMs, thr01);
                 float speedHeadroom = maxMs - speed;
                 thrust += speedHeadroom * _rb.mass * 0.85f;
             }
 
             Vector3 thrustForce = transform.forward * thrust;
 
-            bool turbo = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-            if (turbo && !groundAssist)
+            bool descend = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
+            if (descend && !groundAssist)
                 lift *= 0.42f;
 
             _rb.AddForce(lift + drag + sideSlip + thrustForce, ForceMode.Force);
@@ -370,45 +370,45 @@ namespace HmmwvMod
             else if (_autopilot)
             {
                 float herr = Mathf.DeltaAngle(Heading, _apHeading);
-                yawCmd = Mathf.Clamp(herr * 0.045f, -1f, 1f);
-                float bankMax = 22f;
+                yawCmd = Mathf.Clamp(herr * C130Config.AutopilotHeadingGain, -1f, 1f);
+                float bankMax = C130Config.AutopilotBankLimit;
                 float bankWant = Mathf.Clamp(herr * 0.55f, -bankMax, bankMax);
                 rollCmd = Mathf.Clamp((bankWant + RollDeg) / bankMax, -1f, 1f);
             }
 
-            float autopilotRate = 12f * Time.fixedDeltaTime;
-            _rollSmooth = Mathf.MoveTowards(_rollSmooth, rollCmd, autopilotRate);
-            _yawSmooth = Mathf.MoveTowards(_yawSmooth, yawCmd, autopilotRate);
+            float stickRate = C130Config.StickSmooth * Time.fixedDeltaTime;
+            _rollSmooth = Mathf.MoveTowards(_rollSmooth, rollCmd, stickRate);
+            _yawSmooth = Mathf.MoveTowards(_yawSmooth, yawCmd, stickRate);
             float rollAxis = _rollSmooth;
             float yawAxis = _yawSmooth;
             float spdLift = Mathf.Clamp01(speed / Mathf.Max(12f, 82.5f));
             float controlTrim = Mathf.Max(0.22f, spdLift);
-            float rollRate = 9.5f * (0.7f + 0.3f * spdLift);
-            float yawRate = 2.4f * (0.6f + 0.4f * spdLift);
-            float yawFade = Mathf.Abs(yawAxis) > 0.05f ? 0f : 0.55f * spdLift;
+            float rollRate = C130Config.RollRate * (0.7f + 0.3f * spdLift);
+            float yawRate = C130Config.YawRate * (0.6f + 0.4f * spdLift);
+            float yawFade = Mathf.Abs(yawAxis) > 0.05f ? 0f : C130Config.CoordYaw * spdLift;
             Vector3 torque = transform.forward * (-rollAxis * rollRate) +
                              transform.up * (yawAxis * yawRate + (-rollAxis) * yawFade);
-            torque += transform.right * (aoa * q * 0.0065f);
-            torque += transform.up * (-beta * q * 0.004f);
-            torque += transform.forward * (cl * beta * q * 0.0012f);
-            float damp = rho * 0.55f * controlTrim;
+            torque += transform.right * (aoa * q * C130Config.PitchStability);
+            torque += transform.up * (-beta * q * C130Config.YawStability);
+            torque += transform.forward * (cl * beta * q * C130Config.Dihedral);
+            float damp = rho * C130Config.AeroDamp * controlTrim;
             if (Mathf.Abs(rollAxis) > 0.05f || Mathf.Abs(yawAxis) > 0.05f)
                 damp *= 0.22f;
             torque -= _rb.angularVelocity * damp;
             if (driverSeated && !_autopilot && Mathf.Abs(rollAxis) < 0.05f)
-                torque += -transform.forward * (RollDeg * Mathf.Deg2Rad * 0.1f);
+                torque += -transform.forward * (RollDeg * Mathf.Deg2Rad * C130Config.AutoLevel);
             _rb.AddTorque(torque * _rb.mass, ForceMode.Force);
             Vector3 ang = _rb.angularVelocity;
             if (Mathf.Abs(rollAxis) > 0.05f)
             {
                 float cur = Vector3.Dot(ang, transform.forward);
-                float want = -rollAxis * 2.8f;
+                float want = -rollAxis * C130Config.RollSnap;
                 ang += transform.forward * (want - cur) * 0.35f;
             }
             if (Mathf.Abs(yawAxis) > 0.05f)
             {
                 float curUp = Vector3.Dot(ang, Vector3.up);
-                float wantUp = yawAxis * 1.35f;
+                float wantUp = yawAxis * C130Config.YawSnap;
                 ang += Vector3.up * ((wantUp - curUp) * 0.18f);
                 float curFwd = Vector3.Dot(ang, transform.forward);
                 ang -= transform.forward * (curFwd * 0.35f);
@@ -424,16 +424,16 @@ namespace HmmwvMod
             if (wantsClimb || descend || _autopilot)
                 return;
             float m = Mathf.Max(1f, _rb.mass);
-            float g = 9.81f;
+            float g = C130Config.GravityMs2;
             float thrustStrength = Mathf.SmoothStep(0f, 1f,
                 Mathf.InverseLerp(30.25f, 150f, airspeed));
             float thrustDemand = Mathf.InverseLerp(0.28f, 0.72f, thr01);
-            float need = m * g * 1f * thrustStrength *
+            float need = m * g * C130Config.LevelFlightLift * thrustStrength *
                          Mathf.Lerp(0.55f, 1.05f, thrustDemand);
             _rb.AddForce(Vector3.up * need, ForceMode.Force);
 
             float vy = _rb.linearVelocity.y;
-            _rb.AddForce(Vector3.up * (-vy * _rb.mass * 2.6f), ForceMode.Force);
+            _rb.AddForce(Vector3.up * (-vy * _rb.mass * C130Config.LevelVsDamp), ForceMode.Force);
 
             float pitchRad = 2f * Mathf.Deg2Rad;
             float curPitch = Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f));
@@ -460,28 +460,28 @@ namespace HmmwvMod
                 return;
 
             float m = Mathf.Max(1f, _rb.mass);
-            float g = 9.81f;
+            float g = C130Config.GravityMs2;
             float thr = Mathf.Max(0.25f, Mathf.Clamp01(_throttle));
             float sp01 = Mathf.Clamp01(AirspeedMs / Mathf.Max(8f, 33f));
             float fly = _airborne ? 1f : Mathf.Lerp(0.45f, 1f, sp01);
 
             float dir = wantsClimb ? 1f : -1f;
-            float strength = 3.1f * Mathf.Lerp(0.75f, 1.15f, thr) * fly;
+            float strength = C130Config.ClimbKeyLift * Mathf.Lerp(0.75f, 1.15f, thr) * fly;
             if (descend)
-                strength *= 1.55f;
+                strength *= C130Config.DescendKeyLiftMul;
             _rb.AddForce(Vector3.up * (m * g * strength * dir), ForceMode.Force);
 
             if (wantsClimb && _airborne)
-                _rb.AddForce(transform.forward * (210000f * thr * 0.28f), ForceMode.Force);
+                _rb.AddForce(transform.forward * (C130Config.MaxThrust * thr * 0.28f), ForceMode.Force);
             if (descend && _airborne)
-                _rb.AddForce(Vector3.up * (-m * g * 0.55f) - transform.forward * (210000f * thr * 0.12f), ForceMode.Force);
+                _rb.AddForce(Vector3.up * (-m * g * 0.55f) - transform.forward * (C130Config.MaxThrust * thr * 0.12f), ForceMode.Force);
 
             float pitch = PitchDeg;
             float pitchUp = 24f;
             float pitchDn = -22f;
             bool needsNoseCorrection = (wantsClimb && pitch < pitchUp) || (descend && pitch > pitchDn);
             if (needsNoseCorrection)
-                _rb.AddTorque(-transform.right * (38f * _rb.mass * dir), ForceMode.Force);
+                _rb.AddTorque(-transform.right * (C130Config.ClimbKeyPitch * _rb.mass * dir), ForceMode.Force);
 
             if (wantsClimb && !_airborne && AirspeedMs >= 29f)
             {
@@ -499,7 +499,7 @@ namespace HmmwvMod
                 DisengageAutopilot(fromStick: false);
                 return;
             }
-            if (!_airborne || AltitudeM < 18f || !_controller.EngineOn)
+            if (!_airborne || AltitudeM < C130Config.AutopilotMinAgl || !_controller.EngineOn)
             {
                 HumveeHud.Center("AP denied — need air + AGL");
                 return;
@@ -541,11 +541,10 @@ namespace HmmwvMod
             }
 
             float m = Mathf.Max(1f, _rb.mass);
-            float g = 9.81f;
+            float g = C130Config.GravityMs2;
 
             float altErr = _apAltitude - AltitudeM;
-            float vsPd = VerticalSpeedMs;
-            float climbCmd = Mathf.Clamp(altErr * 0.55f - vsPd * 0.85f, -2.2f, 2.2f);
+            float climbCmd = Mathf.Clamp(altErr * C130Config.AutopilotAltGain - VerticalSpeedMs * 0.85f, -2.2f, 2.2f);
             _rb.AddForce(Vector3.up * (m * g * (1f + climbCmd * 0.55f)), ForceMode.Force);
 
             float pitchCmd = Mathf.Clamp(altErr * 0.35f, -8f, 10f);
@@ -558,18 +557,18 @@ namespace HmmwvMod
                 _apSpeed = Mathf.Max(57.749996f, _apSpeed - dt * 12f);
 
             float spdErr = _apSpeed - AirspeedMs;
-            _throttle = Mathf.Clamp01(_throttle + spdErr * 0.12f * dt);
+            _throttle = Mathf.Clamp01(_throttle + spdErr * C130Config.AutopilotSpeedGain * dt);
         }
 
         /// <summary>Classic piecewise CL with post-stall roll-off (nose up).</summary>
         private static float LiftCoeff(float aoa)
         {
-            float alphaStall = 0.28f;
+            float alphaStall = C130Config.StallAoaRad;
             if (aoa > alphaStall)
-                return 1.7f * (Mathf.PI - aoa) / (Mathf.PI - alphaStall);
+                return C130Config.ClMax * (Mathf.PI - aoa) / (Mathf.PI - alphaStall);
             if (aoa < -alphaStall)
-                return -1.7f * (Mathf.PI + aoa) / (Mathf.PI - alphaStall);
-            return Mathf.Clamp(0.48f + 4.8f * aoa, -1.7f, 1.7f);
+                return -C130Config.ClMax * (Mathf.PI + aoa) / (Mathf.PI - alphaStall);
+            return Mathf.Clamp(C130Config.Cl0 + C130Config.ClPerRad * aoa, -C130Config.ClMax, C130Config.ClMax);
         }
 
         private void ApplyGroundLiftBleed()
@@ -586,7 +585,7 @@ namespace HmmwvMod
             float thr = Mathf.Clamp01(_throttle);
             if (driverSeated && thr > 0.12f)
             {
-                float pushThrust = 210000f * thr * 0.92f;
+                float pushThrust = C130Config.MaxThrust * thr * C130Config.GroundThrustFrac;
                 if (w)
                     pushThrust *= 1.12f;
                 // Forward thrust only — extra -up force read as sink while accelerating on the runway.
@@ -600,15 +599,15 @@ namespace HmmwvMod
                 return;
             }
             float m = Mathf.Max(1f, _rb.mass);
-            float g = 9.81f;
+            float g = C130Config.GravityMs2;
             float bleed = Mathf.InverseLerp(37.699997f,
                 63.800003f, gs);
-            _rb.AddForce(transform.up * (m * g * 1.05f * bleed * 0.18f),
+            _rb.AddForce(transform.up * (m * g * 1.05f * bleed * C130Config.GroundLiftScale),
                 ForceMode.Force);
-            bool landingGear = driverSeated && (climb || w) && gs >= 58f;
+            bool rotating = driverSeated && (climb || w) && gs >= C130Config.RotateMs;
             RotateCue = driverSeated && gs >= 52.199997f && !_airborne;
-            SetGearSoft(soft: landingGear || climb || bleed > 0.7f);
-            if (landingGear)
+            SetGearSoft(soft: rotating || climb || bleed > 0.7f);
+            if (rotating)
             {
                 float pitch = Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
                 if (pitch < 12.599999f)
@@ -628,14 +627,14 @@ namespace HmmwvMod
             bool[] frontByIndex = _controller != null ? _controller.IsFrontWheel : null;
             if (wheels == null)
                 return;
-            if (_noseSpringRest == null || _noseSpringRest.Length != wheels.Length)
+            if (_gearSpringRest == null || _gearSpringRest.Length != wheels.Length)
             {
-                _noseSpringRest = new float[wheels.Length];
+                _gearSpringRest = new float[wheels.Length];
                 for (int i = 0; i < wheels.Length; i++)
                 {
                     if (wheels[i] == null)
                         continue;
-                    _noseSpringRest[i] = wheels[i].suspensionSpring.spring;
+                    _gearSpringRest[i] = wheels[i].suspensionSpring.spring;
                 }
             }
             for (int i = 0; i < wheels.Length; i++)
@@ -645,7 +644,7 @@ namespace HmmwvMod
                     continue;
                 bool nose = frontByIndex != null && i < frontByIndex.Length && frontByIndex[i];
                 JointSpring js = wc.suspensionSpring;
-                float rest = _noseSpringRest[i] > 1f ? _noseSpringRest[i] : 145000f;
+                float rest = _gearSpringRest[i] > 1f ? _gearSpringRest[i] : C130Config.WheelSpring;
                 float frac = soft ? (nose ? 0.06f : 0.28f) : 1f;
                 js.spring = rest * frac;
                 wc.suspensionSpring = js;
@@ -658,7 +657,7 @@ namespace HmmwvMod
                 return;
             _throttle = Mathf.Clamp01(_throttle);
             bool engineRun = _controller != null && _controller.EngineOn;
-            float rpm = engineRun ? 3800f * Mathf.Lerp(0.62f,
+            float rpm = engineRun ? C130Config.PropMaxRpm * Mathf.Lerp(C130Config.PropIdleFrac,
                 1f, _throttle) : 0f;
             PropRpm = rpm;
             float deg = rpm * 6f * Time.deltaTime;
