@@ -139,7 +139,7 @@ namespace HmmwvMod
                 }
             }
             float bellyWorldY = CompactBellyWorldY(visualRoot);
-            float radius = 0.62f;
+            float radius = C130Config.GearRadius;
             List<WheelCollider> cols = new List<WheelCollider>();
             List<Transform> controlHubs = new List<Transform>();
             List<bool> controlFront = new List<bool>();
@@ -151,19 +151,19 @@ namespace HmmwvMod
                 GameObject gco = new GameObject("WC_c130_" + i);
                 gco.transform.SetParent(root, false);
                 Vector3 c = RendererCenter(hub);
-                Vector3 rest = new Vector3(c.x, bellyWorldY - 0.04f, c.z);
+                Vector3 rest = new Vector3(c.x, bellyWorldY - C130Config.BellyClearance, c.z);
                 Vector3 local = root.InverseTransformPoint(rest);
                 local.y += radius + 0.04f;
                 gco.transform.localPosition = local;
                 gco.transform.localRotation = Quaternion.identity;
                 WheelCollider wc = gco.AddComponent<WheelCollider>();
                 wc.radius = radius;
-                wc.suspensionDistance = 0.22f;
-                wc.mass = front ? 103.5f : 90f;
+                wc.suspensionDistance = C130Config.WheelSuspensionDistance;
+                wc.mass = front ? 103.5f : C130Config.WheelMass;
                 JointSpring sp = wc.suspensionSpring;
-                sp.spring = front ? 162400f : 145000f;
-                sp.damper = 78000f;
-                sp.targetPosition = 0.48f;
+                sp.spring = front ? 162400f : C130Config.WheelSpring;
+                sp.damper = C130Config.WheelDamper;
+                sp.targetPosition = C130Config.WheelSpringTarget;
                 wc.suspensionSpring = sp;
                 WheelFrictionCurve fwd = wc.forwardFriction;
                 fwd.extremumSlip = 0.40f; fwd.extremumValue = 1.25f;
@@ -179,7 +179,7 @@ namespace HmmwvMod
                 controlHubs.Add(hub);
                 controlFront.Add(front);
             }
-            Plugin.Log.LogInfo($"C-130 gear n={cols.Count} radius={radius:F2} bellyClear={0.04f:F2}");
+            Plugin.Log.LogInfo($"C-130 gear n={cols.Count} radius={radius:F2} bellyClear={C130Config.BellyClearance:F2}");
             return (cols.ToArray(), controlHubs.ToArray(), controlFront.ToArray(), radius);
         }
 
@@ -245,7 +245,7 @@ namespace HmmwvMod
             cargo.localPosition = new Vector3(hullCenterX, cargoDeckY, cargoCenterZ);
             cargo.localRotation = Quaternion.identity;
             float fuselageW = EstimateFuselageWidth(visualRoot, visBounds);
-            AddBox(root, "c130_cargo_floor", new Vector3(hullCenterX, cargoDeckY - 0.11f, cargoCenterZ), new Vector3(fuselageW * 0.85f, 0.22f, Mathf.Max(6f, stopZ - aftZ)));
+            AddBox(root, "c130_cargo_floor", new Vector3(hullCenterX, cargoDeckY - 0.11f, cargoCenterZ), new Vector3(fuselageW * 0.85f, C130Config.CargoFloorThickness, Mathf.Max(6f, stopZ - aftZ)));
             AddBox(root, "c130_aft_door", new Vector3(hullCenterX, cargoDeckY + 1.2f, aftZ + 0.15f), new Vector3(fuselageW * 0.8f, 2.4f, 0.2f));
             IgnoreAgainstWheels(root, wheels);
             IgnoreMeshCollidersAgainstWheels(visualRoot, wheels);
@@ -301,7 +301,7 @@ namespace HmmwvMod
 
         internal static Vector3 ComputeCenterOfMass(Transform root, WheelCollider[] wheels)
         {
-            return new Vector3(0f, 1.25f, 0.2f);
+            return new Vector3(0f, C130Config.CenterOfMassY, C130Config.CenterOfMassZ);
         }
 
         internal static void SnapToGround(Transform root, WheelCollider[] wheels, Transform visualRoot, Transform[] hubs)
@@ -321,9 +321,9 @@ namespace HmmwvMod
                 }
             if (b > 100000000f)
             {
-                Bounds tgt = Encapsulate(visualRoot);
+                Bounds visBounds = Encapsulate(visualRoot);
                 b = CompactBellyWorldY(visualRoot);
-                if (b > 100000000f) b = tgt.min.y;
+                if (b > 100000000f) b = visBounds.min.y;
             }
             Collider[] all = root.GetComponentsInChildren<Collider>(true);
             bool[] enabledWas = new bool[all.Length];
@@ -365,15 +365,14 @@ namespace HmmwvMod
                     float gRef = wheelG != null && i < wheelG.Length && !float.IsNaN(wheelG[i])
                         ? wheelG[i] : g;
                     float wb = w.transform.position.y - w.radius;
-                    float delta = gRef - wb + 0.06f;
+                    float delta = gRef - wb + C130Config.SpawnGroundOffset;
                     if (delta > dy) dy = delta;
                 }
             }
             if (dy < -10000000f)
-                dy = g - b + 0.06f;
+                dy = g - b + C130Config.SpawnGroundOffset;
             root.position += Vector3.up * dy;
-            float yaw3 = root.eulerAngles.y;
-            root.rotation = Quaternion.Euler(0f, yaw3, 0f);
+            root.rotation = Quaternion.Euler(0f, root.eulerAngles.y, 0f);
             Physics.SyncTransforms();
             Rigidbody rb = root.GetComponent<Rigidbody>();
             if (rb != null)
@@ -484,9 +483,9 @@ namespace HmmwvMod
             fwd.Normalize();
             Vector3 right = Vector3.Cross(Vector3.up, fwd).normalized;
             Vector3 cockpit = FindCockpitCenter(visual, body, fwd);
-            float seatY = body.min.y + Mathf.Max(1.6f, body.size.y * 0.38f);
-            Vector3 driver = cockpit + (-right) * 0.62f + Vector3.up * (seatY - cockpit.y + 0.35f);
-            Vector3 copilot = cockpit + right * 0.62f + Vector3.up * (seatY - cockpit.y + 0.35f);
+            float seatY = body.min.y + Mathf.Max(1.6f, body.size.y * C130Config.SeatHeightFromBottom);
+            Vector3 driver = cockpit + (-right) * C130Config.SeatSideOffset + Vector3.up * (seatY - cockpit.y + 0.35f);
+            Vector3 copilot = cockpit + right * C130Config.SeatSideOffset + Vector3.up * (seatY - cockpit.y + 0.35f);
             locals = new[] { vehicleRoot.InverseTransformPoint(driver), vehicleRoot.InverseTransformPoint(copilot) };
             return true;
         }
@@ -700,12 +699,12 @@ namespace HmmwvMod
                 float topY = Mathf.Max(a.y, Mathf.Max(b.y, c.y));
                 float botY = Mathf.Min(a.y, Mathf.Min(b.y, c.y));
                 if (topY > -0.45f || botY < -0.95f) return 0;
-                float ax = (a.x + b.x + c.x) * (1f / 3f);
-                float az = (a.z + b.z + c.z) * (1f / 3f);
-                float ax2 = Mathf.Abs(ax);
-                if (ax2 < 0.38f || ax2 > 0.56f) return 0;
-                if (az < 0.88f || az > 2.32f) return 0;
-                return ax < 0f ? 1 : 2;
+                float cx = (a.x + b.x + c.x) * (1f / 3f);
+                float cz = (a.z + b.z + c.z) * (1f / 3f);
+                float absCx = Mathf.Abs(cx);
+                if (absCx < 0.38f || absCx > 0.56f) return 0;
+                if (cz < 0.88f || cz > 2.32f) return 0;
+                return cx < 0f ? 1 : 2;
             }, new[] { "c130_gear_door_l", "c130_gear_door_r" }, false);
             if (halves == null)
             {
@@ -734,8 +733,7 @@ namespace HmmwvMod
             MeshFilter mf = parts[i].GetComponent<MeshFilter>();
             if (mf == null || mf.sharedMesh == null) return;
             Bounds mb = mf.sharedMesh.bounds;
-            Vector3 pivot = mb.center;
-            C130MeshSplit.RecenterPivot(mf, pivot);
+            C130MeshSplit.RecenterPivot(mf, mb.center);
         }
 
         private static void RecenterMainDoorHinge(GameObject[] parts, int i, bool left)
@@ -978,24 +976,24 @@ namespace HmmwvMod
                 minA = Mathf.Min(minA, Mathf.Min(a0, a1));
                 maxA = Mathf.Max(maxA, Mathf.Max(a0, a1));
             }
-            float cr = maxA - minA;
-            if (cr < 4f) cr = Mathf.Max(body.size.z, 4f);
-            float desired = 34f;
-            float ratio = desired / cr;
+            float currentLength = maxA - minA;
+            if (currentLength < 4f) currentLength = Mathf.Max(body.size.z, 4f);
+            float desired = C130Config.TargetLength;
+            float ratio = desired / currentLength;
             if (ratio < 0f) ratio = -ratio;
-            visual.localScale *= ratio * 1.22f;
+            visual.localScale *= ratio * C130Config.SpawnScale;
             Vector3 s = visual.localScale;
             visual.localScale = new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z));
             Physics.SyncTransforms();
-            Plugin.Log.LogInfo($"C-130 fit fuselage {cr:F2} → {desired:F2} (×{ratio:F3})");
+            Plugin.Log.LogInfo($"C-130 fit fuselage {currentLength:F2} → {desired:F2} (×{ratio:F3})");
         }
 
         private static void RecenterOnAabb(Transform visual)
         {
-            Bounds target = Encapsulate(visual);
+            Bounds bounds = Encapsulate(visual);
             float bellyY = CompactBellyWorldY(visual);
-            if (bellyY > 100000000f) bellyY = target.min.y;
-            Vector3 desiredWorld = new Vector3(target.center.x, bellyY, target.center.z);
+            if (bellyY > 100000000f) bellyY = bounds.min.y;
+            Vector3 desiredWorld = new Vector3(bounds.center.x, bellyY, bounds.center.z);
             Vector3 delta = visual.InverseTransformPoint(desiredWorld);
             if (delta.sqrMagnitude < 0.01f) return;
             for (int i = 0; i < visual.childCount; i++)
@@ -1023,9 +1021,7 @@ namespace HmmwvMod
             {
                 wheels.Sort((a, b) =>
                 {
-                    Bounds ab = b.bounds;
-                    float db = Vector3.Dot(ab.center, fwd);
-                    return db.CompareTo(Vector3.Dot(a.bounds.center, fwd));
+                    return Vector3.Dot(b.bounds.center, fwd).CompareTo(Vector3.Dot(a.bounds.center, fwd));
                 });
                 for (int i = 0; i < wheels.Count; i++)
                 {
@@ -1154,7 +1150,7 @@ namespace HmmwvMod
             Bounds b = rs[0].bounds;
             for (int i = 1; i < rs.Length; i++)
                 if (rs[i] != null) b.Encapsulate(rs[i].bounds);
-            return Mathf.Clamp(Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z)) * 0.48f, 0.55f, 0.85f);
+            return Mathf.Clamp(Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z)) * 0.48f, C130Config.WheelRadiusMin, C130Config.WheelRadiusMax);
         }
 
         private static bool IsPropName(string name)
@@ -1241,10 +1237,10 @@ namespace HmmwvMod
         /// <summary>Cargo deck height near the top of the ramp body, else a fixed height above wheel contact.</summary>
         private static float EstimateCargoDeckLocalY(Transform root, Transform visual, float contactY)
         {
-            float deck = contactY + 1.05f;
-            if (TryFindRampMeshes(visual, out Transform bodyOBB, out _) && bodyOBB != null)
+            float deck = contactY + C130Config.CargoDeckHeight;
+            if (TryFindRampMeshes(visual, out Transform rampBody, out _) && rampBody != null)
             {
-                Bounds hb = RendererBounds(bodyOBB);
+                Bounds hb = RendererBounds(rampBody);
                 float hy = root.InverseTransformPoint(new Vector3(
                     hb.center.x, Mathf.Lerp(hb.min.y, hb.max.y, 0.9f), hb.center.z)).y;
                 if (hy < contactY + 0.5f) return deck;
@@ -1257,9 +1253,9 @@ namespace HmmwvMod
         {
             aftZ = 0f;
             lipZ = 0f;
-            if (!TryFindRampMeshes(visual, out Transform bodyOBB, out _) || bodyOBB == null)
+            if (!TryFindRampMeshes(visual, out Transform rampBody, out _) || rampBody == null)
                 return false;
-            Vector3[] c = BoundsCorners(RendererBounds(bodyOBB));
+            Vector3[] c = BoundsCorners(RendererBounds(rampBody));
             float lo = float.MaxValue;
             float hi = float.MinValue;
             for (int i = 0; i < c.Length; i++)
