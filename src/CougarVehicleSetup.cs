@@ -26,12 +26,11 @@ namespace HmmwvMod
                 authored = Vector3.one;
 
             float meshAx = Mathf.Max(authored.x, Mathf.Max(authored.y, authored.z));
-            float vis = meshAx * 0.48f;
-            visual.transform.localScale = Vector3.one * vis;
-            Plugin.Log.LogInfo($"Cougar scale: authored={meshAx:F2} × {0.48f:F2} → {visual.transform.localScale.x:F3}");
+            visual.transform.localScale = Vector3.one * (meshAx * CougarConfig.SpawnScale);
+            Plugin.Log.LogInfo($"Cougar scale: authored={meshAx:F2} × {CougarConfig.SpawnScale:F2} → {visual.transform.localScale.x:F3}");
         }
 
-        internal static (WheelCollider[] wheels, Transform[] hubs, bool[] steerIds, float avgRadius) SetupWheelColliders(
+        internal static (WheelCollider[] wheels, Transform[] hubs, bool[] isFront, float avgRadius) SetupWheelColliders(
             Transform root,
             Transform visualRoot)
         {
@@ -44,7 +43,7 @@ namespace HmmwvMod
 
             var wheels = new List<WheelCollider>();
             var hubs = new List<Transform>();
-            var steerIds = new List<bool>();
+            var isFront = new List<bool>();
             float rSum = 0f;
 
             for (int i = 0; i < candidates.Count; i++)
@@ -54,7 +53,7 @@ namespace HmmwvMod
                 if (mesh == null) Plugin.Log.LogInfo($"Cougar wheel '{w.label}' has no mesh transform — using candidate position.");
 
                 float r = w.radius;
-                r = Mathf.Clamp(r, 0.42f, 0.82f);
+                r = Mathf.Clamp(r, CougarConfig.WheelRadiusMin, CougarConfig.WheelRadiusMax);
 
                 Vector3 meshCenter = mesh != null ? GetMeshCenter(mesh) : root.TransformPoint(w.localPos);
                 float localX = root.InverseTransformPoint(meshCenter).x;
@@ -76,18 +75,18 @@ namespace HmmwvMod
                 var wc = wcGo.AddComponent<WheelCollider>();
                 ApplyCougarWheelPhysics(wc, r);
 
-                float lift = ComputeWheelSinkLift(hubT, r, 0.02f);
+                float lift = ComputeWheelSinkLift(hubT, r, CougarConfig.WheelGroundClearance);
                 float suspGap = r * 0.05f;
                 wcGo.transform.localPosition = hubLocal + Vector3.up * (lift + suspGap + 0.05f);
 
                 wheels.Add(wc);
                 hubs.Add(hubT);
-                steerIds.Add(w.isFront);
+                isFront.Add(w.isFront);
                 rSum += r;
                 Plugin.Log.LogInfo($"Cougar WC '{hub.name}' local={wcGo.transform.localPosition} r={r:F3} sink={lift:F3} steer={w.isFront}");
             }
 
-            return (wheels.ToArray(), hubs.ToArray(), steerIds.ToArray(),
+            return (wheels.ToArray(), hubs.ToArray(), isFront.ToArray(),
                 wheels.Count > 0 ? rSum / wheels.Count : 0.4f);
         }
 
@@ -117,8 +116,7 @@ namespace HmmwvMod
             if (n < 2)
             {
                 Bounds wb = Encapsulate(visualRoot);
-                Vector3 localCenter = root.InverseTransformPoint(wb.center);
-                body.center = localCenter;
+                body.center = root.InverseTransformPoint(wb.center);
                 body.size = new Vector3(wb.size.x * 0.55f, Mathf.Min(wb.size.y * 0.55f, 2.6f), wb.size.z * 0.7f);
                 hood.center = body.center + Vector3.forward * body.size.z * 0.35f;
                 hood.size = new Vector3(body.size.x * 0.95f, body.size.y * 0.9f, body.size.z * 0.35f);
@@ -133,19 +131,19 @@ namespace HmmwvMod
             float cz = (minZ + maxZ) * 0.5f;
             float stanceY = stance / n;
 
-            float bw = trackW * 1.62f;
+            float bw = trackW * CougarConfig.BodyWidthFromTrack;
             float bl = baseL * 1.35f;
-            float hoodThickness = bl * 0.32f;
-            float bodyH = 2.35f;
-            float bottom = stanceY - 0.123f + 0.75f;
+            float endCapLength = bl * CougarConfig.EndCapLengthScale;
+            float bodyH = CougarConfig.CabinColliderHeight;
+            float bottom = stanceY - 0.123f + CougarConfig.BodyColliderBottomClearance;
             float centerY = bottom + bodyH * 0.5f;
             body.center = new Vector3(cx, centerY, cz);
             body.size = new Vector3(bw, bodyH, bl);
-            float ht = bl * 0.72f * 0.5f;
-            hood.center = new Vector3(cx, centerY, cz + ht);
-            hood.size = new Vector3(bw * 0.95f, bodyH * 0.92f, hoodThickness);
-            trunk.center = new Vector3(cx, centerY, cz - ht);
-            trunk.size = new Vector3(bw * 0.95f, bodyH * 0.92f, hoodThickness);
+            float endCapOffset = bl * CougarConfig.EndCapOffsetScale * 0.5f;
+            hood.center = new Vector3(cx, centerY, cz + endCapOffset);
+            hood.size = new Vector3(bw * CougarConfig.EndCapWidthScale, bodyH * 0.92f, endCapLength);
+            trunk.center = new Vector3(cx, centerY, cz - endCapOffset);
+            trunk.size = new Vector3(bw * CougarConfig.EndCapWidthScale, bodyH * 0.92f, endCapLength);
 
             Plugin.Log.LogInfo($"Cougar colliders from wheels: body={body.size} center={body.center} track={trackW:F2} base={baseL:F2}");
         }
@@ -175,7 +173,7 @@ namespace HmmwvMod
             float cz = (minZ + maxZ) * 0.5f;
             float width = Mathf.Max(0.8f, maxX - minX) * 1.45f;
             float l = Mathf.Max(1.2f, maxZ - minZ) * 1.25f;
-            float h = 2.35f;
+            float h = CougarConfig.CabinColliderHeight;
             float y = stance - 0.2f;
             Vector3 localCenter = new Vector3(cx, y + h * 0.5f, cz);
             Vector3 worldCenter = root.TransformPoint(localCenter);
@@ -189,8 +187,7 @@ namespace HmmwvMod
             Transform visualRoot = null,
             Transform[] hubs = null)
         {
-            float yaw = root.eulerAngles.y;
-            root.rotation = Quaternion.Euler(0f, yaw, 0f);
+            root.rotation = Quaternion.Euler(0f, root.eulerAngles.y, 0f);
 
             Collider[] cols = root.GetComponentsInChildren<Collider>(true);
             var states = new bool[cols.Length];
@@ -376,7 +373,7 @@ namespace HmmwvMod
             Vector3 c = vehicleRoot.InverseTransformPoint(body.center);
             float halfT = body.size.x * 0.38f;
             float halfL = body.size.z * 0.36f;
-            float r = Mathf.Clamp(body.size.y * 0.11f, 0.42f, 0.82f);
+            float r = Mathf.Clamp(body.size.y * 0.11f, CougarConfig.WheelRadiusMin, CougarConfig.WheelRadiusMax);
             float y = vehicleRoot.InverseTransformPoint(new Vector3(body.center.x, body.min.y + r, body.center.z)).y;
 
             var list = new List<WheelCand>(4);
@@ -401,13 +398,13 @@ namespace HmmwvMod
         private static void ApplyCougarWheelPhysics(WheelCollider wc, float radius)
         {
             wc.radius = radius;
-            wc.suspensionDistance = 0.3f;
-            wc.mass = 45f;
+            wc.suspensionDistance = CougarConfig.WheelSuspensionDistance;
+            wc.mass = CougarConfig.WheelMass;
 
             JointSpring spring = wc.suspensionSpring;
-            spring.spring = 400000f;
-            spring.damper = 22000f;
-            spring.targetPosition = 0.35f;
+            spring.spring = CougarConfig.WheelSpring;
+            spring.damper = CougarConfig.WheelDamper;
+            spring.targetPosition = CougarConfig.WheelSpringTarget;
             wc.suspensionSpring = spring;
 
             WheelFrictionCurve fwd = wc.forwardFriction;
@@ -460,8 +457,7 @@ namespace HmmwvMod
             float wheelMinY = GetMeshWorldMinY(wheelBone);
             if (wheelMinY > 1e8f) return 0f;
             float wcBottom = wheelBone.position.y - colliderRadius;
-            float lift = wcBottom - wheelMinY + groundClearance;
-            return Mathf.Clamp(lift, 0f, colliderRadius * 0.08f);
+            return Mathf.Clamp(wcBottom - wheelMinY + groundClearance, 0f, colliderRadius * 0.08f);
         }
 
         private static float GetMeshWorldMinY(Transform t)
