@@ -15,7 +15,7 @@ namespace HmmwvMod
         private AudioSource _baseLoopSource;
         private AudioSource _driveSource;
         private AudioSource _flySource;
-        private AudioSource _startSource;
+        private AudioSource _oneShotSource;
         private AudioClip _startClip;
         private AudioClip _stopClip;
         private AudioClip _stallClip;
@@ -53,8 +53,7 @@ namespace HmmwvMod
                 _source.loop = true;
                 _source.playOnAwake = false;
 
-                AudioClip clip = AudioClip.Create("EngineSilence", 4096, 1, 44100, false);
-                _source.clip = clip;
+                _source.clip = AudioClip.Create("EngineSilence", 4096, 1, 44100, false);
                 _source.Play();
             }
 
@@ -90,7 +89,7 @@ namespace HmmwvMod
                 return;
             }
 
-            float rpmNorm = Mathf.Clamp01((_controller.RPM - 800f) / 4200f);
+            float rpmNorm = Mathf.Clamp01((_controller.RPM - HumveeConfig.IdleRPM) / (HumveeConfig.MaxRPM - HumveeConfig.IdleRPM));
             _currentFreq = Mathf.Lerp(60f, 180f, rpmNorm);
 
             float targetVol = Mathf.Lerp(0.25f, 0.55f, rpmNorm);
@@ -124,15 +123,15 @@ namespace HmmwvMod
             string stallPath = ResolveSoundPath(dir, new[] { "stalling", "stall", "engine_stall", "engine_flood" });
             _stallClip = stallPath != null ? LoadAudioClip(stallPath) : null;
 
-            _startSource = gameObject.AddComponent<AudioSource>();
-            _startSource.spatialBlend = 1f;
+            _oneShotSource = gameObject.AddComponent<AudioSource>();
+            _oneShotSource.spatialBlend = 1f;
             bool isC130 = C130Config.IsC130(_vehicleId);
-            _startSource.minDistance = isC130 ? 14f : 3f;
-            _startSource.maxDistance = isC130 ? 320f : 80f;
-            _startSource.rolloffMode = AudioRolloffMode.Linear;
-            _startSource.playOnAwake = false;
-            _startSource.loop = false;
-            _startSource.volume = 0.9f;
+            _oneShotSource.minDistance = isC130 ? 14f : 3f;
+            _oneShotSource.maxDistance = isC130 ? 320f : 80f;
+            _oneShotSource.rolloffMode = AudioRolloffMode.Linear;
+            _oneShotSource.playOnAwake = false;
+            _oneShotSource.loop = false;
+            _oneShotSource.volume = 0.9f;
 
             if (_startClip != null)
                 Plugin.Log.LogInfo("Custom engine start loaded: " + Path.GetFileName(startPath) + " (" + Path.GetFileName(dir) + ")");
@@ -252,14 +251,14 @@ namespace HmmwvMod
                 return;
             }
 
-            if (_controller.EngineOn && !_engineWasOn && _startSource != null && _startClip != null)
-                _startSource.PlayOneShot(_startClip, HumveeGameAudio.Scale());
+            if (_controller.EngineOn && !_engineWasOn && _oneShotSource != null && _startClip != null)
+                _oneShotSource.PlayOneShot(_startClip, HumveeGameAudio.Scale());
 
             // Skip next stop ding while RPM coasts down after starter one-shot.
             if (!_controller.EngineOn && _engineWasOn)
             {
-                if (!_suppressStopOneShot && _startSource != null && _stopClip != null)
-                    _startSource.PlayOneShot(_stopClip, HumveeGameAudio.Scale(EngineStopVolumeScale));
+                if (!_suppressStopOneShot && _oneShotSource != null && _stopClip != null)
+                    _oneShotSource.PlayOneShot(_stopClip, HumveeGameAudio.Scale(EngineStopVolumeScale));
                 _suppressStopOneShot = false;
             }
 
@@ -288,8 +287,8 @@ namespace HmmwvMod
             _engineWasOn = true;
             _suppressStopOneShot = false;
             EnsureOneShotSource();
-            if (_startSource != null && _startClip != null)
-                _startSource.PlayOneShot(_startClip, HumveeGameAudio.Scale());
+            if (_oneShotSource != null && _startClip != null)
+                _oneShotSource.PlayOneShot(_startClip, HumveeGameAudio.Scale());
         }
 
         /// <summary>Peer received engine-off / flood RPC — rads fade briefly then loop stops.</summary>
@@ -299,8 +298,8 @@ namespace HmmwvMod
             _suppressStopOneShot = true;
             _engineWasOn = false;
             EnsureOneShotSource();
-            if (_startSource != null && _stopClip != null)
-                _startSource.PlayOneShot(_stopClip, HumveeGameAudio.Scale(EngineStopVolumeScale));
+            if (_oneShotSource != null && _stopClip != null)
+                _oneShotSource.PlayOneShot(_stopClip, HumveeGameAudio.Scale(EngineStopVolumeScale));
         }
 
         /// <summary>Peer received flood one-shot — stall clip for audio only; engine-start RPC supplies link ON.</summary>
@@ -315,26 +314,26 @@ namespace HmmwvMod
         private void PlayStallClip()
         {
             EnsureOneShotSource();
-            if (_startSource == null)
+            if (_oneShotSource == null)
                 return;
             if (_stallClip != null)
-                _startSource.PlayOneShot(_stallClip, HumveeGameAudio.Scale());
+                _oneShotSource.PlayOneShot(_stallClip, HumveeGameAudio.Scale());
             if (_stopClip != null)
-                _startSource.PlayOneShot(_stopClip, HumveeGameAudio.Scale(EngineStopVolumeScale));
+                _oneShotSource.PlayOneShot(_stopClip, HumveeGameAudio.Scale(EngineStopVolumeScale));
         }
 
         private void EnsureOneShotSource()
         {
-            if (_startSource != null)
+            if (_oneShotSource != null)
                 return;
-            _startSource = gameObject.AddComponent<AudioSource>();
-            _startSource.spatialBlend = 1f;
-            _startSource.minDistance = 3f;
-            _startSource.maxDistance = 80f;
-            _startSource.rolloffMode = AudioRolloffMode.Linear;
-            _startSource.playOnAwake = false;
-            _startSource.loop = false;
-            _startSource.volume = 0.9f;
+            _oneShotSource = gameObject.AddComponent<AudioSource>();
+            _oneShotSource.spatialBlend = 1f;
+            _oneShotSource.minDistance = 3f;
+            _oneShotSource.maxDistance = 80f;
+            _oneShotSource.rolloffMode = AudioRolloffMode.Linear;
+            _oneShotSource.playOnAwake = false;
+            _oneShotSource.loop = false;
+            _oneShotSource.volume = 0.9f;
         }
 
         private void UpdateCustomLoops()
@@ -345,7 +344,7 @@ namespace HmmwvMod
                 return;
             }
 
-            float rpmNorm = Mathf.Clamp01((_controller.RPM - 800f) / 4200f);
+            float rpmNorm = Mathf.Clamp01((_controller.RPM - HumveeConfig.IdleRPM) / (HumveeConfig.MaxRPM - HumveeConfig.IdleRPM));
             float speedNorm = Mathf.Clamp01(_controller.SpeedKmh / 90f);
 
             float targetBase = 0f;
