@@ -188,8 +188,8 @@ namespace HmmwvMod
             Vector3 vehForward = _vehicle.forward;
 
             PlaceLampsOnLocalBounds(min, max, out Vector3 headL, out Vector3 headR, out Vector3 tailL, out Vector3 tailR);
-            TrySnapToNamedLamp(_vehicle, _visualRoot, true, new[] { "headlight_l", "headlamp_l", "lamp_fl", "left front light", "lens1" }, ref headL, HumveeHeadHeightAboveHub);
-            TrySnapToNamedLamp(_vehicle, _visualRoot, true, new[] { "headlight_r", "headlamp_r", "lamp_fr", "right front light", "lens2" }, ref headR, HumveeHeadHeightAboveHub);
+            TrySnapToNamedLamp(_vehicle, _visualRoot, true, new[] { "headlight_l", "headlamp_l", "lamp_fl", "left front light", "lens1" }, ref headL, 0.85f);
+            TrySnapToNamedLamp(_vehicle, _visualRoot, true, new[] { "headlight_r", "headlamp_r", "lamp_fr", "right front light", "lens2" }, ref headR, 0.85f);
             TrySnapToNamedLamp(_vehicle, _visualRoot, false, new[] { "taillight_l", "tail_l", "rear_light_l", "left rear light" }, ref tailL, 0.35f);
             TrySnapToNamedLamp(_vehicle, _visualRoot, false, new[] { "taillight_r", "tail_r", "rear_light_r", "right rear light" }, ref tailR, 0.35f);
 
@@ -219,18 +219,18 @@ namespace HmmwvMod
             {
                 PlaceM1117LampOrigins(min, max, out headL, out headR, out tailL, out tailR, out tailLensL, out tailLensR);
                 EnsureM1117DetailsReceiveLights();
-                headPitchDown = 0.18f;
-                headToeYawDeg = -11f;
-                headSpotAngle = 34f;
+                headPitchDown = M1117Config.HeadlightPitchDown;
+                headToeYawDeg = M1117Config.HeadlightToeYawDeg;
+                headSpotAngle = M1117Config.HeadlightDippedSpotAngle;
             }
             else if (isMtvR)
             {
                 EnsureMtvRRearReceivesLights();
                 PlaceMtvRHeadOrigins(min, max, ref headL, ref headR);
                 PlaceMtvRTailOrigins(min, max, out tailL, out tailR, out markL, out markR, out stripL, out stripL2, out stripC, out stripR2, out stripR);
-                headPitchDown = 0.24f;
-                headToeYawDeg = -10f;
-                headSpotAngle = 40f;
+                headPitchDown = MtvRConfig.HeadlightPitchDown;
+                headToeYawDeg = MtvRConfig.HeadlightToeYawDeg;
+                headSpotAngle = MtvRConfig.HeadlightDippedSpotAngle;
             }
             else if (isMxt)
             {
@@ -251,16 +251,16 @@ namespace HmmwvMod
                 }
 
                 headPitchDown = 0.264f;
-                headToeYawDeg = 0f;
+                headToeYawDeg = MxtConfig.HeadlightToeYawDeg;
                 headSpotAngle = HumveeDippedSpotAngle;
             }
             else if (M3A3Config.IsM3A3(_controller.VehicleId))
             {
                 PlaceBradleyHeadOrigins(max, out headL, out headR, out housingL, out housingR);
                 PlaceBradleyTailOrigins(min, max, out tailL, out tailR);
-                headPitchDown = 0.1f;
-                headToeYawDeg = 0f;
-                headSpotAngle = 42f;
+                headPitchDown = M3A3Config.HeadlightPitchDown;
+                headToeYawDeg = M3A3Config.HeadlightToeYawDeg;
+                headSpotAngle = M3A3Config.HeadlightDippedSpotAngle;
             }
             else if (isLavAd || isTracked)
             {
@@ -268,47 +268,47 @@ namespace HmmwvMod
                 PlaceLavAdTailOrigins(min, max, ref tailL, ref tailR);
                 if (M1A2Config.IsM1A2(_controller.VehicleId))
                 {
-                    headPitchDown = 0.08f;
-                    headToeYawDeg = 0f;
-                    headSpotAngle = 32f;
+                    headPitchDown = M1A2Config.HeadlightPitchDown;
+                    headToeYawDeg = M1A2Config.HeadlightToeYawDeg;
+                    headSpotAngle = M1A2Config.HeadlightDippedSpotAngle;
                 }
                 else if (M3A3Config.IsM3A3(_controller.VehicleId))
                 {
-                    headPitchDown = 0.1f;
-                    headToeYawDeg = 0f;
-                    headSpotAngle = 42f;
+                    headPitchDown = M3A3Config.HeadlightPitchDown;
+                    headToeYawDeg = M3A3Config.HeadlightToeYawDeg;
+                    headSpotAngle = M3A3Config.HeadlightDippedSpotAngle;
                 }
                 else
                 {
-                    headPitchDown = 0.08f;
-                    headToeYawDeg = 0f;
-                    headSpotAngle = 42f;
+                    headPitchDown = LavAdConfig.HeadlightPitchDown;
+                    headToeYawDeg = LavAdConfig.HeadlightToeYawDeg;
+                    headSpotAngle = LavAdConfig.HeadlightDippedSpotAngle;
                 }
             }
             else if (isCougar)
             {
                 PlaceCougarHeadOrigins(min, max, out headL, out headR, out housingL, out housingR);
-                headPitchDown = 0.22f;
-                headToeYawDeg = 0f;
-                headSpotAngle = 30f;
+                headPitchDown = CougarConfig.HeadlightPitchDown;
+                headToeYawDeg = CougarConfig.HeadlightToeYawDeg;
+                headSpotAngle = CougarConfig.HeadlightDippedSpotAngle;
             }
             else
             {
                 PlaceFrontHeadBeamOrigins(ref headL, ref headR, HumveeBumperPastFrontAxle, HumveeHeadHeightAboveHub, HumveeBeamStartForward, HumveeTrackFraction, max.z);
                 headPitchDown = 0.264f;
-                headToeYawDeg = 0f;
+                headToeYawDeg = HumveeToeYawDeg;
                 headSpotAngle = HumveeDippedSpotAngle;
             }
 
             float headDippedIntensity = isM1117 || isMtvR || isMxt ? HumveeDippedIntensity
-                : isLavAd ? 6f
+                : isLavAd ? LavAdConfig.HeadlightDippedIntensity
                 : M1A2Config.IsM1A2(_controller.VehicleId) ? HumveeDippedIntensity
-                : M3A3Config.IsM3A3(_controller.VehicleId) ? 6f
-                : isCougar ? 5f : HumveeDippedIntensity;
+                : M3A3Config.IsM3A3(_controller.VehicleId) ? M3A3Config.HeadlightDippedIntensity
+                : isCougar ? CougarConfig.HeadlightDippedIntensity : HumveeDippedIntensity;
             float headDippedRange = isM1117 || isMtvR || isMxt ? HumveeDippedRange
-                : isLavAd ? 90f
-                : M1A2Config.IsM1A2(_controller.VehicleId) ? 120f
-                : M3A3Config.IsM3A3(_controller.VehicleId) ? 90f : HumveeDippedRange;
+                : isLavAd ? LavAdConfig.HeadlightDippedRange
+                : M1A2Config.IsM1A2(_controller.VehicleId) ? M1A2Config.HeadlightDippedRange
+                : M3A3Config.IsM3A3(_controller.VehicleId) ? M3A3Config.HeadlightDippedRange : HumveeDippedRange;
 
             Vector3 aimL = AimWithToe(vehForward, -headToeYawDeg);
             Vector3 aimR = AimWithToe(vehForward, headToeYawDeg);
@@ -323,16 +323,16 @@ namespace HmmwvMod
             if (isMtvR)
             {
                 var lensNear = new Color(1f, 0.92f, 0.72f);
-                _headNear.Add(CreateLight("HeadGlowL", headL, LightType.Point, lensNear, 2.6f,
-                    vehForward, 0f, 1.7f));
-                _headNear.Add(CreateLight("HeadGlowR", headR, LightType.Point, lensNear, 2.6f,
-                    vehForward, 0f, 1.7f));
+                _headNear.Add(CreateLight("HeadGlowL", headL, LightType.Point, lensNear, MtvRConfig.LensGlowIntensity,
+                    vehForward, 0f, MtvRConfig.LensGlowRange));
+                _headNear.Add(CreateLight("HeadGlowR", headR, LightType.Point, lensNear, MtvRConfig.LensGlowIntensity,
+                    vehForward, 0f, MtvRConfig.LensGlowRange));
             }
             else if (isM1117)
             {
                 var lensNear = new Color(1f, 0.94f, 0.78f);
-                float nearIntensity = 1.6f;
-                float nearRange = 1.1f;
+                float nearIntensity = M1117Config.HeadGlowIntensity;
+                float nearRange = M1117Config.HeadGlowRange;
                 _headNear.Add(CreateLight("HeadGlowL", headL, LightType.Point, lensNear,
                     nearIntensity, vehForward, 0f, nearRange, 0f));
                 _headNear.Add(CreateLight("HeadGlowR", headR, LightType.Point, lensNear,
@@ -342,15 +342,15 @@ namespace HmmwvMod
             {
                 var lensNear = new Color(1f, 0.94f, 0.78f);
                 _headNear.Add(CreateLight("HeadGlowL", headL, LightType.Point, lensNear,
-                    1.8f, vehForward, 0f, 1.2f));
+                    MxtConfig.HeadGlowIntensity, vehForward, 0f, MxtConfig.HeadGlowRange));
                 _headNear.Add(CreateLight("HeadGlowR", headR, LightType.Point, lensNear,
-                    1.8f, vehForward, 0f, 1.2f));
+                    MxtConfig.HeadGlowIntensity, vehForward, 0f, MxtConfig.HeadGlowRange));
             }
             else if (isLavAd || M3A3Config.IsM3A3(_controller.VehicleId))
             {
                 Color lensHead = new Color(1f, 0.95f, 0.8f);
-                float nearI = isLavAd ? 1.6f : 1.6f;
-                float nearR = isLavAd ? 1.6f : 1.6f;
+                float nearI = isLavAd ? LavAdConfig.HeadGlowIntensity : M3A3Config.HeadGlowIntensity;
+                float nearR = isLavAd ? LavAdConfig.HeadGlowRange : M3A3Config.HeadGlowRange;
                 _headNear.Add(CreateLight("HeadGlowL", housingL + vehForward * 0.18f, LightType.Point, lensHead,
                     nearI, vehForward, 0f, nearR));
                 _headNear.Add(CreateLight("HeadGlowR", housingR + vehForward * 0.18f, LightType.Point, lensHead,
@@ -360,36 +360,36 @@ namespace HmmwvMod
             {
                 var lensCougar = new Color(1f, 0.96f, 0.82f);
                 _headNear.Add(CreateLight("HeadGlowL", housingL, LightType.Point, lensCougar,
-                    2.2f, vehForward, 0f, 1.25f));
+                    CougarConfig.HeadGlowIntensity, vehForward, 0f, CougarConfig.HeadGlowRange));
                 _headNear.Add(CreateLight("HeadGlowR", housingR, LightType.Point, lensCougar,
-                    2.2f, vehForward, 0f, 1.25f));
+                    CougarConfig.HeadGlowIntensity, vehForward, 0f, CougarConfig.HeadGlowRange));
             }
 
             bool isBradleyTail = M3A3Config.IsM3A3(_controller.VehicleId);
-            float tailRunningIntensity = isBradleyTail ? 2.6f
-                : isM1117 ? 2.7f
-                : isMtvR ? 2.05f
-                : isMxt ? 1.8f
+            float tailRunningIntensity = isBradleyTail ? M3A3Config.TailRunningIntensity
+                : isM1117 ? M1117Config.TailRunningIntensity
+                : isMtvR ? MtvRConfig.TailRunningIntensity
+                : isMxt ? MxtConfig.TailRunningIntensity
                 : isCougar ? CougarTailRunningIntensity
                 : TailRunningIntensity;
-            float brakeTailRange = isBradleyTail ? 4.5f
-                : isM1117 ? 1.7f
-                : isMtvR ? 1.35f
+            float brakeTailRange = isBradleyTail ? M3A3Config.TailLightRange
+                : isM1117 ? M1117Config.TailLightRange
+                : isMtvR ? MtvRConfig.TailLightRange
                 : isMxt ? TailLightRange
                 : isCougar ? CougarTailLightRange
                 : TailLightRange;
-            float brakeIntensity = isM1117 ? 1.85f
-                : isMtvR ? 1.5f
-                : isMxt ? 2f
+            float brakeIntensity = isM1117 ? M1117Config.BrakeSpotIntensity
+                : isMtvR ? MtvRConfig.BrakeSpotIntensity
+                : isMxt ? MxtConfig.BrakeSpotIntensity
                 : isCougar ? CougarBrakeFootIntensity
                 : BrakeFootIntensity;
-            float brakeAngle = isM1117 ? 30f
-                : isMtvR ? 32f
-                : isMxt ? 55f
+            float brakeAngle = isM1117 ? M1117Config.BrakeSpotAngle
+                : isMtvR ? MtvRConfig.BrakeSpotAngle
+                : isMxt ? MxtConfig.BrakeSpotAngle
                 : isCougar ? 75f
                 : 55f;
-            float brakeRange = isM1117 ? 1.25f
-                : isMtvR ? 1.1f
+            float brakeRange = isM1117 ? M1117Config.BrakeSpotRange
+                : isMtvR ? MtvRConfig.BrakeSpotRange
                 : isMxt ? BrakeSpotRange
                 : isCougar ? 20f
                 : BrakeSpotRange;
@@ -397,8 +397,8 @@ namespace HmmwvMod
             if (isM1117)
             {
                 Color tailColor = new Color(1f, 0.08f, 0.02f);
-                float brakePointIntensity = 2.35f;
-                float brakePointRange = 1f;
+                float brakePointIntensity = M1117Config.BrakePointIntensity;
+                float brakePointRange = M1117Config.BrakePointRange;
                 _tailLights.Add(CreateLight("TailL", tailL, LightType.Point, tailColor,
                     tailRunningIntensity, -vehForward, 0f, brakeTailRange, 0f, 0f, true));
                 _tailLights.Add(CreateLight("TailR", tailR, LightType.Point, tailColor,
@@ -441,42 +441,42 @@ namespace HmmwvMod
             Vector3 up = _vehicle.up;
             if (isLavAd || isTracked)
             {
-                TryAddAmber("turn_l_back", tailL - right * 0.12f + up * 0.04f, false, 1.55f, TailLightRange, true);
-                TryAddAmber("turn_r_back", tailR + right * 0.12f + up * 0.04f, false, 1.55f, TailLightRange, true);
+                TryAddAmber("turn_l_back", tailL - right * 0.12f + up * 0.04f, false, LavAdConfig.TurnSignalIntensity, LavAdConfig.TurnSignalRange, true);
+                TryAddAmber("turn_r_back", tailR + right * 0.12f + up * 0.04f, false, LavAdConfig.TurnSignalIntensity, LavAdConfig.TurnSignalRange, true);
             }
             else if (isCougar)
             {
-                Vector3 amberL = housingL + right * HumveeHeadPitchDown + up * 0.02f + vehForward * 0.1f;
-                Vector3 amberR = housingR - right * HumveeHeadPitchDown + up * 0.02f + vehForward * 0.1f;
-                Vector3 extraAmberL = housingL - right * 0.78f + up * 0.02f + vehForward * 0.1f;
-                Vector3 extraAmberR = housingR + right * 0.78f + up * 0.02f + vehForward * 0.1f;
+                Vector3 amberL = housingL + right * CougarConfig.TurnSignalInboard + up * CougarConfig.TurnSignalUp + vehForward * CougarConfig.TurnSignalForward;
+                Vector3 amberR = housingR - right * CougarConfig.TurnSignalInboard + up * CougarConfig.TurnSignalUp + vehForward * CougarConfig.TurnSignalForward;
+                Vector3 extraAmberL = housingL - right * CougarConfig.TurnSignalOutboard + up * CougarConfig.TurnSignalUp + vehForward * CougarConfig.TurnSignalForward;
+                Vector3 extraAmberR = housingR + right * CougarConfig.TurnSignalOutboard + up * CougarConfig.TurnSignalUp + vehForward * CougarConfig.TurnSignalForward;
                 if (TryFindCougarFaryAmberFrontPair(out Vector3 amberLeft, out Vector3 amberRight))
                 {
-                    amberL = amberLeft + vehForward * 0.1f;
-                    amberR = amberRight + vehForward * 0.1f;
+                    amberL = amberLeft + vehForward * CougarConfig.TurnSignalForward;
+                    amberR = amberRight + vehForward * CougarConfig.TurnSignalForward;
                 }
 
-                TryAddAmber("turn_front_left", amberL, false, 1.25f, 1.12f, false);
-                TryAddAmber("turn_front_right", amberR, false, 1.25f, 1.12f, false);
-                TryAddAmber("turn_l_forward", extraAmberL, false, 1.25f, 1.12f, false);
-                TryAddAmber("turn_r_forward", extraAmberR, false, 1.25f, 1.12f, false);
-                TryAddAmber("turn_l_back", tailL - right * 0.45f + up * HumveeBeamStartForward, false, 1.25f, 1.12f, true);
-                TryAddAmber("turn_r_back", tailR + right * 0.45f + up * HumveeBeamStartForward, false, 1.25f, 1.12f, true);
+                TryAddAmber("turn_front_left", amberL, false, CougarConfig.TurnSignalIntensity, CougarConfig.TurnSignalRange, false);
+                TryAddAmber("turn_front_right", amberR, false, CougarConfig.TurnSignalIntensity, CougarConfig.TurnSignalRange, false);
+                TryAddAmber("turn_l_forward", extraAmberL, false, CougarConfig.TurnSignalIntensity, CougarConfig.TurnSignalRange, false);
+                TryAddAmber("turn_r_forward", extraAmberR, false, CougarConfig.TurnSignalIntensity, CougarConfig.TurnSignalRange, false);
+                TryAddAmber("turn_l_back", tailL - right * 0.45f + up * 0.08f, false, CougarConfig.TurnSignalIntensity, CougarConfig.TurnSignalRange, true);
+                TryAddAmber("turn_r_back", tailR + right * 0.45f + up * 0.08f, false, CougarConfig.TurnSignalIntensity, CougarConfig.TurnSignalRange, true);
             }
             else if (isM1117)
             {
                 Vector3 amberL;
                 Vector3 amberR;
-                float markerUpFrac = 0.47f;
-                float markerTrackFrac = 0.6f;
-                float markerForward = 0.08f;
-                float markerIntensity = 2.55f;
-                float markerRange = 1.35f;
+                float markerUpFrac = M1117Config.TurnSignalHeightFrac;
+                float markerTrackFrac = M1117Config.TurnSignalTrackFrac;
+                float markerForward = M1117Config.TurnSignalPastNose;
+                float markerIntensity = M1117Config.TurnSignalIntensity;
+                float markerRange = M1117Config.TurnSignalRange;
                 float tailSide = 0.38f;
                 float tailDown = 0.22f;
-                float tailForward = 0.16f;
-                float tailIntensity = 0.7f;
-                float tailRange = 1.05f;
+                float tailForward = M1117Config.RearAmberForward;
+                float tailIntensity = M1117Config.RearAmberIntensity;
+                float tailRange = M1117Config.RearAmberRange;
                 if (TryGetM1117HullLocal(out Vector3 hullMin, out Vector3 hullMax))
                 {
                     float hullHeight = Mathf.Max(0.8f, hullMax.y - hullMin.y);
@@ -501,19 +501,19 @@ namespace HmmwvMod
             }
             else if (isMtvR)
             {
-                Vector3 amberL = headL - right * 0.22f + up * 0.14f + vehForward * 0.06f;
-                Vector3 amberR = headR + right * 0.22f + up * 0.14f + vehForward * 0.06f;
-                TryAddAmber("turn_front_left", amberL, true, 2.2f, 1.4f, false);
-                TryAddAmber("turn_front_right", amberR, true, 2.2f, 1.4f, false);
-                TryAddAmber("turn_l_back", tailL - right * 0.16f + up * 0.08f, true, 1.1f, 1.4f, false);
-                TryAddAmber("turn_r_back", tailR + right * 0.16f + up * 0.08f, true, 1.1f, 1.4f, false);
+                Vector3 amberL = headL - right * MtvRConfig.TurnSignalOutboard + up * MtvRConfig.TurnSignalUp + vehForward * MtvRConfig.TurnSignalForward;
+                Vector3 amberR = headR + right * MtvRConfig.TurnSignalOutboard + up * MtvRConfig.TurnSignalUp + vehForward * MtvRConfig.TurnSignalForward;
+                TryAddAmber("turn_front_left", amberL, true, MtvRConfig.TurnSignalIntensity, MtvRConfig.TurnSignalRange, false);
+                TryAddAmber("turn_front_right", amberR, true, MtvRConfig.TurnSignalIntensity, MtvRConfig.TurnSignalRange, false);
+                TryAddAmber("turn_l_back", tailL - right * MtvRConfig.RearAmberOutboard + up * MtvRConfig.RearAmberUp, true, MtvRConfig.RearAmberIntensity, MtvRConfig.RearAmberRange, false);
+                TryAddAmber("turn_r_back", tailR + right * MtvRConfig.RearAmberOutboard + up * MtvRConfig.RearAmberUp, true, MtvRConfig.RearAmberIntensity, MtvRConfig.RearAmberRange, false);
             }
             else if (isMxt)
             {
-                Vector3 amberWorld = headL + right * 0.08f + up * 0.12f + vehForward * 0.08f;
-                Vector3 amberWorld2 = headR - right * 0.08f + up * 0.12f + vehForward * 0.08f;
-                TryAddAmber("turn_front_left", amberWorld, true, 1.4f, 1.5f, false);
-                TryAddAmber("turn_front_right", amberWorld2, true, 1.4f, 1.5f, false);
+                Vector3 amberWorld = headL + right * MxtConfig.TurnSignalInboard + up * MxtConfig.TurnSignalUp + vehForward * MxtConfig.TurnSignalForward;
+                Vector3 amberWorld2 = headR - right * MxtConfig.TurnSignalInboard + up * MxtConfig.TurnSignalUp + vehForward * MxtConfig.TurnSignalForward;
+                TryAddAmber("turn_front_left", amberWorld, true, MxtConfig.TurnSignalIntensity, MxtConfig.TurnSignalRange, false);
+                TryAddAmber("turn_front_right", amberWorld2, true, MxtConfig.TurnSignalIntensity, MxtConfig.TurnSignalRange, false);
                 TryAddAmber("turn_l_back", tailL - right * 0.18f + up * 0.06f, true, 1.05f, 1.5f, false);
                 TryAddAmber("turn_r_back", tailR + right * 0.18f + up * 0.06f, true, 1.05f, 1.5f, false);
             }
@@ -523,8 +523,8 @@ namespace HmmwvMod
                 TryAddAmber("turn_front_right", headR + right * 0.05f - vehForward * 0.05f, false, -1f, -1f, true);
                 TryAddAmber("turn_l_forward", headL - right * 0.55f - vehForward * 0.05f + up * 0.05f, false, -1f, -1f, true);
                 TryAddAmber("turn_r_forward", headR + right * 0.55f - vehForward * 0.05f + up * 0.05f, false, -1f, -1f, true);
-                TryAddAmber("turn_l_back", tailL - right * 0.45f + up * HumveeBeamStartForward, false, -1f, -1f, true);
-                TryAddAmber("turn_r_back", tailR + right * 0.45f + up * HumveeBeamStartForward, false, -1f, -1f, true);
+                TryAddAmber("turn_l_back", tailL - right * 0.45f + up * 0.08f, false, -1f, -1f, true);
+                TryAddAmber("turn_r_back", tailR + right * 0.45f + up * 0.08f, false, -1f, -1f, true);
             }
 
             // Start dark until Update drives fade.
@@ -651,13 +651,13 @@ namespace HmmwvMod
 
             if (hullNudge)
             {
-                worldPos += outward * HumveeBeamStartForward + _vehicle.up * 0.04f;
+                worldPos += outward * 0.08f + _vehicle.up * 0.04f;
             }
 
             float amberI = intensity > 0f ? intensity : AmberIntensity;
             float amberR = range > 0f ? range : 3f;
             _amberLights.Add(CreateLight("Amber_" + exactName, worldPos, LightType.Point,
-                new Color(1f, 0.5f, HumveeBeamStartForward), amberI, aim, 0f, amberR));
+                new Color(1f, 0.5f, 0.08f), amberI, aim, 0f, amberR));
         }
 
         private static Transform FindExactTransform(Transform root, string exactName)
@@ -795,12 +795,12 @@ namespace HmmwvMod
             float halfW = Mathf.Max(0.6f, (hullMax.x - hullMin.x) * 0.5f);
             float len = Mathf.Max(1f, hullMax.z - hullMin.z);
             float cx = (hullMin.x + hullMax.x) * 0.5f;
-            float headY = hullMin.y + h * 0.45f;
-            float tailY = hullMin.y + h * 0.87f;
-            float headX = halfW * 0.3f;
-            float tailX = halfW * 0.95f;
-            float tailZ = hullMin.z + len * 0.03f;
-            float headNudge = 0.1f;
+            float headY = hullMin.y + h * M1117Config.HeadlightHeightFrac;
+            float tailY = hullMin.y + h * M1117Config.TailHeightFrac;
+            float headX = halfW * M1117Config.HeadlightTrackFrac;
+            float tailX = halfW * M1117Config.TailTrackFrac;
+            float tailZ = hullMin.z + len * M1117Config.TailInsetFromSternFrac;
+            float headNudge = M1117Config.HeadlightPastNose;
             headL = _vehicle.TransformPoint(new Vector3(cx - headX, headY, hullMax.z + headNudge));
             headR = _vehicle.TransformPoint(new Vector3(cx + headX, headY, hullMax.z + headNudge));
             tailLensL = _vehicle.TransformPoint(new Vector3(cx - tailX, tailY, tailZ));
@@ -808,8 +808,8 @@ namespace HmmwvMod
 
             Vector3 back = -_vehicle.forward;
             Vector3 right = _vehicle.right;
-            float tailBack = 0.1f;
-            float tailInset = 0.08f;
+            float tailBack = M1117Config.TailOutsideBack;
+            float tailInset = M1117Config.TailOutsideOutboard;
             tailL = tailLensL + back * tailBack - right * tailInset;
             tailR = tailLensR + back * tailBack + right * tailInset;
 
@@ -1146,7 +1146,7 @@ namespace HmmwvMod
                 {
                     Vector3 sz = mr.bounds.size;
                     float biggest = Mathf.Max(sz.x, Mathf.Max(sz.y, sz.z));
-                    if (biggest > HumveeHeadPitchDown)
+                    if (biggest > 0.55f)
                     {
                         continue;
                     }
@@ -1244,19 +1244,19 @@ namespace HmmwvMod
             Color tailPoint = new Color(1f, 0.08f, 0.02f);
             Color tailSpot = new Color(1f, 0.06f, 0.02f);
 
-            _tailLights.Add(CreateLight("TailOvalL", ovalL, LightType.Point, tailPoint, 2f, back, 0f, 0.9f, 0f, 0f, true));
-            _tailLights.Add(CreateLight("TailOvalR", ovalR, LightType.Point, tailPoint, 2f, back, 0f, 0.9f, 0f, 0f, true));
-            _tailLights.Add(CreateLight("TailSpotL", ovalL, LightType.Spot, tailSpot, 1.7f, back, 34f, 1f, 0.58f, 0f, true));
-            _tailLights.Add(CreateLight("TailSpotR", ovalR, LightType.Spot, tailSpot, 1.7f, back, 34f, 1f, 0.58f, 0f, true));
-            _tailLights.Add(CreateLight("TailStripL", stripL, LightType.Point, tailPoint, 1.7f, back, 0f, 0.9f, 0f, 0f, true));
-            _tailLights.Add(CreateLight("TailStripC", stripC, LightType.Point, tailPoint, 1.7f, back, 0f, 0.9f, 0f, 0f, true));
-            _tailLights.Add(CreateLight("TailStripR", stripR, LightType.Point, tailPoint, 1.7f, back, 0f, 0.9f, 0f, 0f, true));
-            _tailLights.Add(CreateLight("TailMarkL", markL, LightType.Point, tailPoint, 1.45f, back, 0f, 0.8f, 0f, 0f, true));
-            _tailLights.Add(CreateLight("TailMarkR", markR, LightType.Point, tailPoint, 1.45f, back, 0f, 0.8f, 0f, 0f, true));
-            _brakeLights.Add(CreateLight("BrakePointL", ovalL, LightType.Point, tailPoint, 1.85f, back, 0f, 0.9f, 0f, 0f, true));
-            _brakeLights.Add(CreateLight("BrakePointR", ovalR, LightType.Point, tailPoint, 1.85f, back, 0f, 0.9f, 0f, 0f, true));
-            _brakeLights.Add(CreateLight("BrakeL", ovalL, LightType.Spot, tailSpot, 1.5f, back, 32f, 1.1f, 0.58f, 0f, true));
-            _brakeLights.Add(CreateLight("BrakeR", ovalR, LightType.Spot, tailSpot, 1.5f, back, 32f, 1.1f, 0.58f, 0f, true));
+            _tailLights.Add(CreateLight("TailOvalL", ovalL, LightType.Point, tailPoint, MtvRConfig.TailOvalIntensity, back, 0f, MtvRConfig.TailOvalRange, 0f, 0f, true));
+            _tailLights.Add(CreateLight("TailOvalR", ovalR, LightType.Point, tailPoint, MtvRConfig.TailOvalIntensity, back, 0f, MtvRConfig.TailOvalRange, 0f, 0f, true));
+            _tailLights.Add(CreateLight("TailSpotL", ovalL, LightType.Spot, tailSpot, 1.7f, back, MtvRConfig.TailOvalSpotAngle, MtvRConfig.TailOvalSpotRange, MtvRConfig.TailSpotPitchDown, 0f, true));
+            _tailLights.Add(CreateLight("TailSpotR", ovalR, LightType.Spot, tailSpot, 1.7f, back, MtvRConfig.TailOvalSpotAngle, MtvRConfig.TailOvalSpotRange, MtvRConfig.TailSpotPitchDown, 0f, true));
+            _tailLights.Add(CreateLight("TailStripL", stripL, LightType.Point, tailPoint, MtvRConfig.TailStripIntensity, back, 0f, MtvRConfig.TailStripRange, 0f, 0f, true));
+            _tailLights.Add(CreateLight("TailStripC", stripC, LightType.Point, tailPoint, MtvRConfig.TailStripIntensity, back, 0f, MtvRConfig.TailStripRange, 0f, 0f, true));
+            _tailLights.Add(CreateLight("TailStripR", stripR, LightType.Point, tailPoint, MtvRConfig.TailStripIntensity, back, 0f, MtvRConfig.TailStripRange, 0f, 0f, true));
+            _tailLights.Add(CreateLight("TailMarkL", markL, LightType.Point, tailPoint, MtvRConfig.TailMarkerIntensity, back, 0f, MtvRConfig.TailMarkerRange, 0f, 0f, true));
+            _tailLights.Add(CreateLight("TailMarkR", markR, LightType.Point, tailPoint, MtvRConfig.TailMarkerIntensity, back, 0f, MtvRConfig.TailMarkerRange, 0f, 0f, true));
+            _brakeLights.Add(CreateLight("BrakePointL", ovalL, LightType.Point, tailPoint, MtvRConfig.TailBrakePointIntensity, back, 0f, MtvRConfig.TailBrakePointRange, 0f, 0f, true));
+            _brakeLights.Add(CreateLight("BrakePointR", ovalR, LightType.Point, tailPoint, MtvRConfig.TailBrakePointIntensity, back, 0f, MtvRConfig.TailBrakePointRange, 0f, 0f, true));
+            _brakeLights.Add(CreateLight("BrakeL", ovalL, LightType.Spot, tailSpot, MtvRConfig.BrakeSpotIntensity, back, MtvRConfig.BrakeSpotAngle, MtvRConfig.BrakeSpotRange, MtvRConfig.TailSpotPitchDown, 0f, true));
+            _brakeLights.Add(CreateLight("BrakeR", ovalR, LightType.Spot, tailSpot, MtvRConfig.BrakeSpotIntensity, back, MtvRConfig.BrakeSpotAngle, MtvRConfig.BrakeSpotRange, MtvRConfig.TailSpotPitchDown, 0f, true));
         }
 
         /// <summary>
@@ -1293,21 +1293,21 @@ namespace HmmwvMod
             }
 
             float h = Mathf.Max(0.8f, fallbackMax.y - fallbackMin.y);
-            float yFloor = fallbackMin.y + h * 0.1f;
-            float yCap = fallbackMin.y + h * 0.2f;
+            float yFloor = fallbackMin.y + h * MtvRConfig.TailBumperHeightFrac;
+            float yCap = fallbackMin.y + h * MtvRConfig.TailYMaxHullFrac;
             float lampY = yFloor;
             if (TryGetFrontAxleLocal(
                     out float axleZ,
                     out float hubY,
                     out float halfTrack))
             {
-                lampY = hubY + 0.22f;
+                lampY = hubY + MtvRConfig.TailHeightAboveHub;
             }
 
             if (haveBumper)
             {
-                float badge = Mathf.Max(0.05f, bumperMax.y - bumperMin.y);
-                float bumperBadgeY = bumperMin.y + badge * 0.1f;
+                float bumperHeight = Mathf.Max(0.05f, bumperMax.y - bumperMin.y);
+                float bumperBadgeY = bumperMin.y + bumperHeight * MtvRConfig.TailBumperHeightFrac;
                 if (bumperBadgeY <= yCap)
                 {
                     lampY = bumperBadgeY;
@@ -1318,15 +1318,15 @@ namespace HmmwvMod
 
             float halfW = Mathf.Max(0.45f, (max.x - min.x) * 0.5f);
             float cx = (min.x + max.x) * 0.5f;
-            float nudge = 0.22f;
+            float nudge = MtvRConfig.TailPastStern;
             float tailZ = min.z - nudge;
-            ovalL = AtLocal(cx - halfW * 0.68f, lampY, tailZ);
-            ovalR = AtLocal(cx + halfW * 0.68f, lampY, tailZ);
-            float badgeY = lampY - 0.04f;
-            markL = AtLocal(cx - halfW * 0.94f, badgeY, tailZ);
-            markR = AtLocal(cx + halfW * 0.94f, badgeY, tailZ);
+            ovalL = AtLocal(cx - halfW * MtvRConfig.TailOvalTrackFrac, lampY, tailZ);
+            ovalR = AtLocal(cx + halfW * MtvRConfig.TailOvalTrackFrac, lampY, tailZ);
+            float badgeY = lampY - MtvRConfig.TailMarkerDrop;
+            markL = AtLocal(cx - halfW * MtvRConfig.TailMarkerTrackFrac, badgeY, tailZ);
+            markR = AtLocal(cx + halfW * MtvRConfig.TailMarkerTrackFrac, badgeY, tailZ);
             float slotY = lampY;
-            float slotHalf = halfW * 0.26f;
+            float slotHalf = halfW * MtvRConfig.TailStripTrackFrac;
             stripL = AtLocal(cx - slotHalf, slotY, tailZ);
             stripL2 = AtLocal(cx - slotHalf * 0.5f, slotY, tailZ);
             stripC = AtLocal(cx, slotY, tailZ);
@@ -1355,7 +1355,7 @@ namespace HmmwvMod
         {
             Vector3 lp = _vehicle.InverseTransformPoint(world);
             lp.y = bumperY;
-            return _vehicle.TransformPoint(lp) + back * 0.22f;
+            return _vehicle.TransformPoint(lp) + back * MtvRConfig.TailPastStern;
         }
 
         private Vector3 AtLocal(float x, float y, float z)
@@ -1651,17 +1651,17 @@ namespace HmmwvMod
                 max = cabMax;
             }
 
-            float h = Mathf.Max(HumveeTrackFraction, max.y - min.y);
+            float h = Mathf.Max(0.6f, max.y - min.y);
             float trackHalf = Mathf.Max(0.45f, (max.x - min.x) * 0.5f);
             if (!haveCab)
             {
-                trackHalf *= 0.52f;
+                trackHalf *= MtvRConfig.HeadlightCabWidthFrac;
             }
 
             float cx = (min.x + max.x) * 0.5f;
-            float y = min.y + h * 0.22f;
-            float spread = trackHalf * 0.38f;
-            float nudge = 0.1f;
+            float y = min.y + h * MtvRConfig.HeadlightHeightFrac;
+            float spread = trackHalf * MtvRConfig.HeadlightTrackFrac;
+            float nudge = MtvRConfig.HeadlightPastNose;
             float foreZ = max.z + nudge;
 
             if (TryFindMtvRLensPair(out Vector3 left, out Vector3 right))
@@ -1764,7 +1764,7 @@ namespace HmmwvMod
 
                 Vector3 size = r.bounds.size;
                 float biggest = Mathf.Max(size.x, Mathf.Max(size.y, size.z));
-                if (biggest > HumveeHeadPitchDown)
+                if (biggest > 0.55f)
                 {
                     continue;
                 }
@@ -1980,24 +1980,24 @@ namespace HmmwvMod
             {
                 float housingY = (bowlMin.y + bowlMax.y) * 0.5f;
                 float housingZ = (bowlMin.z + bowlMax.z) * 0.5f;
-                float halfSpan = (bowlMax.x - bowlMin.x) * 0.5f * 0.93f;
+                float halfSpan = (bowlMax.x - bowlMin.x) * 0.5f * LavAdConfig.HeadlightTrackFraction;
                 float cx = (bowlMin.x + bowlMax.x) * 0.5f;
                 housingL = _vehicle.TransformPoint(new Vector3(cx - halfSpan, housingY, housingZ)) - _vehicle.forward * 0.02f;
                 housingR = _vehicle.TransformPoint(new Vector3(cx + halfSpan, housingY, housingZ)) - _vehicle.forward * 0.02f;
-                headL = housingL + _vehicle.forward * 0.03f;
-                headR = housingR + _vehicle.forward * 0.03f;
+                headL = housingL + _vehicle.forward * LavAdConfig.HeadlightBeamStartForward;
+                headR = housingR + _vehicle.forward * LavAdConfig.HeadlightBeamStartForward;
                 AttachLavAdMirrors(housingL, housingR);
                 Plugin.Log.LogInfo($"LAV-AD heads in Object_11 bowls x=±{halfSpan:F2} y={housingY:F2} z={housingZ:F2}");
                 return;
             }
 
-            float housingYFb = hubY + 1.18f;
-            float housingZFb = axleZ + HumveeBumperPastFrontAxle;
-            float housingX = halfTrack * HumveeBumperPastFrontAxle;
+            float housingYFb = hubY + LavAdConfig.HeadlightHeightAboveHub;
+            float housingZFb = axleZ + LavAdConfig.HeadlightBumperPastFrontAxle;
+            float housingX = halfTrack * 0.72f;
             housingL = _vehicle.TransformPoint(new Vector3(-housingX, housingYFb, housingZFb)) - _vehicle.forward * 0.02f;
             housingR = _vehicle.TransformPoint(new Vector3(housingX, housingYFb, housingZFb)) - _vehicle.forward * 0.02f;
-            headL = housingL + _vehicle.forward * 0.03f;
-            headR = housingR + _vehicle.forward * 0.03f;
+            headL = housingL + _vehicle.forward * LavAdConfig.HeadlightBeamStartForward;
+            headR = housingR + _vehicle.forward * LavAdConfig.HeadlightBeamStartForward;
             AttachLavAdMirrors(housingL, housingR);
             Plugin.Log.LogWarning("LAV-AD: Object_11 missing — heads from axle + mirrors.");
         }
@@ -2016,7 +2016,7 @@ namespace HmmwvMod
 
         private void MakeLavAdMirror(string name, Vector3 housing, Vector3 fwd)
         {
-            float diameter = M3A3Config.IsM3A3(_controller.VehicleId) ? 0.16f : 0.15f;
+            float diameter = M3A3Config.IsM3A3(_controller.VehicleId) ? M3A3Config.HeadLensSize : 0.15f;
             MakeArmorLens(name, housing - fwd * 0.012f, fwd, diameter, false);
         }
 
@@ -2120,7 +2120,7 @@ namespace HmmwvMod
             if (haveLamps && lampMax.x - lampMin.x > 0.8f)
             {
                 centerX = (lampMin.x + lampMax.x) * 0.5f;
-                spread = (lampMax.x - lampMin.x) * 0.5f * 0.9f;
+                spread = (lampMax.x - lampMin.x) * 0.5f * M3A3Config.HeadlightTrackFraction;
                 headY = (lampMin.y + lampMax.y) * 0.5f;
                 headZ = lampMax.z;
                 Plugin.Log.LogInfo($"M3A3 heads in lamp bar x=+-{spread:F2} y={headY:F2} z={headZ:F2}");
@@ -2129,16 +2129,16 @@ namespace HmmwvMod
             {
                 TryGetFrontAxleLocal(out float axleZ, out float hubY, out float halfTrack);
                 centerX = 0f;
-                spread = Mathf.Max(HumveeTrackFraction, halfTrack * 0.82f);
-                headY = hubY + 0.95f;
+                spread = Mathf.Max(0.6f, halfTrack * 0.82f);
+                headY = hubY + M3A3Config.HeadlightHeightAboveHub;
                 headZ = localMax.z - 0.25f;
                 Plugin.Log.LogWarning("M3A3: lamp bar mesh missing - heads from hull front.");
             }
 
             housingL = _vehicle.TransformPoint(new Vector3(centerX - spread, headY, headZ));
             housingR = _vehicle.TransformPoint(new Vector3(centerX + spread, headY, headZ));
-            headL = housingL + fwd * 0.06f;
-            headR = housingR + fwd * 0.06f;
+            headL = housingL + fwd * M3A3Config.HeadlightBeamStartForward;
+            headR = housingR + fwd * M3A3Config.HeadlightBeamStartForward;
             AttachLavAdMirrors(housingL + fwd * 0.02f, housingR + fwd * 0.02f);
         }
 
@@ -2158,8 +2158,8 @@ namespace HmmwvMod
 
             float cx = (armMin.x + armMax.x) * 0.5f;
             float halfTrack = (armMax.x - armMin.x) * 0.5f;
-            float outerX = halfTrack * 0.5f;
-            float tailY = Mathf.Lerp(armMin.y, armMax.y, 0.76f);
+            float outerX = halfTrack * M3A3Config.TailSideFrac;
+            float tailY = Mathf.Lerp(armMin.y, armMax.y, M3A3Config.TailHeightFrac);
             float tailZ = armMin.z - 0.05f;
             tailL = _vehicle.TransformPoint(new Vector3(cx - outerX, tailY, tailZ));
             tailR = _vehicle.TransformPoint(new Vector3(cx + outerX, tailY, tailZ));
@@ -2251,13 +2251,13 @@ namespace HmmwvMod
         {
             GetCougarHullLocal(fallbackMin, fallbackMax, out Vector3 hullMin, out Vector3 hullMax);
             float h = Mathf.Max(0.8f, hullMax.y - hullMin.y);
-            float halfTrack = Mathf.Max(HumveeHeadPitchDown, (hullMax.x - hullMin.x) * 0.5f) * 0.56f;
+            float halfTrack = Mathf.Max(0.55f, (hullMax.x - hullMin.x) * 0.5f) * CougarConfig.HeadlightNoseWidthFrac;
             float cx = (hullMin.x + hullMax.x) * 0.5f;
-            float y = hullMin.y + h * 0.26f;
-            float z = hullMax.z + 0.12f;
+            float y = hullMin.y + h * CougarConfig.HeadlightHeightFrac;
+            float z = hullMax.z + CougarConfig.HeadlightPastNose;
 
-            float spread = halfTrack * HumveeBumperPastFrontAxle;
-            float housingSpread = halfTrack * HumveeBumperPastFrontAxle;
+            float spread = halfTrack * CougarConfig.HeadlightTrackFrac;
+            float housingSpread = halfTrack * CougarConfig.HeadlightHousingTrackFrac;
             string source = "hull";
             if (TryFindCougarHeadPair(out Vector3 left, out Vector3 right))
             {
@@ -2265,7 +2265,7 @@ namespace HmmwvMod
                 Vector3 lr = _vehicle.InverseTransformPoint(right);
                 cx = (ll.x + lr.x) * 0.5f;
                 y = (ll.y + lr.y) * 0.5f;
-                z = Mathf.Max(ll.z, lr.z) + 0.12f;
+                z = Mathf.Max(ll.z, lr.z) + CougarConfig.HeadlightPastNose;
                 float beamBase = Mathf.Abs(ll.x - cx);
                 spread = Mathf.Max(spread, beamBase * 0.92f);
                 housingSpread = Mathf.Max(housingSpread, beamBase * 0.92f);
@@ -2290,12 +2290,12 @@ namespace HmmwvMod
                 return;
             }
 
-            float wideHalf = halfTrack * 1.62f;
+            float wideHalf = halfTrack * CougarConfig.BodyWidthFromTrack;
             float cx = (min.x + max.x) * 0.5f;
             min.x = cx - wideHalf;
             max.x = cx + wideHalf;
             min.y = hubY - 0.25f;
-            max.y = hubY - 0.25f + 2.35f;
+            max.y = hubY - 0.25f + CougarConfig.CabinColliderHeight;
 
             float minWz = float.MaxValue;
             float maxWz = float.MinValue;
@@ -2318,17 +2318,17 @@ namespace HmmwvMod
 
             if (maxWz > minWz)
             {
-                float hubHalf = maxWz - minWz;
+                float wheelbase = maxWz - minWz;
                 float hubCenter = (minWz + maxWz) * 0.5f;
-                float noseHalf = hubHalf * 1.35f;
-                float estFront = hubCenter + noseHalf * HumveeBumperPastFrontAxle * 0.5f + noseHalf * 0.32f * 0.5f;
-                if (fallbackMax.z > estFront && fallbackMax.z < axleZ + TailLightRange)
+                float noseHalf = wheelbase * 1.35f;
+                float estFront = hubCenter + noseHalf * CougarConfig.EndCapOffsetScale * 0.5f + noseHalf * CougarConfig.EndCapLengthScale * 0.5f;
+                if (fallbackMax.z > estFront && fallbackMax.z < axleZ + 2.4f)
                 {
                     max.z = fallbackMax.z;
                 }
                 else
                 {
-                    max.z = Mathf.Max(estFront, axleZ + HumveeHeadHeightAboveHub);
+                    max.z = Mathf.Max(estFront, axleZ + 0.85f);
                 }
             }
         }
@@ -2557,7 +2557,7 @@ namespace HmmwvMod
                             continue;
                         }
 
-                        if (!amber && c.r > HumveeHeadPitchDown && c.g < 0.38f && c.b < 0.32f)
+                        if (!amber && c.r > 0.55f && c.g < 0.38f && c.b < 0.32f)
                         {
                             continue;
                         }
@@ -2592,7 +2592,7 @@ namespace HmmwvMod
                     maxY = Mathf.Max(maxY, samples[i].y);
                 }
 
-                float yCut = minY + Mathf.Max(0.12f, (maxY - minY) * HumveeHeadPitchDown);
+                float yCut = minY + Mathf.Max(0.12f, (maxY - minY) * 0.55f);
                 var filtered = new List<Vector3>(samples.Count);
                 for (int i = 0; i < samples.Count; i++)
                 {
@@ -2655,7 +2655,7 @@ namespace HmmwvMod
             }
             else
             {
-                float lateral = Mathf.Max((Mathf.Abs(leftLat) + Mathf.Abs(rightLat)) * 0.5f, HumveeHeadPitchDown)
+                float lateral = Mathf.Max((Mathf.Abs(leftLat) + Mathf.Abs(rightLat)) * 0.5f, 0.55f)
                     * Mathf.Lerp(1f, 1.35f, trackFraction);
                 leftLat = -lateral;
                 rightLat = lateral;
@@ -2792,26 +2792,26 @@ namespace HmmwvMod
             if (type == LightType.Spot)
             {
                 l.spotAngle = spotAngle > 0f ? spotAngle : 38f;
-                float innerPitchDown = 0.55f;
+                float innerSpotFrac = 0.55f;
                 if (_controller != null && name != null && name.StartsWith("Head", StringComparison.Ordinal))
                 {
                     if (M1117Config.IsM1117(_controller.VehicleId))
                     {
-                        innerPitchDown = 0.78f;
+                        innerSpotFrac = 0.78f;
                     }
 
                     if (CougarConfig.IsCougar(_controller.VehicleId)
                         || LavAdConfig.IsLavAd(_controller.VehicleId)
                         || TrackedVehicleSetup.IsTracked(_controller.VehicleId))
                     {
-                        innerPitchDown = LavAdConfig.IsLavAd(_controller.VehicleId) ? 0.7f
-                            : M1A2Config.IsM1A2(_controller.VehicleId) ? 0.7f
-                            : M3A3Config.IsM3A3(_controller.VehicleId) ? 0.7f
-                            : 0.55f;
+                        innerSpotFrac = LavAdConfig.IsLavAd(_controller.VehicleId) ? LavAdConfig.HeadlightInnerSpotFrac
+                            : M1A2Config.IsM1A2(_controller.VehicleId) ? M1A2Config.HeadlightInnerSpotFrac
+                            : M3A3Config.IsM3A3(_controller.VehicleId) ? M3A3Config.HeadlightInnerSpotFrac
+                            : CougarConfig.HeadlightInnerSpotFrac;
                     }
                 }
 
-                l.innerSpotAngle = Mathf.Max(10f, l.spotAngle * innerPitchDown);
+                l.innerSpotAngle = Mathf.Max(10f, l.spotAngle * innerSpotFrac);
             }
 
             l.shadows = LightShadows.None;
@@ -2876,25 +2876,25 @@ namespace HmmwvMod
 
             if (M1117Config.IsM1117(_controller.VehicleId))
             {
-                emissionTarget = lightsOn ? 0.25f : (braking ? 0.15f : 0f);
+                emissionTarget = lightsOn ? M1117Config.TailEmissionOn : (braking ? M1117Config.TailEmissionBrake : 0f);
                 if (braking && lightsOn)
                 {
-                    emissionTarget = 0.32f;
+                    emissionTarget = M1117Config.TailEmissionOnBrake;
                 }
             }
             else if (MtvRConfig.IsMtvR(_controller.VehicleId))
             {
-                emissionTarget = lightsOn ? 0.18f : (braking ? 0.1f : 0f);
+                emissionTarget = lightsOn ? MtvRConfig.TailEmissionOn : (braking ? MtvRConfig.TailEmissionBrake : 0f);
                 if (braking && lightsOn)
                 {
-                    emissionTarget = 0.24f;
+                    emissionTarget = MtvRConfig.TailEmissionOnBrake;
                 }
             }
 
             _emissionFade = Mathf.MoveTowards(_emissionFade, emissionTarget, Time.deltaTime * 10f);
 
             SetGroup(_headDipped, _headFade);
-            SetGroup(_headNear, _headFade * HumveeHeadHeightAboveHub);
+            SetGroup(_headNear, _headFade * 0.85f);
             SetGroup(_tailLights, reversing ? 0.75f : _tailFade);
             SetGroup(_amberLights, _amberFade);
             float brakeOverride = braking ? BrakeFootNow() : (lightsOn ? BrakeRunNow() : 0f);
@@ -2951,17 +2951,17 @@ namespace HmmwvMod
         {
             if (M1117Config.IsM1117(_controller.VehicleId))
             {
-                return 1.85f;
+                return M1117Config.BrakeSpotIntensity;
             }
 
             if (MtvRConfig.IsMtvR(_controller.VehicleId))
             {
-                return 1.5f;
+                return MtvRConfig.BrakeSpotIntensity;
             }
 
             if (MxtConfig.IsMxt(_controller.VehicleId))
             {
-                return 2f;
+                return MxtConfig.BrakeSpotIntensity;
             }
 
             return CougarConfig.IsCougar(_controller.VehicleId)
