@@ -257,16 +257,16 @@ namespace HmmwvMod
                 float loY = transform.InverseTransformPoint(worldBounds.min).y;
                 float hiY = transform.InverseTransformPoint(worldBounds.max).y;
                 float height = hiY - loY;
-                float seatY = loY + Mathf.Max(0.5f, height) * 0.28f + 0.088f;
-                float frontLateralOffset = ext.x * 0.28f;
-                float rearLateralOffset = ext.x * 0.22f;
-                float rearZ = 0.82f;
+                float seatY = loY + Mathf.Max(0.5f, height) * CougarConfig.SeatHeightFromBottom + 0.088f;
+                float frontLateralOffset = ext.x * CougarConfig.SeatSideOffset;
+                float rearLateralOffset = ext.x * CougarConfig.SeatRearSideOffset;
+                float rearZ = CougarConfig.SeatRearZ;
                 seatDefs = new[]
                 {
                     new SeatDef("Driver","[E] Driver", true,
-                        new Vector3(localCenter.x - frontLateralOffset, seatY, localCenter.z + ext.z * 0.18f)),
+                        new Vector3(localCenter.x - frontLateralOffset, seatY, localCenter.z + ext.z * CougarConfig.SeatFrontZ)),
                     new SeatDef("Passenger1","[E] Passenger", false,
-                        new Vector3(localCenter.x + frontLateralOffset, seatY, localCenter.z + ext.z * 0.18f)),
+                        new Vector3(localCenter.x + frontLateralOffset, seatY, localCenter.z + ext.z * CougarConfig.SeatFrontZ)),
                     new SeatDef("Passenger2","[E] Passenger", false,
                         new Vector3(localCenter.x - rearLateralOffset, seatY + 0.05f, localCenter.z - ext.z * rearZ)),
                     new SeatDef("Passenger3","[E] Passenger", false,
@@ -299,18 +299,18 @@ namespace HmmwvMod
                 {
                     float loY = transform.InverseTransformPoint(worldBounds.min).y;
                     float hiY = transform.InverseTransformPoint(worldBounds.max).y;
-                    float seatY = loY + Mathf.Max(0.5f, hiY - loY) * 0.42f + 0.02f;
-                    float lateral = ext.x * 0.36f;
+                    float seatY = loY + Mathf.Max(0.5f, hiY - loY) * MxtConfig.SeatHeightFromBottom + 0.02f;
+                    float lateral = ext.x * MxtConfig.SeatSideOffset;
                     seatDefs = new[]
                     {
                         new SeatDef("Driver", "[E] Driver", true,
-                            new Vector3(localCenter.x - lateral, seatY, localCenter.z + ext.z * 0.42f)),
+                            new Vector3(localCenter.x - lateral, seatY, localCenter.z + ext.z * MxtConfig.SeatFrontZ)),
                         new SeatDef("Passenger1", "[E] Passenger", false,
-                            new Vector3(localCenter.x + lateral, seatY, localCenter.z + ext.z * 0.42f)),
+                            new Vector3(localCenter.x + lateral, seatY, localCenter.z + ext.z * MxtConfig.SeatFrontZ)),
                         new SeatDef("Passenger2", "[E] Passenger", false,
-                            new Vector3(localCenter.x - lateral, seatY, localCenter.z + ext.z * 0.14f)),
+                            new Vector3(localCenter.x - lateral, seatY, localCenter.z + ext.z * MxtConfig.SeatRearZ)),
                         new SeatDef("Passenger3", "[E] Passenger", false,
-                            new Vector3(localCenter.x + lateral, seatY, localCenter.z + ext.z * 0.14f)),
+                            new Vector3(localCenter.x + lateral, seatY, localCenter.z + ext.z * MxtConfig.SeatRearZ)),
                     };
                     Plugin.Log.LogWarning("MXT seats: door/cabin lookup failed, using hull fallback.");
                 }
@@ -337,19 +337,19 @@ namespace HmmwvMod
                 {
                     float loY = transform.InverseTransformPoint(worldBounds.min).y;
                     float hiY = transform.InverseTransformPoint(worldBounds.max).y;
-                    float seatY = loY + Mathf.Max(0.5f, hiY - loY) * 0.32f + 0.05f;
-                    float frontLateral = ext.x * 0.55f;
-                    float rearLateral = ext.x * 0.48f;
+                    float seatY = loY + Mathf.Max(0.5f, hiY - loY) * M1117Config.SeatHeightFromBottom + 0.05f;
+                    float frontLateral = ext.x * M1117Config.SeatSideOffset;
+                    float rearLateral = ext.x * M1117Config.SeatRearSideOffset;
                     seatDefs = new[]
                     {
                         new SeatDef("Driver", "[E] Driver", true,
-                            new Vector3(localCenter.x - frontLateral, seatY, localCenter.z + ext.z * 0.68f)),
+                            new Vector3(localCenter.x - frontLateral, seatY, localCenter.z + ext.z * M1117Config.SeatFrontZ)),
                         new SeatDef("Passenger1", "[E] Passenger", false,
-                            new Vector3(localCenter.x + frontLateral, seatY, localCenter.z + ext.z * 0.68f)),
+                            new Vector3(localCenter.x + frontLateral, seatY, localCenter.z + ext.z * M1117Config.SeatFrontZ)),
                         new SeatDef("Passenger2", "[E] Passenger", false,
-                            new Vector3(localCenter.x - rearLateral, seatY, localCenter.z - ext.z * 0.18f)),
+                            new Vector3(localCenter.x - rearLateral, seatY, localCenter.z - ext.z * M1117Config.SeatRearZ)),
                         new SeatDef("Passenger3", "[E] Passenger", false,
-                            new Vector3(localCenter.x + rearLateral, seatY, localCenter.z - ext.z * 0.18f)),
+                            new Vector3(localCenter.x + rearLateral, seatY, localCenter.z - ext.z * M1117Config.SeatRearZ)),
                     };
                     Plugin.Log.LogWarning("M1117 seats: axle lookup failed, using hull fallback.");
                 }
@@ -358,23 +358,23 @@ namespace HmmwvMod
             {
                 float loY = transform.InverseTransformPoint(worldBounds.min).y;
                 float hiY = transform.InverseTransformPoint(worldBounds.max).y;
-                float seatY = loY + Mathf.Max(0.5f, hiY - loY) * 0.32f + 0.04f;
-                float lateral = ext.x * 0.22f;
-                float rearLateral = ext.x * 0.42f;
+                float seatY = loY + Mathf.Max(0.5f, hiY - loY) * MtvRConfig.SeatHeightFromBottom + 0.04f;
+                float lateral = ext.x * MtvRConfig.SeatSideOffset;
+                float rearLateral = ext.x * MtvRConfig.SeatRearSideOffset;
                 seatDefs = new[]
                 {
                     new SeatDef("Driver", "[E] Driver", true,
-                        new Vector3(localCenter.x - lateral, seatY, localCenter.z + ext.z * 0.42f)),
+                        new Vector3(localCenter.x - lateral, seatY, localCenter.z + ext.z * MtvRConfig.SeatFrontZ)),
                     new SeatDef("Passenger1", "[E] Passenger", false,
-                        new Vector3(localCenter.x + lateral, seatY, localCenter.z + ext.z * 0.42f)),
+                        new Vector3(localCenter.x + lateral, seatY, localCenter.z + ext.z * MtvRConfig.SeatFrontZ)),
                     new SeatDef("Passenger2", "[E] Passenger", false,
-                        new Vector3(localCenter.x - rearLateral, seatY + 0.04f, localCenter.z - ext.z * 0.62f)),
+                        new Vector3(localCenter.x - rearLateral, seatY + 0.04f, localCenter.z - ext.z * MtvRConfig.SeatRearZ)),
                     new SeatDef("Passenger3", "[E] Passenger", false,
-                        new Vector3(localCenter.x + rearLateral, seatY + 0.04f, localCenter.z - ext.z * 0.62f)),
+                        new Vector3(localCenter.x + rearLateral, seatY + 0.04f, localCenter.z - ext.z * MtvRConfig.SeatRearZ)),
                 };
                 Plugin.Log.LogInfo(string.Format(
                     "Seating layout: MTVR cab+bed n=4 seatY={0:F2} frontZ={1:F2} rearZ={2:F2}.",
-                    seatY, 0.42f, 0.62f));
+                    seatY, MtvRConfig.SeatFrontZ, MtvRConfig.SeatRearZ));
             }
             else if (LavAdConfig.IsLavAd(vid))
             {
@@ -400,7 +400,7 @@ namespace HmmwvMod
                 {
                     float loY = transform.InverseTransformPoint(worldBounds.min).y;
                     float hiY = transform.InverseTransformPoint(worldBounds.max).y;
-                    float seatY = loY + Mathf.Max(0.5f, hiY - loY) * 0.30f;
+                    float seatY = loY + Mathf.Max(0.5f, hiY - loY) * LavAdConfig.SeatHeightFromBottom;
                     float lat = ext.x * 0.28f;
                     seatDefs = new[]
                     {
@@ -442,7 +442,7 @@ namespace HmmwvMod
                     float loY = transform.InverseTransformPoint(worldBounds.min).y;
                     float hiY = transform.InverseTransformPoint(worldBounds.max).y;
                     float seatY = loY + Mathf.Max(0.5f, hiY - loY)
-                        * (M1A2Config.IsM1A2(vid) ? 0.28f : 0.30f);
+                        * (M1A2Config.IsM1A2(vid) ? M1A2Config.SeatHeightFromBottom : M3A3Config.SeatHeightFromBottom);
                     float lat = ext.x * 0.28f;
                     seatDefs = new[]
                     {
@@ -476,22 +476,22 @@ namespace HmmwvMod
                 {
                     float loY = transform.InverseTransformPoint(worldBounds.min).y;
                     float hiY = transform.InverseTransformPoint(worldBounds.max).y;
-                    float seatY = loY + Mathf.Max(1.2f, hiY - loY) * 0.38f;
-                    float lat = 0.62f;
+                    float seatY = loY + Mathf.Max(1.2f, hiY - loY) * C130Config.SeatHeightFromBottom;
+                    float lat = C130Config.SeatSideOffset;
                     seatDefs = new[]
                     {
                         new SeatDef("Pilot", "[E] Pilot", VehicleSeatRole.Driver,
-                            new Vector3(localCenter.x - lat, seatY, localCenter.z + ext.z * 0.42f)),
+                            new Vector3(localCenter.x - lat, seatY, localCenter.z + ext.z * C130Config.SeatFrontZ)),
                         new SeatDef("Copilot", "[E] Copilot", VehicleSeatRole.Commander,
-                            new Vector3(localCenter.x + lat, seatY, localCenter.z + ext.z * 0.42f)),
+                            new Vector3(localCenter.x + lat, seatY, localCenter.z + ext.z * C130Config.SeatFrontZ)),
                     };
                     Plugin.Log.LogWarning("C-130 seats: hull fallback.");
                 }
             }
             else
             {
-                float seatY = localCenter.y - ext.y * 0.48f;
-                float lat = ext.x * 0.36f;
+                float seatY = localCenter.y - ext.y * HumveeConfig.SeatHeightFactor;
+                float lat = ext.x * HumveeConfig.SeatSideOffset;
                 seatDefs = new[]
                 {
                     new SeatDef("Driver",     "[E] Driver", true,
@@ -653,11 +653,11 @@ namespace HmmwvMod
                 return false;
 
             int nearestSeat;
-            float seatDist = GetNearestSeatDistance(((Component)player).transform.position, out nearestSeat);
+            float seatDist = GetNearestSeatDistance(player.transform.position, out nearestSeat);
             if (seatDist > GetSeatInteractDistance())
                 return false;
 
-            float accessDist = trunk.GetNearestAccessDistance(((Component)player).transform.position);
+            float accessDist = trunk.GetNearestAccessDistance(player.transform.position);
             return seatDist + 0.15f < accessDist;
         }
 
@@ -941,7 +941,7 @@ namespace HmmwvMod
                 return;
             }
 
-            int nearestSeat = FindNearestAvailableSeat(((Component)player).transform.position);
+            int nearestSeat = FindNearestAvailableSeat(player.transform.position);
             if (nearestSeat >= 0)
             {
                 EnterVehicle(player, nearestSeat);
@@ -968,16 +968,16 @@ namespace HmmwvMod
             {
                 Vector3 seatLocal = transform.InverseTransformPoint(seatPos);
                 if (Mathf.Abs(seatLocal.x) > 0.2f)
-                    seatLocal.x = Mathf.Sign(seatLocal.x) * (lav ? 1.85f : 2.55f);
+                    seatLocal.x = Mathf.Sign(seatLocal.x) * (lav ? LavAdConfig.BoardSideOffset : M3A3Config.BoardSideOffset);
                 else
-                    seatLocal.z -= lav ? 1.6f : 1.9f;
+                    seatLocal.z -= lav ? LavAdConfig.BoardSternBack : M3A3Config.BoardSternBack;
                 seatLocal.y = 0f;
                 return transform.TransformPoint(seatLocal);
             }
             if (role != VehicleSeatRole.Driver && role != VehicleSeatRole.Gunner && role != VehicleSeatRole.Commander)
                 return seatPos;
-            float driverSign = lav ? -1f : -1f;
-            float lateral = lav ? 1.85f : 2.55f;
+            float driverSign = lav ? LavAdConfig.LeftSign : M3A3Config.LeftSign;
+            float lateral = lav ? LavAdConfig.BoardSideOffset : M3A3Config.BoardSideOffset;
             float sign = role == VehicleSeatRole.Commander ? -driverSign : driverSign;
             Vector3 local = transform.InverseTransformPoint(seatPos);
             local.x = sign * lateral;
@@ -997,43 +997,43 @@ namespace HmmwvMod
         private float GetSeatInteractDistance()
         {
             if (CougarConfig.IsCougar(_vehicleId))
-                return 3.0f;
+                return CougarConfig.SeatInteractDistance;
             if (MxtConfig.IsMxt(_vehicleId))
-                return 3.8f;
+                return MxtConfig.SeatInteractDistance;
             if (M1117Config.IsM1117(_vehicleId))
-                return 3.3f;
+                return M1117Config.SeatInteractDistance;
             if (MtvRConfig.IsMtvR(_vehicleId))
-                return 3.9f;
+                return MtvRConfig.SeatInteractDistance;
             if (LavAdConfig.IsLavAd(_vehicleId))
-                return 3.8f;
+                return LavAdConfig.SeatInteractDistance;
             if (M1A2Config.IsM1A2(_vehicleId))
-                return 3.8f;
+                return M1A2Config.SeatInteractDistance;
             if (M3A3Config.IsM3A3(_vehicleId))
-                return 4.1f;
+                return M3A3Config.SeatInteractDistance;
             if (C130Config.IsC130(_vehicleId))
-                return 4.8f;
-            return 1.9f;
+                return C130Config.SeatInteractDistance;
+            return HumveeConfig.SeatInteractDistance;
         }
 
         private float GetSeatInteractMaxVertical()
         {
             if (CougarConfig.IsCougar(_vehicleId))
-                return 2.6f;
+                return CougarConfig.SeatInteractMaxVertical;
             if (MxtConfig.IsMxt(_vehicleId))
-                return 3.4f;
+                return MxtConfig.SeatInteractMaxVertical;
             if (M1117Config.IsM1117(_vehicleId))
-                return 3.2f;
+                return M1117Config.SeatInteractMaxVertical;
             if (MtvRConfig.IsMtvR(_vehicleId))
-                return 3.9f;
+                return MtvRConfig.SeatInteractMaxVertical;
             if (LavAdConfig.IsLavAd(_vehicleId))
-                return 3.0f;
+                return LavAdConfig.SeatInteractMaxVertical;
             if (M1A2Config.IsM1A2(_vehicleId))
-                return 3.2f;
+                return M1A2Config.SeatInteractMaxVertical;
             if (M3A3Config.IsM3A3(_vehicleId))
-                return 3.0f;
+                return M3A3Config.SeatInteractMaxVertical;
             if (C130Config.IsC130(_vehicleId))
-                return 5.4f;
-            return 1.35f;
+                return C130Config.SeatInteractMaxVertical;
+            return HumveeConfig.SeatInteractMaxVertical;
         }
 
         private bool IsWithinSeatReach(Vector3 playerPos, Vector3 seatPos, int seatIndex)
@@ -1041,7 +1041,7 @@ namespace HmmwvMod
             if (UsesCrewBoardPoints() && _seatPoints != null && seatIndex >= 0
                 && seatIndex < _seatPoints.Length && _seatPoints[seatIndex] != null)
             {
-                float approachMax = LavAdConfig.IsLavAd(_vehicleId) ? 2.1f : 2.2f;
+                float approachMax = LavAdConfig.IsLavAd(_vehicleId) ? LavAdConfig.BoardReach : M3A3Config.BoardReach;
                 if (HorizontalSeatDistance(playerPos, SeatApproachPoint(seatIndex)) > approachMax)
                     return false;
             }
@@ -1051,7 +1051,7 @@ namespace HmmwvMod
             float seatY = seatPos.y;
             if (LavAdConfig.IsLavAd(_vehicleId) || M3A3Config.IsM3A3(_vehicleId))
             {
-                float deckY = transform.position.y + (LavAdConfig.IsLavAd(_vehicleId) ? 0.9f : 0.9f);
+                float deckY = transform.position.y + (LavAdConfig.IsLavAd(_vehicleId) ? LavAdConfig.BoardHeightAboveRoot : M3A3Config.BoardHeightAboveRoot);
                 seatY = Mathf.Min(seatPos.y, deckY);
             }
             if (Mathf.Abs(playerPos.y - seatY) > GetSeatInteractMaxVertical())
@@ -1069,11 +1069,11 @@ namespace HmmwvMod
         private float GetRearSeatApproachDot()
         {
             if (CougarConfig.IsCougar(_vehicleId))
-                return 0.45f;
+                return CougarConfig.RearSeatApproachDot;
             if (M1117Config.IsM1117(_vehicleId))
-                return 0.22f;
+                return M1117Config.RearSeatApproachDot;
             if (MtvRConfig.IsMtvR(_vehicleId))
-                return 0.22f;
+                return MtvRConfig.RearSeatApproachDot;
             return 0.45f;
         }
 
@@ -1193,8 +1193,7 @@ namespace HmmwvMod
             }
 
             string hint = "Passenger — [E] Exit";
-            VehicleSeatRole localRole = GetLocalSeatRole();
-            switch (localRole)
+            switch (GetLocalSeatRole())
             {
                 case VehicleSeatRole.Driver:
                     if (C130Config.IsC130(_vehicleId))
@@ -1404,23 +1403,22 @@ namespace HmmwvMod
             // Bias dismount along the direction of travel so exits on a moving vehicle do not clip the body.
             if (speed > 2f)
             {
-                Vector3 worldUp = Vector3.up;
-                Vector3 forwardKick = Vector3.Cross(worldUp, velocity.normalized);
-                if (forwardKick.sqrMagnitude < 0.01f)
-                    forwardKick = outward;
-                if (Vector3.Dot(forwardKick, outward) < 0f)
-                    forwardKick = -forwardKick;
-                outward = (outward + forwardKick * 0.35f).normalized;
+                Vector3 lateralKick = Vector3.Cross(Vector3.up, velocity.normalized);
+                if (lateralKick.sqrMagnitude < 0.01f)
+                    lateralKick = outward;
+                if (Vector3.Dot(lateralKick, outward) < 0f)
+                    lateralKick = -lateralKick;
+                outward = (outward + lateralKick * 0.35f).normalized;
             }
 
             float distOut = 2.4f + Mathf.Min(displaySpeedKmh * 0.04f, 2.5f);
             float extraHeight = 0.35f;
             if (MtvRConfig.IsMtvR(_vehicleId))
             {
-                distOut = 2.55f + Mathf.Min(displaySpeedKmh * 0.04f, 2.5f);
-                extraHeight = 0.88f;
+                distOut = MtvRConfig.ExitSideDistance + Mathf.Min(displaySpeedKmh * 0.04f, 2.5f);
+                extraHeight = MtvRConfig.ExitUp;
                 if (seatIndex >= 2)
-                    distOut += 0.2f;
+                    distOut += MtvRConfig.ExitRearExtra;
             }
             Vector3 exitPos = seatPos + outward * distOut + Vector3.up * extraHeight;
             if (speed > 1f)
@@ -1483,7 +1481,7 @@ namespace HmmwvMod
                     if (col is WheelCollider)
                         continue;
                     Vector3 closest = col.ClosestPoint(exitPos);
-                    if ((closest - exitPos).sqrMagnitude < 0.55f * 0.55f)
+                    if ((closest - exitPos).sqrMagnitude < MtvRConfig.ExitClearRadius * MtvRConfig.ExitClearRadius)
                     {
                         overlapping = true;
                         break;
@@ -1497,7 +1495,7 @@ namespace HmmwvMod
                     push = transform.right;
                 else
                     push.Normalize();
-                exitPos += push * 0.55f + Vector3.up * 0.12f;
+                exitPos += push * MtvRConfig.ExitPushStep + Vector3.up * 0.12f;
             }
             return exitPos;
         }
@@ -1539,10 +1537,10 @@ namespace HmmwvMod
                 return;
             }
 
-            int nearestSeat = FindNearestAvailableSeat(((Component)player).transform.position);
+            int nearestSeat = FindNearestAvailableSeat(player.transform.position);
             if (nearestSeat < 0)
             {
-                if (HasAnySeatInRange(((Component)player).transform.position))
+                if (HasAnySeatInRange(player.transform.position))
                     DrawPrompt("Seat occupied");
                 return;
             }
