@@ -4,7 +4,7 @@ namespace HmmwvMod
 {
     internal class HumveeVehicleController : MonoBehaviour
     {
-        private const float MaxAngle = 30f;
+        private const float MaxAngle = HumveeConfig.MaxSteerAngle;
         private const float ReverseFullTorqueMs = 0.75f;
         private const float ReverseOpposingFullMs = 8f;
         private const float ReverseOpposingAccel = 4f;
@@ -95,8 +95,8 @@ namespace HmmwvMod
             {
                 return inside ? fwd * (1f + 0.4f * s) : fwd * Mathf.Lerp(1f, 0.55f, s);
             }
-            float track = 4.8f * s;
-            return inside ? track : -track;
+            float pivotSpeed = 4.8f * s;
+            return inside ? pivotSpeed : -pivotSpeed;
         }
         internal float RPM { get; private set; }
         internal float Throttle { get; private set; }
@@ -198,31 +198,31 @@ namespace HmmwvMod
             _rb.maxAngularVelocity = 4f;
             if (MxtConfig.IsMxt(_vehicleId))
             {
-                _rb.maxAngularVelocity = 2.8f;
+                _rb.maxAngularVelocity = MxtConfig.MaxAngularVelocity;
                 _rb.centerOfMass = MxtVehicleSetup.ComputeCenterOfMass(transform, _wheelColliders);
                 Plugin.Log.LogInfo($"MXT stability COM={_rb.centerOfMass} maxAngVel={_rb.maxAngularVelocity:F1}");
             }
             else if (LavAdConfig.IsLavAd(_vehicleId))
             {
-                _rb.maxAngularVelocity = 2.15f;
+                _rb.maxAngularVelocity = LavAdConfig.MaxAngularVelocity;
                 _rb.centerOfMass = LavAdVehicleSetup.ComputeCenterOfMass(transform, _wheelColliders);
                 Plugin.Log.LogInfo($"LAV-AD stability COM={_rb.centerOfMass} maxAngVel={_rb.maxAngularVelocity:F1}");
             }
             else if (M1A2Config.IsM1A2(_vehicleId))
             {
-                _rb.maxAngularVelocity = 2.45f;
+                _rb.maxAngularVelocity = M1A2Config.MaxAngularVelocity;
                 _rb.centerOfMass = M1A2VehicleSetup.ComputeCenterOfMass(transform, _wheelColliders);
                 Plugin.Log.LogInfo($"M1A2 stability COM={_rb.centerOfMass} maxAngVel={_rb.maxAngularVelocity:F1}");
             }
             else if (M3A3Config.IsM3A3(_vehicleId))
             {
-                _rb.maxAngularVelocity = 2.65f;
+                _rb.maxAngularVelocity = M3A3Config.MaxAngularVelocity;
                 _rb.centerOfMass = M3A3VehicleSetup.ComputeCenterOfMass(transform, _wheelColliders);
                 Plugin.Log.LogInfo($"M3A3 stability COM={_rb.centerOfMass} maxAngVel={_rb.maxAngularVelocity:F1}");
             }
             else if (C130Config.IsC130(_vehicleId))
             {
-                _rb.maxAngularVelocity = 4.8f;
+                _rb.maxAngularVelocity = C130Config.MaxAngularVelocity;
                 _rb.centerOfMass = C130VehicleSetup.ComputeCenterOfMass(transform, _wheelColliders);
                 Plugin.Log.LogInfo($"C-130 COM={_rb.centerOfMass} maxAngVel={_rb.maxAngularVelocity:F1}");
             }
@@ -428,7 +428,7 @@ namespace HmmwvMod
                 return;
             }
 
-            RPM = Mathf.Lerp(650f, 4200f, 0.18f + C130Throttle01 * 0.82f);
+            RPM = Mathf.Lerp(C130Config.IdleRPM, C130Config.MaxRPM, 0.18f + C130Throttle01 * 0.82f);
         }
 
         private bool IsFlightAirborne()
@@ -514,9 +514,9 @@ namespace HmmwvMod
 
             if (IsHeavyVehicle())
             {
-                var doorFoot = GetComponent<HumveeDoorAudio>();
+                var doorAudio = GetComponent<HumveeDoorAudio>();
                 bool brakeWasLatched = _brakeSfxLatched;
-                doorFoot?.NotifyFootBrake(_inputBrake);
+                doorAudio?.NotifyFootBrake(_inputBrake);
                 if (_inputBrake && !brakeWasLatched && HumveeNet.IsOnlineSession())
                 {
                     HumveeMultiplayer.Instance?.BroadcastEvent(_ownerId, HumveeNetEvent.BrakePull);
@@ -813,8 +813,8 @@ namespace HmmwvMod
             }
 
             float revFrac = Mathf.Clamp01(SpeedKmh / 90f + Throttle * 0.35f);
-            RPM = Mathf.Lerp(800f, 5000f, revFrac);
-            RPM = Mathf.Clamp(RPM, 800f, 5000f);
+            RPM = Mathf.Lerp(HumveeConfig.IdleRPM, HumveeConfig.MaxRPM, revFrac);
+            RPM = Mathf.Clamp(RPM, HumveeConfig.IdleRPM, HumveeConfig.MaxRPM);
         }
 
         private bool IsHeavyVehicle()
@@ -839,54 +839,54 @@ namespace HmmwvMod
         {
             if (CougarConfig.IsCougar(_vehicleId))
             {
-                untilKmh = 28f;
-                mult = 2.55f;
+                untilKmh = CougarConfig.LowEndBoostUntilKmh;
+                mult = CougarConfig.LowEndTorqueMult;
                 return true;
             }
             if (M1117Config.IsM1117(_vehicleId))
             {
-                untilKmh = 28f;
-                mult = 2.7f;
+                untilKmh = M1117Config.LowEndBoostUntilKmh;
+                mult = M1117Config.LowEndTorqueMult;
                 return true;
             }
             if (MtvRConfig.IsMtvR(_vehicleId))
             {
-                untilKmh = 36f;
-                mult = 3.35f;
+                untilKmh = MtvRConfig.LowEndBoostUntilKmh;
+                mult = MtvRConfig.LowEndTorqueMult;
                 return true;
             }
             if (MxtConfig.IsMxt(_vehicleId))
             {
-                untilKmh = 26f;
-                mult = 2.3f;
+                untilKmh = MxtConfig.LowEndBoostUntilKmh;
+                mult = MxtConfig.LowEndTorqueMult;
                 return true;
             }
             if (LavAdConfig.IsLavAd(_vehicleId))
             {
-                untilKmh = 18f;
-                mult = 1.65f;
+                untilKmh = LavAdConfig.LowEndBoostUntilKmh;
+                mult = LavAdConfig.LowEndTorqueMult;
                 return true;
             }
             if (M1A2Config.IsM1A2(_vehicleId))
             {
-                untilKmh = 14f;
-                mult = 1.85f;
+                untilKmh = M1A2Config.LowEndBoostUntilKmh;
+                mult = M1A2Config.LowEndTorqueMult;
                 return true;
             }
             if (M3A3Config.IsM3A3(_vehicleId))
             {
-                untilKmh = 16f;
-                mult = 1.75f;
+                untilKmh = M3A3Config.LowEndBoostUntilKmh;
+                mult = M3A3Config.LowEndTorqueMult;
                 return true;
             }
             if (C130Config.IsC130(_vehicleId))
             {
-                untilKmh = 55f;
-                mult = 2.1f;
+                untilKmh = C130Config.LowEndBoostUntilKmh;
+                mult = C130Config.LowEndTorqueMult;
                 return true;
             }
-            untilKmh = 22f;
-            mult = 2.2f;
+            untilKmh = HumveeConfig.LowEndBoostUntilKmh;
+            mult = HumveeConfig.LowEndTorqueMult;
             return true;
         }
 
@@ -894,42 +894,42 @@ namespace HmmwvMod
         {
             if (CougarConfig.IsCougar(_vehicleId))
             {
-                mult = 3.5f;
+                mult = CougarConfig.ParkingBrakeTorqueMult;
                 return true;
             }
             if (M1117Config.IsM1117(_vehicleId))
             {
-                mult = 3.4f;
+                mult = M1117Config.ParkingBrakeTorqueMult;
                 return true;
             }
             if (MtvRConfig.IsMtvR(_vehicleId))
             {
-                mult = 3.8f;
+                mult = MtvRConfig.ParkingBrakeTorqueMult;
                 return true;
             }
             if (MxtConfig.IsMxt(_vehicleId))
             {
-                mult = 3.0f;
+                mult = MxtConfig.ParkingBrakeTorqueMult;
                 return true;
             }
             if (LavAdConfig.IsLavAd(_vehicleId))
             {
-                mult = 3.5f;
+                mult = LavAdConfig.ParkingBrakeTorqueMult;
                 return true;
             }
             if (M1A2Config.IsM1A2(_vehicleId))
             {
-                mult = 3.8f;
+                mult = M1A2Config.ParkingBrakeTorqueMult;
                 return true;
             }
             if (M3A3Config.IsM3A3(_vehicleId))
             {
-                mult = 3.6f;
+                mult = M3A3Config.ParkingBrakeTorqueMult;
                 return true;
             }
             if (C130Config.IsC130(_vehicleId))
             {
-                mult = 4.2f;
+                mult = C130Config.ParkingBrakeTorqueMult;
                 return true;
             }
             mult = 1f;
@@ -1002,17 +1002,13 @@ namespace HmmwvMod
         private void UpdateBrakeRamps()
         {
             float dt = Time.deltaTime;
-            const float footBrakeRampIn = 0.22f;
-            const float footBrakeRampOut = 0.16f;
-            const float parkingRampIn = 0.35f;
-            const float parkingRampOut = 0.22f;
 
             float footTarget = _inputBrake ? 1f : 0f;
-            float footSpeed = _inputBrake ? footBrakeRampIn : footBrakeRampOut;
+            float footSpeed = _inputBrake ? FootBrakeRampIn : FootBrakeRampOut;
             _footBrake01 = Mathf.MoveTowards(_footBrake01, footTarget, dt / Mathf.Max(0.05f, footSpeed));
 
             float parkTarget = ParkingBrake ? 1f : 0f;
-            float parkSpeed = ParkingBrake ? parkingRampIn : parkingRampOut;
+            float parkSpeed = ParkingBrake ? ParkingBrakeRampIn : ParkingBrakeRampOut;
             _parkingBrake01 = Mathf.MoveTowards(_parkingBrake01, parkTarget, dt / Mathf.Max(0.05f, parkSpeed));
         }
 
@@ -1113,7 +1109,7 @@ namespace HmmwvMod
                 targetSteer = MaxAngle * _inputSteer;
                 if (C130Config.IsC130(_vehicleId))
                 {
-                    targetSteer = 52f * _inputSteer;
+                    targetSteer = C130Config.NoseSteerAngle * _inputSteer;
                 }
                 if (LavAdConfig.IsLavAd(_vehicleId))
                 {
@@ -1126,9 +1122,8 @@ namespace HmmwvMod
 
                 if (_footBrake01 > 0.01f)
                 {
-                    float rollingBrakeTorque = RollingBrakeTorqueForAccel(11.2f);
-                    float holdBrakeTorque = _drive.BrakeForce;
-                    brakeTorque = Mathf.Lerp(rollingBrakeTorque, holdBrakeTorque, holdBlend) * _footBrake01;
+                    float rollingBrakeTorque = RollingBrakeTorqueForAccel(FootRollingAccel);
+                    brakeTorque = Mathf.Lerp(rollingBrakeTorque, _drive.BrakeForce, holdBlend) * _footBrake01;
                 }
 
                 if (EngineOn && !IsEngineCranking)
@@ -1185,7 +1180,7 @@ namespace HmmwvMod
             if (_parkingBrake01 > 0.01f)
             {
                 float holdStrength = ParkingHoldTorque();
-                float rollingParkTorque = RollingBrakeTorqueForAccel(6.5f);
+                float rollingParkTorque = RollingBrakeTorqueForAccel(ParkRollingAccel);
                 brakeTorque = Mathf.Max(brakeTorque, Mathf.Lerp(rollingParkTorque, holdStrength, holdBlend) * _parkingBrake01);
             }
 
@@ -1198,12 +1193,12 @@ namespace HmmwvMod
             {
                 if (_footBrake01 > 0.01f)
                 {
-                    desiredAccel = Mathf.Max(desiredAccel, 11.2f * _footBrake01);
+                    desiredAccel = Mathf.Max(desiredAccel, FootRollingAccel * _footBrake01);
                 }
 
                 if (_parkingBrake01 > 0.01f)
                 {
-                    desiredAccel = Mathf.Max(desiredAccel, 6.5f * _parkingBrake01);
+                    desiredAccel = Mathf.Max(desiredAccel, ParkRollingAccel * _parkingBrake01);
                 }
 
                 desiredAccel *= 1f - holdBlend;
@@ -1354,18 +1349,16 @@ namespace HmmwvMod
 
             float v = ForwardSpeed;
             bool opposesForward = motorTorque < 0f && v > ReverseFullTorqueMs;
-            bool opposesReverse = motorTorque > 0f && v < -0.75f;
+            bool opposesReverse = motorTorque > 0f && v < -ReverseFullTorqueMs;
             if (!opposesForward && !opposesReverse)
             {
                 return motorTorque;
             }
 
-            const float fullBrakeMs = ReverseOpposingFullMs;
-            float t = Mathf.InverseLerp(ReverseFullTorqueMs, fullBrakeMs, Mathf.Abs(v));
+            float t = Mathf.InverseLerp(ReverseFullTorqueMs, ReverseOpposingFullMs, Mathf.Abs(v));
             t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t));
 
-            float accelOpposing = ReverseOpposingAccel;
-            float brakeTorque = RollingBrakeTorqueForAccel(accelOpposing);
+            float brakeTorque = RollingBrakeTorqueForAccel(ReverseOpposingAccel);
             float magnitude = Mathf.Lerp(Mathf.Abs(motorTorque), Mathf.Min(Mathf.Abs(motorTorque), brakeTorque), t);
             return Mathf.Sign(motorTorque) * magnitude;
         }
@@ -1944,13 +1937,13 @@ namespace HmmwvMod
 
             if (C130Config.IsC130(_vehicleId) && C130Airborne)
             {
-                RPM = Mathf.Lerp(650f, 4200f, 0.18f + C130Throttle01 * 0.82f);
+                RPM = Mathf.Lerp(C130Config.IdleRPM, C130Config.MaxRPM, 0.18f + C130Throttle01 * 0.82f);
                 return;
             }
 
             float revFrac = Mathf.Clamp01(SpeedKmh / 90f + Mathf.Abs(Throttle) * 0.35f);
-            RPM = Mathf.Lerp(800f, 5000f, revFrac);
-            RPM = Mathf.Clamp(RPM, 800f, 5000f);
+            RPM = Mathf.Lerp(HumveeConfig.IdleRPM, HumveeConfig.MaxRPM, revFrac);
+            RPM = Mathf.Clamp(RPM, HumveeConfig.IdleRPM, HumveeConfig.MaxRPM);
         }
 
         public bool IsOnGround()
@@ -2178,9 +2171,9 @@ namespace HmmwvMod
             }
 
             float minKmh = CrushesLikeCougar()
-                ? (M1117Config.IsM1117(_vehicleId) ? 1.5f : MtvRConfig.IsMtvR(_vehicleId) ? 1.5f
-                    : MxtConfig.IsMxt(_vehicleId) ? 1.5f
-                    : M1A2Config.IsM1A2(_vehicleId) ? 1.2f : M3A3Config.IsM3A3(_vehicleId) ? 1.4f : 1.5f)
+                ? (M1117Config.IsM1117(_vehicleId) ? M1117Config.MobCrushMinSpeedKmh : MtvRConfig.IsMtvR(_vehicleId) ? MtvRConfig.MobCrushMinSpeedKmh
+                    : MxtConfig.IsMxt(_vehicleId) ? MxtConfig.MobCrushMinSpeedKmh
+                    : M1A2Config.IsM1A2(_vehicleId) ? M1A2Config.MobCrushMinSpeedKmh : M3A3Config.IsM3A3(_vehicleId) ? M3A3Config.MobCrushMinSpeedKmh : 1.5f)
                 : 3f;
             if (SpeedKmh < minKmh)
             {
@@ -2206,9 +2199,9 @@ namespace HmmwvMod
             _lastCollisionTime = Time.time;
             if (CrushesLikeCougar())
             {
-                ApplyCrushDamage(character, M1117Config.IsM1117(_vehicleId) ? 9999f : MtvRConfig.IsMtvR(_vehicleId) ? 9999f
-                    : MxtConfig.IsMxt(_vehicleId) ? 9999f
-                    : M1A2Config.IsM1A2(_vehicleId) ? 9999f : M3A3Config.IsM3A3(_vehicleId) ? 9999f : 9999f);
+                ApplyCrushDamage(character, M1117Config.IsM1117(_vehicleId) ? M1117Config.MobCrushDamage : MtvRConfig.IsMtvR(_vehicleId) ? MtvRConfig.MobCrushDamage
+                    : MxtConfig.IsMxt(_vehicleId) ? MxtConfig.MobCrushDamage
+                    : M1A2Config.IsM1A2(_vehicleId) ? M1A2Config.MobCrushDamage : M3A3Config.IsM3A3(_vehicleId) ? M3A3Config.MobCrushDamage : 9999f);
             }
             else
             {
@@ -2240,55 +2233,55 @@ namespace HmmwvMod
         {
             if (M1117Config.IsM1117(_vehicleId))
             {
-                minKmh = 1.5f;
-                damage = 9999f;
-                radiusScale = 1.2f;
-                cooldown = 0.12f;
+                minKmh = M1117Config.MobCrushMinSpeedKmh;
+                damage = M1117Config.MobCrushDamage;
+                radiusScale = M1117Config.MobCrushRadiusScale;
+                cooldown = M1117Config.MobCrushCooldown;
                 return;
             }
 
             if (MtvRConfig.IsMtvR(_vehicleId))
             {
-                minKmh = 1.5f;
-                damage = 9999f;
-                radiusScale = 1.2f;
-                cooldown = 0.12f;
+                minKmh = MtvRConfig.MobCrushMinSpeedKmh;
+                damage = MtvRConfig.MobCrushDamage;
+                radiusScale = MtvRConfig.MobCrushRadiusScale;
+                cooldown = MtvRConfig.MobCrushCooldown;
                 return;
             }
 
             if (MxtConfig.IsMxt(_vehicleId))
             {
-                minKmh = 1.5f;
-                damage = 9999f;
-                radiusScale = 1.15f;
-                cooldown = 0.12f;
+                minKmh = MxtConfig.MobCrushMinSpeedKmh;
+                damage = MxtConfig.MobCrushDamage;
+                radiusScale = MxtConfig.MobCrushRadiusScale;
+                cooldown = MxtConfig.MobCrushCooldown;
                 return;
             }
 
             if (LavAdConfig.IsLavAd(_vehicleId))
             {
-                minKmh = 1.5f;
-                damage = 9999f;
-                radiusScale = 1.22f;
-                cooldown = 0.12f;
+                minKmh = LavAdConfig.MobCrushMinSpeedKmh;
+                damage = LavAdConfig.MobCrushDamage;
+                radiusScale = LavAdConfig.MobCrushRadiusScale;
+                cooldown = LavAdConfig.MobCrushCooldown;
                 return;
             }
 
             if (M1A2Config.IsM1A2(_vehicleId))
             {
-                minKmh = 1.2f;
-                damage = 9999f;
-                radiusScale = 1.4f;
-                cooldown = 0.10f;
+                minKmh = M1A2Config.MobCrushMinSpeedKmh;
+                damage = M1A2Config.MobCrushDamage;
+                radiusScale = M1A2Config.MobCrushRadiusScale;
+                cooldown = M1A2Config.MobCrushCooldown;
                 return;
             }
 
             if (M3A3Config.IsM3A3(_vehicleId))
             {
-                minKmh = 1.4f;
-                damage = 9999f;
-                radiusScale = 1.28f;
-                cooldown = 0.11f;
+                minKmh = M3A3Config.MobCrushMinSpeedKmh;
+                damage = M3A3Config.MobCrushDamage;
+                radiusScale = M3A3Config.MobCrushRadiusScale;
+                cooldown = M3A3Config.MobCrushCooldown;
                 return;
             }
 
