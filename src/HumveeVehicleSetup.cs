@@ -42,7 +42,7 @@ internal static class HumveeVehicleSetup
             var centerLoc = vehicleRoot.transform.InverseTransformPoint(bounds.center);
             float bottomLocalY = vehicleRoot.transform.InverseTransformPoint(bounds.min).y;
 
-            var (wc, wheelBones, wheelFront, probeRadius) = isCougar
+            var (wc, wheelBones, wheelFront, avgWheelRadius) = isCougar
                 ? CougarVehicleSetup.SetupWheelColliders(vehicleRoot.transform, visual.transform)
                 : isMxt
                     ? MxtVehicleSetup.SetupWheelColliders(vehicleRoot.transform, visual.transform)
@@ -64,62 +64,62 @@ internal static class HumveeVehicleSetup
             {
                 // Кугуар: подъём визуала кузова на 0.16 м.
                 var vis = visual.transform.localPosition;
-                vis.y += 0.16f;
+                vis.y += CougarConfig.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"Cougar visual chassis lift +{0.16f:F2}m");
+                Plugin.Log.LogInfo($"Cougar visual chassis lift +{CougarConfig.VisualChassisLift:F2}m");
             }
             else if (isMxt)
             {
                 // MXT — небольшой подъём визуала кузова.
                 var vis = visual.transform.localPosition;
-                vis.y += 0.04f;
+                vis.y += MxtConfig.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"MXT visual chassis lift +{0.04f:F2}m");
+                Plugin.Log.LogInfo($"MXT visual chassis lift +{MxtConfig.VisualChassisLift:F2}m");
             }
             else if (isM1117)
             {
                 // M1117 ASV — низкий бронекорпус.
                 var vis = visual.transform.localPosition;
-                vis.y += 0.10f;
+                vis.y += M1117Config.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"M1117 visual chassis lift +{0.10f:F2}m");
+                Plugin.Log.LogInfo($"M1117 visual chassis lift +{M1117Config.VisualChassisLift:F2}m");
             }
             else if (isMtvR)
             {
                 // MTVR — грузовой.
                 var vis = visual.transform.localPosition;
-                vis.y += 0.08f;
+                vis.y += MtvRConfig.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"MTVR visual chassis lift +{0.08f:F2}m");
+                Plugin.Log.LogInfo($"MTVR visual chassis lift +{MtvRConfig.VisualChassisLift:F2}m");
             }
             else if (isLavAd)
             {
                 // LAV-AD — без подъёма.
                 var vis = visual.transform.localPosition;
-                vis.y += 0.00f;
+                vis.y += LavAdConfig.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"LAV-AD visual chassis lift +{0.00f:F2}m");
+                Plugin.Log.LogInfo($"LAV-AD visual chassis lift +{LavAdConfig.VisualChassisLift:F2}m");
             }
             else if (isM1A2)
             {
                 var vis = visual.transform.localPosition;
-                vis.y += 0.02f;
+                vis.y += M1A2Config.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"M1A2 visual chassis lift +{0.02f:F2}m");
+                Plugin.Log.LogInfo($"M1A2 visual chassis lift +{M1A2Config.VisualChassisLift:F2}m");
             }
             else if (isM3A3)
             {
                 var vis = visual.transform.localPosition;
-                vis.y += 0.02f;
+                vis.y += M3A3Config.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"M3A3 visual chassis lift +{0.02f:F2}m");
+                Plugin.Log.LogInfo($"M3A3 visual chassis lift +{M3A3Config.VisualChassisLift:F2}m");
             }
             else if (isC130)
             {
                 var vis = visual.transform.localPosition;
-                vis.y += 0.04f;
+                vis.y += C130Config.VisualChassisLift;
                 visual.transform.localPosition = vis;
-                Plugin.Log.LogInfo($"C-130 visual chassis lift +{0.04f:F2}m");
+                Plugin.Log.LogInfo($"C-130 visual chassis lift +{C130Config.VisualChassisLift:F2}m");
             }
 
             var hoodCap  = vehicleRoot.AddComponent<BoxCollider>();
@@ -189,7 +189,7 @@ internal static class HumveeVehicleSetup
 
                 float trackWidth = MeasureHumveeWheelTrack(vr, wc);
                 if (trackWidth > 0.4f)
-                    hullW = Mathf.Min(hullW, trackWidth * 1.12f);
+                    hullW = Mathf.Min(hullW, trackWidth * HumveeConfig.BodyColliderMaxTrackWidth);
                 float hullCenterZ = (visualHullZMax + visualHullZMin) * 0.5f;
                 float hullHalfFoot = (visualHullZMax - visualHullZMin) * 0.5f;
                 float bodyFloorY = bottomLocalY;
@@ -201,23 +201,23 @@ internal static class HumveeVehicleSetup
                         bodyFloorY = vr.InverseTransformPoint(wc[0].transform.position).y;
                 }
 
-                float hullBodyBottom = bodyFloorY + probeRadius;
+                float hullBodyBottom = bodyFloorY + avgWheelRadius;
                 float bodyHeight = Mathf.Max(localMaxY - hullBodyBottom, 0.5f);
-                float mainBoxHeight = Mathf.Max(hullBodyBottom + bodyHeight * 0.52f - hullBodyBottom, 0.45f);
+                float mainBoxHeight = Mathf.Max(hullBodyBottom + bodyHeight * HumveeConfig.BodyColliderHeightScale - hullBodyBottom, 0.45f);
                 float mainCenterY = hullBodyBottom + bodyHeight * 0.5f;
 
                 // Капот / багажник: накладки спереди и сзади, смещённые на 70% полудлины корпуса.
-                float captainCap    = hullHalfFoot * 0.4f;
-                float captainShellW = hullHalfFoot * 0.7f;
+                float capLength    = hullHalfFoot * HumveeConfig.EndCapLengthScale;
+                float capOffsetZ = hullHalfFoot * HumveeConfig.EndCapOffsetScale;
 
                 boxColl.center  = new Vector3(hullCenterX, mainCenterY, hullCenterZ);
-                boxColl.size    = new Vector3(hullW * 0.94f, mainBoxHeight, hullFootD * 0.9f);
+                boxColl.size    = new Vector3(hullW * HumveeConfig.BodyColliderWidthScale, mainBoxHeight, hullFootD * HumveeConfig.BodyColliderLengthScale);
 
-                hoodCap.center  = new Vector3(hullCenterX, mainCenterY, hullCenterZ + captainShellW);
-                hoodCap.size    = new Vector3(hullW * 0.94f, mainBoxHeight * 0.96f, captainCap);
+                hoodCap.center  = new Vector3(hullCenterX, mainCenterY, hullCenterZ + capOffsetZ);
+                hoodCap.size    = new Vector3(hullW * HumveeConfig.EndCapWidthScale, mainBoxHeight * 0.96f, capLength);
 
-                trunkCap.center = new Vector3(hullCenterX, mainCenterY, hullCenterZ - captainShellW);
-                trunkCap.size   = new Vector3(hullW * 0.94f, mainBoxHeight * 0.96f, captainCap);
+                trunkCap.center = new Vector3(hullCenterX, mainCenterY, hullCenterZ - capOffsetZ);
+                trunkCap.size   = new Vector3(hullW * HumveeConfig.EndCapWidthScale, mainBoxHeight * 0.96f, capLength);
 
                 Plugin.Log.LogInfo(
                     $"Colliders: body {boxColl.size} (local hull {hullW:F2}x{hullFootD:F2} " +
@@ -415,7 +415,7 @@ internal static class HumveeVehicleSetup
             C130VehicleSetup.ApplySpawnScale(visual);
             return;
         }
-        visual.transform.localScale = Vector3.one * 0.35f;
+        visual.transform.localScale = Vector3.one * HumveeConfig.SpawnScale;
         Plugin.Log.LogInfo($"Humvee spawn scale → {visual.transform.localScale}");
     }
 
@@ -468,9 +468,9 @@ internal static class HumveeVehicleSetup
             wc.radius = radius;
 
             // sinkLift = opposite of sinkDown: keeps the mesh above the terrain
-            float sinkDownForPos = ComputeWheelSinkLift(wBone, wc.radius);
+            float sinkLift = ComputeWheelSinkLift(wBone, wc.radius);
             float targetRestLift  = wc.radius * 0.2f;
-            wcObj.transform.localPosition = localPos + Vector3.up * (sinkDownForPos + targetRestLift + 0.04f);
+            wcObj.transform.localPosition = localPos + Vector3.up * (sinkLift + targetRestLift + HumveeConfig.WheelVerticalLift);
 
             // 28 cm suspension travel
             wc.suspensionDistance = 0.28f;
@@ -504,7 +504,7 @@ internal static class HumveeVehicleSetup
             sumRadius += radius;
             radiusCount++;
 
-            Plugin.Log.LogInfo($"WheelCollider '{wName}' r={radius:F3} sinkLift={sinkDownForPos:F3} front={front}");
+            Plugin.Log.LogInfo($"WheelCollider '{wName}' r={radius:F3} sinkLift={sinkLift:F3} front={front}");
         }
 
         return (colliders.ToArray(), bones.ToArray(), isFront.ToArray(),
@@ -550,7 +550,7 @@ internal static class HumveeVehicleSetup
         }
 
         Vector3 pos = root.position;
-        pos.y += hitInfo.point.y - bottomY + 0.04f;
+        pos.y += hitInfo.point.y - bottomY + HumveeConfig.SpawnGroundOffset;
         root.position = pos;
         Physics.SyncTransforms();
         Plugin.Log.LogInfo(
@@ -633,7 +633,7 @@ internal static class HumveeVehicleSetup
 
         float meshBottom = bounds.min.y;
         // World-space depth that the mesh extends below the WC bottom
-        float worldExtraDepth = (wheelBone.position.y - colliderRadius) - meshBottom + 0.02f;
+        float worldExtraDepth = (wheelBone.position.y - colliderRadius) - meshBottom + HumveeConfig.WheelGroundClearance;
 
         // World-space radius of the mesh (half-height)
         float meshRadius = (bounds.max.y - bounds.min.y) * 0.5f;
