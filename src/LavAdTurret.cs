@@ -31,9 +31,9 @@ namespace HmmwvMod
         private float _yaw;
         private float _pitch = 2f;
         private int _weaponIndex;
-        private int _gauAmmo = 385;
-        private int _stingerAmmo = 8;
-        private int _smokeAmmo = 8;
+        private int _gauAmmo = LavAdConfig.GauReadyAmmo;
+        private int _stingerAmmo = LavAdConfig.StingerReadyAmmo;
+        private int _smokeAmmo = LavAdConfig.SmokeGrenadeCount;
         private bool _scope;
         private float _nextFire;
         private float _nextTurretSend;
@@ -140,10 +140,10 @@ namespace HmmwvMod
                 Audio().PlayLavSecond(origin);
                 return;
             }
-            SpawnTracer(origin, dir, GunRoundSize.Cannon25, 400f);
+            SpawnTracer(origin, dir, GunRoundSize.Cannon25, LavAdConfig.GauRange);
             PulseFlash();
             PlayGunFx();
-            _spinRate = 13200f;
+            _spinRate = LavAdConfig.GauSpinDegPerSec;
         }
 
         internal void ApplyNetworkedShot(Vector3 origin, Vector3 dir, int weaponIndex, Player attacker)
@@ -165,7 +165,7 @@ namespace HmmwvMod
                 }
                 return;
             }
-            ApplyHitscan(origin, dir, 400f, 34f, attacker, 0.22f);
+            ApplyHitscan(origin, dir, LavAdConfig.GauRange, LavAdConfig.GauDamage, attacker, LavAdConfig.GauHitRadius);
         }
 
         private void Update()
@@ -261,7 +261,7 @@ namespace HmmwvMod
 
             int n = _smokeAmmo >= 2 ? 2 : 1;
             _smokeAmmo -= n;
-            _smokeReady = Time.time + 1.35f;
+            _smokeReady = Time.time + LavAdConfig.SmokeGrenadeCooldown;
             _smokeKick = 1f;
             FireSmokeLocal(n);
         }
@@ -277,8 +277,8 @@ namespace HmmwvMod
                 VehicleGunFx.LaunchSmokeCanister(o, d, false);
                 if (HumveeNet.IsOnlineSession() && _controller != null)
                 {
-                    long aid = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-                    HumveeMultiplayer.Instance?.BroadcastGunFire(_controller.OwnerId, o, d, 2, aid);
+                    long shooterId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+                    HumveeMultiplayer.Instance?.BroadcastGunFire(_controller.OwnerId, o, d, 2, shooterId);
                 }
             }
         }
@@ -290,14 +290,13 @@ namespace HmmwvMod
             {
                 pick = _smokeL ?? _smokeR;
             }
-            Transform banked = pick;
             int side = _smokeSide;
             _smokeSide = 1 - _smokeSide;
 
-            if (banked != null)
+            if (pick != null)
             {
-                origin = banked.position + banked.forward * 0.1f;
-                dir = banked.forward;
+                origin = pick.position + pick.forward * 0.1f;
+                dir = pick.forward;
                 if (dir.sqrMagnitude < 0.0001f)
                 {
                     dir = transform.up;
@@ -344,9 +343,9 @@ namespace HmmwvMod
             }
 
             Vector2 m = ZInput.GetMouseDelta();
-            float sens = _cmdScope ? 0.209f : 0.55f;
+            float sens = _cmdScope ? 0.209f : LavAdConfig.CommanderLookSpeed;
             _cmdYaw += m.x * sens;
-            _cmdPitch = Mathf.Clamp(_cmdPitch + m.y * sens, -28f, 52f);
+            _cmdPitch = Mathf.Clamp(_cmdPitch + m.y * sens, LavAdConfig.CommanderPitchMin, LavAdConfig.CommanderPitchMax);
             if (_cmdYaw > 180f)
             {
                 _cmdYaw -= 360f;
@@ -364,9 +363,9 @@ namespace HmmwvMod
                 return;
             }
             Vector2 m = ZInput.GetMouseDelta();
-            float sens = _scope ? 0.2604f : 0.62f;
+            float sens = _scope ? 0.2604f : LavAdConfig.TurretYawSpeed;
             _yaw += m.x * sens;
-            _pitch = Mathf.Clamp(_pitch + m.y * sens, 2f, 85f);
+            _pitch = Mathf.Clamp(_pitch + m.y * sens, LavAdConfig.TurretPitchMin, LavAdConfig.TurretPitchMax);
             if (_yaw > 180f)
             {
                 _yaw -= 360f;
@@ -383,11 +382,11 @@ namespace HmmwvMod
             {
                 if (_gauReloadUntil <= 0.01f)
                 {
-                    _gauReloadUntil = Time.time + 11f;
+                    _gauReloadUntil = Time.time + LavAdConfig.WeaponReloadSeconds;
                 }
                 if (Time.time >= _gauReloadUntil)
                 {
-                    _gauAmmo = 385;
+                    _gauAmmo = LavAdConfig.GauReadyAmmo;
                     _gauReloadUntil = 0f;
                 }
             }
@@ -395,11 +394,11 @@ namespace HmmwvMod
             {
                 if (_stingerReloadUntil <= 0.01f)
                 {
-                    _stingerReloadUntil = Time.time + 11f;
+                    _stingerReloadUntil = Time.time + LavAdConfig.WeaponReloadSeconds;
                 }
                 if (Time.time >= _stingerReloadUntil)
                 {
-                    _stingerAmmo = 8;
+                    _stingerAmmo = LavAdConfig.StingerReadyAmmo;
                     _stingerReloadUntil = 0f;
                 }
             }
@@ -423,7 +422,7 @@ namespace HmmwvMod
                 {
                     return;
                 }
-                _nextFire = Time.time + 1.35f;
+                _nextFire = Time.time + LavAdConfig.StingerInterval;
                 FireMissileLocal();
                 _stingerAmmo--;
             }
@@ -433,8 +432,8 @@ namespace HmmwvMod
                 {
                     return;
                 }
-                _nextFire = Time.time + 0.027272727f;
-                _spinRate = 13200f;
+                _nextFire = Time.time + LavAdConfig.GauInterval;
+                _spinRate = LavAdConfig.GauSpinDegPerSec;
                 FireGauLocal();
                 _gauAmmo--;
             }
@@ -444,7 +443,7 @@ namespace HmmwvMod
         {
             bool firing = IsLocalGunner() && _weaponIndex == 0 && _gauAmmo > 0 &&
                           (Input.GetMouseButton(0) || Input.GetKey(KeyCode.Mouse0));
-            float target = firing ? 13200f : 0f;
+            float target = firing ? LavAdConfig.GauSpinDegPerSec : 0f;
             _spinRate = Mathf.MoveTowards(_spinRate, target, Time.deltaTime * 9000f);
             if (_spinNode == null)
             {
@@ -526,25 +525,25 @@ namespace HmmwvMod
             Vector3 d;
             GetSightAim(out o, out d);
             Player attacker = Player.m_localPlayer;
-            SpawnTracer(o, d, GunRoundSize.Cannon25, 400f);
+            SpawnTracer(o, d, GunRoundSize.Cannon25, LavAdConfig.GauRange);
             PulseFlash();
             PlayGunFx();
 
             if (HumveeNet.IsOnlineSession())
             {
-                long aid = attacker != null ? attacker.GetPlayerID() : 0L;
+                long shooterId = attacker != null ? attacker.GetPlayerID() : 0L;
                 if (_controller != null)
                 {
-                    HumveeMultiplayer.Instance?.BroadcastGunFire(_controller.OwnerId, o, d, 0, aid);
+                    HumveeMultiplayer.Instance?.BroadcastGunFire(_controller.OwnerId, o, d, 0, shooterId);
                 }
                 if (HumveeNet.IsServer())
                 {
-                    ApplyHitscan(o, d, 400f, 34f, attacker, 0.22f);
+                    ApplyHitscan(o, d, LavAdConfig.GauRange, LavAdConfig.GauDamage, attacker, LavAdConfig.GauHitRadius);
                 }
             }
             else
             {
-                ApplyHitscan(o, d, 400f, 34f, attacker, 0.22f);
+                ApplyHitscan(o, d, LavAdConfig.GauRange, LavAdConfig.GauDamage, attacker, LavAdConfig.GauHitRadius);
             }
         }
 
@@ -564,10 +563,10 @@ namespace HmmwvMod
 
             if (HumveeNet.IsOnlineSession())
             {
-                long aid = attacker != null ? attacker.GetPlayerID() : 0L;
+                long shooterId = attacker != null ? attacker.GetPlayerID() : 0L;
                 if (_controller != null)
                 {
-                    HumveeMultiplayer.Instance?.BroadcastGunFire(_controller.OwnerId, o, d, 1, aid);
+                    HumveeMultiplayer.Instance?.BroadcastGunFire(_controller.OwnerId, o, d, 1, shooterId);
                 }
             }
         }
@@ -641,13 +640,13 @@ namespace HmmwvMod
 
         private void ApplyMissileHitscan(Vector3 origin, Vector3 dir, Player attacker)
         {
-            const float range = 500f;
+            const float range = LavAdConfig.StingerRange;
             if (dir.sqrMagnitude < 0.0001f)
             {
                 return;
             }
             dir.Normalize();
-            var hits = Physics.SphereCastAll(origin, 0.42f, dir, range, ~0, QueryTriggerInteraction.Ignore);
+            var hits = Physics.SphereCastAll(origin, LavAdConfig.StingerHitRadius, dir, range, ~0, QueryTriggerInteraction.Ignore);
             Vector3 end = origin + dir * range;
             if (hits != null && hits.Length > 0)
             {
@@ -669,7 +668,7 @@ namespace HmmwvMod
 
         private void SplashDamage(Vector3 point, Player attacker)
         {
-            Collider[] hits = Physics.OverlapSphere(point, 3.8f, ~0, QueryTriggerInteraction.Ignore);
+            Collider[] hits = Physics.OverlapSphere(point, LavAdConfig.StingerSplash, ~0, QueryTriggerInteraction.Ignore);
             if (hits == null)
             {
                 return;
@@ -696,8 +695,8 @@ namespace HmmwvMod
                     {
                         continue;
                     }
-                    var hit = BuildGunHit(260f, point, (ch.transform.position - point).normalized, col, attacker);
-                    hit.m_damage.m_blunt = 260f;
+                    var hit = BuildGunHit(LavAdConfig.StingerDamage, point, (ch.transform.position - point).normalized, col, attacker);
+                    hit.m_damage.m_blunt = LavAdConfig.StingerDamage;
                     hit.m_damage.m_pierce = 91f;
                     hit.m_damage.m_damage = 104f;
                     ch.Damage(hit);
@@ -706,15 +705,15 @@ namespace HmmwvMod
                 var idest = col.GetComponentInParent<IDestructible>();
                 if (idest != null)
                 {
-                    int id2 = ((object)idest as Component) != null
-                        ? ((Component)(object)idest).GetInstanceID()
+                    int id2 = (idest as Component) != null
+                        ? ((Component)idest).GetInstanceID()
                         : col.GetInstanceID();
                     if (!victims.Add(id2))
                     {
                         continue;
                     }
-                    var hit = BuildGunHit(260f, point, dirOrForward(point), col, attacker);
-                    hit.m_damage.m_blunt = 260f;
+                    var hit = BuildGunHit(LavAdConfig.StingerDamage, point, dirOrForward(point), col, attacker);
+                    hit.m_damage.m_blunt = LavAdConfig.StingerDamage;
                     hit.m_damage.m_chop = 182f;
                     hit.m_damage.m_pickaxe = 104f;
                     idest.Damage(hit);
@@ -1106,7 +1105,7 @@ namespace HmmwvMod
         private void ApplySmokeKick()
         {
             _smokeKick = Mathf.MoveTowards(_smokeKick, 0f, Time.deltaTime * 2.4f);
-            float m = 32f * _smokeKick;
+            float m = LavAdConfig.SmokeBankKickDeg * _smokeKick;
             if (_smokeL != null)
             {
                 _smokeL.localRotation = _smokeLRest * Quaternion.AngleAxis(m, Vector3.forward);
@@ -1319,7 +1318,7 @@ namespace HmmwvMod
             if (cam != null && IsLocalGunner())
             {
                 Ray ray = cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
-                float range = _weaponIndex == 1 ? 500f : 400f;
+                float range = _weaponIndex == 1 ? LavAdConfig.StingerRange : LavAdConfig.GauRange;
                 Vector3 aimPoint = ray.GetPoint(Mathf.Min(80f, range));
                 RaycastHit hit;
                 if (Physics.Raycast(ray, out hit, range, ~0, QueryTriggerInteraction.Ignore) &&
@@ -1531,7 +1530,7 @@ namespace HmmwvMod
 
         private void SpawnTracer(Vector3 origin, Vector3 dir)
         {
-            SpawnTracer(origin, dir, GunRoundSize.Cannon25, 400f);
+            SpawnTracer(origin, dir, GunRoundSize.Cannon25, LavAdConfig.GauRange);
         }
 
         private void SpawnTracer(Vector3 origin, Vector3 dir, GunRoundSize size, float range)
@@ -1563,7 +1562,7 @@ namespace HmmwvMod
             dir.Normalize();
             GameObject m = GunRoundAssets.MakeStinger(origin, dir);
             LavAdRocketVisual rv = m.AddComponent<LavAdRocketVisual>();
-            rv.Launch(origin, dir, 56f, 500f / Mathf.Max(1f, 56f), transform.root, this);
+            rv.Launch(origin, dir, LavAdConfig.StingerSpeed, LavAdConfig.StingerRange / Mathf.Max(1f, LavAdConfig.StingerSpeed), transform.root, this);
             _pendingRocket = rv;
             return rv;
         }
@@ -1677,10 +1676,10 @@ namespace HmmwvMod
             {
                 return;
             }
-            float gr = _gauAmmo <= 0 && _gauReloadUntil > 0.01f
+            float gauReloadLeft = _gauAmmo <= 0 && _gauReloadUntil > 0.01f
                 ? Mathf.Max(0f, _gauReloadUntil - Time.time)
                 : 0f;
-            float sr = _stingerAmmo <= 0 && _stingerReloadUntil > 0.01f
+            float stingerReloadLeft = _stingerAmmo <= 0 && _stingerReloadUntil > 0.01f
                 ? Mathf.Max(0f, _stingerReloadUntil - Time.time)
                 : 0f;
 
@@ -1689,13 +1688,13 @@ namespace HmmwvMod
                 _scope,
                 armed: true,
                 _pitch,
-                fov: _scope ? 45f : 60f,
+                fov: _scope ? LavAdConfig.ScopeFov : LavAdConfig.GunnerFov,
                 MeasureAimRange(false),
                 heading,
                 _gauAmmo,
                 _stingerAmmo,
-                gr,
-                sr,
+                gauReloadLeft,
+                stingerReloadLeft,
                 smokeAmmo: _smokeAmmo,
                 smokeCdLeft: SmokeCdLeft(),
                 Plugin.SmokeGrenadeKeyLabel());
@@ -1723,7 +1722,7 @@ namespace HmmwvMod
             }
 
             Ray ray = cam.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f));
-            float maxRange = commander ? 600f : (_weaponIndex == 0 ? 400f : 500f);
+            float maxRange = commander ? 600f : (_weaponIndex == 0 ? LavAdConfig.GauRange : LavAdConfig.StingerRange);
             RaycastHit[] hits = Physics.RaycastAll(ray, maxRange, ~0, QueryTriggerInteraction.Ignore);
             if (hits == null || hits.Length == 0)
             {
@@ -1783,10 +1782,10 @@ namespace HmmwvMod
         {
             if (_scope)
             {
-                ApplyStationCamera(0.16f, 0.82f, 0.28f, 45f);
+                ApplyStationCamera(0.16f, 0.82f, 0.28f, LavAdConfig.ScopeFov);
                 return;
             }
-            ApplyStationCamera(0.18f, 0.96f, 0.32f, 60f);
+            ApplyStationCamera(0.18f, 0.96f, 0.32f, LavAdConfig.GunnerFov);
         }
 
         private void OverrideCommanderCamera()
@@ -1797,11 +1796,11 @@ namespace HmmwvMod
             Vector3 origin;
             if (attach != null)
             {
-                origin = attach.position + up * 0.62f + transform.right * 0.55f;
+                origin = attach.position + up * 0.62f + transform.right * LavAdConfig.CommanderCamSide;
             }
             else
             {
-                origin = transform.position + up * 2.22f + transform.right * 0.55f;
+                origin = transform.position + up * 2.22f + transform.right * LavAdConfig.CommanderCamSide;
             }
 
             Vector3 d = Quaternion.AngleAxis(_cmdYaw, up) * fwd;
@@ -1829,7 +1828,7 @@ namespace HmmwvMod
                 look.Normalize();
             }
 
-            float fov = _cmdScope ? 45f : 65f;
+            float fov = _cmdScope ? LavAdConfig.ScopeFov : LavAdConfig.CommanderFov;
             ApplyGameCamera(origin, Quaternion.LookRotation(look, up), fov);
         }
 
