@@ -90,7 +90,7 @@ namespace HmmwvMod
                     }
                 }
 
-                r = Mathf.Clamp(r, 0.36f, 0.62f);
+                r = Mathf.Clamp(r, LavAdConfig.WheelRadiusMin, LavAdConfig.WheelRadiusMax);
 
                 float side = root.InverseTransformPoint(mc).x;
                 string axle = c.isFront ? "F" : "R";
@@ -125,8 +125,7 @@ namespace HmmwvMod
                 ApplyWheelPhysics(wc, r);
 
                 float sink = ComputeWheelSinkLift(ht, r);
-                float extraDrop = r * 0f;
-                colGo.transform.localPosition = colLocal + Vector3.up * (sink + extraDrop);
+                colGo.transform.localPosition = colLocal + Vector3.up * (sink + r * 0f);
 
                 cols.Add(wc);
                 hubs.Add(ht);
@@ -182,7 +181,7 @@ namespace HmmwvMod
             if (radii.Count == 0)
             {
                 float fallback = MedianWheelValue(wheels, left: true, useRadius: true);
-                return Mathf.Clamp(fallback, 0.36f, 0.62f);
+                return Mathf.Clamp(fallback, LavAdConfig.WheelRadiusMin, LavAdConfig.WheelRadiusMax);
             }
 
             radii.Sort();
@@ -758,7 +757,7 @@ namespace HmmwvMod
 
                 Renderer[] rs = hub.GetComponentsInChildren<Renderer>(true);
                 Transform realTire = null;
-                float realR = 0f;
+                float realSize = 0f;
                 for (int i = 0; i < rs.Length; i++)
                 {
                     if (rs[i] == null || !rs[i].enabled)
@@ -769,9 +768,9 @@ namespace HmmwvMod
                     if (!IsLocalDiscTire(t))
                         continue;
                     float mag = rs[i].bounds.size.magnitude;
-                    if (mag > realR)
+                    if (mag > realSize)
                     {
-                        realR = mag;
+                        realSize = mag;
                         realTire = t;
                     }
                 }
@@ -1118,24 +1117,24 @@ namespace HmmwvMod
             float cz = (minZ + maxZ) * 0.5f;
             float hubY = sumY / count;
 
-            float bodyW = trackW * 1.18f;
-            float bodyL = baseLen * 1.06f;
-            float clearance = 0.68f;
-            float bodyH = 1.62f;
+            float bodyW = trackW * LavAdConfig.BodyWidthFromTrack;
+            float bodyL = baseLen * LavAdConfig.BodyLengthFromWheelbase;
+            float clearance = LavAdConfig.BodyColliderBottomClearance;
+            float bodyH = LavAdConfig.CabinColliderHeight;
             float centerY = hubY + clearance + bodyH * 0.5f;
 
             body.center = new Vector3(cx, centerY, cz);
             body.size = new Vector3(bodyW, bodyH, bodyL);
 
-            float deckThick = bodyL * 0.16f;
-            float deckL = bodyL * 0.52f * 0.5f;
+            float deckThick = bodyL * LavAdConfig.EndCapLengthScale;
+            float deckL = bodyL * LavAdConfig.EndCapOffsetScale * 0.5f;
             float deckH = bodyH * 0.48f;
             float deckY = hubY + clearance + bodyH * 0.42f + deckH * 0.5f;
 
             hood.center = new Vector3(cx, deckY, cz + deckL);
-            hood.size = new Vector3(bodyW * 0.72f, deckH, deckThick);
+            hood.size = new Vector3(bodyW * LavAdConfig.EndCapWidthScale, deckH, deckThick);
             trunk.center = new Vector3(cx, deckY, cz - deckL);
-            trunk.size = new Vector3(bodyW * 0.72f, deckH, deckThick);
+            trunk.size = new Vector3(bodyW * LavAdConfig.EndCapWidthScale, deckH, deckThick);
 
             Plugin.Log.LogInfo($"LAV-AD colliders from wheels: body={body.size} center={body.center} track={trackW:F2} base={baseLen:F2}");
 
@@ -1175,13 +1174,13 @@ namespace HmmwvMod
             float trackW = Mathf.Max(0.8f, maxX - minX);
             float trackL = Mathf.Max(1.2f, maxZ - minZ);
 
-            float halfX = trackW * 1.1f * 0.5f;
-            float length = Mathf.Clamp(7.75f, trackL, trackL * 2.2f);
+            float halfX = trackW * LavAdConfig.HullWidthFromTrack * 0.5f;
+            float length = Mathf.Clamp(LavAdConfig.HullColliderLength, trackL, trackL * 2.2f);
             float cx = (minX + maxX) * 0.5f;
-            float cz = (minZ + maxZ) * 0.5f + 0.2f;
+            float cz = (minZ + maxZ) * 0.5f + LavAdConfig.HullCenterOffsetZ;
 
-            float floorY = sumY / count + 0.68f;
-            float roofY = floorY + 1.25f;
+            float floorY = sumY / count + LavAdConfig.BodyColliderBottomClearance;
+            float roofY = floorY + LavAdConfig.HullColliderHeight;
 
             min = new Vector3(cx - halfX, floorY, cz - length * 0.5f);
             max = new Vector3(cx + halfX, roofY, cz + length * 0.5f);
@@ -1197,7 +1196,7 @@ namespace HmmwvMod
 
             Vector3 center = (min + max) * 0.5f;
             Vector3 size = max - min;
-            float roofH = Mathf.Clamp(0.45f, 0f, size.y * 0.6f);
+            float roofH = Mathf.Clamp(LavAdConfig.HullDeckSlice, 0f, size.y * 0.6f);
             float bodyTop = max.y - roofH;
             float bodyH = bodyTop - min.y;
 
@@ -1205,7 +1204,7 @@ namespace HmmwvMod
             body.size = new Vector3(size.x, bodyH, size.z);
 
             hood.center = new Vector3(center.x, (bodyTop + max.y) * 0.5f, center.z);
-            hood.size = new Vector3(size.x * 0.96f, Mathf.Max(0.05f, roofH), size.z * 0.7f);
+            hood.size = new Vector3(size.x * 0.96f, Mathf.Max(0.05f, roofH), size.z * LavAdConfig.HullDeckLengthFrac);
 
             Transform turret = FindChildByName(visualRoot, "Object_5");
             if (turret != null)
@@ -1242,9 +1241,9 @@ namespace HmmwvMod
             }
 
             if (n == 0)
-                return new Vector3(0f, -0.16f, -0.06f);
+                return new Vector3(0f, LavAdConfig.CenterOfMassY, LavAdConfig.CenterOfMassZ);
 
-            return new Vector3(0f, sumY / n + 0.04f, -0.06f);
+            return new Vector3(0f, sumY / n + LavAdConfig.CenterOfMassAboveHub, LavAdConfig.CenterOfMassZ);
         }
 
         internal static void ApplyAntiRoll(Rigidbody rb, WheelCollider[] wheels)
@@ -1253,7 +1252,7 @@ namespace HmmwvMod
                 return;
 
             Vector3 localW = rb.transform.InverseTransformDirection(rb.angularVelocity);
-            rb.AddRelativeTorque(new Vector3(-localW.x * 5.5f, 0f, -localW.z * 9.5f), ForceMode.Acceleration);
+            rb.AddRelativeTorque(new Vector3(-localW.x * LavAdConfig.PitchDamping, 0f, -localW.z * LavAdConfig.RollDamping), ForceMode.Acceleration);
 
             float tilt = Vector3.Angle(rb.transform.up, Vector3.up);
             if (tilt > 18f && tilt < 100f)
@@ -1261,7 +1260,7 @@ namespace HmmwvMod
                 Vector3 axis = Vector3.Cross(rb.transform.up, Vector3.up);
                 if (axis.sqrMagnitude > 1e-6f)
                 {
-                    float s = Mathf.InverseLerp(18f, 55f, tilt) * 22f;
+                    float s = Mathf.InverseLerp(18f, 55f, tilt) * LavAdConfig.StayUprightAccel;
                     rb.AddTorque(axis.normalized * s, ForceMode.Acceleration);
                 }
             }
@@ -1310,7 +1309,7 @@ namespace HmmwvMod
 
                 float lt = SuspensionTravel01(left, out bool lg);
                 float rt = SuspensionTravel01(right, out bool rg);
-                float force = (lt - rt) * 34000f;
+                float force = (lt - rt) * LavAdConfig.AntiRollForce;
                 if (lg)
                     rb.AddForceAtPosition(left.transform.up * -force, left.transform.position);
                 if (rg)
@@ -1430,7 +1429,7 @@ namespace HmmwvMod
                 bottom = root.position.y;
 
             Vector3 p = root.position;
-            p.y += ground.point.y - bottom + 0.02f;
+            p.y += ground.point.y - bottom + LavAdConfig.SpawnGroundOffset;
             root.position = p;
             Physics.SyncTransforms();
             Plugin.Log.LogInfo($"LAV-AD SnapToGround y={p.y:F2} ground={ground.point.y:F2} bottom={bottom:F2}");
@@ -1468,13 +1467,13 @@ namespace HmmwvMod
             }
 
             float length = Mathf.Max(1.2f, frontZ - rearZ);
-            Vector3 driver = new Vector3(midX - hullHalfW * 0.42f, roofY, frontZ - length * 0.2f);
+            Vector3 driver = new Vector3(midX - hullHalfW * LavAdConfig.DriverSeatSideFrac, roofY, frontZ - length * LavAdConfig.DriverSeatFromNoseFrac);
 
-            Transform hull = FindChildByName(vis, "Object_5");
+            Transform turret = FindChildByName(vis, "Object_5");
             Vector3 turretSeat;
-            if (hull != null)
+            if (turret != null)
             {
-                turretSeat = vehicleRoot.InverseTransformPoint(GetMeshCenter(hull));
+                turretSeat = vehicleRoot.InverseTransformPoint(GetMeshCenter(turret));
                 turretSeat.y += 0.18f;
             }
             else
@@ -1493,10 +1492,10 @@ namespace HmmwvMod
             };
 
             list.Add(new Vector3(
-                midX + hullHalfW * 0.42f,
+                midX + hullHalfW * LavAdConfig.DriverSeatSideFrac,
                 roofY,
                 driver.z));
-            list.Add(new Vector3(midX, roofY, rearZ + length * 0.16f));
+            list.Add(new Vector3(midX, roofY, rearZ + length * LavAdConfig.PassengerSeatFromSternFrac));
 
             locals = list.ToArray();
             return true;
@@ -1696,12 +1695,12 @@ namespace HmmwvMod
             Vector3 ext = mf.sharedMesh.bounds.size;
             float maxDim = Mathf.Max(ext.x, Mathf.Max(ext.y, ext.z));
             float minDim = Mathf.Min(ext.x, Mathf.Min(ext.y, ext.z));
-            float sum = ext.x + ext.y + ext.z - maxDim - minDim;
+            float midDim = ext.x + ext.y + ext.z - maxDim - minDim;
             if (maxDim < 0.5f || maxDim > 1.35f)
                 return false;
             if (minDim < 0.1f || minDim > 0.55f)
                 return false;
-            if (sum < maxDim * 0.7f)
+            if (midDim < maxDim * 0.7f)
                 return false;
             return true;
         }
@@ -1915,7 +1914,7 @@ namespace HmmwvMod
             leftX /= leftCount;
             rightX /= rightCount;
             float y = sumY / list.Count;
-            float r = Mathf.Clamp(sumR / list.Count, 0.36f, 0.62f);
+            float r = Mathf.Clamp(sumR / list.Count, LavAdConfig.WheelRadiusMin, LavAdConfig.WheelRadiusMax);
             var zRows = Cluster1D(zs, gap: 0.40f);
 
             if (zRows.Count < 3)
@@ -2046,7 +2045,7 @@ namespace HmmwvMod
             Vector3 center = vehicleRoot.InverseTransformPoint(body.center);
             float track = body.size.x * 0.38f;
             float baseHalf = body.size.z * 0.36f;
-            float radius = Mathf.Clamp(body.size.y * 0.11f, 0.36f, 0.62f);
+            float radius = Mathf.Clamp(body.size.y * 0.11f, LavAdConfig.WheelRadiusMin, LavAdConfig.WheelRadiusMax);
             float y = vehicleRoot.InverseTransformPoint(
                 new Vector3(body.center.x, body.min.y + radius, body.center.z)).y;
             float front1 = baseHalf;
@@ -2086,13 +2085,13 @@ namespace HmmwvMod
         private static void ApplyWheelPhysics(WheelCollider wc, float radius)
         {
             wc.radius = radius;
-            wc.suspensionDistance = 0.24f;
-            wc.mass = 36f;
+            wc.suspensionDistance = LavAdConfig.WheelSuspensionDistance;
+            wc.mass = LavAdConfig.WheelMass;
 
             JointSpring sus = wc.suspensionSpring;
-            sus.spring = 128000f;
-            sus.damper = 32000f;
-            sus.targetPosition = 0.46f;
+            sus.spring = LavAdConfig.WheelSpring;
+            sus.damper = LavAdConfig.WheelDamper;
+            sus.targetPosition = LavAdConfig.WheelSpringTarget;
             wc.suspensionSpring = sus;
 
             WheelFrictionCurve f = wc.forwardFriction;
@@ -2119,13 +2118,13 @@ namespace HmmwvMod
             if (len < 0.5f)
                 return;
 
-            float k = 8.4f / len;
+            float k = LavAdConfig.TargetLength / len;
             if (Mathf.Abs(k - 1f) < 0.02f)
                 return;
 
             visual.localScale *= k;
             Physics.SyncTransforms();
-            Plugin.Log.LogInfo($"LAV-AD fit length {len:F2} → {8.4f:F2}");
+            Plugin.Log.LogInfo($"LAV-AD fit length {len:F2} → {LavAdConfig.TargetLength:F2}");
         }
 
         private static void OrientDriveAxes(Transform visual)
@@ -2165,9 +2164,9 @@ namespace HmmwvMod
             if (TryHeadlightWorld(visual, out Vector3 headlamps))
                 return Vector3.Dot(headlamps - c, fwd);
 
-            Transform hull = FindChildByName(visual, "Object_5");
-            if (hull != null)
-                return -Vector3.Dot(GetMeshCenter(hull) - c, fwd);
+            Transform turret = FindChildByName(visual, "Object_5");
+            if (turret != null)
+                return -Vector3.Dot(GetMeshCenter(turret) - c, fwd);
 
             return 1f;
         }
@@ -2259,10 +2258,10 @@ namespace HmmwvMod
             }
 
             if (minY >= 1e8f)
-                return 0.36f;
+                return LavAdConfig.WheelRadiusMin;
 
             float r = center.y - minY;
-            return Mathf.Clamp(r, 0.36f, 0.62f);
+            return Mathf.Clamp(r, LavAdConfig.WheelRadiusMin, LavAdConfig.WheelRadiusMax);
         }
 
         private static void RecenterOnAabb(Transform visual)
