@@ -32,11 +32,11 @@ namespace HmmwvMod
             }
 
             float uniform = Mathf.Max(authored.x, authored.y, authored.z);
-            visual.transform.localScale = Vector3.one * (uniform * 1f);
+            visual.transform.localScale = Vector3.one * (uniform * M1117Config.SpawnScale);
             RecenterOnAabb(visual.transform);
             OrientDriveAxes(visual.transform);
             FitToTargetLength(visual.transform);
-            Plugin.Log.LogInfo($"M1117 scale: authored={uniform:F2} × {1f:F2} → {visual.transform.localScale.x:F3} AABB={Encapsulate(visual.transform).size}");
+            Plugin.Log.LogInfo($"M1117 scale: authored={uniform:F2} × {M1117Config.SpawnScale:F2} → {visual.transform.localScale.x:F3} AABB={Encapsulate(visual.transform).size}");
         }
 
         /// <summary>Length / track / height from the four hubs; remap to Unity so driver-front is +Z and body is upright.</summary>
@@ -86,7 +86,7 @@ namespace HmmwvMod
             visual.rotation = visual.rotation * remap;
             Physics.SyncTransforms();
 
-            Bounds capsuleCheck = Encapsulate(visual);
+            Bounds bodyBounds = Encapsulate(visual);
             float wheelY = 0f;
             int wheelN = 0;
             foreach (string name in new[] { "wheel", "wheel2", "wheel3", "wheel4" })
@@ -106,11 +106,11 @@ namespace HmmwvMod
                 wheelY /= wheelN;
             }
 
-            if (wheelN > 0 && wheelY > capsuleCheck.center.y)
+            if (wheelN > 0 && wheelY > bodyBounds.center.y)
             {
                 visual.Rotate(drivePlanar, 180f, Space.World);
                 Physics.SyncTransforms();
-                capsuleCheck = Encapsulate(visual);
+                bodyBounds = Encapsulate(visual);
                 Plugin.Log.LogInfo("M1117 orient: roll 180 world, wheels were above hull");
             }
 
@@ -150,7 +150,7 @@ namespace HmmwvMod
 
             Plugin.Log.LogInfo($"M1117 orient local-span X={span.x:F2} Y={span.y:F2} Z={span.z:F2} " +
                                $"length={AxisName(iLen)} track={AxisName(iTr)} height={AxisName(iHt)} " +
-                               $"remap={remap.eulerAngles} hubY={wheelY:F2} bodyY={capsuleCheck.center.y:F2} AABB={capsuleCheck.size}");
+                               $"remap={remap.eulerAngles} hubY={wheelY:F2} bodyY={bodyBounds.center.y:F2} AABB={bodyBounds.size}");
         }
 
         private static bool TryHubsVisualLocal(Transform visual, out List<Vector3> pts)
@@ -242,8 +242,8 @@ namespace HmmwvMod
 
                 Vector3 axlePos = GetMeshCenter(wheelT);
                 float measured = wheelT.GetComponentInChildren<Renderer>(true) != null ? MeasureWheelMeshRadius(wheelT, axlePos) : w.radius;
-                float R = measured < 0.35f ? 0.35f : measured;
-                R = Mathf.Min(R, 1.85f);
+                float R = measured < M1117Config.WheelRadiusMin ? M1117Config.WheelRadiusMin : measured;
+                R = Mathf.Min(R, M1117Config.WheelRadiusMax);
 
                 GameObject jointGo = new GameObject("m1117_" + w.label + "_jnt");
                 Transform joint = jointGo.transform;
@@ -258,10 +258,10 @@ namespace HmmwvMod
                 wcGo.transform.localRotation = Quaternion.identity;
                 WheelCollider wc = wcGo.AddComponent<WheelCollider>();
                 wc.radius = R;
-                float effectiveRadius = R * 1f;
+                float effectiveRadius = R * M1117Config.WheelRadiusTreadScale;
                 float suspLift = effectiveRadius * 0.0f;
                 Vector3 rootLocal = root.InverseTransformPoint(axlePos);
-                wcGo.transform.localPosition = rootLocal + Vector3.up * (suspLift + 0.14f);
+                wcGo.transform.localPosition = rootLocal + Vector3.up * (suspLift + M1117Config.WheelVerticalLift);
                 ApplyWheelPhysics(wc, R);
 
                 colliders.Add(wc);
@@ -312,9 +312,9 @@ namespace HmmwvMod
             ComputeHullBox(root, wheels, visualRoot, n, minX, maxX, minZ, maxZ, sumY, out Vector3 center, out Vector3 size, out float visMinZ, out float visMaxZ, out float track, out float wheelbase);
             body.center = center;
             body.size = size;
-            float noseLen = Mathf.Max(1.35f, (visMaxZ - visMinZ) * 0.24f);
+            float noseLen = Mathf.Max(1.35f, (visMaxZ - visMinZ) * M1117Config.EndCapLengthScale);
             hood.center = new Vector3(center.x, center.y, visMaxZ - noseLen * 0.42f);
-            hood.size = new Vector3(size.x * 0.98f, size.y * 0.92f, noseLen);
+            hood.size = new Vector3(size.x * M1117Config.EndCapWidthScale, size.y * 0.92f, noseLen);
             trunk.center = new Vector3(center.x, center.y, visMinZ + noseLen * 0.42f);
             trunk.size = hood.size;
             Plugin.Log.LogInfo($"M1117 colliders hull: body={body.size} center={body.center} track={track:F2} base={wheelbase:F2} n={n} nose={visMaxZ:F2} tail={visMinZ:F2}");
@@ -603,10 +603,10 @@ namespace HmmwvMod
             }
 
             Vector3 p = root.position;
-            p.y += groundHit.point.y - lowest + 0.02f;
+            p.y += groundHit.point.y - lowest + M1117Config.SpawnGroundOffset;
             root.position = p;
             Physics.SyncTransforms();
-            Plugin.Log.LogInfo($"M1117 SnapToGround y={p.y:F2} ground={groundHit.point.y:F2} tireY={lowest:F2} wcLift={0.14f:F2} hit={groundHit.collider?.name}");
+            Plugin.Log.LogInfo($"M1117 SnapToGround y={p.y:F2} ground={groundHit.point.y:F2} tireY={lowest:F2} wcLift={M1117Config.WheelVerticalLift:F2} hit={groundHit.collider?.name}");
         }
 
         private struct WheelCand
@@ -631,7 +631,7 @@ namespace HmmwvMod
                 return ClassifyAxles(named);
             }
 
-            List<WheelCand> uniform = new List<WheelCand>();
+            List<WheelCand> scannedTires = new List<WheelCand>();
             foreach (Renderer r in visualRoot.GetComponentsInChildren<Renderer>(true))
             {
                 if (r == null)
@@ -654,7 +654,7 @@ namespace HmmwvMod
                 Bounds b = r.bounds;
                 Vector3 loc = vehicleRoot.InverseTransformPoint(b.center);
                 float rad = Mathf.Max(b.extents.y, Mathf.Min(b.extents.x, b.extents.z));
-                uniform.Add(new WheelCand
+                scannedTires.Add(new WheelCand
                 {
                     transform = r.transform,
                     localX = loc.x,
@@ -666,8 +666,8 @@ namespace HmmwvMod
                 });
             }
 
-            Plugin.Log.LogInfo($"M1117 tire scan: {uniform.Count}");
-            return uniform.Count < 4 ? uniform : ClassifyAxles(uniform);
+            Plugin.Log.LogInfo($"M1117 tire scan: {scannedTires.Count}");
+            return scannedTires.Count < 4 ? scannedTires : ClassifyAxles(scannedTires);
         }
 
         /// <summary>Drive hubs only: wheel, wheel1–wheel999 — not spare/steering.</summary>
@@ -846,7 +846,7 @@ namespace HmmwvMod
             Vector3 lc = vehicleRoot.InverseTransformPoint(body.center);
             float halfTrack = body.size.x * 0.38f;
             float halfLen = body.size.z * 0.40f;
-            float radius = Mathf.Clamp(body.size.y * 0.12f, 0.35f, 1.85f);
+            float radius = Mathf.Clamp(body.size.y * 0.12f, M1117Config.WheelRadiusMin, M1117Config.WheelRadiusMax);
             float axleY = vehicleRoot.InverseTransformPoint(new Vector3(body.center.x, body.min.y + radius, body.center.z)).y;
 
             List<WheelCand> list = new List<WheelCand>(4);
@@ -881,12 +881,12 @@ namespace HmmwvMod
         private static void ApplyWheelPhysics(WheelCollider wc, float radius)
         {
             wc.radius = radius;
-            wc.suspensionDistance = 0.28f;
-            wc.mass = 40f;
+            wc.suspensionDistance = M1117Config.WheelSuspensionDistance;
+            wc.mass = M1117Config.WheelMass;
             JointSpring s = wc.suspensionSpring;
-            s.spring = 420000f;
-            s.damper = 34000f;
-            s.targetPosition = 0.5f;
+            s.spring = M1117Config.WheelSpring;
+            s.damper = M1117Config.WheelDamper;
+            s.targetPosition = M1117Config.WheelSpringTarget;
             wc.suspensionSpring = s;
             wc.forceAppPointDistance = radius * 0.30f;
             wc.wheelDampingRate = 1f;
@@ -914,17 +914,17 @@ namespace HmmwvMod
             float tireWorldBottom = GetTireWorldContactY(wheelBone);
             if (tireWorldBottom < 1e8f)
             {
-                float measured = (center.y - tireWorldBottom) * 1f;
+                float measured = (center.y - tireWorldBottom) * M1117Config.WheelRadiusTreadScale;
                 if (measured >= 0.175f)
                 {
-                    return Mathf.Clamp(measured, 0.35f, 1.85f);
+                    return Mathf.Clamp(measured, M1117Config.WheelRadiusMin, M1117Config.WheelRadiusMax);
                 }
             }
 
             MeshFilter mf = wheelBone.GetComponentInChildren<MeshFilter>(true);
             if (mf == null || mf.sharedMesh == null)
             {
-                return 0.35f;
+                return M1117Config.WheelRadiusMin;
             }
 
             Vector3 local = mf.sharedMesh.bounds.extents;
@@ -935,8 +935,7 @@ namespace HmmwvMod
                 Mathf.Abs(local.z * scale.z));
             float minExt = Mathf.Min(ext.x, Mathf.Min(ext.y, ext.z));
             float others = (ext.x + ext.y + ext.z - minExt) * 0.5f;
-            float r = others * 1f;
-            return Mathf.Clamp(r, 0.35f, 1.85f);
+            return Mathf.Clamp(others * M1117Config.WheelRadiusTreadScale, M1117Config.WheelRadiusMin, M1117Config.WheelRadiusMax);
         }
 
         private static float MeasureWheelMeshRadius(Transform wheelBone)
@@ -1079,7 +1078,7 @@ namespace HmmwvMod
             float cz = n >= 2 ? (minZ + maxZ) * 0.5f : 0f;
             float baseY = n > 0 ? sumY / n : 0.45f;
             float w = track > 0.4f ? track * 1.06f : 2.2f;
-            float l = wheelbase > 0.4f ? wheelbase * 1.55f : 6.5f;
+            float l = wheelbase > 0.4f ? wheelbase * M1117Config.BodyLengthFromWheelbase : 6.5f;
             visMinZ = cz - l * 0.5f;
             visMaxZ = cz + l * 0.5f;
 
@@ -1091,17 +1090,17 @@ namespace HmmwvMod
                 cz = (vMin.z + vMax.z) * 0.5f;
                 visMinZ = vMin.z;
                 visMaxZ = vMax.z;
-                w = visW * 0.94f;
-                l = visL * 0.97f;
+                w = visW * M1117Config.HullWidthScale;
+                l = visL * M1117Config.HullLengthScale;
                 if (track > 0.4f)
                 {
-                    w = Mathf.Min(w, track * 1.12f);
+                    w = Mathf.Min(w, track * M1117Config.MaxWidthFromTrack);
                     w = Mathf.Max(w, track * 0.98f);
                 }
             }
 
-            float h = 2.05f;
-            float bottomY = baseY + 0.48f;
+            float h = M1117Config.CabinColliderHeight;
+            float bottomY = baseY + M1117Config.BodyColliderBottomClearance;
             center = new Vector3(cx, bottomY + h * 0.5f, cz);
             size = new Vector3(w, h, l);
         }
@@ -1306,7 +1305,7 @@ namespace HmmwvMod
                 return;
             }
 
-            float k = 9.3f / len;
+            float k = M1117Config.TargetLength / len;
             if (Mathf.Abs(k - 1f) < 0.02f)
             {
                 return;
@@ -1314,7 +1313,7 @@ namespace HmmwvMod
 
             visual.localScale *= k;
             Physics.SyncTransforms();
-            Plugin.Log.LogInfo($"M1117 fit hull length {len:F2} → {9.3f:F2}");
+            Plugin.Log.LogInfo($"M1117 fit hull length {len:F2} → {M1117Config.TargetLength:F2}");
         }
 
         private static bool TryMeasureHullWorld(Transform visual, out float len, out float wid, out float height, out bool zIsLength)
@@ -1381,7 +1380,7 @@ namespace HmmwvMod
             }
 
             sumY /= n;
-            float mountR = Mathf.Max(0.35f, radius);
+            float mountR = Mathf.Max(M1117Config.WheelRadiusMin, radius);
             Vector3 mountLocal = new Vector3(
                 maxLocalX - mountR * 0.10f,
                 sumY + mountR * 1.55f,
