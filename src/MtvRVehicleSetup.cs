@@ -11,11 +11,11 @@ namespace HmmwvMod
     static class MtvRVehicleSetup
     {
         const float UniformScale = 1f;
-        const float TargetLength = 12f;
+        const float TargetLength = MtvRConfig.TargetLength;
         const float WheelCenterRadiusFraction = 0f;
-        const float SpawnGroundClearance = 0f;
-        const float SpringRate = 480000f;
-        const float Damper = 26000f;
+        const float SpawnGroundClearance = MtvRConfig.SpawnGroundOffset;
+        const float SpringRate = MtvRConfig.WheelSpring;
+        const float Damper = MtvRConfig.WheelDamper;
 
         /// <summary>Driver door / outside driver side (left).</summary>
         internal static Vector3 GetExitLateral(
@@ -216,8 +216,8 @@ namespace HmmwvMod
 
                 Vector3 meshCenter = wheelT != null ? GetMeshCenter(wheelT) : root.TransformPoint(c.localPos);
                 float radius = wheelT != null ? MeasureWheelMeshRadius(wheelT, meshCenter) : c.radius;
-                if (radius < 0.35f) radius = 0.35f;
-                radius = Mathf.Min(radius, 1.85f);
+                if (radius < MtvRConfig.WheelRadiusMin) radius = MtvRConfig.WheelRadiusMin;
+                radius = Mathf.Min(radius, MtvRConfig.WheelRadiusMax);
 
                 var joint = new GameObject("mrtv_" + c.label + "_jnt");
                 var jXf = joint.transform;
@@ -241,9 +241,9 @@ namespace HmmwvMod
                 var wc = wcGO.AddComponent<WheelCollider>();
                 ApplyWheelPhysics(wc, radius);
 
-                float sinkLift = CougarVehicleSetup.ComputeWheelSinkLift(jXf, radius, 0.02f);
+                float sinkLift = CougarVehicleSetup.ComputeWheelSinkLift(jXf, radius, MtvRConfig.WheelGroundClearance);
                 float rideLift = radius * WheelCenterRadiusFraction;
-                wcGO.transform.localPosition = spawnLocal + Vector3.up * (sinkLift + rideLift + 0.05f);
+                wcGO.transform.localPosition = spawnLocal + Vector3.up * (sinkLift + rideLift + MtvRConfig.WheelVerticalLift);
 
                 wheelList.Add(wc);
                 hubList.Add(jXf);
@@ -289,9 +289,9 @@ namespace HmmwvMod
             body.center = center;
             body.size = size;
 
-            float tailSeg = Mathf.Max(1.45f, (visMaxZ - visMinZ) * 0.22f);
+            float tailSeg = Mathf.Max(1.45f, (visMaxZ - visMinZ) * MtvRConfig.EndCapLengthScale);
             hood.center = new Vector3(center.x, center.y, visMaxZ - tailSeg * 0.42f);
-            hood.size = new Vector3(size.x * 0.98f, size.y * 0.92f, tailSeg);
+            hood.size = new Vector3(size.x * MtvRConfig.EndCapWidthScale, size.y * 0.92f, tailSeg);
             trunk.center = new Vector3(center.x, center.y, visMinZ + tailSeg * 0.42f);
             trunk.size = hood.size;
 
@@ -324,8 +324,7 @@ namespace HmmwvMod
 
             ComputeHullBox(root, wheels, visualRoot, n, minX, maxX, minZ, maxZ, sumY,
                 out var center, out var size, out _, out _, out _, out _);
-            var world = root.TransformPoint(center);
-            return new Bounds(world, HumveeVisualUtil.WorldSize(root, size));
+            return new Bounds(root.TransformPoint(center), HumveeVisualUtil.WorldSize(root, size));
         }
 
         internal static void SnapToGround(Transform root, WheelCollider[] wheels,
@@ -557,7 +556,7 @@ namespace HmmwvMod
             var center = vehicleRoot.InverseTransformPoint(body.center);
             float x = body.size.x * 0.38f;
             float z = body.size.z * 0.40f;
-            float radius = Mathf.Clamp(body.size.y * 0.12f, 0.35f, 1.85f);
+            float radius = Mathf.Clamp(body.size.y * 0.12f, MtvRConfig.WheelRadiusMin, MtvRConfig.WheelRadiusMax);
             float y = vehicleRoot.InverseTransformPoint(
                 new Vector3(body.center.x, body.min.y + radius, body.center.z)).y;
 
@@ -586,29 +585,29 @@ namespace HmmwvMod
         static void ApplyWheelPhysics(WheelCollider wc, float radius)
         {
             wc.radius = radius;
-            wc.suspensionDistance = 0.34f;
-            wc.mass = 48f;
+            wc.suspensionDistance = MtvRConfig.WheelSuspensionDistance;
+            wc.mass = MtvRConfig.WheelMass;
 
             var spring = wc.suspensionSpring;
             spring.spring = SpringRate;
             spring.damper = Damper;
-            spring.targetPosition = 0.35f;
+            spring.targetPosition = MtvRConfig.WheelSpringTarget;
             wc.suspensionSpring = spring;
 
             var fwd = wc.forwardFriction;
-            fwd.extremumSlip = 0.30f;
-            fwd.extremumValue = 1.68f;
-            fwd.asymptoteSlip = 0.62f;
-            fwd.asymptoteValue = 1.22f;
-            fwd.stiffness = 4.7f;
+            fwd.extremumSlip = MtvRConfig.WheelFwdExtremumSlip;
+            fwd.extremumValue = MtvRConfig.WheelFwdExtremumValue;
+            fwd.asymptoteSlip = MtvRConfig.WheelFwdAsymptoteSlip;
+            fwd.asymptoteValue = MtvRConfig.WheelFwdAsymptoteValue;
+            fwd.stiffness = MtvRConfig.WheelFwdStiffness;
             wc.forwardFriction = fwd;
 
             var side = wc.sidewaysFriction;
-            side.extremumSlip = 0.18f;
-            side.extremumValue = 1.52f;
-            side.asymptoteSlip = 0.4f;
-            side.asymptoteValue = 1.22f;
-            side.stiffness = 3.75f;
+            side.extremumSlip = MtvRConfig.WheelSideExtremumSlip;
+            side.extremumValue = MtvRConfig.WheelSideExtremumValue;
+            side.asymptoteSlip = MtvRConfig.WheelSideAsymptoteSlip;
+            side.asymptoteValue = MtvRConfig.WheelSideAsymptoteValue;
+            side.stiffness = MtvRConfig.WheelSideStiffness;
             wc.sidewaysFriction = side;
             wc.forceAppPointDistance = radius * 0.28f;
         }
@@ -620,17 +619,17 @@ namespace HmmwvMod
             {
                 float above = (center.y - contactY) * UniformScale;
                 if (above >= 0.175f)
-                    return Mathf.Clamp(above, 0.35f, 1.85f);
+                    return Mathf.Clamp(above, MtvRConfig.WheelRadiusMin, MtvRConfig.WheelRadiusMax);
             }
 
             var mf = wheelBone.GetComponentInChildren<MeshFilter>(true);
-            if (mf == null || mf.sharedMesh == null) return 0.35f;
+            if (mf == null || mf.sharedMesh == null) return MtvRConfig.WheelRadiusMin;
             var ext = mf.sharedMesh.bounds.extents;
             Vector3 lossy = mf.transform.lossyScale;
             Vector3 worldExt = new Vector3(Mathf.Abs(ext.x * lossy.x), Mathf.Abs(ext.y * lossy.y), Mathf.Abs(ext.z * lossy.z));
             float cross = Mathf.Min(worldExt.x, Mathf.Min(worldExt.y, worldExt.z));
             float radius = (worldExt.x + worldExt.y + worldExt.z - cross) * 0.5f;
-            return Mathf.Clamp(radius * UniformScale, 0.35f, 1.85f);
+            return Mathf.Clamp(radius * UniformScale, MtvRConfig.WheelRadiusMin, MtvRConfig.WheelRadiusMax);
         }
 
         static float GetTireWorldContactY(Transform t)
@@ -723,7 +722,7 @@ namespace HmmwvMod
             float meanY = n > 0 ? sumY / n : 0.45f;
 
             float sx = track > 0.4f ? track * 1.08f : 2.4f;
-            float sz = wheelbase > 0.4f ? wheelbase * 1.45f : 7.5f;
+            float sz = wheelbase > 0.4f ? wheelbase * MtvRConfig.BodyLengthFromWheelbase : 7.5f;
             visMinZ = cz - sz * 0.5f;
             visMaxZ = cz + sz * 0.5f;
 
@@ -735,17 +734,17 @@ namespace HmmwvMod
                 cz = (vmin.z + vmax.z) * 0.5f;
                 visMinZ = vmin.z;
                 visMaxZ = vmax.z;
-                sx = aabbW * 0.96f;
-                sz = aabbL * 0.97f;
+                sx = aabbW * MtvRConfig.HullWidthScale;
+                sz = aabbL * MtvRConfig.HullLengthScale;
                 if (track > 0.4f)
                 {
-                    sx = Mathf.Min(sx, track * 1.48f);
+                    sx = Mathf.Min(sx, track * MtvRConfig.MaxWidthFromTrack);
                     sx = Mathf.Max(sx, track * 0.98f);
                 }
             }
 
-            float sy = 3.4f;
-            float bottom = meanY + 0.42f;
+            float sy = MtvRConfig.CabinColliderHeight;
+            float bottom = meanY + MtvRConfig.BodyColliderBottomClearance;
             center = new Vector3(cx, bottom + sy * 0.5f, cz);
             size = new Vector3(sx, sy, sz);
         }
