@@ -88,7 +88,7 @@ namespace HmmwvMod
             }
             if (_abrams)
                 BindCommanderMgHinge();
-            Plugin.Log.LogInfo((object)(
+            Plugin.Log.LogInfo(
                 (_abrams ? "M1A2 Abrams" : "M3A3 Bradley") +
                 " turret: yaw=" + (_turret != null ? _turret.name : "none") +
                 " gun=" + (_gun != null ? _gun.name : "none") +
@@ -98,25 +98,25 @@ namespace HmmwvMod
                 " smoke=" + (_smokeMesh != null ? _smokeMesh.name : "none") +
                 " tow=" + (_missiles != null ? _missiles.name : "none") +
                 " citv=" + (_citv != null ? _citv.name : "none") +
-                " " + string.Format("yawLocal={0} pitchLocal={1} barrelLocal={2}", _turretYawLocal, _pitchLocal, _barrelLocal)));
+                " " + string.Format("yawLocal={0} pitchLocal={1} barrelLocal={2}", _turretYawLocal, _pitchLocal, _barrelLocal));
         }
 
         const float TurretNetInterval = 0.05f;
-        const int TowTubesMax = 2;
-        const float CannonSwapSeconds = 12f;
+        const int TowTubesMax = M3A3Config.MissileTubes;
+        const float CannonSwapSeconds = M1A2Config.AmmoChangeSeconds;
         const float CannonLoadSeconds = 7f;
-        const int MaxSmokePerSide = 5;
-        const float TraverseSpeed = 0.55f;
-        const float PitchMin = -9f;
-        const float PitchMax = 59f;
-        const float AbramsPitchMin = -10f;
-        const float AbramsPitchMax = 20f;
+        const int MaxSmokePerSide = M1A2Config.SmokePerBank;
+        const float TraverseSpeed = M3A3Config.TurretYawSpeed;
+        const float PitchMin = M3A3Config.TurretPitchMin;
+        const float PitchMax = M3A3Config.TurretPitchMax;
+        const float AbramsPitchMin = M1A2Config.TurretPitchMin;
+        const float AbramsPitchMax = M1A2Config.TurretPitchMax;
 
         const int NetSmoke = 2;
         const int NetCommanderMg = 3;
-        const int NetIncendiary = 4;
-        const int NetTow2B = 5;
-        const int NetCoax = 6;
+        const int NetIncendiary = M1A2Config.NetWeaponIncendiary;
+        const int NetTow2B = M3A3Config.NetWeaponTow2B;
+        const int NetCoax = M3A3Config.NetWeaponCoax;
 
         internal void ApplyRemote(float yaw, float pitch, int weaponIndex, bool stab, bool lead)
         {
@@ -159,7 +159,7 @@ namespace HmmwvMod
             }
             if (!_abrams && weaponIndex == NetCoax)
             {
-                SpawnBallistic(origin, dir, GunRoundSize.Mg, 400f);
+                SpawnBallistic(origin, dir, GunRoundSize.Mg, M3A3Config.CoaxRange);
                 PulseFlashAt(origin, 7f);
                 PlayMgFx(origin, dir, GunRoundSize.Mg);
                 return;
@@ -210,7 +210,7 @@ namespace HmmwvMod
             }
             if (!_abrams && weaponIndex == NetCoax)
             {
-                ApplyHitscan(origin, dir, 400f, 28f, attacker, 0.22f);
+                ApplyHitscan(origin, dir, M3A3Config.CoaxRange, M3A3Config.CoaxDamage, attacker, M3A3Config.CoaxHitRadius);
                 return;
             }
             if (!_abrams && IsNetTow(weaponIndex))
@@ -486,9 +486,9 @@ namespace HmmwvMod
             if (HumveeGarageMenu.Instance != null && HumveeGarageMenu.Instance.IsOpen) return;
             if (Input.GetKeyDown(KeyCode.Z)) _cmdScope = !_cmdScope;
             Vector2 m = ZInput.GetMouseDelta();
-            float sens = _abrams ? 0.48f : 0.52f;
-            float pMin = _abrams ? -10f : -30f;
-            float pMax = _abrams ? 65f : 60f;
+            float sens = _abrams ? M1A2Config.CommanderLookSpeed : M3A3Config.CommanderLookSpeed;
+            float pMin = _abrams ? M1A2Config.CommanderPitchMin : M3A3Config.CommanderPitchMin;
+            float pMax = _abrams ? M1A2Config.CommanderPitchMax : M3A3Config.CommanderPitchMax;
             float gain = _cmdScope ? sens * 0.38f : sens;
             _cmdYaw += m.x * gain;
             _cmdPitch = Mathf.Clamp(_cmdPitch + m.y * gain, pMin, pMax);
@@ -514,7 +514,7 @@ namespace HmmwvMod
         {
             if (HumveeTrunk.IsLocalGuiOpen) return;
             Vector2 m = ZInput.GetMouseDelta();
-            float sens = _abrams ? 0.42f : TraverseSpeed;
+            float sens = _abrams ? M1A2Config.TurretYawSpeed : TraverseSpeed;
             float pMin = _abrams ? AbramsPitchMin : PitchMin;
             float pMax = _abrams ? AbramsPitchMax : PitchMax;
             float gain = _scope ? sens * 0.42f : sens;
@@ -721,7 +721,7 @@ namespace HmmwvMod
             Vector3 o, d;
             GetSightAim(out o, out d);
             Player attacker = Player.m_localPlayer;
-            SpawnBallistic(o, d, GunRoundSize.Mg, 400f);
+            SpawnBallistic(o, d, GunRoundSize.Mg, M3A3Config.CoaxRange);
             PulseFlashAt(o, 7f);
             PlayMgFx(o, d, GunRoundSize.Mg);
 
@@ -732,10 +732,10 @@ namespace HmmwvMod
                     HumveeMultiplayer.Instance?.BroadcastGunFire(
                         _controller.OwnerId, o, d, NetCoax, wpid);
                 if (HumveeNet.IsServer())
-                    ApplyHitscan(o, d, 400f, 28f, attacker, 0.22f);
+                    ApplyHitscan(o, d, M3A3Config.CoaxRange, M3A3Config.CoaxDamage, attacker, M3A3Config.CoaxHitRadius);
             }
             else
-                ApplyHitscan(o, d, 400f, 28f, attacker, 0.22f);
+                ApplyHitscan(o, d, M3A3Config.CoaxRange, M3A3Config.CoaxDamage, attacker, M3A3Config.CoaxHitRadius);
         }
 
         void FireCommanderMgLocal()
@@ -883,15 +883,15 @@ namespace HmmwvMod
                     break;
                 }
 
-                IDestructible id = col.GetComponentInParent<IDestructible>();
-                if (id != null)
+                IDestructible destructible = col.GetComponentInParent<IDestructible>();
+                if (destructible != null)
                 {
                     HitData hit = BuildGunHit(damage, sphereHits[i].point, dir, col, attacker);
                     hit.m_damage.m_pierce = damage;
                     hit.m_damage.m_chop = damage * 0.55f;
                     hit.m_damage.m_pickaxe = damage * 0.25f;
                     hit.m_damage.m_blunt = damage * 0.20f;
-                    id.Damage(hit);
+                    destructible.Damage(hit);
                 }
                 break;
             }
@@ -921,8 +921,8 @@ namespace HmmwvMod
 
         internal void ApplyBurnTick(Vector3 point, Player attacker)
         {
-            float r = 5.8f;
-            float dps = 32f;
+            float r = M1A2Config.BurnRadius;
+            float dps = M1A2Config.BurnTickDamage;
             if (r <= 0.01f || dps <= 0.01f) return;
             ApplyFireSplash(point, attacker, r, dps, dps * 0.25f, true, false);
         }
@@ -935,7 +935,7 @@ namespace HmmwvMod
 
         void IncendiaryBurst(Vector3 point, Player attacker)
         {
-            ApplyFireSplash(point, attacker, 6.8f, 140f, 160f, true, true);
+            ApplyFireSplash(point, attacker, M1A2Config.IncendiarySplash, M1A2Config.IncendiaryFireDamage, M1A2Config.IncendiaryDamage, true, true);
         }
 
         void ApplyFireSplash(
@@ -984,19 +984,19 @@ namespace HmmwvMod
                     h.m_statusEffectHash = BurningHash;
                     ch.Damage(h);
                     if (ignite)
-                        IgniteCharacter(ch, 12f);
+                        IgniteCharacter(ch, M1A2Config.BurnSeconds);
                     else
-                        RefreshBurning(ch, 12f);
+                        RefreshBurning(ch, M1A2Config.BurnSeconds);
                     continue;
                 }
 
                 if (!breakWorld)
                     continue;
-                IDestructible id = c.GetComponentInParent<IDestructible>();
-                if (id == null)
+                IDestructible destructible = c.GetComponentInParent<IDestructible>();
+                if (destructible == null)
                     continue;
-                int key = id as Component != null
-                    ? ((Component)id).GetInstanceID()
+                int key = destructible as Component != null
+                    ? ((Component)destructible).GetInstanceID()
                     : c.GetInstanceID();
                 if (!hit.Add(key))
                     continue;
@@ -1013,12 +1013,12 @@ namespace HmmwvMod
                 worldHit.m_damage.m_blunt = kinetic * 0.5f;
                 worldHit.m_damage.m_chop = kinetic * 0.55f;
                 worldHit.m_damage.m_pickaxe = kinetic * 0.25f;
-                id.Damage(worldHit);
+                destructible.Damage(worldHit);
                 if (ignite)
                 {
-                    Component fireZone = id as Component;
-                    if (fireZone != null)
-                        AbramsBurnZone.AttachFire(fireZone.transform, c.ClosestPoint(point));
+                    Component targetComponent = destructible as Component;
+                    if (targetComponent != null)
+                        AbramsBurnZone.AttachFire(targetComponent.transform, c.ClosestPoint(point));
                 }
             }
         }
@@ -1058,18 +1058,18 @@ namespace HmmwvMod
             float dmg;
             if (_abrams)
             {
-                radius = 4.6f;
-                dmg = 420f;
+                radius = M1A2Config.MissileSplash;
+                dmg = M1A2Config.MissileDamage;
             }
             else if (topAttack)
             {
-                radius = 5.8f;
-                dmg = 380f;
+                radius = M3A3Config.Tow2BSplash;
+                dmg = M3A3Config.Tow2BDamage;
             }
             else
             {
-                radius = 3.4f;
-                dmg = 440f;
+                radius = M3A3Config.MissileSplash;
+                dmg = M3A3Config.MissileDamage;
             }
             if (radius <= 0.01f)
                 return;
@@ -1122,11 +1122,11 @@ namespace HmmwvMod
                     continue;
                 }
 
-                IDestructible id = c.GetComponentInParent<IDestructible>();
-                if (id != null)
+                IDestructible destructible = c.GetComponentInParent<IDestructible>();
+                if (destructible != null)
                 {
-                    int key = id as Component != null
-                        ? ((Component)id).GetInstanceID()
+                    int key = destructible as Component != null
+                        ? ((Component)destructible).GetInstanceID()
                         : c.GetInstanceID();
                     if (!hit.Add(key))
                         continue;
@@ -1147,7 +1147,7 @@ namespace HmmwvMod
                         h.m_damage.m_chop = dmg * 0.65f;
                         h.m_damage.m_pickaxe = dmg * 0.4f;
                     }
-                    id.Damage(h);
+                    destructible.Damage(h);
                 }
             }
         }
@@ -1200,7 +1200,7 @@ namespace HmmwvMod
                 if (_abrams && IsAbramsLeftover(t))
                 {
                     HideRenderers(t);
-                    Plugin.Log.LogInfo((object)string.Format(
+                    Plugin.Log.LogInfo(string.Format(
                         "M1A2 skipped leftover {0} size={1}",
                         t.name,
                         Encapsulate(t).size));
@@ -1270,8 +1270,8 @@ namespace HmmwvMod
                 if (!seen.Add(id))
                     continue;
                 HideRenderers(t);
-                Plugin.Log.LogInfo((object)((_abrams ? "M1A2" : "M3A3") +
-                                             " hid named leftover " + t.name));
+                Plugin.Log.LogInfo((_abrams ? "M1A2" : "M3A3") +
+                                    " hid named leftover " + t.name);
             }
         }
 
@@ -1303,14 +1303,14 @@ namespace HmmwvMod
                     continue;
                 seen.Add(id);
                 HideRenderers(t);
-                Plugin.Log.LogInfo((object)(
+                Plugin.Log.LogInfo(
                     (_abrams ? "M1A2" : "M3A3") + " hid leftover " + t.name +
                     " size=" + b.size +
                     " mag=" + mag.ToString("0.00") + " " +
                     string.Format("junk={0} barrel={1} parent={2}",
                         junk,
                         barrel,
-                        t.parent != null ? t.parent.name : "none")));
+                        t.parent != null ? t.parent.name : "none"));
             }
         }
 
@@ -1621,7 +1621,7 @@ namespace HmmwvMod
                     continue;
                 EnsureRenderersOn(t);
                 t.SetParent(_pitchNode, true);
-                Plugin.Log.LogInfo((object)("M3A3 gun pitch +" + n));
+                Plugin.Log.LogInfo("M3A3 gun pitch +" + n);
             }
             if (_gun != null) EnsureRenderersOn(_gun);
             if (_missiles != null) EnsureRenderersOn(_missiles);
@@ -1641,7 +1641,7 @@ namespace HmmwvMod
                     continue;
                 EnsureRenderersOn(t);
                 t.SetParent(_pitchNode, true);
-                Plugin.Log.LogInfo((object)("M1A2 gun pitch +" + n));
+                Plugin.Log.LogInfo("M1A2 gun pitch +" + n);
             }
             if (_gun != null) EnsureRenderersOn(_gun);
         }
@@ -1704,7 +1704,7 @@ namespace HmmwvMod
                 ParentAbramsSmokePartsToBanks(right);
             if (src != null && IsAbramsSmokeName(src.name))
                 TryPeelAbramsSmokeSides(src, _smokeL, _smokeR, right);
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "M1A2 smoke banks src={0} parts={1}",
                 src != null ? src.name : "none",
                 _abramsSmokeParts.Count));
@@ -2017,7 +2017,7 @@ namespace HmmwvMod
             peeled.triangles = keepTris.ToArray();
             peeled.RecalculateBounds();
             mf.sharedMesh = peeled;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "M1A2 peeled {0} keepTris={1} dropTris={2}", src.name, keptCount, dropCount));
         }
 
@@ -2060,7 +2060,7 @@ namespace HmmwvMod
 
             _citvHinge = hinge;
             _citvHingeRest = hinge.localRotation;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "M3A3 CITV hinge on {0} dir={1}", _citv.name, d));
         }
 
@@ -2268,7 +2268,7 @@ namespace HmmwvMod
         void ApplySmokeKick()
         {
             _smokeKick = Mathf.MoveTowards(_smokeKick, 0f, Time.deltaTime * 2.4f);
-            float ang = (_abrams ? 32f : 38f) * _smokeKick;
+            float ang = (_abrams ? M1A2Config.SmokeBankKickDeg : M3A3Config.SmokeBankKickDeg) * _smokeKick;
             if (_smokeL != null)
                 _smokeL.localRotation = _smokeLRest * Quaternion.AngleAxis(ang, Vector3.forward);
             if (_smokeR != null)
@@ -2361,7 +2361,7 @@ namespace HmmwvMod
             }
             _cmdMgHinge = hinge;
             _cmdMgHingeRest = hinge.localRotation;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "M1A2 commander MG hinge on {0} dir={1}", _cmdMg.name, d));
         }
 
@@ -2426,7 +2426,7 @@ namespace HmmwvMod
             }
             _gunnerMgHinge = hinge;
             _gunnerMgHingeRest = hinge.localRotation;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "M1A2 gunner MG hinge on {0} dir={1}", _gunnerMg.name, d));
         }
 
@@ -2471,7 +2471,7 @@ namespace HmmwvMod
                 t.SetParent(hull, true);
                 if (underTurret)
                     HideRenderers(t);
-                Plugin.Log.LogInfo((object)string.Format(
+                Plugin.Log.LogInfo(string.Format(
                     "M1A2 hull leftover '{0}' huge={1} down={2} → hull",
                     t.name, huge, underTurret));
             }
@@ -2716,7 +2716,7 @@ namespace HmmwvMod
                 else
                     dir.Normalize();
                 float back = _cmdScope ? 0.02f : 0.05f;
-                float up = _cmdScope ? 0.38f : 0.42f;
+                float up = _cmdScope ? M3A3Config.CitvScopeCamUp : M3A3Config.CitvCamUp;
                 return _citvHinge.position - dir * back + transform.up * up;
             }
             return CommanderOverGunPoint(dir);
@@ -2727,10 +2727,10 @@ namespace HmmwvMod
             if (dir.sqrMagnitude < 0.0001f)
                 dir = FlattenFwd();
             dir.Normalize();
-            float fwdMul = _cmdScope ? 0.28f : 0.18f;
-            float upClear = _cmdScope ? 0.16f : 0.24f;
-            float fwdBack = _cmdScope ? 0.28f : 0.48f;
-            float lat = _cmdScope ? -0.10f : -0.20f;
+            float fwdMul = _cmdScope ? M1A2Config.CmdScopeAlongFrac : M1A2Config.CmdCamAlongFrac;
+            float upClear = _cmdScope ? M1A2Config.CmdScopeHeight : M1A2Config.CmdCamHeight;
+            float fwdBack = _cmdScope ? M1A2Config.CmdScopeBack : M1A2Config.CmdCamBack;
+            float lat = _cmdScope ? M1A2Config.CmdScopeSide : M1A2Config.CmdCamSide;
             Vector3 up = transform.up;
             Vector3 right = Vector3.Cross(up, dir);
             if (right.sqrMagnitude < 0.0001f)
@@ -3016,7 +3016,7 @@ namespace HmmwvMod
             if (_abrams)
             {
                 Vector3 abramsPivot = MeshWorldCenter(basket);
-                Plugin.Log.LogInfo((object)string.Format(
+                Plugin.Log.LogInfo(string.Format(
                     "M1A2 yaw bone {0} world={1}", basket.name, abramsPivot));
                 return abramsPivot;
             }
@@ -3026,9 +3026,9 @@ namespace HmmwvMod
             Bounds wb = Encapsulate(basket);
             Vector3 lo = vehicle.InverseTransformPoint(wb.min);
             Vector3 hi = vehicle.InverseTransformPoint(wb.max);
-            local.x += (hi.x - lo.x) * 0f;
-            local.z += Mathf.Abs(hi.z - lo.z) * 0.15f;
-            Plugin.Log.LogInfo((object)string.Format(
+            local.x += (hi.x - lo.x) * M3A3Config.TurretYawAabbShiftX;
+            local.z += Mathf.Abs(hi.z - lo.z) * M3A3Config.TurretYawAabbShiftZ;
+            Plugin.Log.LogInfo(string.Format(
                 "M3A3 yaw AABB fallback local={0}", local));
             return vehicle.TransformPoint(local);
         }
@@ -3078,7 +3078,7 @@ namespace HmmwvMod
 
             // Fit the race ring in the lowest XZ band and use its center.
             var band = new List<Vector2>(512);
-            CollectYawBand(pts, minY, 0f, 0.12f, band);
+            CollectYawBand(pts, minY, 0f, M3A3Config.TurretRaceBand, band);
             if (band.Count < 24)
                 CollectYawBand(pts, minY, 0f, 0.22f, band);
 
@@ -3087,7 +3087,7 @@ namespace HmmwvMod
             if (FitBradleyRaceRing(band, out ringCenter, out ringR))
             {
                 local = new Vector3(ringCenter.x, minY, ringCenter.y);
-                Plugin.Log.LogInfo((object)string.Format(
+                Plugin.Log.LogInfo(string.Format(
                     "M3A3 yaw race ring local={0} r={1:F3} n={2}",
                     local, ringR, band.Count));
                 return true;
@@ -3101,7 +3101,7 @@ namespace HmmwvMod
                     sum += band[i];
                 Vector2 mean = sum / band.Count;
                 local = new Vector3(mean.x, minY, mean.y);
-                Plugin.Log.LogInfo((object)string.Format(
+                Plugin.Log.LogInfo(string.Format(
                     "M3A3 yaw race band-mean local={0} n={1}", local, band.Count));
                 return true;
             }
@@ -3129,7 +3129,7 @@ namespace HmmwvMod
                 for (float oz = -1.05f; oz <= 1.05f; oz += 0.05f)
                 {
                     Vector2 c = new Vector2(mean.x + ox, mean.y + oz);
-                    for (float r = 0.5f; r <= 1.1f; r += 0.05f)
+                    for (float r = M3A3Config.TurretRaceRadiusMin; r <= M3A3Config.TurretRaceRadiusMax; r += 0.05f)
                     {
                         int ring = 0;
                         int tooInside = 0;
@@ -3157,7 +3157,7 @@ namespace HmmwvMod
                 }
             }
 
-            if (bestScore <= 40f || bestR < 0.5f || bestR > 1.1f)
+            if (bestScore <= 40f || bestR < M3A3Config.TurretRaceRadiusMin || bestR > M3A3Config.TurretRaceRadiusMax)
                 return false;
             center = best;
             radius = bestR;
@@ -3177,7 +3177,7 @@ namespace HmmwvMod
                 return;
             for (int i = 0; i < ring.childCount; ++i)
                 ring.GetChild(i).position += delta;
-            Plugin.Log.LogInfo((object)string.Format(
+            Plugin.Log.LogInfo(string.Format(
                 "M3A3 seated race delta={0:F3}", delta.magnitude));
         }
 
@@ -3335,14 +3335,14 @@ namespace HmmwvMod
                 dir = transform.forward;
             dir.Normalize();
             GameObject go = GunRoundAssets.MakeStinger(origin, dir);
-            float range = _abrams ? 45f : 46f;
-            float speed = (_abrams ? 520f : 480f) / Mathf.Max(1f, range);
+            float speed = _abrams ? M1A2Config.MissileSpeed : M3A3Config.MissileSpeed;
+            float life = (_abrams ? M1A2Config.MissileRange : M3A3Config.MissileRange) / Mathf.Max(1f, speed);
             TankRocketVisual rocket = go.AddComponent<TankRocketVisual>();
             rocket.Launch(
                 origin,
                 dir,
-                range,
                 speed,
+                life,
                 transform.root,
                 this,
                 topAttack,
@@ -3401,10 +3401,10 @@ namespace HmmwvMod
                 side = transform.right;
             else
                 side.Normalize();
-            Vector3 citvWorld = origin - side * 0.10f + transform.up * 0.03f;
+            Vector3 casingOrigin = origin - side * 0.10f + transform.up * 0.03f;
             bool heavyCannon = !_abrams || weapon != 0;
             GunRoundSize mz = _abrams ? GunRoundSize.CannonM256 : GunRoundSize.Cannon25;
-            fx.PlayShot(origin, dir, citvWorld, mz, heavyCannon);
+            fx.PlayShot(origin, dir, casingOrigin, mz, heavyCannon);
             Audio().PlayTankShot(_abrams, weapon, origin);
         }
 
@@ -3425,8 +3425,8 @@ namespace HmmwvMod
                     side = transform.right;
                 else
                     side.Normalize();
-                Vector3 mg = origin - side * 0.08f + transform.up * 0.02f;
-                fx.PlayShot(origin, dir, mg, size, true);
+                Vector3 casingOrigin = origin - side * 0.08f + transform.up * 0.02f;
+                fx.PlayShot(origin, dir, casingOrigin, size, true);
             }
             bool hmg = size == GunRoundSize.Hmg;
             if (hmg)
@@ -3543,14 +3543,14 @@ namespace HmmwvMod
             float bCoax = _coaxAmmo <= 0 && _coaxReloadUntil > 0.01f
                 ? Mathf.Max(0f, _coaxReloadUntil - Time.time)
                 : 0f;
-            bool m119Rdy = _weaponIndex == 0
+            bool weaponReady = _weaponIndex == 0
                            || IsBradleyCoax()
                            || TowIsLive
                            || _towTubes > 0;
             LavAdGunnerHud.Draw(
                 pri,
                 _scope,
-                m119Rdy,
+                weaponReady,
                 _pitch,
                 _scope ? ScopeFov() : GunnerFov(),
                 MeasureAimRange(false),
@@ -3651,8 +3651,8 @@ namespace HmmwvMod
                 if (d.sqrMagnitude < 0.0001f)
                     d = FlattenFwd();
                 d.Normalize();
-                float fwd = _scope ? 0.04f : 0.1f;
-                ApplyGameCamera(o - d * fwd, Quaternion.LookRotation(d, transform.up),
+                float back = _scope ? M3A3Config.GunnerScopeBack : M3A3Config.GunnerCamBack;
+                ApplyGameCamera(o - d * back, Quaternion.LookRotation(d, transform.up),
                     _scope ? ScopeFov() : GunnerFov(), GunnerNearClip());
                 return;
             }
@@ -3665,10 +3665,10 @@ namespace HmmwvMod
                 if (d.sqrMagnitude < 0.0001f)
                     d = FlattenFwd();
                 d.Normalize();
-                float fwd = _scope ? 0.10f : 0.22f;
+                float back = _scope ? 0.10f : 0.22f;
                 float up = 0.05f;
                 ApplyGameCamera(
-                    tip - d * fwd + transform.up * up,
+                    tip - d * back + transform.up * up,
                     Quaternion.LookRotation(d, transform.up),
                     _scope ? ScopeFov() : GunnerFov(),
                     0.05f);
@@ -3684,7 +3684,7 @@ namespace HmmwvMod
             if (_scope)
             {
                 ApplyGameCamera(
-                    muzzle + dir * 0.45f,
+                    muzzle + dir * M1A2Config.GunnerScopePastMuzzle,
                     Quaternion.LookRotation(dir, transform.up),
                     ScopeFov(),
                     0.06f);
@@ -3699,9 +3699,9 @@ namespace HmmwvMod
 
         Vector3 GunnerOverGunPoint(out Vector3 dir)
         {
-            float fwdMul = _scope ? (_abrams ? 0.24f : 1.0f) : (_abrams ? 0.16f : 1.0f);
-            float upClear = _scope ? (_abrams ? 0.38f : 0.0f) : (_abrams ? 0.7f : 0.0f);
-            float fwdBack = _scope ? (_abrams ? 0.38f : 0.04f) : (_abrams ? 0.92f : 0.10f);
+            float fwdMul = _scope ? (_abrams ? M1A2Config.GunnerScopeAlongFrac : M3A3Config.GunnerScopeAlongFrac) : (_abrams ? M1A2Config.GunnerCamAlongFrac : M3A3Config.GunnerCamAlongFrac);
+            float upClear = _scope ? (_abrams ? M1A2Config.GunnerScopeHeight : M3A3Config.GunnerScopeHeight) : (_abrams ? M1A2Config.GunnerCamHeight : M3A3Config.GunnerCamHeight);
+            float fwdBack = _scope ? (_abrams ? M1A2Config.GunnerScopeBack : M3A3Config.GunnerScopeBack) : (_abrams ? M1A2Config.GunnerCamBack : M3A3Config.GunnerCamBack);
             Vector3 d;
             float minAlong;
             float maxAlong;
@@ -3747,8 +3747,8 @@ namespace HmmwvMod
         float GunnerNearClip()
         {
             if (!_abrams)
-                return 0.03f;
-            return 0.08f;
+                return M3A3Config.GunnerCamNearClip;
+            return M1A2Config.GunnerCamNearClip;
         }
 
         void OverrideCommanderCamera()
@@ -3758,8 +3758,8 @@ namespace HmmwvMod
             Vector3 origin = CommanderViewPoint(dir);
             if (_abrams)
                 origin = PushCameraOutOfSelf(origin, dir, transform.up);
-            float fov = _cmdScope ? (_abrams ? ScopeFov() : 16f)
-                : (_abrams ? 62f : 48f);
+            float fov = _cmdScope ? (_abrams ? ScopeFov() : M3A3Config.CommanderScopeFov)
+                : (_abrams ? M1A2Config.CommanderFov : M3A3Config.CommanderFov);
             ApplyGameCamera(
                 origin,
                 Quaternion.LookRotation(dir, transform.up),
@@ -3860,51 +3860,51 @@ namespace HmmwvMod
                 return W0Range();
             }
             if (_weaponIndex >= 2) return W1Range();
-            if (_weaponIndex == 1) return 400f;
+            if (_weaponIndex == 1) return M3A3Config.CoaxRange;
             return W0Range();
         }
 
-        int IncAmmoMax() { return 16; }
-        float IncInterval() { return 7f; }
-        float IncReload() { return 12f; }
-        float IncRange() { return 420f; }
+        int IncAmmoMax() { return M1A2Config.IncendiaryReadyAmmo; }
+        float IncInterval() { return M1A2Config.IncendiaryInterval; }
+        float IncReload() { return M1A2Config.IncendiaryReloadSeconds; }
+        float IncRange() { return M1A2Config.IncendiaryRange; }
         string IncName() { return "120 mm Incendiary"; }
         string IncOptic() { return "HE-I"; }
 
-        int W0AmmoMax() { return _abrams ? 24 : 300; }
-        int W1AmmoMax() { return _abrams ? 200 : 12; }
-        float W0Interval() { return _abrams ? 7f : 0.30f; }
-        float W1Interval() { return _abrams ? 0.12371134f : 3.6f; }
-        float W0Range() { return _abrams ? 500f : 400f; }
-        float W1Range() { return _abrams ? 450f : 480f; }
-        float W0Damage() { return _abrams ? 480f : 42f; }
-        float W1Damage() { return _abrams ? 36f : 440f; }
-        float W0HitRadius() { return _abrams ? 0.42f : 0.24f; }
-        float W1HitRadius() { return _abrams ? 0.30f : 0.42f; }
-        float W0Reload() { return _abrams ? 12f : 11f; }
-        float W1Reload() { return _abrams ? 10f : 16f; }
+        int W0AmmoMax() { return _abrams ? M1A2Config.CannonReadyAmmo : M3A3Config.CannonReadyAmmo; }
+        int W1AmmoMax() { return _abrams ? M1A2Config.MgReadyAmmo : M3A3Config.MissileReadyAmmo; }
+        float W0Interval() { return _abrams ? M1A2Config.CannonInterval : M3A3Config.CannonInterval; }
+        float W1Interval() { return _abrams ? M1A2Config.MgInterval : M3A3Config.MissileInterval; }
+        float W0Range() { return _abrams ? M1A2Config.CannonRange : M3A3Config.CannonRange; }
+        float W1Range() { return _abrams ? M1A2Config.MgRange : M3A3Config.MissileRange; }
+        float W0Damage() { return _abrams ? M1A2Config.CannonDamage : M3A3Config.CannonDamage; }
+        float W1Damage() { return _abrams ? M1A2Config.MgDamage : M3A3Config.MissileDamage; }
+        float W0HitRadius() { return _abrams ? M1A2Config.CannonHitRadius : M3A3Config.CannonHitRadius; }
+        float W1HitRadius() { return _abrams ? M1A2Config.MgHitRadius : M3A3Config.MissileHitRadius; }
+        float W0Reload() { return _abrams ? M1A2Config.CannonReloadSeconds : M3A3Config.CannonReloadSeconds; }
+        float W1Reload() { return _abrams ? M1A2Config.MgReloadSeconds : M3A3Config.MissileReloadSeconds; }
 
-        int CmdAmmoMax() { return _abrams ? 250 : 250; }
-        float CmdInterval() { return _abrams ? 0.12f : 0.12f; }
-        float CmdRange() { return 350f; }
-        float CmdDamage() { return _abrams ? 22f : 22f; }
-        float CmdHitRadius() { return _abrams ? 0.24f : 0.24f; }
-        float CmdReload() { return _abrams ? 8f : 8f; }
+        int CmdAmmoMax() { return _abrams ? M1A2Config.CmdMgReadyAmmo : 250; }
+        float CmdInterval() { return _abrams ? M1A2Config.CmdMgInterval : 0.12f; }
+        float CmdRange() { return M1A2Config.CmdMgRange; }
+        float CmdDamage() { return _abrams ? M1A2Config.CmdMgDamage : 22f; }
+        float CmdHitRadius() { return _abrams ? M1A2Config.CmdMgHitRadius : 0.24f; }
+        float CmdReload() { return _abrams ? M1A2Config.CmdMgReloadSeconds : 8f; }
 
-        int CoaxAmmoMax() { return 800; }
-        float CoaxInterval() { return 0.092307694f; }
-        float CoaxReload() { return 8f; }
+        int CoaxAmmoMax() { return M3A3Config.CoaxReadyAmmo; }
+        float CoaxInterval() { return M3A3Config.CoaxInterval; }
+        float CoaxReload() { return M3A3Config.CoaxReloadSeconds; }
 
-        int SmokeCount() { return _abrams ? 10 : 8; }
-        float SmokeCooldown() { return _abrams ? 0f : 1.35f; }
+        int SmokeCount() { return _abrams ? M1A2Config.SmokeGrenadeCount : M3A3Config.SmokeGrenadeCount; }
+        float SmokeCooldown() { return _abrams ? M1A2Config.SmokeGrenadeCooldown : M3A3Config.SmokeGrenadeCooldown; }
 
-        float GunnerFov() { return _abrams ? 58f : 52f; }
-        float ScopeFov() { return _abrams ? 28f : 18f; }
+        float GunnerFov() { return _abrams ? M1A2Config.GunnerFov : M3A3Config.GunnerFov; }
+        float ScopeFov() { return _abrams ? M1A2Config.ScopeFov : M3A3Config.ScopeFov; }
 
         string TowHudOptic()
         {
-            string ord = _weaponIndex == 3 ? "TOW-2B" : "TOW-2A";
-            return TowIsLive ? ord + "  GUIDE" : ord;
+            string optic = _weaponIndex == 3 ? "TOW-2B" : "TOW-2A";
+            return TowIsLive ? optic + "  GUIDE" : optic;
         }
 
         bool TowIsLive => _liveTow != null && !_liveTow.IsDead;
