@@ -50,7 +50,7 @@ namespace HmmwvMod
         private readonly bool[] _wheelLeft;
         private readonly bool[] _wheelGrounded;
         private readonly float _halfTrack;
-        private readonly Tuning _t;
+        private readonly Tuning _tuning;
         private float _leftSpeed;
         private float _rightSpeed;
         private float _steer;
@@ -59,7 +59,7 @@ namespace HmmwvMod
         {
             _rb = rb;
             _wheels = wheels;
-            _t = tuning;
+            _tuning = tuning;
             _wheelLeft = new bool[wheels.Length];
             _wheelGrounded = new bool[wheels.Length];
 
@@ -79,7 +79,7 @@ namespace HmmwvMod
             }
 
             _halfTrack = Mathf.Max(0.5f, xSum / Mathf.Max(1, count));
-            Plugin.Log.LogInfo($"Track drive: wheels={count} halfTrack={_halfTrack:F2} vmax={_t.MaxSpeedMs * 3.6f:F0}km/h");
+            Plugin.Log.LogInfo($"Track drive: wheels={count} halfTrack={_halfTrack:F2} vmax={_tuning.MaxSpeedMs * 3.6f:F0}km/h");
         }
 
         /// <summary>Belt speed of one side, m/s along the hull (forward positive).</summary>
@@ -121,14 +121,14 @@ namespace HmmwvMod
                 }
             }
 
-            _steer = Mathf.MoveTowards(_steer, steer, _t.SteerResponse * dt);
+            _steer = Mathf.MoveTowards(_steer, steer, _tuning.SteerResponse * dt);
             bool throttleOn = Mathf.Abs(throttle) > 0.01f;
             bool driven = throttleOn || Mathf.Abs(_steer) > 0.01f;
 
             // Undriven belts on the ground are rolled along at the ground's speed under them.
             if (!driven)
             {
-                float pull = _t.TractionCoef * Gravity * dt;
+                float pull = _tuning.TractionCoef * Gravity * dt;
                 if (leftGrounded)
                 {
                     _leftSpeed = Mathf.MoveTowards(_leftSpeed, forwardSpeed + yawRate * _halfTrack, pull);
@@ -141,24 +141,24 @@ namespace HmmwvMod
             }
 
             // Both belts run at the drive speed; without throttle it coasts down.
-            float drive = throttle > 0f ? throttle * _t.MaxSpeedMs : throttle * _t.MaxReverseMs;
+            float drive = throttle > 0f ? throttle * _tuning.MaxSpeedMs : throttle * _tuning.MaxReverseMs;
             if (!throttleOn)
             {
-                drive = Mathf.MoveTowards((_leftSpeed + _rightSpeed) * 0.5f, 0f, _t.CoastDecel * dt);
+                drive = Mathf.MoveTowards((_leftSpeed + _rightSpeed) * 0.5f, 0f, _tuning.CoastDecel * dt);
             }
 
             // Steer speeds up one belt and slows the other: full pivot rate at standstill,
             // no more than MaxLatAccel of sideways pull while moving.
-            float turnRate = Mathf.Min(_t.PivotYawRate, _t.MaxLatAccel / Mathf.Max(0.1f, Mathf.Abs(drive)));
+            float turnRate = Mathf.Min(_tuning.PivotYawRate, _tuning.MaxLatAccel / Mathf.Max(0.1f, Mathf.Abs(drive)));
             float turn = _steer * turnRate * _halfTrack;
-            if (_t.ReverseSteerLikeCar && drive < 0f)
+            if (_tuning.ReverseSteerLikeCar && drive < 0f)
             {
                 turn = -turn;
             }
 
             float hold = park ? 1f : brake;
-            float leftTarget = Mathf.Clamp(drive + turn, -_t.MaxReverseMs, _t.MaxSpeedMs) * (1f - hold);
-            float rightTarget = Mathf.Clamp(drive - turn, -_t.MaxReverseMs, _t.MaxSpeedMs) * (1f - hold);
+            float leftTarget = Mathf.Clamp(drive + turn, -_tuning.MaxReverseMs, _tuning.MaxSpeedMs) * (1f - hold);
+            float rightTarget = Mathf.Clamp(drive - turn, -_tuning.MaxReverseMs, _tuning.MaxSpeedMs) * (1f - hold);
             _leftSpeed = MoveBelt(_leftSpeed, leftTarget, driven, hold, dt);
             _rightSpeed = MoveBelt(_rightSpeed, rightTarget, driven, hold, dt);
 
@@ -182,17 +182,17 @@ namespace HmmwvMod
                 Vector3 pointVel = vel + Vector3.Cross(angVel, p - com);
                 float slip = BeltSpeed(_wheelLeft[i]) - Vector3.Dot(pointVel, fwd);
                 float side = Vector3.Dot(pointVel, right);
-                float longForce = _t.GripLong * load * Mathf.Clamp(slip / _t.SlipVel, -1f, 1f);
-                float latForce = -_t.GripLat * load * Mathf.Clamp(side / _t.SlipVel, -1f, 1f);
+                float longForce = _tuning.GripLong * load * Mathf.Clamp(slip / _tuning.SlipVel, -1f, 1f);
+                float latForce = -_tuning.GripLat * load * Mathf.Clamp(side / _tuning.SlipVel, -1f, 1f);
                 _rb.AddForceAtPosition(fwd * longForce + right * latForce, p, ForceMode.Force);
             }
 
-            _rb.AddForce(-fwd * (_t.RollingResistance * Gravity * Mathf.Clamp(forwardSpeed / _t.SlipVel, -1f, 1f)),
+            _rb.AddForce(-fwd * (_tuning.RollingResistance * Gravity * Mathf.Clamp(forwardSpeed / _tuning.SlipVel, -1f, 1f)),
                 ForceMode.Acceleration);
 
             // The hull's yaw is damped towards the turn the belts' speed difference gives.
             float beltYaw = (_leftSpeed - _rightSpeed) / (2f * _halfTrack);
-            _rb.AddTorque(up * ((beltYaw - yawRate) * _t.HullAngularDamping), ForceMode.Acceleration);
+            _rb.AddTorque(up * ((beltYaw - yawRate) * _tuning.HullAngularDamping), ForceMode.Acceleration);
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace HmmwvMod
             float rate;
             if (speed * target < 0f)
             {
-                rate = _t.ReverseDecel;
+                rate = _tuning.ReverseDecel;
             }
             else if (Mathf.Abs(target) > Mathf.Abs(speed))
             {
@@ -213,8 +213,8 @@ namespace HmmwvMod
             }
             else
             {
-                rate = driven ? _t.BeltAccel : _t.CoastDecel;
-                rate = Mathf.Lerp(rate, _t.BrakeDecel, hold);
+                rate = driven ? _tuning.BeltAccel : _tuning.CoastDecel;
+                rate = Mathf.Lerp(rate, _tuning.BrakeDecel, hold);
             }
 
             return Mathf.MoveTowards(speed, target, rate * dt);
@@ -227,11 +227,11 @@ namespace HmmwvMod
         /// </summary>
         private float DriveAccel(float speed)
         {
-            float lowEnd = Mathf.Lerp(_t.LowEndPowerMult, 1f, Mathf.InverseLerp(0f, _t.LowEndUntilMs, speed));
-            float power = _t.PowerPerKg * lowEnd / Mathf.Max(1f, speed);
-            float traction = _t.TractionCoef * Gravity;
-            float accel = Mathf.Min(power, traction) - _t.RollingResistance * Gravity;
-            return Mathf.Clamp(accel, 0f, _t.BeltAccel);
+            float lowEnd = Mathf.Lerp(_tuning.LowEndPowerMult, 1f, Mathf.InverseLerp(0f, _tuning.LowEndUntilMs, speed));
+            float power = _tuning.PowerPerKg * lowEnd / Mathf.Max(1f, speed);
+            float traction = _tuning.TractionCoef * Gravity;
+            float accel = Mathf.Min(power, traction) - _tuning.RollingResistance * Gravity;
+            return Mathf.Clamp(accel, 0f, _tuning.BeltAccel);
         }
     }
 }
