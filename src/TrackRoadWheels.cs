@@ -17,13 +17,13 @@ namespace HmmwvMod
             StripFakes(visual);
             if (M1A2Config.IsM1A2(vehicleId))
             {
-                SpinInPlaceNamed(vehicle, visual, "M1A2 Abrams", 7,
+                SpinInPlaceNamed(vehicle, visual, "M1A2 Abrams", M1A2Config.WheelsPerSide,
                     M1A2Config.TrackObjectNames, M1A2Config.RoadWheelObjectNames, AbramsCut());
                 return;
             }
             if (M3A3Config.IsM3A3(vehicleId))
             {
-                SpinInPlaceNamed(vehicle, visual, "M3A3 Bradley", 6,
+                SpinInPlaceNamed(vehicle, visual, "M3A3 Bradley", M3A3Config.WheelsPerSide,
                     M3A3Config.TrackObjectNames, M3A3Config.RoadWheelObjectNames, BradleyCut());
             }
         }
@@ -61,21 +61,21 @@ namespace HmmwvMod
         {
             return new WheelCut
             {
-                minRadius = 0.155f,
-                maxRadius = 0.72f,
-                dupDist = 0.36f,
-                dupX = 0.14f,
-                xHalf = 0.95f,
-                peakSep = 0.38f,
-                faceMul = 2,
-                minDiscVerts = 28,
+                minRadius = M1A2Config.WheelMinRadius,
+                maxRadius = M1A2Config.WheelMaxRadius,
+                dupDist = M1A2Config.WheelDupDist,
+                dupX = M1A2Config.WheelDupX,
+                xHalf = M1A2Config.WheelXHalf,
+                peakSep = M1A2Config.WheelPeakSep,
+                faceMul = M1A2Config.WheelFacesPerStation,
+                minDiscVerts = M1A2Config.WheelMinDiscVerts,
                 shape = true,
-                minX = 0.10f,
-                maxX = 1.10f,
-                minY = 0.38f,
-                maxY = 1.20f,
-                maxZ = 1.50f,
-                maxYFrac = 0.70f,
+                minX = M1A2Config.WheelMinXSpan,
+                maxX = M1A2Config.WheelMaxXSpan,
+                minY = M1A2Config.WheelMinYSpan,
+                maxY = M1A2Config.WheelMaxYSpan,
+                maxZ = M1A2Config.WheelMaxZSpan,
+                maxYFrac = M1A2Config.WheelMaxYFrac,
             };
         }
 
@@ -83,21 +83,21 @@ namespace HmmwvMod
         {
             return new WheelCut
             {
-                minRadius = 0.10f,
-                maxRadius = 0.72f,
-                dupDist = 0.50f,
-                dupX = 0.55f,
-                xHalf = 0.70f,
-                peakSep = 0.50f,
-                faceMul = 1,
-                minDiscVerts = 24,
+                minRadius = M3A3Config.WheelMinRadius,
+                maxRadius = M3A3Config.WheelMaxRadius,
+                dupDist = M3A3Config.WheelDupDist,
+                dupX = M3A3Config.WheelDupX,
+                xHalf = M3A3Config.WheelXHalf,
+                peakSep = M3A3Config.WheelPeakSep,
+                faceMul = M3A3Config.WheelFacesPerStation,
+                minDiscVerts = M3A3Config.WheelMinDiscVerts,
                 shape = false,
-                minX = 0.08f,
-                maxX = 1.10f,
-                minY = 0.28f,
-                maxY = 1.30f,
-                maxZ = 1.60f,
-                maxYFrac = 0.82f,
+                minX = M3A3Config.WheelMinXSpan,
+                maxX = M3A3Config.WheelMaxXSpan,
+                minY = M3A3Config.WheelMinYSpan,
+                maxY = M3A3Config.WheelMaxYSpan,
+                maxZ = M3A3Config.WheelMaxZSpan,
+                maxYFrac = M3A3Config.WheelMaxYFrac,
             };
         }
 
@@ -133,17 +133,17 @@ namespace HmmwvMod
                 {
                     Transform src = TrackedVehicleSetup.FindChildByName(visual, name) ?? TrackedVehicleSetup.FindChildByName(vehicle, name);
                     if (src == null) continue;
-                    float phase = 0f;
+                    float shellMinRatio = 0f;
                     if (string.Equals(label, "M3A3 Bradley", StringComparison.Ordinal)
                         && string.Equals(name, "Object_20", StringComparison.OrdinalIgnoreCase))
                     {
-                        phase = 0.62f;
+                        shellMinRatio = M3A3Config.WheelRotatingShellMinRadiusRatio;
                     }
                     if (string.Equals(label, "M1A2 Abrams", StringComparison.Ordinal))
                     {
-                        phase = 0.62f;
+                        shellMinRatio = M1A2Config.WheelRotatingShellMinRadiusRatio;
                     }
-                    n += SpinWheelIslands(src, vehicle, label, bands, cut, phase);
+                    n += SpinWheelIslands(src, vehicle, label, bands, cut, shellMinRatio);
                 }
             }
             Plugin.Log.LogInfo(string.Format("{0} in-place road wheels={1}", label, n));
@@ -467,13 +467,13 @@ namespace HmmwvMod
             Vector3[] verts = mesh.vertices;
             if (verts == null || verts.Length < 24) return 0;
             Vector3[] local = new Vector3[verts.Length];
-            Vector3 meanX = Vector3.zero;
+            Vector3 sum = Vector3.zero;
             for (int i = 0; i < verts.Length; i++)
             {
                 local[i] = vehicle.InverseTransformPoint(mf.transform.TransformPoint(verts[i]));
-                meanX += local[i];
+                sum += local[i];
             }
-            bool left = meanX.x / verts.Length < 0f;
+            bool left = sum.x / verts.Length < 0f;
             List<Vector3> jnt = new List<Vector3>();
             List<float> jntR = new List<float>();
             int[] assign = new int[verts.Length];
@@ -488,12 +488,12 @@ namespace HmmwvMod
                 int ji = jnt.Count;
                 jnt.Add(mf.transform.InverseTransformPoint(hub.position));
                 jntR.Add(0.34f);
-                float hubP = 0.09f;
+                float hubRadiusSq = 0.09f;
                 for (int i = 0; i < local.Length; i++)
                 {
                     float dy = local[i].y - hubLocal.y;
                     float dz = local[i].z - hubLocal.z;
-                    if (dy * dy + dz * dz > hubP) continue;
+                    if (dy * dy + dz * dz > hubRadiusSq) continue;
                     if (local[i].y < hubLocal.y - 0.16f) continue;
                     assign[i] = ji;
                 }
@@ -831,8 +831,7 @@ namespace HmmwvMod
                         Vector3 tc = discLocalCenters[passTag[i]];
                         float pdy = local[i].y - tc.y;
                         float pdz = local[i].z - tc.z;
-                        float qdy = dy, qdz = dz;
-                        if (pdy * pdy + pdz * pdz <= qdy * qdy + qdz * qdz) continue;
+                        if (pdy * pdy + pdz * pdz <= dy * dy + dz * dz) continue;
                     }
                     passTag[i] = tagId;
                 }
@@ -938,15 +937,15 @@ namespace HmmwvMod
                 sum[bi] += p;
             }
             int[] smooth = new int[bins];
-            int med = 1;
+            int densest = 1;
             for (int i = 0; i < bins; i++)
             {
                 smooth[i] = cnt[i];
                 if (i > 0) smooth[i] += cnt[i - 1];
                 if (i < bins - 1) smooth[i] += cnt[i + 1];
-                med = Mathf.Max(med, smooth[i]);
+                densest = Mathf.Max(densest, smooth[i]);
             }
-            int need = Mathf.Max(4, med / 8);
+            int need = Mathf.Max(4, densest / 8);
             List<Vector3> stations = new List<Vector3>();
             for (int i = 0; i < bins; i++)
             {
@@ -970,7 +969,7 @@ namespace HmmwvMod
 
         static void TryWholeMeshAsWheel(Vector3[] local, int n, MeshFilter mf, Transform vehicle,
             WheelCut cut, List<Vector3> centers, List<float> radii, List<bool> sideLeft,
-            int[] assign, List<Vector3> takenZ)
+            int[] assign, List<Vector3> localCenters)
         {
             float minX = float.MaxValue, maxX = float.MinValue;
             float minY = float.MaxValue, maxY = float.MinValue;
@@ -992,7 +991,7 @@ namespace HmmwvMod
             centers.Add(mf.transform.InverseTransformPoint(vehicle.TransformPoint(c)));
             radii.Add(r);
             sideLeft.Add(c.x < 0f);
-            takenZ.Add(c);
+            localCenters.Add(c);
             for (int i = 0; i < n; i++) assign[i] = ti;
         }
 
@@ -1226,8 +1225,8 @@ namespace HmmwvMod
                 int a = tris[t * 3], b = tris[t * 3 + 1], c = tris[t * 3 + 2];
                 for (int k = 0; k < taken.Count; k++)
                 {
-                    float mul = k < takenR.Count ? takenR[k] * 1.42f : cut.maxRadius * 1.42f;
-                    float rSq = mul * mul;
+                    float sweepRadius = k < takenR.Count ? takenR[k] * 1.42f : cut.maxRadius * 1.42f;
+                    float rSq = sweepRadius * sweepRadius;
                     if (InCyl(local[a], taken[k], rSq, xCap) ||
                         InCyl(local[b], taken[k], rSq, xCap) ||
                         InCyl(local[c], taken[k], rSq, xCap))
@@ -1312,9 +1311,8 @@ namespace HmmwvMod
 
         static int CountSpinners(Transform vehicle)
         {
-            int n = 0;
             TrackDiscSpin[] all = vehicle.GetComponentsInChildren<TrackDiscSpin>(true);
-            if (all == null) return n;
+            if (all == null) return 0;
             return all.Length;
         }
 
@@ -1435,8 +1433,7 @@ namespace HmmwvMod
             float maxYZ = Mathf.Max(lsz.y, lsz.z);
             if (!sprocket && maxYZ > 1.35f) return 0;
             if (maxYZ > 2.4f) return 0;
-            Vector3 center = b.center;
-            Vector3 local = vehicle.InverseTransformPoint(center);
+            Vector3 local = vehicle.InverseTransformPoint(b.center);
             bool left = local.x < 0f;
             float spinR = Mathf.Clamp(Mathf.Max(lsz.y, lsz.z) * 0.5f, 0.14f, 0.8f);
             Transform pivot = new GameObject(sprocket ? "track_sprocket" : "track_wheel").transform;
@@ -1461,8 +1458,7 @@ namespace HmmwvMod
             float span = maxZ - minZ;
             if (span < 0.15f)
             {
-                Vector3 one = Mean(local, idx);
-                return new List<Vector3> { one };
+                return new List<Vector3> { Mean(local, idx) };
             }
             float bin = 0.07f;
             int bins = Mathf.Clamp(Mathf.CeilToInt(span / bin), 8, 96);
