@@ -41,8 +41,8 @@ namespace HmmwvMod
                 return;
             }
 
-            float scaleMul = M1A2Config.IsM1A2(vehicleId) ? 1f : 1f;
-            float targetLength = M1A2Config.IsM1A2(vehicleId) ? 12.5f : 9.2f;
+            float scaleMul = M1A2Config.IsM1A2(vehicleId) ? M1A2Config.SpawnScale : M3A3Config.SpawnScale;
+            float targetLength = M1A2Config.IsM1A2(vehicleId) ? M1A2Config.TargetLength : M3A3Config.TargetLength;
             string turretName = M1A2Config.IsM1A2(vehicleId) ? "Object_5" : "Object_17";
             string label = M1A2Config.IsM1A2(vehicleId) ? "M1A2 Abrams" : "M3A3 Bradley";
             Vector3 scale = visual.transform.localScale;
@@ -75,16 +75,16 @@ namespace HmmwvMod
         {
             bool m1 = M1A2Config.IsM1A2(vehicleId);
             string[] names = m1 ? M1A2Config.TrackObjectNames : M3A3Config.TrackObjectNames;
-            int perSide = m1 ? 7 : 6;
-            float radiusMin = m1 ? 0.3f : 0.26f;
-            float radiusMax = m1 ? 0.46f : 0.42f;
-            float susp = m1 ? 0.2f : 0.18f;
-            float mass = m1 ? 36f : 30f;
-            float spring = m1 ? 150000f : 132000f;
-            float damper = m1 ? 34000f : 30000f;
-            float target = m1 ? 0.5f : 0.5f;
-            float lift = m1 ? 0.1f : 0.09f;
-            float inset = m1 ? 0.16f : 0.14f;
+            int perSide = m1 ? M1A2Config.WheelsPerSide : M3A3Config.WheelsPerSide;
+            float radiusMin = m1 ? M1A2Config.WheelRadiusMin : M3A3Config.WheelRadiusMin;
+            float radiusMax = m1 ? M1A2Config.WheelRadiusMax : M3A3Config.WheelRadiusMax;
+            float susp = m1 ? M1A2Config.WheelSuspensionDistance : M3A3Config.WheelSuspensionDistance;
+            float mass = m1 ? M1A2Config.WheelMass : M3A3Config.WheelMass;
+            float spring = m1 ? M1A2Config.WheelSpring : M3A3Config.WheelSpring;
+            float damper = m1 ? M1A2Config.WheelDamper : M3A3Config.WheelDamper;
+            float target = m1 ? M1A2Config.WheelSpringTarget : M3A3Config.WheelSpringTarget;
+            float lift = m1 ? M1A2Config.WheelVerticalLift : M3A3Config.WheelVerticalLift;
+            float inset = m1 ? M1A2Config.TrackContactInset : M3A3Config.TrackContactInset;
             string label = m1 ? "m1a2" : "m3a3";
 
             var stations = BuildTrackStations(root, visualRoot, names, perSide, radiusMin, radiusMax, inset);
@@ -135,13 +135,13 @@ namespace HmmwvMod
             WheelCollider[] wheels, Transform visualRoot, string vehicleId)
         {
             bool m1 = M1A2Config.IsM1A2(vehicleId);
-            float widthMul = m1 ? 1.08f : 1.12f;
-            float lengthMul = m1 ? 1.02f : 1.04f;
-            float baseOffset = m1 ? 0.78f : 0.7f;
-            float bodyHeight = m1 ? 1.85f : 1.72f;
-            float darkRatio = m1 ? 0.18f : 0.16f;
-            float middleRatio = m1 ? 0.5f : 0.5f;
-            float capRatio = m1 ? 0.78f : 0.74f;
+            float widthMul = m1 ? M1A2Config.BodyWidthFromTrack : M3A3Config.BodyWidthFromTrack;
+            float lengthMul = m1 ? M1A2Config.BodyLengthFromWheelbase : M3A3Config.BodyLengthFromWheelbase;
+            float baseOffset = m1 ? M1A2Config.BodyColliderBottomClearance : M3A3Config.BodyColliderBottomClearance;
+            float bodyHeight = m1 ? M1A2Config.CabinColliderHeight : M3A3Config.CabinColliderHeight;
+            float endCapLengthRatio = m1 ? M1A2Config.EndCapLengthScale : M3A3Config.EndCapLengthScale;
+            float endCapOffsetRatio = m1 ? M1A2Config.EndCapOffsetScale : M3A3Config.EndCapOffsetScale;
+            float capRatio = m1 ? M1A2Config.EndCapWidthScale : M3A3Config.EndCapWidthScale;
             string label = m1 ? "M1A2 Abrams" : "M3A3 Bradley";
 
             body.sharedMaterial = HullSkidMaterial;
@@ -177,8 +177,7 @@ namespace HmmwvMod
             if (trackCount < 2)
             {
                 Bounds vis = Encapsulate(visualRoot);
-                Vector3 fallbackCenter = root.InverseTransformPoint(vis.center);
-                body.center = fallbackCenter;
+                body.center = root.InverseTransformPoint(vis.center);
                 body.size = new Vector3(vis.size.x * 0.55f, Mathf.Min(vis.size.y * 0.5f, 2.2f), vis.size.z * 0.72f);
                 hood.center = body.center + Vector3.forward * body.size.z * 0.35f;
                 hood.size = new Vector3(body.size.x * 0.92f, body.size.y * 0.85f, body.size.z * 0.32f);
@@ -201,16 +200,16 @@ namespace HmmwvMod
             body.center = new Vector3(centerX, bodyCenterY, centerZ);
             body.size = new Vector3(bodyWidth, bodyHeight, bodyLength);
 
-            float sideT = bodyLength * darkRatio;
-            float hoodShift = bodyLength * middleRatio * 0.5f;
+            float capLength = bodyLength * endCapLengthRatio;
+            float hoodShift = bodyLength * endCapOffsetRatio * 0.5f;
             float capH = bodyHeight * 0.46f;
             float capY = hullBottomY + bodyHeight * 0.4f + capH * 0.5f;
 
             hood.center = new Vector3(centerX, capY, centerZ + hoodShift);
-            hood.size = new Vector3(bodyWidth * capRatio, capH, sideT);
+            hood.size = new Vector3(bodyWidth * capRatio, capH, capLength);
 
             trunk.center = new Vector3(centerX, capY, centerZ - hoodShift);
-            trunk.size = new Vector3(bodyWidth * capRatio, capH, sideT);
+            trunk.size = new Vector3(bodyWidth * capRatio, capH, capLength);
 
             Plugin.Log.LogInfo($"{label} colliders from tracks: body={body.size} center={body.center} track={trackWidth:F2} base={wheelBase:F2}");
         }
@@ -218,10 +217,10 @@ namespace HmmwvMod
         internal static Bounds GetCabinWorldBounds(Transform root, WheelCollider[] wheels, Transform visualRoot, string vehicleId)
         {
             bool m1 = M1A2Config.IsM1A2(vehicleId);
-            float widthMul = m1 ? 1.08f : 1.12f;
-            float lengthMul = m1 ? 1.02f : 1.04f;
-            float baseOffset = m1 ? 0.78f : 0.7f;
-            float bodyHeight = m1 ? 1.85f : 1.72f;
+            float widthMul = m1 ? M1A2Config.BodyWidthFromTrack : M3A3Config.BodyWidthFromTrack;
+            float lengthMul = m1 ? M1A2Config.BodyLengthFromWheelbase : M3A3Config.BodyLengthFromWheelbase;
+            float baseOffset = m1 ? M1A2Config.BodyColliderBottomClearance : M3A3Config.BodyColliderBottomClearance;
+            float bodyHeight = m1 ? M1A2Config.CabinColliderHeight : M3A3Config.CabinColliderHeight;
 
             float minX = float.MaxValue;
             float maxX = float.MinValue;
@@ -261,19 +260,19 @@ namespace HmmwvMod
                 baseSum / trackCount + baseOffset + bodyHeight * 0.5f,
                 (minZ + maxZ) * 0.5f);
             Vector3 worldCenter = root.TransformPoint(localCenter);
-            Vector3 extents = HumveeVisualUtil.WorldSize(root, new Vector3(
+            Vector3 size = HumveeVisualUtil.WorldSize(root, new Vector3(
                 trackWidth * widthMul,
                 bodyHeight,
                 wheelBase * lengthMul));
-            return new Bounds(worldCenter, extents);
+            return new Bounds(worldCenter, size);
         }
 
         internal static Vector3 ComputeCenterOfMass(Transform root, WheelCollider[] wheels, string vehicleId)
         {
             bool m1 = M1A2Config.IsM1A2(vehicleId);
-            float lift = m1 ? 0.08f : 0.06f;
-            float forward = m1 ? -0.12f : -0.08f;
-            float fallbackY = m1 ? -0.1f : -0.12f;
+            float lift = m1 ? M1A2Config.CenterOfMassAboveHub : M3A3Config.CenterOfMassAboveHub;
+            float forward = m1 ? M1A2Config.CenterOfMassZ : M3A3Config.CenterOfMassZ;
+            float fallbackY = m1 ? M1A2Config.CenterOfMassY : M3A3Config.CenterOfMassY;
 
             float bottomY = 0f;
             int count = 0;
@@ -306,47 +305,47 @@ namespace HmmwvMod
             {
                 return new TrackDrive.Tuning
                 {
-                    PowerPerKg = 26f,
-                    TractionCoef = 0.85f,
-                    GripLong = 1f,
-                    GripLat = 0.55f,
-                    SlipVel = 0.3f,
-                    RollingResistance = 0.03f,
-                    PivotYawRate = 1.05f,
-                    MaxLatAccel = 6f,
-                    SteerResponse = 3.5f,
-                    BeltAccel = 8f,
-                    CoastDecel = 1.1f,
-                    ReverseDecel = 4f,
-                    BrakeDecel = 8f,
-                    HullAngularDamping = 0.6f,
-                    MaxSpeedMs = 18.61111f,
-                    MaxReverseMs = 8.888889f,
+                    PowerPerKg = M1A2Config.TrackPowerPerKg,
+                    TractionCoef = M1A2Config.TrackTractionCoef,
+                    GripLong = M1A2Config.TrackGripLong,
+                    GripLat = M1A2Config.TrackGripLat,
+                    SlipVel = M1A2Config.TrackSlipVel,
+                    RollingResistance = M1A2Config.TrackRollingResistance,
+                    PivotYawRate = M1A2Config.TrackPivotYawRate,
+                    MaxLatAccel = M1A2Config.TrackMaxLatAccel,
+                    SteerResponse = M1A2Config.TrackSteerResponse,
+                    BeltAccel = M1A2Config.TrackBeltAccel,
+                    CoastDecel = M1A2Config.TrackCoastDecel,
+                    ReverseDecel = M1A2Config.TrackReverseDecel,
+                    BrakeDecel = M1A2Config.TrackBrakeDecel,
+                    HullAngularDamping = M1A2Config.TrackHullAngularDamping,
+                    MaxSpeedMs = M1A2Config.MaxSpeedMs,
+                    MaxReverseMs = M1A2Config.MaxReverseMs,
                     ReverseSteerLikeCar = false
                 };
             }
 
             return new TrackDrive.Tuning
             {
-                PowerPerKg = 22f,
-                TractionCoef = 1.15f,
-                GripLong = 1.3f,
-                GripLat = 0.52f,
-                SlipVel = 0.3f,
-                RollingResistance = 0.03f,
-                PivotYawRate = 1.2f,
-                MaxLatAccel = 6.2f,
-                SteerResponse = 4f,
-                BeltAccel = 12f,
-                CoastDecel = 1f,
-                ReverseDecel = 4f,
-                BrakeDecel = 7.5f,
-                HullAngularDamping = 0.6f,
-                MaxSpeedMs = 16.944445f,
-                MaxReverseMs = 6.9444447f,
+                PowerPerKg = M3A3Config.TrackPowerPerKg,
+                TractionCoef = M3A3Config.TrackTractionCoef,
+                GripLong = M3A3Config.TrackGripLong,
+                GripLat = M3A3Config.TrackGripLat,
+                SlipVel = M3A3Config.TrackSlipVel,
+                RollingResistance = M3A3Config.TrackRollingResistance,
+                PivotYawRate = M3A3Config.TrackPivotYawRate,
+                MaxLatAccel = M3A3Config.TrackMaxLatAccel,
+                SteerResponse = M3A3Config.TrackSteerResponse,
+                BeltAccel = M3A3Config.TrackBeltAccel,
+                CoastDecel = M3A3Config.TrackCoastDecel,
+                ReverseDecel = M3A3Config.TrackReverseDecel,
+                BrakeDecel = M3A3Config.TrackBrakeDecel,
+                HullAngularDamping = M3A3Config.TrackHullAngularDamping,
+                MaxSpeedMs = M3A3Config.MaxSpeedMs,
+                MaxReverseMs = M3A3Config.MaxReverseMs,
                 ReverseSteerLikeCar = false,
                 LowEndUntilMs = 5.555556f,
-                LowEndPowerMult = 1.8f
+                LowEndPowerMult = M3A3Config.TrackLowEndPowerMult
             };
         }
 
@@ -358,10 +357,10 @@ namespace HmmwvMod
             }
 
             bool m1 = M1A2Config.IsM1A2(vehicleId);
-            float rollDamp = m1 ? 11f : 10f;
-            float pitchDamp = m1 ? 7f : 6.2f;
-            float selfRight = m1 ? 26f : 24f;
-            float haarsStrength = 0f;
+            float rollDamp = m1 ? M1A2Config.RollDamping : M3A3Config.RollDamping;
+            float pitchDamp = m1 ? M1A2Config.PitchDamping : M3A3Config.PitchDamping;
+            float selfRight = m1 ? M1A2Config.StayUprightAccel : M3A3Config.StayUprightAccel;
+            float antiRollStrength = m1 ? M1A2Config.AntiRollForce : M3A3Config.AntiRollForce;
 
             Vector3 avLocal = rb.transform.InverseTransformDirection(rb.angularVelocity);
             rb.AddRelativeTorque(new Vector3(-avLocal.x * pitchDamp, 0f, -avLocal.z * rollDamp), ForceMode.Acceleration);
@@ -433,7 +432,7 @@ namespace HmmwvMod
 
                 float compL = SuspensionTravel01(left, out bool gl);
                 float compR = SuspensionTravel01(right, out bool gr);
-                float diff = (compL - compR) * haarsStrength;
+                float diff = (compL - compR) * antiRollStrength;
                 if (gl)
                 {
                     rb.AddForceAtPosition(left.transform.up * -diff, left.transform.position);
@@ -462,7 +461,7 @@ namespace HmmwvMod
         internal static void SnapToGround(Transform root, WheelCollider[] wheels, Transform visualRoot,
             Transform[] hubs, string vehicleId)
         {
-            float groundClear = M1A2Config.IsM1A2(vehicleId) ? 0.1f : 0.08f;
+            float groundClear = M1A2Config.IsM1A2(vehicleId) ? M1A2Config.SpawnGroundOffset : M3A3Config.SpawnGroundOffset;
             string label = M1A2Config.IsM1A2(vehicleId) ? "M1A2 Abrams" : "M3A3 Bradley";
 
             float yaw = root.eulerAngles.y;
@@ -478,7 +477,7 @@ namespace HmmwvMod
                 }
             }
 
-            bool hit = Physics.Raycast(root.position + Vector3.up * 20f, Vector3.down, out RaycastHit HI, 80f, ~0,
+            bool hit = Physics.Raycast(root.position + Vector3.up * 20f, Vector3.down, out RaycastHit groundHit, 80f, ~0,
                 QueryTriggerInteraction.Ignore);
             for (int i = 0; i < cols.Length; i++)
             {
@@ -531,10 +530,10 @@ namespace HmmwvMod
             }
 
             Vector3 p = root.position;
-            p.y += (HI.point.y - minBottom) + groundClear;
+            p.y += (groundHit.point.y - minBottom) + groundClear;
             root.position = p;
             Physics.SyncTransforms();
-            Plugin.Log.LogInfo($"{label} SnapToGround y={p.y:F2} ground={HI.point.y:F2} bottom={minBottom:F2}");
+            Plugin.Log.LogInfo($"{label} SnapToGround y={p.y:F2} ground={groundHit.point.y:F2} bottom={minBottom:F2}");
         }
 
         internal static bool TryGetSeatLocals(Transform vehicleRoot, Transform visual, string vehicleId,
@@ -553,8 +552,8 @@ namespace HmmwvMod
             Vector3 center = vehicleRoot.InverseTransformPoint(b.center);
 
             bool m1 = M1A2Config.IsM1A2(vehicleId);
-            float deckRatio = m1 ? 0.28f : 0.3f;
-            int extraSeats = m1 ? 0 : 2;
+            float deckRatio = m1 ? M1A2Config.SeatHeightFromBottom : M3A3Config.SeatHeightFromBottom;
+            int extraSeats = m1 ? M1A2Config.ExtraPassengerSeats : M3A3Config.ExtraPassengerSeats;
             string turretName = m1 ? "Object_5" : "Object_17";
 
             float seatY = min.y + Mathf.Max(0.45f, max.y - min.y) * deckRatio;
@@ -576,7 +575,7 @@ namespace HmmwvMod
                 hullCenterX = (hullMin.x + hullMax.x) * 0.5f;
                 hullHalfWidth = Mathf.Max(0.4f, (hullMax.x - hullMin.x) * 0.5f);
                 hullLength = Mathf.Max(1.4f, hullMax.z - hullMin.z);
-                driver = new Vector3(hullCenterX - hullHalfWidth * 0.4f, seatY, hullMax.z - hullLength * 0.18f);
+                driver = new Vector3(hullCenterX - hullHalfWidth * M3A3Config.DriverSeatSideFrac, seatY, hullMax.z - hullLength * M3A3Config.DriverSeatFromNoseFrac);
             }
 
             Transform turret = FindChildByName(src, turretName);
@@ -606,7 +605,7 @@ namespace HmmwvMod
                     }
                     else
                     {
-                        list.Add(new Vector3(hullCenterX, seatY, cabinBackZ + hullLength * 0.18f));
+                        list.Add(new Vector3(hullCenterX, seatY, cabinBackZ + hullLength * M3A3Config.PassengerSeatFromSternFrac));
                     }
                 }
                 else
@@ -954,8 +953,8 @@ namespace HmmwvMod
                 }
             }
 
-            float orbitY = M1A2Config.IsM1A2(vehicleId) ? 9f : 8f;
-            scroll.Bind(left.ToArray(), right.ToArray(), beltLen, orbitY);
+            float scrollRepeats = M1A2Config.IsM1A2(vehicleId) ? M1A2Config.TrackScrollRepeats : M3A3Config.TrackScrollRepeats;
+            scroll.Bind(left.ToArray(), right.ToArray(), beltLen, scrollRepeats);
             Plugin.Log.LogInfo($"{label} track scroll L={left.Count} R={right.Count} len={beltLen:F2}");
         }
 
