@@ -17,7 +17,7 @@ internal class AbramsBurnZone : MonoBehaviour
         var zone = go.AddComponent<AbramsBurnZone>();
         zone._turret = applyDamage ? turret : null;
         zone._attacker = attacker;
-        zone._life = 12f;
+        zone._life = M1A2Config.BurnSeconds;
         zone._nextTick = 0f;
         SpawnFireFx(go, point);
         TryValheimFireVfx(point);
@@ -29,7 +29,7 @@ internal class AbramsBurnZone : MonoBehaviour
         _life -= Time.deltaTime;
         if (_life <= 0f) { Destroy(gameObject); return; }
         if (Time.time < _nextTick) return;
-        _nextTick = Time.time + 0.4f;
+        _nextTick = Time.time + M1A2Config.BurnTick;
         _turret?.ApplyBurnTick(transform.position, _attacker);
     }
 
@@ -104,11 +104,11 @@ internal class AbramsBurnZone : MonoBehaviour
             SpawnEmber(point + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * 2.35f + Vector3.up * 0.08f, null);
         }
 
-        var cols = Physics.OverlapSphere(point, 6.8f, ~0, QueryTriggerInteraction.Ignore);
+        var cols = Physics.OverlapSphere(point, M1A2Config.IncendiarySplash, ~0, QueryTriggerInteraction.Ignore);
         if (cols == null) return;
-        int ground = 0;
+        int firesSpawned = 0;
         var seen = new HashSet<int>();
-        for (int i = 0; i < cols.Length && ground < 16; i++)
+        for (int i = 0; i < cols.Length && firesSpawned < 16; i++)
         {
             var col = cols[i];
             if (col == null) continue;
@@ -119,7 +119,7 @@ internal class AbramsBurnZone : MonoBehaviour
             Transform attach = IsTerrain(col) ? null : col.transform;
             SpawnEmber(hit + Vector3.up * 0.15f, attach);
             TryValheimFireVfx(hit);
-            ground++;
+            firesSpawned++;
         }
     }
 
@@ -158,7 +158,7 @@ internal class AbramsBurnZone : MonoBehaviour
         AddFireBlob(go.transform, Vector3.up * 0.25f, 1.8f, new Color(1f, 0.7f, 0.15f, 1f));
         AddFireBlob(go.transform, Vector3.up * 0.85f, 2.4f, new Color(1f, 0.28f, 0.04f, 0.9f));
 
-        Destroy(go, 12f);
+        Destroy(go, M1A2Config.BurnSeconds);
     }
 
     private static void AddFireBlob(Transform parent, Vector3 localPos, float size, Color color)

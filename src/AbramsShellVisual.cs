@@ -27,8 +27,8 @@ internal class AbramsShellVisual : MonoBehaviour
         GameObject shell = GunRoundAssets.MakeShell(incendiary, origin, dir);
         if (shell == null) shell = MakeFallback(incendiary);
         shell.transform.SetPositionAndRotation(origin, Quaternion.LookRotation(dir, Vector3.up));
-        float speed = incendiary ? 88f : 165f;                // real M830A1 ~1325 m/s · M829A1 ~1455 (scaled, gameplay feel)
-        float maxRange = incendiary ? 420f : 500f;            // gunnery effective-fire envelope
+        float speed = incendiary ? M1A2Config.IncendiarySpeed : M1A2Config.ApfsdsSpeed;                // real M830A1 ~1325 m/s · M829A1 ~1455 (scaled, gameplay feel)
+        float maxRange = incendiary ? M1A2Config.IncendiaryRange : M1A2Config.CannonRange;            // gunnery effective-fire envelope
         var v = shell.AddComponent<AbramsShellVisual>();
         v._dir = dir; v._speed = speed; v._life = maxRange / Mathf.Max(1f, speed);
         v._ignoreRoot = ignoreRoot; v._turret = host; v._incendiary = incendiary;
@@ -133,8 +133,7 @@ internal class AbramsShellVisual : MonoBehaviour
             {
                 var petal = GameObject.CreatePrimitive(PrimitiveType.Cube); Destroy(petal.GetComponent<Collider>());
                 petal.transform.SetParent(go.transform, false);
-                float a = p * 90f;
-                petal.transform.localRotation = Quaternion.Euler(0f, a, 0f);
+                petal.transform.localRotation = Quaternion.Euler(0f, p * 90f, 0f);
                 petal.transform.localPosition = new Vector3(0f, 0f, -0.28f);
                 petal.transform.localScale = new Vector3(0.16f, 0.012f, 0.10f);
                 Tint(petal, new Color(0.45f, 0.46f, 0.42f));

@@ -204,11 +204,11 @@ namespace HmmwvMod
             bool gearUp = _gear != null && _gear.Retracted;
             bool ramp = _ramp != null && _ramp.IsOpen;
 
-            bool pullUp = air && agl < 55f && vs < -8f;
-            bool terrain = air && agl < 35f && vs < -3f;
-            bool sink = air && vs < -12f;
-            bool bank = air && bankAbs > 45f;
-            bool gearWarn = air && gearUp && agl < 90f && vs < -1.5f;
+            bool pullUp = air && agl < C130Config.AlertPullUpAgl && vs < C130Config.AlertPullUpSinkMs;
+            bool terrain = air && agl < C130Config.AlertTerrainAgl && vs < -3f;
+            bool sink = air && vs < C130Config.AlertSinkMs;
+            bool bank = air && bankAbs > C130Config.AlertBankDeg;
+            bool gearWarn = air && gearUp && agl < C130Config.AlertGearUnsafeAgl && vs < -1.5f;
             bool flapTooLow = air && ramp && agl < 90f;
             bool flapWarn = air && ramp && agl < 35f;
 
@@ -229,12 +229,12 @@ namespace HmmwvMod
 
             if (air && vs < -1f)
             {
-                if (!_altCalled && agl < 120f && agl > 45f)
+                if (!_altCalled && agl < C130Config.AlertAltCallAgl && agl > C130Config.AlertMinimumsAgl)
                 {
                     _altCalled = true;
                     Speak(_alertAltitude != null ? _alertAltitude : _alertCheckAlt, 4);
                 }
-                if (!_minsCalled && agl < 45f)
+                if (!_minsCalled && agl < C130Config.AlertMinimumsAgl)
                 {
                     _minsCalled = true;
                     Speak(_alertMinimums, 5);

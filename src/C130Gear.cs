@@ -184,7 +184,7 @@ namespace HmmwvMod
             }
 
             // The full hydraulic sequence takes 1.85 seconds.
-            float seconds = Mathf.Max(0.2f, 1.85f);
+            float seconds = Mathf.Max(0.2f, C130Config.GearRetractTime);
             _t = Mathf.MoveTowards(_t, _up ? 1f : 0f, Time.deltaTime / seconds);
 
             // Wheel colliders are on only while the gear is in the lower half of its cycle.
@@ -217,7 +217,7 @@ namespace HmmwvMod
             leg = leg * leg * (3f - 2f * leg);
 
             // Past this point the legs are stowed and hidden.
-            bool finishBody = (k >= 0.55f) || (leg >= 0.85f);
+            bool legsStowed = (k >= 0.55f) || (leg >= 0.85f);
 
             // Nose steering follows the controller only on the ground with the gear down.
             bool airborne = _controller != null && _controller.C130Airborne;
@@ -240,8 +240,8 @@ namespace HmmwvMod
                 {
                     var hinge = _hinges != null ? _hinges[i] : null;
                     float hingeAngle = (kind == Kind.NoseDoorL || kind == Kind.NoseDoorR)
-                        ? 95f
-                        : 90f;
+                        ? C130Config.GearNoseDoorOpenDeg
+                        : C130Config.GearDoorOpenDeg;
                     float dir = (kind == Kind.DoorL || kind == Kind.DoorR)
                         ? (kind == Kind.DoorL ? -1f : 1f)   // mains: mirrored left/right
                         : (kind == Kind.NoseDoorL ? 1f : -1f); // nose doors: mirrored left/right
@@ -260,7 +260,7 @@ namespace HmmwvMod
                     continue;
                 }
 
-                if (finishBody)
+                if (legsStowed)
                 {
                     p.localScale = Vector3.zero;
                     SetRenderers(p, false);
@@ -276,18 +276,18 @@ namespace HmmwvMod
                 if (kind == Kind.Combined || kind == Kind.Nose)
                 {
                     // Nose gear lifts up and back and tilts about the aircraft's right axis.
-                    worldOffset = wUp * (1.55f * leg)
-                                - wFwd * (0.85f * leg);
-                    worldTilt = Quaternion.AngleAxis(leg * -75f, wRight);
+                    worldOffset = wUp * (C130Config.GearRetractUp * leg)
+                                - wFwd * (C130Config.GearNoseAft * leg);
+                    worldTilt = Quaternion.AngleAxis(leg * C130Config.GearNoseFoldDeg, wRight);
                     if (kind == Kind.Nose && Mathf.Abs(steer) > 0.01f && leg < 0.02f)
                         worldTilt = Quaternion.AngleAxis(steer, wUp) * worldTilt;
                 }
                 else
                 {
                     float sign = kind == Kind.MainL ? 1f : -1f;
-                    worldOffset = wUp * (1.55f * leg)
-                                + wRight * (1.05f * sign * leg);
-                    worldTilt = Quaternion.AngleAxis(leg * 70f * sign, wFwd);
+                    worldOffset = wUp * (C130Config.GearRetractUp * leg)
+                                + wRight * (C130Config.GearMainInboard * sign * leg);
+                    worldTilt = Quaternion.AngleAxis(leg * C130Config.GearMainFoldDeg * sign, wFwd);
                 }
 
                 // Translate/tilt are world-space motions on a parented piece, so convert
@@ -310,7 +310,7 @@ namespace HmmwvMod
         ///  close near the end of the cycle.</summary>
         private static float DoorCycle(float k)
         {
-            float openPart = Mathf.Max(0.08f, 0.16f);
+            float openPart = Mathf.Max(0.08f, C130Config.GearDoorLead);
             if (k <= 0.001f) return 0f;
             if (k < openPart) return Smooth01(k / openPart);
             if (k > 0.55f) return Smooth01((1f - k) / 0.45f);

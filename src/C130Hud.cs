@@ -118,11 +118,9 @@ namespace HmmwvMod
             string pwr = _flight != null ? _flight.PowerName : "—";
 
             float colX = px + Border + 10f;
-            float rowY = py + 14f;
-            float gx0 = colX;
-            float gy = rowY;
+            float gy = py + 14f;
 
-            float gx1 = gx0;
+            float gx1 = colX;
             float gx2 = gx1 + GaugeSize + GaugeGap;
             float gx3 = gx2 + GaugeSize + GaugeGap;
             float gx4 = gx3 + GaugeSize + GaugeGap;
@@ -145,7 +143,7 @@ namespace HmmwvMod
 
             if (stall)
             {
-                _warn.normal.textColor = Time.time * 4f % 1f > TickInnerMinor
+                _warn.normal.textColor = Time.time * 4f % 1f > 0.45f
                     ? new Color(1f, 0.28f, 0.16f)
                     : new Color(0.55f, 0.12f, 0.08f);
                 GUI.Label(new Rect(gx2, py + Border, GaugeSize, 14f), "STALL", _warn);
@@ -356,9 +354,9 @@ namespace HmmwvMod
             {
                 int from = majors[seg];
                 int span = majors[seg + 1] - from;
-                for (int stem = 1; stem <= MinorsPerSegment; stem++)
+                for (int minor = 1; minor <= MinorsPerSegment; minor++)
                 {
-                    int tick = from + span * stem / (MinorsPerSegment + 1);
+                    int tick = from + span * minor / (MinorsPerSegment + 1);
                     float ratio = (tick - min) / (float)range;
                     DrawTickMark(cx, cy, ratio, false, redlineTicks && ratio >= 0.88f);
                 }
@@ -455,7 +453,7 @@ namespace HmmwvMod
             bool park = _controller != null && _controller.ParkingBrake;
             bool wow = _controller != null && _controller.IsOnGround() && !air;
             bool over = (_flight != null ? _flight.AirspeedMs : 0f) > 158.65f;
-            bool bank = Mathf.Abs(_flight != null ? _flight.RollDeg : 0f) > 45f;
+            bool bank = Mathf.Abs(_flight != null ? _flight.RollDeg : 0f) > C130Config.AlertBankDeg;
             bool pitch = Mathf.Abs(_flight != null ? _flight.PitchDeg : 0f) > 18f;
 
             float row = y + 4f;
@@ -501,7 +499,7 @@ namespace HmmwvMod
 
         private void DrawWarnLamp(float x, float y, string label, bool on)
         {
-            bool flash = on && Time.time * 4f % 1f > TickInnerMinor;
+            bool flash = on && Time.time * 4f % 1f > 0.45f;
             GUI.DrawTexture(new Rect(x, y + 3f, LampDot, LampDot), flash ? _dotRed : _dotOff);
             GUI.Label(new Rect(x + 12f, y, 48f, LampRowH), label, _infoLabel);
             GUI.Label(new Rect(x + 62f, y, 40f, LampRowH), on ? "!!!" : "ok", _unitLabel);
@@ -680,7 +678,7 @@ namespace HmmwvMod
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             float c = size * 0.5f;
             float outer = size * 0.48f;
-            float bezel = size * TickInnerMinor;
+            float bezel = size * 0.45f;
             float inner = size * 0.415f;
             for (int y = 0; y < size; y++)
             {
@@ -717,7 +715,7 @@ namespace HmmwvMod
         {
             Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             float c = size * 0.5f;
-            float r = size * TickInnerMinor;
+            float r = size * 0.45f;
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
                 {

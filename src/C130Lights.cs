@@ -56,10 +56,10 @@ namespace HmmwvMod
                             worldFwd * (bounds.extents.z * 0.08f);
             var strobePos = bounds.center - worldFwd * halfLenZ + worldUp * (bounds.extents.y * 0.62f);
 
-            _navL = MakePoint("c130_nav_l", navLPos, new Color(1f, 0.07f, 0.05f), 14f);
-            _navR = MakePoint("c130_nav_r", navRPos, new Color(0.05f, 1f, 0.12f), 14f);
-            _tail = MakePoint("c130_nav_tail", tailPos, new Color(1f, 0.96f, 0.88f), 11.900001f);
-            _beacon = MakePoint("c130_beacon", beaconPos, new Color(1f, 0.12f, 0.06f), 12f);
+            _navL = MakePoint("c130_nav_l", navLPos, new Color(1f, 0.07f, 0.05f), C130Config.NavLightRange);
+            _navR = MakePoint("c130_nav_r", navRPos, new Color(0.05f, 1f, 0.12f), C130Config.NavLightRange);
+            _tail = MakePoint("c130_nav_tail", tailPos, new Color(1f, 0.96f, 0.88f), C130Config.NavLightRange * 0.85f);
+            _beacon = MakePoint("c130_beacon", beaconPos, new Color(1f, 0.12f, 0.06f), C130Config.BeaconRange);
             _strobe = MakePoint("c130_strobe", strobePos, Color.white, 12f);
             Plugin.Log.LogInfo("C-130 lights: ForcePixel nav R/G + tail + beacon (no orbs)");
         }
@@ -72,20 +72,20 @@ namespace HmmwvMod
             _headFade = Mathf.MoveTowards(_headFade, headOn ? 1f : 0f, Time.deltaTime * 6f);
             // ForcePixel point lights look dim at HMMWV-scale intensity; boosted here.
             float fade = _headFade;
-            Set(_navL, fade * 2.55f);
-            Set(_navR, fade * 2.55f);
-            Set(_tail, fade * 2.55f * 0.85f);
+            Set(_navL, fade * C130Config.NavLightIntensity);
+            Set(_navR, fade * C130Config.NavLightIntensity);
+            Set(_tail, fade * C130Config.NavLightIntensity * 0.85f);
 
             float beacon = 0f;
             float strobe = 0f;
             if (fade > 0.05f)
             {
-                beacon = (Mathf.PingPong(Time.time * 1.15f, 1f) > 0.48f ? 1f : 0.12f) * fade;
-                strobe = (Mathf.PingPong(Time.time * 2.35f, 1f) > 0.78f ? 1f : 0f) * fade;
+                beacon = (Mathf.PingPong(Time.time * C130Config.BeaconHz, 1f) > 0.48f ? 1f : 0.12f) * fade;
+                strobe = (Mathf.PingPong(Time.time * C130Config.StrobeHz, 1f) > 0.78f ? 1f : 0f) * fade;
             }
 
-            Set(_beacon, beacon * 3.15f);
-            Set(_strobe, strobe * 3.8f);
+            Set(_beacon, beacon * C130Config.BeaconIntensity);
+            Set(_strobe, strobe * C130Config.StrobeIntensity);
         }
 
         private Light MakePoint(string name, Vector3 world, Color color, float range)

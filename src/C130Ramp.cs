@@ -12,9 +12,9 @@ namespace HmmwvMod
     /// </summary>
     internal class C130Ramp : MonoBehaviour
     {
-        private const float RampFloorAngleDeg = -28f;
-        private const float RampPetalAngleDeg = 48f;
-        private const float RampAnimSec = 2.2f;
+        private const float RampFloorAngleDeg = C130Config.RampOpenAngle;
+        private const float RampPetalAngleDeg = C130Config.RampUpperOpenAngle;
+        private const float RampAnimSec = C130Config.RampAnimTime;
 
         private HumveeVehicleController _controller;
         private Transform _rampBody;
@@ -146,7 +146,7 @@ namespace HmmwvMod
             Bounds c = C130VehicleSetup.Encapsulate(transform);
             Vector3 ap = transform.position - transform.forward * (c.size.z * 0.42f);
             ap.y = worldPos.y;
-            return Vector3.Distance(worldPos, ap) < 5.4f
+            return Vector3.Distance(worldPos, ap) < C130Config.CargoEnterDistance
                 && worldPos.y > ap.y - 2.5f && worldPos.y < ap.y + 6f;
         }
 
@@ -294,7 +294,7 @@ namespace HmmwvMod
                 // Sound plays in the edge-detect block below — works for remote peers too.
             }
 
-            // Play ramp SFX on open/close edge — runs for SetOpen (codec/RPC) too, not just the
+            // Play ramp SFX on open/close edge — runs for SetOpen (state sync/RPC) too, not just the
             // local key, so remote players hear it. _wasOpen prevents double-firing.
             if (_open != _wasOpen)
             {

@@ -54,10 +54,10 @@ namespace HmmwvMod
                 _trail = GetComponentInChildren<LineRenderer>();
                 if (_trail != null)
                 {
-                    bool h = size == GunRoundSize.Cannon25;
-                    bool m = size == GunRoundSize.Hmg;
-                    _trail.startWidth = h ? 0.32f : (m ? 0.2f : 0.12f);
-                    _trail.endWidth = h ? 0.06f : (m ? 0.04f : 0.022f);
+                    bool cannon25 = size == GunRoundSize.Cannon25;
+                    bool hmgRound = size == GunRoundSize.Hmg;
+                    _trail.startWidth = cannon25 ? 0.32f : (hmgRound ? 0.2f : 0.12f);
+                    _trail.endWidth = cannon25 ? 0.06f : (hmgRound ? 0.04f : 0.022f);
                 }
                 transform.SetPositionAndRotation(origin, Quaternion.LookRotation(_dir, Vector3.up));
             }
@@ -170,13 +170,13 @@ namespace HmmwvMod
             dir.Normalize();
             float length = LengthOf(size);
             float speed = size == GunRoundSize.Cannon25 ? Cannon25FlightSpeed : MgFlightSpeed;
-            float life = range;
+            float travelDistance = range;
             RaycastHit rh;
             if (Physics.Raycast(origin, dir, out rh, range, ~0, QueryTriggerInteraction.Ignore)
                 && rh.collider != null)
             {
                 if (ignoreRoot == null || rh.collider.transform.root != ignoreRoot)
-                    life = Mathf.Max(2.5f, rh.distance);
+                    travelDistance = Mathf.Max(2.5f, rh.distance);
             }
             FlyingRound f = TakeFlight(size == GunRoundSize.Cannon25 ? 84 : 40);
             if (f == null)
@@ -192,7 +192,7 @@ namespace HmmwvMod
                 f.gameObject.SetActive(true);
             }
             SetFlightMeshVisible(f.gameObject, !trailOnly);
-            f.Launch(origin, dir, speed, life / Mathf.Max(8f, speed), ignoreRoot, size);
+            f.Launch(origin, dir, speed, travelDistance / Mathf.Max(8f, speed), ignoreRoot, size);
             return true;
         }
 
@@ -276,16 +276,16 @@ namespace HmmwvMod
 
         private static void ScanAll()
         {
-            string amb = HumveeAssets.PluginFolderPath;
-            if (!string.IsNullOrEmpty(amb))
+            string pluginFolder = HumveeAssets.PluginFolderPath;
+            if (!string.IsNullOrEmpty(pluginFolder))
             {
-                ScanRoot(Path.Combine(amb, "projectiles"));
-                ScanRoot(Path.Combine(amb, "m1a2_ambrams"));
+                ScanRoot(Path.Combine(pluginFolder, "projectiles"));
+                ScanRoot(Path.Combine(pluginFolder, "m1a2_ambrams"));
             }
             if (_apfsds != null && _he120 != null && _stinger != null && _bullet != null)
                 return;
-            if (!string.IsNullOrEmpty(amb))
-                ScanRoot(amb);
+            if (!string.IsNullOrEmpty(pluginFolder))
+                ScanRoot(pluginFolder);
             ScanRoot(@"D:\Hmmwv for valheim\BuiltBundles");
             ScanRoot(@"D:\Hmmwv for valheim\BuiltBundles\bullets-25mm\7.62");
         }

@@ -301,12 +301,11 @@ namespace HmmwvMod
                 string path = files[i];
                 string ext = Path.GetExtension(path).ToLowerInvariant();
                 if (ext != ".mp3" && ext != ".ogg" && ext != ".wav") continue;
-                string nameKey = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
-                if (LoadedNames.Contains(nameKey)) continue;
                 string name = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
+                if (LoadedNames.Contains(name)) continue;
                 AudioClip clip = LoadClip(path);
                 if (clip == null) continue;
-                LoadedNames.Add(nameKey);
+                LoadedNames.Add(name);
 
                 if (name.Contains("turn-loop") || name.Contains("turn_loop"))
                 {

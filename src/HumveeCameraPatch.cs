@@ -94,7 +94,7 @@ namespace HmmwvMod
             float desired = 0f;
             if (HumveeSeating.Active != null && C130Config.IsC130(HumveeSeating.Active.VehicleId))
             {
-                desired = 48f;
+                desired = C130Config.CameraMaxDistance;
             }
 
             if (desired > 0f)

@@ -400,16 +400,16 @@ internal class HumveeDashboard : MonoBehaviour
                     continue;
                 }
 
-                Color edge = r > innerR
+                Color pixel = r > innerR
                     ? new Color(0.42f, 0.43f, 0.40f, 0.95f)
                     : new Color(0.28f, 0.29f, 0.27f, 0.95f);
 
                 if (Mathf.Abs(dx) < 1.1f && Mathf.Abs(dy) < outerR * 0.65f)
-                    edge = new Color(0.12f, 0.12f, 0.11f, 0.95f);
+                    pixel = new Color(0.12f, 0.12f, 0.11f, 0.95f);
                 if (Mathf.Abs(dy) < 1.1f && Mathf.Abs(dx) < outerR * 0.65f)
-                    edge = new Color(0.12f, 0.12f, 0.11f, 0.95f);
+                    pixel = new Color(0.12f, 0.12f, 0.11f, 0.95f);
 
-                tex.SetPixel(px, py, edge);
+                tex.SetPixel(px, py, pixel);
             }
         }
 

@@ -77,8 +77,8 @@ namespace HmmwvMod
         {
             _running = true;
             int before = CountZdos();
-            int max = 12000;
-            int perFrame = 250;
+            int max = HumveeConfig.CleanupMaxPerPress;
+            int perFrame = HumveeConfig.CleanupPerFrame;
             int removed = 0;
 
             HumveeHud.Center("F3 CLEAN: clearing wood/stone/berries/mutant loot…");
@@ -87,7 +87,7 @@ namespace HmmwvMod
 
             if (removed < max && player != null)
             {
-                yield return RemoveSectorZdosBatched(player.transform.position, 800f,
+                yield return RemoveSectorZdosBatched(player.transform.position, HumveeConfig.CleanupRadius,
                     max - removed, perFrame, n => removed += n);
             }
 

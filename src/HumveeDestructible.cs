@@ -42,8 +42,8 @@ namespace HmmwvMod
                 return;
             }
 
-            var arch = GetComponent<HumveeTrunk>();
-            arch?.DropContents();
+            var trunk = GetComponent<HumveeTrunk>();
+            trunk?.DropContents();
             HumveeSpawner.Instance?.ClearSpawnedReference(gameObject);
             UnityEngine.Object.Destroy(gameObject);
         }

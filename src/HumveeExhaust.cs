@@ -41,7 +41,7 @@ namespace HmmwvMod
         {
             if (controller != null && CougarConfig.IsCougar(controller.VehicleId))
             {
-                float rearZ = 2.15f;
+                float frontAxleZ = 2.15f;
                 WheelCollider[] wheels = controller.WheelColliders;
                 if (wheels != null)
                 {
@@ -51,11 +51,11 @@ namespace HmmwvMod
                             continue;
 
                         float z = controller.transform.InverseTransformPoint(wc.transform.position).z;
-                        rearZ = Mathf.Max(rearZ, z);
+                        frontAxleZ = Mathf.Max(frontAxleZ, z);
                     }
                 }
 
-                Vector3 cougarExhaust = new Vector3(1.05f, 1.55f, rearZ + 0.7f);
+                Vector3 cougarExhaust = new Vector3(CougarConfig.ExhaustLocalX, CougarConfig.ExhaustLocalY, frontAxleZ + CougarConfig.ExhaustLocalZPastFrontAxle);
                 exhaust.localPosition = cougarExhaust;
                 exhaust.localRotation = Quaternion.Euler(-55f, 0f, 0f);
                 Plugin.Log.LogInfo($"Cougar exhaust local {cougarExhaust}");
@@ -79,7 +79,7 @@ namespace HmmwvMod
                     }
                 }
 
-                Vector3 lavExhaust = new Vector3(-0.95f, 1.35f, rearZ - 0.55f);
+                Vector3 lavExhaust = new Vector3(LavAdConfig.ExhaustLocalX, LavAdConfig.ExhaustLocalY, rearZ + LavAdConfig.ExhaustLocalZPastRearAxle);
                 exhaust.localPosition = lavExhaust;
                 exhaust.localRotation = Quaternion.Euler(-25f, 180f, 0f);
                 Plugin.Log.LogInfo($"LAV-AD exhaust local {lavExhaust}");
@@ -103,7 +103,7 @@ namespace HmmwvMod
                     }
                 }
                 bool m1a2 = M1A2Config.IsM1A2(controller.VehicleId);
-                Vector3 trackExhaust = new Vector3(m1a2 ? 1.15f : -1.05f, m1a2 ? 1.55f : 1.42f, rearZ + (m1a2 ? -0.35f : -0.4f));
+                Vector3 trackExhaust = new Vector3(m1a2 ? M1A2Config.ExhaustLocalX : M3A3Config.ExhaustLocalX, m1a2 ? M1A2Config.ExhaustLocalY : M3A3Config.ExhaustLocalY, rearZ + (m1a2 ? M1A2Config.ExhaustLocalZPastRearAxle : M3A3Config.ExhaustLocalZPastRearAxle));
                 exhaust.localPosition = trackExhaust;
                 exhaust.localRotation = Quaternion.Euler(-25f, 180f, 0f);
                 Plugin.Log.LogInfo($"{(m1a2 ? "M1A2 Abrams" : "M3A3 Bradley")} exhaust local {trackExhaust}");
@@ -428,7 +428,7 @@ namespace HmmwvMod
             _throttleSmoothed = Mathf.Lerp(_throttleSmoothed, throttle, Time.deltaTime * 6f);
             float t = _throttleSmoothed;
 
-            float rpm01 = Mathf.Clamp01((_controller.RPM - 800f) / 4200f);
+            float rpm01 = Mathf.Clamp01((_controller.RPM - HumveeConfig.IdleRPM) / (HumveeConfig.MaxRPM - HumveeConfig.IdleRPM));
             float forwardSpeed = Mathf.Abs(_controller.ForwardSpeed);
 
             _pulseTime += Time.deltaTime * (2f + t * 8f + rpm01 * 4f);

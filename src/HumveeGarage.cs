@@ -168,8 +168,8 @@ namespace HmmwvMod
                     && !ext.Equals(".assets", StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                string stemPath = Path.GetFileNameWithoutExtension(fileName);
-                string stemId = HumveeSounds.NormalizeVehicleId(stemPath);
+                string stem = Path.GetFileNameWithoutExtension(fileName);
+                string stemId = HumveeSounds.NormalizeVehicleId(stem);
                 if (IsRetiredVehicleId(stemId)) continue;
                 if (Defs.Exists(d => d != null && HumveeSounds.SamePack(d.Id, stemId) && d.IsLoaded))
                     continue;
@@ -424,9 +424,9 @@ namespace HmmwvMod
             foreach (GameObject go in LocalSpawns)
             {
                 if (go == null) continue;
-                HumveeVehicleController sync = go.GetComponent<HumveeVehicleController>();
-                if (sync == null) continue;
-                int slot = GetSlotFromNetId(sync.OwnerId, playerId);
+                HumveeVehicleController controller = go.GetComponent<HumveeVehicleController>();
+                if (controller == null) continue;
+                int slot = GetSlotFromNetId(controller.OwnerId, playerId);
                 if (slot >= 0) used.Add(slot);
             }
 

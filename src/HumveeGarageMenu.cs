@@ -59,7 +59,7 @@ namespace HmmwvMod
         }
 
         // search results
-        private readonly List<int> _visible = new List<int>(20);
+        private readonly List<int> _visible = new List<int>(HumveeGarage.MaxVehicleTypes);
 
         // model turntable
         private readonly VehiclePreview _preview = new VehiclePreview();
@@ -316,7 +316,7 @@ namespace HmmwvMod
             foreach (HumveeVehicleDef d in defs) if (d != null && d.IsLoaded) loaded++;
             GUI.Label(new Rect(r.x + 2f, r.yMax - 22f, r.width, 20f),
                 string.Format("{0} shown · {1} loaded · spawned {2}/{3} · [F3] cleanup",
-                    _visible.Count, loaded, HumveeGarage.LocalSpawnCount, 20), _footer);
+                    _visible.Count, loaded, HumveeGarage.LocalSpawnCount, HumveeGarage.MaxSpawnedVehicles), _footer);
         }
 
         private void DrawRow(Rect row, int index, HumveeVehicleDef def, int number)
@@ -511,9 +511,9 @@ namespace HmmwvMod
                 return;
             }
 
-            if (HumveeGarage.LocalSpawnCount >= 20)
+            if (HumveeGarage.LocalSpawnCount >= HumveeGarage.MaxSpawnedVehicles)
             {
-                HumveeHud.Center(string.Format("Max {0} vehicles — DESPAWN one first.", 20));
+                HumveeHud.Center(string.Format("Max {0} vehicles — DESPAWN one first.", HumveeGarage.MaxSpawnedVehicles));
                 return;
             }
 

@@ -421,8 +421,7 @@ namespace HmmwvMod
                 return true;
             }
 
-            Character c = CharacterOf(__instance);
-            return !HumveeSeating.IsCharacterSeated(c);
+            return !HumveeSeating.IsCharacterSeated(CharacterOf(__instance));
         }
 
         internal static Character CharacterOf(FootStep fs)

@@ -80,9 +80,9 @@ namespace HmmwvMod
                 return;
             }
 
-            if (HumveeGarage.LocalSpawnCount >= 20)
+            if (HumveeGarage.LocalSpawnCount >= HumveeGarage.MaxSpawnedVehicles)
             {
-                ShowHud($"Max {20} vehicles — DESPAWN one first.");
+                ShowHud($"Max {HumveeGarage.MaxSpawnedVehicles} vehicles — DESPAWN one first.");
                 return;
             }
 
@@ -90,7 +90,7 @@ namespace HmmwvMod
             int slot = HumveeGarage.NextFreeSlot(playerId);
             if (slot < 0)
             {
-                ShowHud($"Max {20} vehicles — DESPAWN one first.");
+                ShowHud($"Max {HumveeGarage.MaxSpawnedVehicles} vehicles — DESPAWN one first.");
                 return;
             }
 
@@ -222,7 +222,7 @@ namespace HmmwvMod
 
         private static (Vector3 pos, Quaternion rot) BuildSpawnTransform(Player player, HumveeVehicleDef def)
         {
-            Vector3 forward = ((Character)player).GetLookDir();
+            Vector3 forward = player.GetLookDir();
             forward.y = 0f;
             if (forward.sqrMagnitude < 0.001f)
                 forward = player.transform.forward;

@@ -122,17 +122,17 @@ namespace HmmwvMod
             float hullScale = Mathf.Lerp(1f, 1.35f, t);
 
             var nose = transform.TransformPoint(new Vector3(0f, 0f, halfL));
-            var mid = transform.TransformPoint(new Vector3(-halfW, 0f, halfL * 0.45f));
-            var side = transform.TransformPoint(new Vector3(halfW, 0f, halfL * 0.45f));
-            var tail = transform.TransformPoint(new Vector3(-halfW, 0f, -halfL * 0.25f));
-            var tail2 = transform.TransformPoint(new Vector3(halfW, 0f, -halfL * 0.25f));
+            var leftFlank = transform.TransformPoint(new Vector3(-halfW, 0f, halfL * 0.45f));
+            var rightFlank = transform.TransformPoint(new Vector3(halfW, 0f, halfL * 0.45f));
+            var leftQuarter = transform.TransformPoint(new Vector3(-halfW, 0f, -halfL * 0.25f));
+            var rightQuarter = transform.TransformPoint(new Vector3(halfW, 0f, -halfL * 0.25f));
             var stern = transform.TransformPoint(new Vector3(0f, 0f, -halfL));
 
             SpawnQuietRipple(nose, hullScale);
-            SpawnQuietRipple(mid, hullScale * 0.92f);
-            SpawnQuietRipple(side, hullScale * 0.92f);
-            SpawnQuietRipple(tail, hullScale * 0.88f);
-            SpawnQuietRipple(tail2, hullScale * 0.88f);
+            SpawnQuietRipple(leftFlank, hullScale * 0.92f);
+            SpawnQuietRipple(rightFlank, hullScale * 0.92f);
+            SpawnQuietRipple(leftQuarter, hullScale * 0.88f);
+            SpawnQuietRipple(rightQuarter, hullScale * 0.88f);
             SpawnQuietRipple(stern, hullScale * 0.82f);
 
             _nextRippleTime = Time.time + Mathf.Lerp(RippleIntervalSlow, RippleIntervalFast, t);
@@ -710,7 +710,7 @@ namespace HmmwvMod
             AdoptSilentFromPrefab(useful, fromName);
         }
 
-        private static void AdoptSilentFromPrefab(GameObject prefab, string used)
+        private static void AdoptSilentFromPrefab(GameObject prefab, string sourceName)
         {
             GameObject template = BuildSilentTemplate(prefab);
             if (template == null)
@@ -724,7 +724,7 @@ namespace HmmwvMod
             }
 
             _silentRipplePrefab = template;
-            Plugin.Log.LogInfo($"WheelEffects: silent local wake from '{used}' (no ZNetView, no audio).");
+            Plugin.Log.LogInfo($"WheelEffects: silent local wake from '{sourceName}' (no ZNetView, no audio).");
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ internal class LavAdBuoyancy : MonoBehaviour
             return false;
         }
 
-        return waterY >= sample.y - 2.8f;
+        return waterY >= sample.y - LavAdConfig.SwimWaterReach;
     }
 
     internal void SetSwimArmed(bool on)
@@ -151,22 +151,21 @@ internal class LavAdBuoyancy : MonoBehaviour
         // Planar drag in water.
         var vel = _rb.linearVelocity;
         var planarVel = new Vector3(vel.x, 0f, vel.z);
-        _rb.AddForce(-planarVel * 1.35f, ForceMode.Acceleration);
+        _rb.AddForce(-planarVel * LavAdConfig.FloatWaterDrag, ForceMode.Acceleration);
 
         float steer = Mathf.Clamp(_controller.CurrentSteerAngle / 22f, -1f, 1f);
         float angDamp = Mathf.Abs(steer) > 0.08f ? 3.4f : 5.2f;
-        var upAxis = transform.up;
-        var rollRate = Vector3.Project(_rb.angularVelocity, upAxis);
-        _rb.AddTorque(-rollRate * angDamp, ForceMode.Acceleration);
-        if (rollRate.magnitude > 0.55f)
+        var yawRate = Vector3.Project(_rb.angularVelocity, transform.up);
+        _rb.AddTorque(-yawRate * angDamp, ForceMode.Acceleration);
+        if (yawRate.magnitude > LavAdConfig.WaterMaxYaw)
         {
-            _rb.angularVelocity = _rb.angularVelocity - rollRate + rollRate.normalized * 0.55f;
+            _rb.angularVelocity = _rb.angularVelocity - yawRate + yawRate.normalized * LavAdConfig.WaterMaxYaw;
         }
 
         var upCorrect = Vector3.Cross(transform.up, Vector3.up);
         if (upCorrect.sqrMagnitude > 0.000001f)
         {
-            _rb.AddTorque(upCorrect.normalized * 16f, ForceMode.Acceleration);
+            _rb.AddTorque(upCorrect.normalized * LavAdConfig.FloatLevelAccel, ForceMode.Acceleration);
         }
 
         if (!_controller.EngineOn || _controller.ParkingBrake)
@@ -181,21 +180,21 @@ internal class LavAdBuoyancy : MonoBehaviour
         if (Mathf.Abs(throttle) > 0.02f)
         {
             bool forwardCapped = throttle > 0f &&
-                                 forwardSpeed > 12f / 3.6f;
+                                 forwardSpeed > LavAdConfig.WaterMaxSpeedMs;
             bool reverseCapped = throttle < 0f &&
                                  forwardSpeed < -(7.2f / 3.6f);
             if (!forwardCapped && !reverseCapped)
             {
-                const float jetPower = 82000f;
+                const float jetPower = LavAdConfig.WaterThrust;
                 _rb.AddForce(transform.forward * (jetPower * throttle), ForceMode.Force);
             }
         }
 
         if (Mathf.Abs(steer) > 0.04f)
         {
-            _rb.AddTorque(transform.up * (steer * 42000f), ForceMode.Force);
+            _rb.AddTorque(transform.up * (steer * LavAdConfig.WaterTurnTorque), ForceMode.Force);
             var jetRear = transform.TransformPoint(new Vector3(0f, 0f, -2.4f));
-            _rb.AddForceAtPosition(-transform.right * (steer * 11000f), jetRear, ForceMode.Force);
+            _rb.AddForceAtPosition(-transform.right * (steer * LavAdConfig.WaterSteerForce), jetRear, ForceMode.Force);
         }
     }
 
@@ -226,7 +225,7 @@ internal class LavAdBuoyancy : MonoBehaviour
             }
 
             // Lift grows with how far the corner sits below a level 0.62 m under the surface.
-            float depth = (surface - 0.62f) - point.y;
+            float depth = (surface - LavAdConfig.FloatDraft) - point.y;
             float lift = depth * 15680f - vy * ImpactShock;
             float maxLift = _rb.mass * 6.5f;
             lift = Mathf.Clamp(lift, -_rb.mass * 5.5f, maxLift);

@@ -238,7 +238,7 @@ namespace HmmwvMod
                 weaponIndex == 0);
             y += 38f;
             DrawAmmoLine(new Rect(panel.x + pad, y, panel.width - pad * 2f, 20f),
-                gauAmmo, mag0 > 0 ? mag0 : 385, gauReloadLeft);
+                gauAmmo, mag0 > 0 ? mag0 : LavAdConfig.GauReadyAmmo, gauReloadLeft);
             y += 28f;
 
             // Row 1: Stinger.
@@ -248,7 +248,7 @@ namespace HmmwvMod
                 weaponIndex == 1);
             y += 38f;
             DrawAmmoLine(new Rect(panel.x + pad, y, panel.width - pad * 2f, 20f),
-                stingerAmmo, mag1 > 0 ? mag1 : 8, stingerReloadLeft, hasWpn3 ? -1 : ammo1Stow);
+                stingerAmmo, mag1 > 0 ? mag1 : LavAdConfig.StingerReadyAmmo, stingerReloadLeft, hasWpn3 ? -1 : ammo1Stow);
             y += 28f;
 
             // Row 2 only when a third weapon is named.
@@ -350,7 +350,7 @@ namespace HmmwvMod
             }
 
             // Ignore mouse buttons.
-            if ((int)e.keyCode >= (int)KeyCode.Mouse0 && (int)e.keyCode <= (int)KeyCode.Mouse6)
+            if (e.keyCode >= KeyCode.Mouse0 && e.keyCode <= KeyCode.Mouse6)
             {
                 return;
             }

@@ -46,7 +46,7 @@ namespace HmmwvMod
             if (_buoyancy == null) _buoyancy = GetComponent<LavAdBuoyancy>();
             bool water = _buoyancy != null && (_buoyancy.SwimArmed || _buoyancy.IsFloating) ||
                          _controller != null && _controller.AmphibiousWaterborne;
-            float target = water ? 980f : 0f;
+            float target = water ? LavAdConfig.WaterjetSpinDegPerSec : 0f;
             _spin = Mathf.MoveTowards(_spin, target, Time.deltaTime * 2400f);
             if (Mathf.Abs(_spin) < 1f) return;
             float delta = _spin * Time.deltaTime;
@@ -137,8 +137,8 @@ namespace HmmwvMod
                 list.Add(i);
             }
 
-            float sternZ = minZ + 1.4f;
-            float maxHub = 0.341f * 0.341f;
+            float sternZ = minZ + LavAdConfig.WaterjetRearDepth;
+            float maxHubDistSq = 0.341f * 0.341f;
             List<Island> compact = new List<Island>();
             foreach (KeyValuePair<int, List<int>> kv in islands)
             {
@@ -171,7 +171,7 @@ namespace HmmwvMod
             for (int i = 0; i < compact.Count; i++)
             {
                 Vector3 center = compact[i].center;
-                float best = maxHub;
+                float best = maxHubDistSq;
                 int fanIndex = -1;
                 if (hubL >= 0)
                 {
@@ -240,8 +240,7 @@ namespace HmmwvMod
             _fanOfVert = fanOfVert;
             _angle = new float[liveFans];
 
-            Vector3 xiOut = -vehicle.forward;
-            _axis = meshT.InverseTransformDirection(xiOut);
+            _axis = meshT.InverseTransformDirection(-vehicle.forward);
             if (_axis.sqrMagnitude < 0.01f) _axis = Vector3.forward;
             _axis.Normalize();
             Plugin.Log.LogInfo("LAV-AD Object_25 native fans=" + liveFans + " verts L=" + assignedLeft + " R=" + assignedRight +

@@ -150,7 +150,7 @@ namespace HmmwvMod
                     var m = slot.mats[i];
                     if (m == null) continue;
                     m.mainTextureOffset = off;
-                    try { string[] sns = m.GetTexturePropertyNames(); for (int k2 = 0; k2 < sns.Length; k2++) m.SetTextureOffset(sns[k2], off); }
+                    try { string[] texNames = m.GetTexturePropertyNames(); for (int k2 = 0; k2 < texNames.Length; k2++) m.SetTextureOffset(texNames[k2], off); }
                     catch { if (m.HasProperty("_MainTex")) m.SetTextureOffset("_MainTex", off); if (m.HasProperty("_BaseMap")) m.SetTextureOffset("_BaseMap", off); }
                     if (m.HasProperty("_MainTex_ST")) { var st = m.GetVector("_MainTex_ST"); st.z = off.x; st.w = off.y; m.SetVector("_MainTex_ST", st); }
                 }

@@ -171,7 +171,7 @@ namespace HmmwvMod
 
             float maxRange = C130Config.IsC130(_def.Id) ? MaxDistanceAircraft : MaxDistance;
             _hasHit = Physics.Raycast(cam.position, cam.forward, out RaycastHit hit,
-                maxRange + RotateStepDeg, _aimMask, QueryTriggerInteraction.Ignore);
+                maxRange + 15f, _aimMask, QueryTriggerInteraction.Ignore);
             if (!_hasHit)
             {
                 _ghostRoot.SetActive(false);

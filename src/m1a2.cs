@@ -347,7 +347,7 @@ namespace HmmwvMod
             TrackedVehicleSetup.ApplySpawnScale(visual, M1A2Config.VehicleId);
         }
 
-        internal static (WheelCollider[] wheels, Transform[] hubs, bool[] sourceRight, float hubRadius) SetupWheelColliders(
+        internal static (WheelCollider[] wheels, Transform[] hubs, bool[] steer, float avgRadius) SetupWheelColliders(
             Transform root,
             Transform visualRoot)
         {
