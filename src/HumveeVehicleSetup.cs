@@ -691,7 +691,7 @@ internal static class HumveeVehicleSetup
         return any && max.x - min.x > 0.4f && max.z - min.z > 0.4f;
     }
 
-    private static void EncapsulateRendererInRoot(Transform root, Renderer r,
+    internal static void EncapsulateRendererInRoot(Transform root, Renderer r,
         ref Vector3 min, ref Vector3 max, ref bool any)
     {
         Bounds local;

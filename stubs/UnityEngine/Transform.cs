@@ -98,12 +98,6 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Matrix4x4 localToWorldMatrix => _parent == null
-            ? Matrix4x4.TRS(localPosition, localRotation, localScale)
-            : _parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
-
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
         public Vector3 lossyScale
         {
             get

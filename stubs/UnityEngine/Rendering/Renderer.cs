@@ -114,7 +114,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
 
         internal override Mesh BoundsMesh => sharedMesh;
     }
